@@ -1,0 +1,77 @@
+#!/bin/bash
+# Builds the shop and starts it on 127.0.0.1: the SQL Server stand-in (stubs/SqlServer),
+# Debian's fastcgi-mono-server4 and nginx in front of it. `./start.sh stop` stops them;
+# `./start.sh test` starts them, runs the tests against them and stops them again.
+# Ports: SHOP_PORT (site, 8080), FCGI_PORT (9000), SQL_PORT (14330, as in web/bin/config/config.xml).
+set -e
+cd "$(dirname "$0")"
+ROOT=$(pwd)
+SHOP_PORT=${SHOP_PORT:-8080}; FCGI_PORT=${FCGI_PORT:-9000}; SQL_PORT=${SQL_PORT:-14330}
+RUN=${RUN_DIR:-/tmp/inshop-run}
+mkdir -p "$RUN"
+
+stop() {
+   [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s stop 2>/dev/null || true
+   for p in fcgi sql; do [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true; rm -f "$RUN/$p.pid"; done
+   pkill -f "fastcgi-mono-server4.exe.*tcp:127.0.0.1:$FCGI_PORT" 2>/dev/null || true
+}
+wait_port() {
+   for i in $(seq 1 ${3:-120}); do (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0; sleep 0.5; done
+   echo "$2 did not start on port $1" >&2; return 1
+}
+if [ "$1" = "stop" ]; then stop; exit 0; fi
+stop
+
+dotnet build src/ShopManager.csproj -c Release -nologo -v q
+cp src/bin/Release/net48/*.dll web/bin/
+if [ -d TestovaciTagy ]; then
+   dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll web/bin/
+fi
+
+if [ -d stubs/SqlServer ]; then
+   dotnet build stubs/SqlServer -c Release -nologo -v q
+   dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$SQL_PORT" --db "$ROOT/db" > "$RUN/sql.log" 2>&1 &
+   echo $! > "$RUN/sql.pid"
+   wait_port "$SQL_PORT" "SQL Server stand-in"
+fi
+
+export MONO_IOMAP=all
+fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN/fcgi.log" 2>&1 &
+echo $! > "$RUN/fcgi.pid"
+wait_port "$FCGI_PORT" "fastcgi-mono-server4"
+
+mkdir -p "$RUN/nginx-tmp"
+cat > "$RUN/nginx.conf" <<NGINX
+worker_processes 1;
+pid $RUN/nginx.pid;
+error_log $RUN/nginx-error.log;
+events { worker_connections 256; }
+http {
+   access_log off;
+   client_body_temp_path $RUN/nginx-tmp;
+   fastcgi_temp_path $RUN/nginx-tmp;
+   proxy_temp_path $RUN/nginx-tmp;
+   server {
+      listen 127.0.0.1:$SHOP_PORT;
+      root $ROOT/web;
+      location / {
+         index Default.aspx;
+         fastcgi_index Default.aspx;
+         fastcgi_pass 127.0.0.1:$FCGI_PORT;
+         include /etc/nginx/fastcgi_params;
+         fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+         fastcgi_param PATH_INFO "";
+      }
+   }
+}
+NGINX
+nginx -c "$RUN/nginx.conf"
+wait_port "$SHOP_PORT" "nginx"
+echo "The shop runs at http://127.0.0.1:$SHOP_PORT/  (logs in $RUN, stop with ./start.sh stop)"
+if [ "$1" = "test" ]; then
+   set +e
+   SHOP_URL="http://127.0.0.1:$SHOP_PORT/" SQL_PORT=$SQL_PORT dotnet test tests/ShopManager.Tests
+   rc=$?
+   stop
+   exit $rc
+fi
