@@ -23,7 +23,7 @@ if [ "$1" = "stop" ]; then stop; exit 0; fi
 stop
 
 dotnet build src/ShopManager.csproj -c Release -nologo -v q
-cp src/bin/Release/net48/*.dll web/bin/
+mkdir -p web/bin && cp src/bin/Release/net48/*.dll web/bin/
 if [ -d TestovaciTagy ]; then
    dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll web/bin/
 fi
