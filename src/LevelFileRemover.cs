@@ -4,7 +4,7 @@ using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Modules;
 
 using Quaretix.InShop.BusinessLayer.FileRemoving;
-using Quaretix.InShop.BusinessLayer.BusinessCore;
+using static Quaretix.InShop.BusinessLayer.BusinessCore;
 
 namespace Quaretix.InShop.ShopManager
 {

@@ -9,7 +9,6 @@ using System.Text;
 using System.Web.Configuration;
 using Quaretix.InShop.Misc;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.Misc.Caching;
 
 namespace Quaretix.InShop.ShopManager
 {

@@ -18,9 +18,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using Quaretix.InShop.Misc.Logging;
 using Quaretix.InShop.BusinessLayer;
-using Quaretix.InShop.DatabaseLayer.DBEngine;
 using System.Collections.Generic;
-using Quaretix.InShop.Utils;
 using System.Web.Configuration;
 using Quaretix.InShop.ShopManager.Modules;
 using System.Net.Http;
@@ -385,7 +383,7 @@ namespace Quaretix.InShop.ShopManager
 										string cspActiveHeader = shopManager.CSPHeader;
 										string cspTestHeader = shopManager.TestCSPHeader;
 										if ((isActiveLevel) && (string.IsNullOrEmpty(cspActiveHeader)) || ((isTestLevel) && (string.IsNullOrEmpty(cspTestHeader))))
-											shopManager.InvokeAsyncAction("CreateAutoCSPHeader", 0, new InShopModuleParametersTable(), 0, "ShopBasePage.EnsureContentSecurityPolicyHeader");
+											shopManager.InvokeAsyncAction("CreateAutoCSPHeader", 0, new InShopModuleParametersTable(), 0, "ShopBasePage.EnsureContentSecurityPolicyHeader", null);
 
 										Dictionary<string, string> replacementParams = new Dictionary<string, string>();
 										replacementParams.Add("nonce", shopManager.CSPNonce);

@@ -15,31 +15,18 @@ using System.Data.SqlClient;
 
 using Quaretix.InShop.Modules.Configuration;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.Modules.WebAdmin;
 
 using Quaretix.InShop.Misc;
 using Quaretix.InShop.Misc.General;
-using Quaretix.InShop.Misc.MVC;
 using Quaretix.InShop.Misc.Cache;
 using Quaretix.InShop.Misc.Configuration;
 using Quaretix.InShop.Misc.Exceptions;
 using Quaretix.InShop.Misc.Logging;
-using Quaretix.InShop.Misc.Localization;
 
-using Quaretix.InShop.Misc.SurveyModule;
-using Quaretix.InShop.Misc.SurveyModule.Business;
-using Quaretix.InShop.Misc.Events;
-using Quaretix.InShop.Api.Attributes;
 
-using Quaretix.InShop.Exchanger.Transformation.XmlPipeline;
-using Quaretix.InShop.Logging;
 
-using Quaretix.InShop.Exchanger;
 using System.IO;
-using Quaretix.InShop.Utils;
-using Quaretix.InShop.TextUtils;
 using System.Security.Cryptography.X509Certificates;
-using Quaretix.InShop.InfrastructureInterface;
 using System.Net;
 using Quaretix.InShop.ShopManager.ExceptionProcessors;
 using System.Security.Cryptography;
@@ -967,11 +954,9 @@ namespace Quaretix.InShop.ShopManager
         }
 
 
-        public delegate void ActionDefinedHandler(InShopModuleActionProcessorResult Sender);
 
         public event ActionDefinedHandler OnActionDefined;
 
-        public delegate void ParamsDefinedHandler(InShopModuleParametersTable Sender);
 
         public event ParamsDefinedHandler OnParamsDefined;
 
@@ -1067,7 +1052,7 @@ namespace Quaretix.InShop.ShopManager
                                 if (path == null)
                                     path = ro.TemplatesPath["MAINBAR"] as string;
                                 if (path == null)
-                                    path = ro.TemplatesPath[Misc.GlobalConstants.TemplatePosition.mainbar_v2] as string;
+                                    path = ro.TemplatesPath[GlobalConstants.TemplatePosition.mainbar_v2] as string;
 
                                 FrontEndSession["ActualStaticPage"] = path;
                             }

@@ -8,10 +8,8 @@ using System.Web;
 using System.Web.UI;
 using Quaretix.InShop.Modules;
 using Quaretix.InShop.Misc.Cache;
-using Quaretix.InShop.DBEngine;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Misc.General;
-using Quaretix.InShop.Exceptions;
 
 #pragma warning disable 1591
 

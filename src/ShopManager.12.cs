@@ -12,9 +12,7 @@ using System.Web.Hosting;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data.SqlTypes;
-using Quaretix.InShop.BasicInterfaces;
 using Quaretix.InShop.BusinessLayer;
-using Quaretix.InShop.DataExchanger;
 using Quaretix.InShop.LayoutModule;
 using Quaretix.InShop.Misc;
 using Quaretix.InShop.Misc.Exceptions;
@@ -22,7 +20,6 @@ using Quaretix.InShop.Misc.General;
 using Quaretix.InShop.Misc.Logging;
 using Quaretix.InShop.Modules;
 using Quaretix.InShop.Modules.StatLog;
-using Quaretix.InShop.SharedUtils.WebAdmin;
 
 namespace Quaretix.InShop.ShopManager
 {

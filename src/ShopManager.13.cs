@@ -18,15 +18,10 @@ using System.Web.SessionState;
 using Quaretix.InShop;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.DatabaseLayer;
-using Quaretix.InShop.DynSql;
-using Quaretix.InShop.BaseExchanger;
-using Quaretix.InShop.CacheManager;
 using Quaretix.InShop.Misc.Logging;
 using Quaretix.InShop.Misc.FileLog;
-using Quaretix.InShop.UrlRewriteMicropipeline;
 using Quaretix.InShop.Modules;
 using Quaretix.InShop.PerformanceCountersProvider;
-using Quaretix.InShop.BusinessConfig;
 
 namespace Quaretix.InShop.ShopManager
 {

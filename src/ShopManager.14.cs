@@ -11,13 +11,11 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
 
-using Quaretix.InShop.BasicInterfaces;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.DatabaseLayer;
 using Quaretix.InShop.LayoutModule;
 using Quaretix.InShop.Misc.Configuration;
 using Quaretix.InShop.Misc.Exceptions;
-using Quaretix.InShop.Misc.Localization;
 using Quaretix.InShop.Misc.Logging;
 using Quaretix.InShop.Misc;
 using Quaretix.InShop.Modules;

@@ -20,17 +20,11 @@ using System.Net.Http;
 using Quaretix.InShop.Modules;
 using Quaretix.InShop.LayoutModule;
 using Quaretix.InShop.BusinessLayer;
-using Quaretix.InShop.DynSql;
 using Quaretix.InShop.DatabaseLayer;
-using Quaretix.InShop.Misc.SharedUtils;
 using Quaretix.InShop.Misc.Configuration;
-using Quaretix.InShop.UrlPath;
 using Quaretix.InShop.Misc.Logging;
 using Quaretix.InShop.Misc.Exceptions;
 using Quaretix.InShop.Misc.Cache;
-using Quaretix.InShop.BasicInterfaces;
-using Quaretix.InShop.UrlRewriteMicropipeline;
-using Quaretix.InShop.PerformanceCounters;
 
 
 
@@ -326,7 +320,7 @@ namespace Quaretix.InShop.ShopManager
 				{
 					IgnoreSetLastError = (bool)parameters.GetValue("IgnoreSetLastError", typeof(bool), false);
 				}
-				if (!IgnoreSetLastError) SetLastError(null);
+				if (!IgnoreSetLastError) SetLastError((Exception)null);
 
 				///
 				/// === INvoke InShopModule
@@ -394,7 +388,7 @@ namespace Quaretix.InShop.ShopManager
 				{
 					IgnoreSetLastError = (bool)parameters.GetValue("IgnoreSetLastError", typeof(bool), false);
 				}
-				if (!IgnoreSetLastError) SetLastError(null);
+				if (!IgnoreSetLastError) SetLastError((Exception)null);
 
 				///
 				/// === INvoke InShopModule

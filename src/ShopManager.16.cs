@@ -16,16 +16,8 @@ namespace Quaretix.InShop.ShopManager
     using System.Threading.Tasks;
     using Quaretix.InShop.BusinessLayer;
     using Quaretix.InShop.BusinessLayer.BusinessConfig;
-    using Quaretix.InShop.BusinessLayer.Contact;
-    using Quaretix.InShop.BusinessLayer.Orders;
-    using Quaretix.InShop.BusinessLayer.Payments.Platby24;
-    using Quaretix.InShop.Client.ShopClient;
-    using Quaretix.InShop.Components;
     using Quaretix.InShop.DatabaseLayer;
     using Quaretix.InShop.LayoutModule;
-    using Quaretix.InShop.LayoutModule.Interfaces;
-    using Quaretix.InShop.LayoutModule.Lists;
-    using Quaretix.InShop.ModuleInterface;
     using Quaretix.InShop.Modules;
     using Quaretix.InShop.Modules.StatLog;
     using Quaretix.InShop.Misc.Cache;
@@ -34,26 +26,11 @@ namespace Quaretix.InShop.ShopManager
     using Quaretix.InShop.Misc.General;
     using Quaretix.InShop.Misc.Logging;
     using Quaretix.InShop.Misc.Monitoring;
-    using Quaretix.InShop.Misc.Monitoring.CollectionLogging;
-    using Quaretix.InShop.Misc.Monitoring.RestrictionMode;
-    using Quaretix.InShop.Misc.Monitoring.TimeToPrepareLogging;
-    using Quaretix.InShop.Misc.Monitoring.TimeToProcessLogging;
-    using Quaretix.InShop.Common.Lib;
     using Quaretix.InShop.Misc.Security;
-    using Quaretix.InShop.Misc.XMLSum;
-    using Quaretix.InShop.Utilities;
     using ErrorList = Quaretix.InShop.Modules.ErrorList;
-    using Quaretix.InShop.Modules.Dataflow;
-    using Quaretix.InShop.BusinessLayer.Promotion;
-    using Quaretix.InShop.Misc.FileMonitoring;
-    using Quaretix.InShop.Misc.FlatFiles;
-    using Quaretix.InShop.Misc.Configuration.ConfigData;
     using Quaretix.InShop.Misc.Exceptions;
     using Quaretix.InShop.BusinessLayer.FileRemoving;
-    using Quaretix.InShop.BusinessLayer.Events;
     using static Quaretix.InShop.BusinessLayer.SVRAlternativePrices.SVRAlternativePriceFetcherExtensions;
-    using Quaretix.InShop.BusinessLayer.GP_WebPay.PaymentFinalization;
-    using Quaretix.InShop.Modules.Dataflow.Imagepump;
 
 
     /// <summary>
@@ -739,7 +716,7 @@ namespace Quaretix.InShop.ShopManager
                 // Outside a request, the layout module receives a null request.
                 var httpContext = HttpContext.Current != null ? HttpContext.Current.Request : null;
                 // LayoutModule for preview mode and LayoutRendering.
-                this.layoutModule = new LayoutModule.LayoutModule(
+                this.layoutModule = new Quaretix.InShop.LayoutModule.LayoutModule(
                                         new InShopModuleInfrastructure(
                                             dbEngine, 
                                             logObject, 

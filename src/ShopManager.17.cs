@@ -11,7 +11,6 @@ using System.Web.UI;
 using System.Web.Configuration;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.DatabaseLayer;
-using Quaretix.InShop.Global;
 using Quaretix.InShop.LayoutModule;
 using Quaretix.InShop.Misc.Cache;
 using Quaretix.InShop.Misc.General;

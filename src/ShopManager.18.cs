@@ -16,33 +16,18 @@ using System.Linq.Expressions;
 using System.Reflection;
 #pragma warning disable CS1591
 
-using Quaretix.InShop.BusinessConfig;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.BusinessLayer.TempProductReservations;
-using Quaretix.InShop.CacheManager;
-using Quaretix.InShop.CacheManager.CacheControl;
-using Quaretix.InShop.ConfigManager;
 using Quaretix.InShop.DatabaseLayer;
-using Quaretix.InShop.DatabaseLayer.DataSet;
-using Quaretix.InShop.DevSupport;
-using Quaretix.InShop.DynSql;
-using Quaretix.InShop.EventsModule;
 using Quaretix.InShop.GlobalConstants;
 using Quaretix.InShop.InShopModuleInterface;
-using Quaretix.InShop.InShopModuleInterface.Providers.ProductRecommendation;
-using Quaretix.InShop.InShopModuleInterface.Tags;
 using Quaretix.InShop.LayoutModule;
-using Quaretix.InShop.Logging;
 using Quaretix.InShop.Misc;
 using Quaretix.InShop.Misc.Exceptions;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.ModulesInfrastructure;
 using Quaretix.InShop.PerformanceCountersProvider;
-using Quaretix.InShop.Search.LogsUpdater;
 using Quaretix.InShop.ShopManager.TempProductReservations;
-using Quaretix.InShop.StatLog;
 using Quaretix.InShop.UrlMicropipeline;
-using Quaretix.InShop.WebSiteIndex;
 
 namespace Quaretix.InShop.ShopManager
 {
@@ -1303,13 +1288,13 @@ namespace Quaretix.InShop.ShopManager
             // While the reservations table is still loading, only products with an ID up to
             // LastLoadedIDProduct can be answered. Any higher ID throws
             // EProductsTempReservationsTableLoading, so callers must handle that exception.
-            if (!this._ProductsTempReservationsTable.Loaded && this._ProductsTempReservationsTable.LastLoadedIDProduct < IDProduct)
+            if (!_ProductsTempReservationsTable.Loaded && _ProductsTempReservationsTable.LastLoadedIDProduct < IDProduct)
             {
                 // If loading has not finished 120 seconds after the table was created, it is
                 // marked Loaded anyway. Later calls then stop throwing and answer from whatever
                 // was loaded, which may be only part of the data.
-                if ((System.DateTime.Now - this._ProductsTempReservationsTable.CreationTime).TotalSeconds > 120)
-                    this._ProductsTempReservationsTable.Loaded = true; //no load attempt succeeded within 120s
+                if ((System.DateTime.Now - _ProductsTempReservationsTable.CreationTime).TotalSeconds > 120)
+                    _ProductsTempReservationsTable.Loaded = true; //no load attempt succeeded within 120s
                 throw new EProductsTempReservationsTableLoading();
             }
             ProductReservationList list = null;

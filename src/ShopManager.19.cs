@@ -13,21 +13,12 @@ using System.Web;
 using Quaretix.InShop.LayoutModule;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.BusinessLayer.TempProductReservations;
-using Quaretix.InShop.Comgate;
 using Quaretix.InShop.DataExchange;
 using Quaretix.InShop.DatabaseLayer;
-using Quaretix.InShop.Comgate.Company;
 using Quaretix.InShop.Misc.General;
-using Quaretix.InShop.Misc.Collections;
 using Quaretix.InShop.Misc.Configuration;
 using Quaretix.InShop.Misc.Exceptions;
-using Quaretix.InShop.Misc.NonSharedResources;
-using Quaretix.InShop.Misc.SystemTask;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.Pipelines;
-using Quaretix.InShop.Unions;
-using Quaretix.InShop.ShopManager.ThirdPartyImport;
-using Quaretix.InShop.Misc.DynSql;
 using Quaretix.InShop.ShopManager.TempProductReservations;
 
 namespace Quaretix.InShop.ShopManager {

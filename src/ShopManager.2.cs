@@ -6,11 +6,9 @@ using System.Threading;
 using Quaretix.InShop.Misc.Logging;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.Modules.GroupingsSavedSearch;
 using Quaretix.Util;
 using Quaretix.InShop.GlobalConstants;
 using Environment = Quaretix.Util.Environment;
-using Quaretix.InShop.Tools;
 
 namespace Quaretix.InShop.ShopManager
 {

@@ -19,47 +19,16 @@ namespace Quaretix.InShop.ShopManager
     using Quaretix.InShop.BusinessLayer;
     using Quaretix.InShop.Misc;
     using Quaretix.InShop.Misc.Security;
-    using Quaretix.InShop.Misc.Serializing;
     using Quaretix.InShop.Misc.Exceptions;
     using Quaretix.InShop.Misc.Configuration;
-    using Quaretix.InShop.Misc.Xml;
     using Quaretix.InShop.Misc.Logging;
     using Quaretix.InShop.Misc.General;
-    using Quaretix.InShop.Misc.Cookies;
-    using Quaretix.InShop.Misc.Export;
-    using Quaretix.InShop.Misc.Ssl;
-    using Quaretix.InShop.Misc.Currency;
-    using Quaretix.InShop.BusinessLayer.Exceptions;
-    using Quaretix.InShop.BusinessLayer.Online;
-    using Quaretix.InShop.BusinessLayer.Navigation;
-    using Quaretix.InShop.BusinessLayer.Invoice;
-    using Quaretix.InShop.BusinessLayer.Delivery;
-    using Quaretix.InShop.BusinessLayer.Payment;
-    using Quaretix.InShop.Utils;
-    using Quaretix.InShop.LayoutModule.ModuleExtension;
     using Quaretix.InShop.LayoutModule;
 
-    using PerformanceCounters;
 
-    using Quaretix.Stat;
-    using Quaretix.Stat.Layout;
-    using Quaretix.Stat.Communication;
-    using Quaretix.Stat.Communication.Data;
-    using Quaretix.Stat.Cookies;
-    using Quaretix.Stat.Targeting;
     using System.Security.Cryptography;
     using Quaretix.InShop.Misc.Cache;
-    using Quaretix.InShop.Misc.Security.SecureMachine;
-    using Quaretix.InShop.BusinessLayer.Logging;
-    using Quaretix.InShop.BusinessLayer.SessionMod;
-    using Quaretix.Modules.Utils;
     using System.Text.RegularExpressions;
-    using Quaretix.InShop.BusinessLayer.Scheduling;
-    using Quaretix.InShop.BusinessLayer.Xml;
-    using Quaretix.InShop.Misc.Licence;
-    using Quaretix.InShop.Misc.General.Zzip;
-    using Quaretix.InShop.Misc.PdfKit;
-    using Quaretix.InShop.Version;
     using Quaretix.InShop.Misc.Security.InputFilter;
 
     public partial class ShopManager : IDisposable, IBaseShopManager
@@ -969,7 +938,7 @@ namespace Quaretix.InShop.ShopManager
         private static TimeSpanCounter _Restart24HoursCounter = new TimeSpanCounter(new TimeSpan(1, 0, 0, 0), 24);
         private static TimeSpanCounter _Restart1HourCounter = new TimeSpanCounter(new TimeSpan(1, 0, 0), 12);
 
-        private static Quaretix.InShop.Misc.LockTypes.LockDateTime _lastAvailabilityCountersSave = new Quaretix.InShop.Misc.LockTypes.LockDateTime(0);
+        private static Quaretix.InShop.Misc.Cache.LockDateTime _lastAvailabilityCountersSave = new Quaretix.InShop.Misc.Cache.LockDateTime(0);
         private static object _availCountersLocker = new object();
         /// <summary>
         /// Static initializers run in textual order within a file, so this call sees the counters

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Quaretix.InShop.BasicInterfaces;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.DataExchange.SearchEngines;
 using Quaretix.InShop.Misc.Cache;

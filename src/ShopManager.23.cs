@@ -2,10 +2,6 @@ using System.Collections.Concurrent;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.Hosting;
-using Quaretix.InShop.BusinessLayer.Common;
-using Quaretix.InShop.BusinessLayer.Common.Interface;
-using Quaretix.InShop.ErrorLog;
-using Quaretix.InShop.Misc.Caching;
 
 
 

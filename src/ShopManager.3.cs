@@ -1,9 +1,5 @@
-using Quaretix.ConfigManager.Shared;
 using Quaretix.InShop.Misc.Logging;
-using Quaretix.InShop.Misc.Streaming;
-using Quaretix.InShop.Misc.Helpers;
 using Quaretix.InShop.Misc;
-using ConfigManager;
 using Quaretix.InShop.Misc.Cache;
 using System;
 using System.Threading;
@@ -14,24 +10,15 @@ using System.Xml.XPath;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
 using System.Security.Principal;
-using DynSql;
 using System.Collections.Concurrent;
 
 using System.Web.Configuration;
-using Quaretix.InShop.BasicInterfaces;
 using Quaretix.InShop.BusinessLayer;
-using Quaretix.InShop.BusinessLayer.SalesPromotion.Campaigns;
 using Quaretix.InShop.DatabaseLayer;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.Modules.SEO;
 using Quaretix.InShop.GlobalConstants;
-using Quaretix.InShop.UrlRewriteMicropipeline;
-using Quaretix.InShop.SharedUtils.Helpers;
-using Quaretix.InShop.ExchangerModule.UTLs;
-using LayoutModule;
 using BExchanger = Quaretix.InShop.ExchangerModule.Exchanger;
 using Microsoft.SqlServer.Server;
-using Quaretix.InShop.BusinessLayer.Files;
 using System.Net.Http;
 
 namespace Quaretix.InShop.ShopManager

@@ -9,9 +9,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
 using System.Web;
 using System.Xml.XPath;
-using Quaretix.InShop.BasicInterfaces;
 using Quaretix.InShop.BusinessLayer;
-using Quaretix.InShop.BusinessLayer.Translators;
 using Quaretix.InShop.DatabaseLayer;
 using Quaretix.InShop.DataExchange;
 using Quaretix.InShop.DataExchange.SearchEngines;
@@ -21,10 +19,7 @@ using Quaretix.InShop.Misc.Configuration;
 using Quaretix.InShop.Misc.Exceptions;
 using Quaretix.InShop.Misc.General;
 using Quaretix.InShop.Misc.Logging;
-using Quaretix.InShop.Misc.Web;
 using Quaretix.InShop.Modules;
-using DynSqlLib;
-using ConfigManager;
 
 namespace Quaretix.InShop.ShopManager
 {

@@ -13,7 +13,6 @@ using System.Web;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.BusinessLayer.DynSql;
 using System.Linq;
-using Quaretix.InShop.SharedUtils;
 
 namespace Quaretix.InShop.ShopManager
 {

@@ -415,7 +415,7 @@ namespace Quaretix.InShop.ShopManager
             // If the collection is already ordered by this constraint, nothing changes, and the
             // existing direction is kept.
             if (IsViewFilterOrdering(collection, constraintName)) return;
-            BusinessConfig.ConstraintDef constraint = collection.BusinessCore.Config.GetConstraint(constraintName);
+            Quaretix.InShop.BusinessLayer.BusinessConfig.ConstraintDef constraint = collection.BusinessCore.Config.GetConstraint(constraintName);
             // The name must be a constraint defined in the business config.
             if (constraint == null) throw new Quaretix.InShop.BusinessLayer.BusinessConfig.EConstraintMissing();
 

@@ -4,18 +4,12 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.Security;
-using Quaretix.InShop.ErrorLog;
 using Quaretix.InShop.BusinessLayer;
-using Quaretix.InShop.BusinessLayer.Shoppers;
-using Quaretix.InShop.Generic.WebServicesProxy.CacheManager;
 using Quaretix.InShop.Misc.Logging;
-using Quaretix.System;
 using System.Web.UI;
-using Quaretix.LayoutModule;
 using Quaretix.InShop.Misc.General;
 using Quaretix.InShop.ShopManager.AppChecks;
 using Quaretix.InShop.ShopManager.WebServices;
-using Quaretix.InShop.ShopManager.WebServices.AggregateInformation;
 using System.Security.Cryptography.X509Certificates;
 using Quaretix.InShop.Misc.Cache;
 

@@ -9,11 +9,11 @@ using System.Reflection;
 
 using Quaretix.InShop.Modules;
 using Quaretix.InShop.Modules.Settings;
-using Quaretix.InShop.Modules.Settings.UpdatableList;
+using static Quaretix.InShop.Modules.Settings.UpdatableList;
 using Quaretix.InShop.DataExchange;
 using Quaretix.InShop.DataExchange.SearchEngines;
 using Quaretix.InShop.Misc.Logging;
-using Quaretix.InShop.Utils;
+using Quaretix.InShop.Misc.General;
 using Quaretix.InShop.BusinessLayer;
 
 namespace Quaretix.InShop.ShopManager

@@ -7,7 +7,7 @@ using Quaretix.InShop.BusinessLayer.Communication;
 using Quaretix.InShop.BusinessLayer.ParcelServices;
 using Quaretix.InShop.DataExchange;
 using Quaretix.InShop.Modules;
-using Quaretix.InShop.Utils;
+using DynSql = Quaretix.InShop.BusinessLayer.DynSql;
 
 namespace Quaretix.InShop.ShopManager.AppChecks
 {
@@ -177,7 +177,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
         private static List<string> getCarrierNames(DeliveringParcelSetCollection parcelSets)
         {
             // UniqueList keeps each carrier name once even when it has several open sets.
-            List<string> res = new UniqueList();
+            UniqueList res = new UniqueList();
             for (int i = 0; i < parcelSets.Count; i++)
             {
                 res.Add(parcelSets[i].Carrier.Name);

@@ -8,13 +8,9 @@ using HttpError = Quaretix.InShop.UnitedHttp.HttpResult.Error;
 
 using System.Data;
 using Quaretix.InShop.DataExchange;
-using Quaretix.InShop.DataExchange.Global;
 using Quaretix.InShop.ShopManager;
-using Quaretix.InShop.ScheduledTasks;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Misc;
-using Quaretix.InShop.Contexts;
-using Quaretix.InShop.BusinessLayer.ExchSettings;
 using Quaretix.InShop.Misc.General;
 
 namespace Quaretix.InShop.ShopManager.AppChecks
@@ -949,5 +945,10 @@ WHERE FinalProductPrices.datCreatedOn < IsNull(CurrencyISO.datChangedOn, Currenc
         }
 
         #endregion
+
+        public System.Threading.Tasks.Task<AppCheckResult> RunCheckAsync(ShopManager shopMan, AppCheckOptions options)
+        {
+            return System.Threading.Tasks.Task.FromResult(RunCheck(shopMan, options));
+        }
     }
 }

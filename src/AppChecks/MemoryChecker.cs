@@ -3,9 +3,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
     using System;
     using Quaretix.InShop.Misc.General;
     using Quaretix.InShop.DataExchange;
-    using Quaretix.InShop.Misc.Config;
     using Quaretix.InShop.BusinessLayer;
-    using Quaretix.InShop.Modules.Sklad;
 
     /// <summary>
     /// Checks memory usage of the application
@@ -105,5 +103,10 @@ namespace Quaretix.InShop.ShopManager.AppChecks
         }
 
         #endregion
+
+        public System.Threading.Tasks.Task<AppCheckResult> RunCheckAsync(ShopManager shopMan, AppCheckOptions options)
+        {
+            return System.Threading.Tasks.Task.FromResult(RunCheck(shopMan, options));
+        }
     }
 }

@@ -5,10 +5,8 @@ namespace Quaretix.InShop.ShopManager.AppChecks
     using System.Linq;
     using Quaretix.InShop.Misc.General;
     using Quaretix.InShop.DataExchange;
-    using Quaretix.InShop.Modules.Scheduler;
     using Quaretix.InShop.BusinessLayer;
     using Quaretix.InShop.BusinessLayer.DynSql;
-    using Quaretix.InShop.Modules.InShopModuleInterface;
     using System.Data.SqlClient;
     using Quaretix.InShop.DatabaseLayer;
     using System.Data;
@@ -241,6 +239,11 @@ namespace Quaretix.InShop.ShopManager.AppChecks
         {
             public DateTime startAt { get; set; }
             public string Error { get; set; }
+        }
+
+        public System.Threading.Tasks.Task<AppCheckResult> RunCheckAsync(ShopManager shopMan, AppCheckOptions options)
+        {
+            return System.Threading.Tasks.Task.FromResult(RunCheck(shopMan, options));
         }
     }
 }

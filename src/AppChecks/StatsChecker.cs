@@ -269,5 +269,10 @@ namespace Quaretix.InShop.ShopManager.AppChecks
 		}
 
 		#endregion
+
+		public System.Threading.Tasks.Task<AppCheckResult> RunCheckAsync(ShopManager shopMan, AppCheckOptions options)
+		{
+			return System.Threading.Tasks.Task.FromResult(RunCheck(shopMan, options));
+		}
 	}
 }

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Quaretix.InShop.ShopManager.InShopManager;
 
 namespace Quaretix.InShop.ShopManager.AppChecks
 {

@@ -6,7 +6,6 @@ using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.DataExchange;
 using Quaretix.InShop.DataExchange.SearchEngines;
 using Quaretix.InShop.Misc.General;
-using Quaretix.InShop.ShopManager.InShopManager;
 
 namespace Quaretix.InShop.ShopManager.AppChecks
 {

@@ -246,7 +246,6 @@ namespace Quaretix.InShop.ShopManager.TempProductReservations
     /// </summary>
     class ProductReservationAction : IProductReservationAction
     {
-        public enum EnumActionType { ADD, UPDATE, REMOVE };
 
         public EnumActionType ActionType { get; set; }
 

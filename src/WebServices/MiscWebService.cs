@@ -5,9 +5,6 @@ namespace Quaretix.InShop.ShopManager.WebServices {
     using Quaretix.InShop.ShopManager.AppChecks;
     using Quaretix.InShop.ShopManager.TempProductReservations;
     using Quaretix.InShop.BusinessLayer;
-    using Quaretix.InShop.ErrorLog;
-    using Quaretix.InShop.BusinessLayer.Common.Base;
-    using Quaretix.InShop.InShopDataExchanger.ExportImport;
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
     public delegate void WriteToLogCompletedEventHandler(object sender, System.ComponentModel.AsyncCompletedEventArgs e);

@@ -1,0 +1,266 @@
+-- Tables of the layout module (src/LayoutModule): profiles, skins, schemata, template sets, the
+-- layout (templates per position) of each page identifier, start conditions per domain, texts,
+-- images and the configuration sections ("config tags"), with the rows of the sample shop.
+-- A profile without rows in LAY_ProfileLanguage / LAY_ProfileCurrency enables every language /
+-- currency of the shop; a NULL default language/level means the shop's default language / the
+-- root of the catalogue.
+
+-- ==== Template sets, schemata, skins ====
+
+-- A template set: its templates live under ~/layout/templates/<strDirectory>[/<version>].
+CREATE TABLE dbo.LAY_TemplateSet (
+    intIDTemplateSet INT NOT NULL PRIMARY KEY,
+    strUniqueID NVARCHAR(100) NOT NULL,
+    strName NVARCHAR(200) NOT NULL,
+    strDirectory NVARCHAR(200) NOT NULL,
+    strSelectedVariant NVARCHAR(100) NULL,
+    -- NULL/empty = not chosen (the last version is used), '0' = no version
+    strSelectedVersion NVARCHAR(50) NULL,
+    bitDefault BIT NOT NULL DEFAULT 0
+)
+GO
+
+-- Versions of a template set (sub-folders of its directory), the highest intOrder is the last.
+CREATE TABLE dbo.LAY_TemplateSetVersion (
+    intIDTemplateSet INT NOT NULL,
+    strVersion NVARCHAR(50) NOT NULL,
+    intOrder INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (intIDTemplateSet, strVersion)
+)
+GO
+
+-- A schema (colours, styles, images): files under ~/layout/schemata/<strDirectory>; a derived
+-- schema names its original one, whose files are used where its own are missing.
+CREATE TABLE dbo.LAY_Schema (
+    intIDSchema INT NOT NULL PRIMARY KEY,
+    strUniqueID NVARCHAR(100) NOT NULL,
+    strName NVARCHAR(200) NOT NULL,
+    strDirectory NVARCHAR(200) NOT NULL,
+    strCssFile NVARCHAR(200) NOT NULL DEFAULT 'style.css',
+    intIDOriginalSchema INT NULL
+)
+GO
+
+-- A skin = a template set with a schema.
+CREATE TABLE dbo.LAY_Skin (
+    intIDSkin INT NOT NULL PRIMARY KEY,
+    strUniqueID NVARCHAR(100) NOT NULL,
+    strName NVARCHAR(200) NOT NULL,
+    intIDTemplateSet INT NOT NULL,
+    intIDSchema INT NOT NULL
+)
+GO
+
+-- ==== Profiles ====
+
+CREATE TABLE dbo.LAY_Profile (
+    intIDProfile INT NOT NULL PRIMARY KEY,
+    strUniqueID NVARCHAR(100) NOT NULL,
+    strName NVARCHAR(200) NOT NULL,
+    intIDDefaultLanguage INT NULL,
+    intIDDefaultLevel INT NULL,
+    bitDefault BIT NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE dbo.LAY_ProfileLanguage (
+    intIDProfile INT NOT NULL,
+    intIDLanguage INT NOT NULL,
+    intOrder INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (intIDProfile, intIDLanguage)
+)
+GO
+
+CREATE TABLE dbo.LAY_ProfileCurrency (
+    intIDProfile INT NOT NULL,
+    intIDCurrency INT NOT NULL,
+    PRIMARY KEY (intIDProfile, intIDCurrency)
+)
+GO
+
+-- Full-time filters of a profile: a stored condition group (dbo.DYN_SelectConditionNode) and
+-- the ordering requests of the filter (dbo.DYN_OrderCondition.intIDFilter).
+CREATE TABLE dbo.LAY_ProfileFilter (
+    intIDProfile INT NOT NULL,
+    intIDFilter INT NOT NULL,
+    intIDSelectConditionNode INT NULL,
+    intOrder INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (intIDProfile, intIDFilter)
+)
+GO
+
+-- The skins a profile may use; the default one (else the first by intOrder) is the profile's skin.
+CREATE TABLE dbo.LAY_SkinUsageCondition (
+    intIDSkinUsageCondition INT NOT NULL PRIMARY KEY,
+    intIDProfile INT NOT NULL,
+    intIDSkin INT NOT NULL,
+    bitDefault BIT NOT NULL DEFAULT 0,
+    intOrder INT NOT NULL DEFAULT 0
+)
+GO
+
+-- ==== Domains ====
+
+-- The profile a domain (host name, lower case) shows; unknown domains get the default profile.
+CREATE TABLE dbo.LAY_Domain (
+    strDomain NVARCHAR(200) NOT NULL PRIMARY KEY,
+    intIDProfile INT NOT NULL
+)
+GO
+
+-- Start conditions of a new visit on a domain (names as ShopManager.ProcessPreAction reads
+-- them: skinid, skinuid, country, targetcountry, Level, LevelTextID, FilterByCategory, LangID,
+-- LangTextID, Currency, CurrID, DefaultDelivery, DefaultPayment).
+CREATE TABLE dbo.LAY_StartupCondition (
+    strDomain NVARCHAR(200) NOT NULL,
+    strName NVARCHAR(100) NOT NULL,
+    strValue NVARCHAR(400) NULL,
+    PRIMARY KEY (strDomain, strName)
+)
+GO
+
+-- ==== Layouts and templates ====
+
+-- The templates of a page identifier in a template set, one row per position (layout, mainbar,
+-- json, part1, ...). strTemplate is a file name (resolved in the template set) or a "~/" path.
+-- The page identifier 'default' serves page identifiers that have no rows of their own.
+CREATE TABLE dbo.LAY_Layout (
+    intIDTemplateSet INT NOT NULL,
+    strPageIdentifier NVARCHAR(100) NOT NULL,
+    strPosition NVARCHAR(50) NOT NULL,
+    strTemplate NVARCHAR(400) NOT NULL,
+    PRIMARY KEY (intIDTemplateSet, strPageIdentifier, strPosition)
+)
+GO
+
+-- Stored (text) templates of a template set, e.g. e-mails: by page identifier and usage type.
+CREATE TABLE dbo.LAY_Template (
+    intIDTemplateSet INT NOT NULL,
+    strPageIdentifier NVARCHAR(100) NOT NULL,
+    strUsageType NVARCHAR(50) NOT NULL,
+    strTemplate NVARCHAR(MAX) NOT NULL,
+    PRIMARY KEY (intIDTemplateSet, strPageIdentifier, strUsageType)
+)
+GO
+
+-- ==== Texts and images ====
+
+-- Texts by ID and language; a row with a profile wins over the row for all profiles (NULL).
+CREATE TABLE dbo.LAY_Text (
+    strTextID NVARCHAR(100) NOT NULL,
+    intIDLanguage INT NULL,
+    intIDProfile INT NULL,
+    strValue NVARCHAR(MAX) NULL
+)
+GO
+
+-- Images of a schema by external ID; a row for the language wins over the row for all (NULL).
+-- strPath is relative to the schema directory.
+CREATE TABLE dbo.LAY_Image (
+    strExternalID NVARCHAR(100) NOT NULL,
+    intIDSchema INT NOT NULL,
+    intIDLanguage INT NULL,
+    strPath NVARCHAR(400) NOT NULL,
+    intWidth INT NULL,
+    intHeight INT NULL,
+    strAlt NVARCHAR(400) NULL
+)
+GO
+
+-- ==== Configuration sections ====
+
+-- A configuration section (also the parameter defaults of a tag of the same name).
+CREATE TABLE dbo.LAY_ConfigTag (
+    intIDTag INT NOT NULL PRIMARY KEY,
+    strName NVARCHAR(100) NOT NULL
+)
+GO
+
+-- A typed value of a section: strType is bool, int, long, double, decimal, datetime or string.
+CREATE TABLE dbo.LAY_ConfigTagProperty (
+    intIDTag INT NOT NULL,
+    strName NVARCHAR(100) NOT NULL,
+    strType NVARCHAR(20) NOT NULL DEFAULT 'string',
+    strValue NVARCHAR(MAX) NULL,
+    intOrder INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (intIDTag, strName)
+)
+GO
+
+-- ==== Sample shop ====
+
+INSERT INTO dbo.LAY_TemplateSet (intIDTemplateSet, strUniqueID, strName, strDirectory, strSelectedVariant, strSelectedVersion, bitDefault)
+VALUES (1, 'DEFAULT_TEMPLATESET', 'Default', 'default', '', '0', 1)
+GO
+INSERT INTO dbo.LAY_Schema (intIDSchema, strUniqueID, strName, strDirectory, strCssFile, intIDOriginalSchema)
+VALUES (1, 'DEFAULT_SCHEMA', 'Default', 'default', 'style.css', NULL)
+GO
+INSERT INTO dbo.LAY_Skin (intIDSkin, strUniqueID, strName, intIDTemplateSet, intIDSchema)
+VALUES (1, 'DEFAULT_SKIN', 'Default', 1, 1)
+GO
+INSERT INTO dbo.LAY_Profile (intIDProfile, strUniqueID, strName, intIDDefaultLanguage, intIDDefaultLevel, bitDefault)
+VALUES (1, 'DEFAULT_PROFILE', 'Sample shop', NULL, NULL, 1)
+GO
+INSERT INTO dbo.LAY_SkinUsageCondition (intIDSkinUsageCondition, intIDProfile, intIDSkin, bitDefault, intOrder)
+VALUES (1, 1, 1, 1, 0)
+GO
+INSERT INTO dbo.LAY_Domain (strDomain, intIDProfile) VALUES ('127.0.0.1', 1)
+GO
+INSERT INTO dbo.LAY_Domain (strDomain, intIDProfile) VALUES ('localhost', 1)
+GO
+INSERT INTO dbo.LAY_StartupCondition (strDomain, strName, strValue) VALUES ('127.0.0.1', 'skinid', '1')
+GO
+INSERT INTO dbo.LAY_StartupCondition (strDomain, strName, strValue) VALUES ('localhost', 'skinid', '1')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'default', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'default', 'mainbar', 'productlist.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'welcome', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'welcome', 'mainbar', 'productlist.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'productlist', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'productlist', 'mainbar', 'productlist.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'productdetail', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'productdetail', 'mainbar', 'productdetail.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'cart', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'cart', 'mainbar', 'cart.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'staticpage', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALUES ('ShopName', NULL, NULL, 'Sample shop')
+GO
+INSERT INTO dbo.LAY_Image (strExternalID, intIDSchema, intIDLanguage, strPath, intWidth, intHeight, strAlt) VALUES ('logo', 1, NULL, 'img/logo.svg', 160, 40, 'Sample shop')
+GO
+INSERT INTO dbo.LAY_ConfigTag (intIDTag, strName) VALUES (1, 'Basic')
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (1, 'NewItemDefinition', 'int', '7', 0)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (1, 'ShopName', 'string', 'Sample shop', 1)
+GO
+INSERT INTO dbo.LAY_ConfigTag (intIDTag, strName) VALUES (2, 'LIVECHAT')
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (2, 'Enabled', 'bool', 'false', 0)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (2, 'Force', 'bool', 'true', 1)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (2, 'ScriptUrl', 'string', '', 2)
+GO
+INSERT INTO dbo.LAY_ConfigTag (intIDTag, strName) VALUES (3, 'COOKIES2022')
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (3, 'Enabled', 'bool', 'true', 0)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (3, 'Text', 'string', 'This shop uses cookies to keep your cart and settings.', 1)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (3, 'AcceptText', 'string', 'OK', 2)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (3, 'PolicyUrl', 'string', '', 3)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (3, 'ValidDays', 'int', '365', 4)
+GO

@@ -1,0 +1,36 @@
+using System;
+using System.Data.SqlClient;
+
+namespace Quaretix.InShop.BusinessLayer
+{
+    /// <summary>
+    /// A list of products read through the dynamic query (filters and orderings by the
+    /// configured constraints, parameter search in dbo.ProductPropertyValue AS ppv). Deleted
+    /// products are never listed; drafts only in preview or server mode.
+    /// </summary>
+    public class ProductCollection : BasicCollection
+    {
+        private const string paramsSubQuery = "SELECT 1 FROM dbo.ProductPropertyValue AS ppv WHERE ppv.intIDProduct = Product.intIDProduct";
+
+        public ProductCollection(BusinessCore businessCore, string name)
+            : base(businessCore, name, Product.SelectColumns, Product.FromSql, paramsSubQuery)
+        {
+            DynamicSql.BaseCondition = (businessCore.PreviewMode || businessCore.ServerMode)
+                ? "ISObject.bitIsDeleted = 0"
+                : "ISObject.bitIsDeleted = 0 AND ISObject.bitIsDraft = 0";
+        }
+
+        /// <summary>
+        /// Product by position.
+        /// </summary>
+        public new Product this[int index]
+        {
+            get { return (Product)GetObject(index); }
+        }
+
+        protected override IInShopItem CreateItem(SqlDataReader reader)
+        {
+            return new Product(BusinessCore, reader);
+        }
+    }
+}

@@ -1,0 +1,247 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Threading.Tasks;
+
+namespace Quaretix.InShop.BusinessLayer
+{
+    /// <summary>
+    /// Checks that adding objects of a type keeps the licence's maximal count.
+    /// </summary>
+    public interface IMaxCountValidator
+    {
+        /// <summary>Allowed count (int.MaxValue when unlimited).</summary>
+        int MaxCount { get; }
+
+        /// <summary>Count in the database when the validator was made or refreshed.</summary>
+        int CurrentCount { get; }
+
+        /// <summary>Counts again.</summary>
+        void Refresh();
+
+        /// <summary>True when count more objects still fit the limit.</summary>
+        bool CanAdd(int count);
+    }
+
+    /// <summary>
+    /// Checks the content of a collection against the licence.
+    /// </summary>
+    public interface ICollectionValidator
+    {
+        /// <summary>
+        /// True when the items keep the restriction; otherwise message tells why.
+        /// </summary>
+        bool Validate(IEnumerable items, out string message);
+    }
+
+    /// <summary>
+    /// Base of the validators of a count restriction: counts the objects in the database and
+    /// compares with the limit of <see cref="RestrictionManager"/>.
+    /// </summary>
+    public abstract class MaxCountRestrictionValidator : IMaxCountValidator
+    {
+        private readonly BusinessCore _core;
+        private readonly string _restrictionName;
+
+        protected MaxCountRestrictionValidator(BusinessCore businessCore, string restrictionName, bool count)
+        {
+            if (businessCore == null)
+                throw new ArgumentNullException("businessCore");
+            _core = businessCore;
+            _restrictionName = restrictionName;
+            if (count)
+                Refresh();
+        }
+
+        /// <summary>
+        /// Name of the restriction.
+        /// </summary>
+        public string RestrictionName
+        {
+            get { return _restrictionName; }
+        }
+
+        public int MaxCount
+        {
+            get { return RestrictionManager.Instance.GetCountLimit(_restrictionName); }
+        }
+
+        public int CurrentCount { get; private set; }
+
+        public void Refresh()
+        {
+            CurrentCount = RestrictionCounter.Count(_core.DBEngineMod, _restrictionName);
+        }
+
+        protected async Task RefreshAsync()
+        {
+            CurrentCount = await RestrictionCounter.CountAsync(_core.DBEngineMod, _restrictionName);
+        }
+
+        public bool CanAdd(int count)
+        {
+            int max = MaxCount;
+            if (max == int.MaxValue)
+                return true;
+            return (long)CurrentCount + count <= max;
+        }
+    }
+
+    /// <summary>
+    /// Maximal count of enabled products.
+    /// </summary>
+    public class MaxEnabledProductCountRestrictionValidator : MaxCountRestrictionValidator
+    {
+        public MaxEnabledProductCountRestrictionValidator(BusinessCore businessCore)
+            : this(businessCore, true)
+        {
+        }
+
+        private MaxEnabledProductCountRestrictionValidator(BusinessCore businessCore, bool count)
+            : base(businessCore, RestrictionManager.MaxProducts, count)
+        {
+        }
+
+        /// <summary>
+        /// Creates the validator and counts asynchronously.
+        /// </summary>
+        public static async Task<MaxEnabledProductCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
+        {
+            MaxEnabledProductCountRestrictionValidator validator = new MaxEnabledProductCountRestrictionValidator(businessCore, false);
+            await validator.RefreshAsync();
+            return validator;
+        }
+    }
+
+    /// <summary>
+    /// Maximal count of price lists.
+    /// </summary>
+    public class MaxPriceListCountRestrictionValidator : MaxCountRestrictionValidator
+    {
+        public MaxPriceListCountRestrictionValidator(BusinessCore businessCore)
+            : this(businessCore, true)
+        {
+        }
+
+        private MaxPriceListCountRestrictionValidator(BusinessCore businessCore, bool count)
+            : base(businessCore, RestrictionManager.MaxPriceLists, count)
+        {
+        }
+
+        /// <summary>
+        /// Creates the validator and counts asynchronously.
+        /// </summary>
+        public static async Task<MaxPriceListCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
+        {
+            MaxPriceListCountRestrictionValidator validator = new MaxPriceListCountRestrictionValidator(businessCore, false);
+            await validator.RefreshAsync();
+            return validator;
+        }
+    }
+
+    /// <summary>
+    /// Maximal count of account groups.
+    /// </summary>
+    public class MaxAccountGroupCountRestrictionValidator : MaxCountRestrictionValidator
+    {
+        public MaxAccountGroupCountRestrictionValidator(BusinessCore businessCore)
+            : this(businessCore, true)
+        {
+        }
+
+        private MaxAccountGroupCountRestrictionValidator(BusinessCore businessCore, bool count)
+            : base(businessCore, RestrictionManager.MaxAccountGroups, count)
+        {
+        }
+
+        /// <summary>
+        /// Creates the validator and counts asynchronously.
+        /// </summary>
+        public static async Task<MaxAccountGroupCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
+        {
+            MaxAccountGroupCountRestrictionValidator validator = new MaxAccountGroupCountRestrictionValidator(businessCore, false);
+            await validator.RefreshAsync();
+            return validator;
+        }
+    }
+
+    /// <summary>
+    /// Prices may only be in the currencies the licence allows (restriction price_currencies).
+    /// </summary>
+    public class PricesCollectionValidator : ICollectionValidator
+    {
+        private readonly BusinessCore _core;
+
+        public PricesCollectionValidator(BusinessCore businessCore)
+        {
+            if (businessCore == null)
+                throw new ArgumentNullException("businessCore");
+            _core = businessCore;
+        }
+
+        public bool Validate(IEnumerable items, out string message)
+        {
+            message = string.Empty;
+            if (items == null)
+                return true;
+            foreach (object item in items)
+            {
+                ProductPrice price = item as ProductPrice;
+                if (price == null)
+                    continue;
+                Currency currency = _core.GetCurrency(price.IDCurrency);
+                string code = currency != null ? currency.Code : price.IDCurrency.ToString(CultureInfo.InvariantCulture);
+                if (!RestrictionManager.Instance.IsValueAllowed(RestrictionManager.PriceCurrencies, code))
+                {
+                    message = "Prices in currency " + code + " are not allowed by the licence.";
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// A profile may use at most max_languages languages, and only those the licence allows
+    /// (restriction profile_languages). Validates LayoutModule.ProfileLanguageCollection.
+    /// </summary>
+    public class ProfileLanguagesValidator : ICollectionValidator
+    {
+        private readonly BusinessCore _core;
+
+        public ProfileLanguagesValidator(BusinessCore businessCore)
+        {
+            if (businessCore == null)
+                throw new ArgumentNullException("businessCore");
+            _core = businessCore;
+        }
+
+        public bool Validate(IEnumerable items, out string message)
+        {
+            message = string.Empty;
+            if (items == null)
+                return true;
+            int count = 0;
+            foreach (object item in items)
+            {
+                Quaretix.InShop.LayoutModule.ProfileLanguage profileLanguage = item as Quaretix.InShop.LayoutModule.ProfileLanguage;
+                Language language = profileLanguage != null ? profileLanguage.Language : item as Language;
+                if (language == null)
+                    continue;
+                count++;
+                if (!RestrictionManager.Instance.IsValueAllowed(RestrictionManager.ProfileLanguages, language.Code))
+                {
+                    message = "Language " + language.Code + " is not allowed by the licence.";
+                    return false;
+                }
+            }
+            int max = RestrictionManager.Instance.GetCountLimit(RestrictionManager.MaxLanguages);
+            if (count > max)
+            {
+                message = string.Format(CultureInfo.InvariantCulture, "A profile may use {0} languages, {1} are set.", max, count);
+                return false;
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Quaretix.InShop.DatabaseLayer;
+using Quaretix.InShop.InShopModuleInterface;
+using Quaretix.InShop.Misc.Cache;
+using Quaretix.InShop.Misc.Configuration;
+using Quaretix.InShop.Misc.Logging;
+using Quaretix.InShop.Modules;
+
+namespace Quaretix.InShop.BusinessLayer
+{
+    /// <summary>
+    /// Registers tag assemblies: the public IInShopTag classes of a registered file become tags
+    /// of every module manager made afterwards (the file is stored in the module registry,
+    /// dbo.SMA_InShopModuleItemState, and loaded again after a restart).
+    /// </summary>
+    public class InshopTagManager
+    {
+        private static readonly object _lock = new object();
+        // registered tag file (full path) -> tag types in it
+        private static readonly Dictionary<string, List<Type>> _fileTagTypes = new Dictionary<string, List<Type>>(StringComparer.OrdinalIgnoreCase);
+
+        private readonly DBEngine _dbEngine;
+        private readonly IBaseShopManager _shopManager;
+
+        public InshopTagManager(DBEngine dbEngine, CacheManager cacheManager, LogObject logObject, ConfigManager configManager, BusinessCore businessCore, InshopSessionState frontEndSession, IBaseShopManager shopManager)
+        {
+            _dbEngine = dbEngine;
+            _shopManager = shopManager;
+            try
+            {
+                InShopModuleRegistryStore.EnsureLoaded(dbEngine);
+            }
+            catch (Exception ex)
+            {
+                logError(ex, "LoadRegistry");
+            }
+        }
+
+        /// <summary>
+        /// Registers a tag assembly file; false when it does not exist, holds no tag class or
+        /// cannot be loaded.
+        /// </summary>
+        public bool RegisterTag(string tagAssemblyFileName)
+        {
+            try
+            {
+                string path = Path.GetFullPath(tagAssemblyFileName);
+                if (!File.Exists(path))
+                    return false;
+                if (loadTagFile(path).Count == 0)
+                    return false;
+                InShopModuleRegistryStore.SetItem(_dbEngine, InShopModuleRegistryStore.ItemTagFile, path, true);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                logError(ex, "RegisterTag");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Tag types of all registered tag files (files that fail to load are skipped).
+        /// </summary>
+        public static List<Type> GetRegisteredTagTypes()
+        {
+            List<Type> result = new List<Type>();
+            foreach (string file in InShopModuleRegistryStore.GetEnabledNames(InShopModuleRegistryStore.ItemTagFile))
+            {
+                try
+                {
+                    foreach (Type type in loadTagFile(file))
+                    {
+                        if (!result.Contains(type))
+                            result.Add(type);
+                    }
+                }
+                catch (Exception)
+                {
+                    // a missing or broken file only drops its tags
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Creates a tag: through a constructor taking the infrastructure, else the one without
+        /// parameters.
+        /// </summary>
+        public static IInShopTag CreateTag(Type tagType, InShopModuleInfrastructure infrastructure)
+        {
+            ConstructorInfo withInfrastructure = tagType.GetConstructor(new Type[] { typeof(InShopModuleInfrastructure) });
+            if (withInfrastructure != null)
+                return (IInShopTag)withInfrastructure.Invoke(new object[] { infrastructure });
+            return (IInShopTag)Activator.CreateInstance(tagType);
+        }
+
+        private static List<Type> loadTagFile(string path)
+        {
+            lock (_lock)
+            {
+                List<Type> types;
+                if (_fileTagTypes.TryGetValue(path, out types))
+                    return types;
+            }
+
+            List<Type> found = new List<Type>();
+            foreach (Type type in InShopModuleRegistryStore.GetLoadableTypes(Assembly.LoadFrom(path)))
+            {
+                if (type.IsPublic && !type.IsAbstract && typeof(IInShopTag).IsAssignableFrom(type))
+                    found.Add(type);
+            }
+
+            lock (_lock)
+            {
+                _fileTagTypes[path] = found;
+            }
+            return found;
+        }
+
+        private void logError(Exception ex, string action)
+        {
+            try
+            {
+                if (_shopManager != null)
+                    _shopManager.LogError(ex, LogLevel.Error, "TagManager", action);
+            }
+            catch
+            {
+                // logging must not break the shop manager's construction
+            }
+        }
+    }
+}

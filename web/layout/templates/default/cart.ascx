@@ -1,0 +1,15 @@
+<%@ Control Language="C#" AutoEventWireup="false" %>
+<%@ Register TagPrefix="shop" Namespace="Quaretix.InShop.Modules.Tags" Assembly="Quaretix.InShop.ShopManager" %>
+<%-- Cart (position "mainbar" of the page identifier "cart"): its items and total. --%>
+<h1>Cart</h1>
+<shop:Collection runat="server" ID="cartitems" Tag="CartItems">
+    <ItemTemplate>
+        <div class="cartitem">
+            <shop:GetValue runat="server" Expression="$var.Name" /> &times; <shop:GetValue runat="server" Expression="$var.Amount" />
+            = <shop:GetValue runat="server" Expression="$var.Price" />
+            <shop:Link runat="server" Action="DoRemoveFromCart" Params="IDProduct=$var.IDProduct" Text="Remove" />
+        </div>
+    </ItemTemplate>
+    <EmptyTemplate><p>The cart is empty.</p></EmptyTemplate>
+</shop:Collection>
+<p class="total">Total: <shop:GetCart runat="server" Property="TotalPrice" /> <shop:GetCart runat="server" Property="Currency" /></p>
