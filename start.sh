@@ -2,7 +2,8 @@
 # Builds the shop and starts it on 127.0.0.1: the SQL Server stand-in (stubs/SqlServer),
 # Debian's fastcgi-mono-server4 and nginx in front of it. `./start.sh stop` stops them;
 # `./start.sh test` starts them, runs the tests against them and stops them again.
-# Ports: SHOP_PORT (site, 8080), FCGI_PORT (9000), SQL_PORT (14330, as in web/bin/config/config.xml).
+# Ports: SHOP_PORT (site, 8080), FCGI_PORT (9000), SQL_PORT (14330). The site runs from a copy of
+# web/ in RUN_DIR (/tmp/inshop-run), its connection string pointed at SQL_PORT.
 set -e
 cd "$(dirname "$0")"
 ROOT=$(pwd)
@@ -22,21 +23,28 @@ wait_port() {
 if [ "$1" = "stop" ]; then stop; exit 0; fi
 stop
 
+exec 9> /tmp/inshop-build.lock
+flock 9   # one build at a time in this checkout
 dotnet build src/ShopManager.csproj -c Release -nologo -v q
-mkdir -p web/bin && cp src/bin/Release/net48/*.dll web/bin/
+rm -rf "$RUN/web" && cp -r web "$RUN/web" && mkdir -p "$RUN/web/bin"
+cp src/bin/Release/net48/*.dll "$RUN/web/bin/"
 if [ -d TestovaciTagy ]; then
-   dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll web/bin/
+   dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll "$RUN/web/bin/"
 fi
+sed -i "s/127.0.0.1,14330;/127.0.0.1,$SQL_PORT;/" "$RUN/web/bin/config/config.xml"
 
 if [ -d stubs/SqlServer ]; then
    dotnet build stubs/SqlServer -c Release -nologo -v q
    dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$SQL_PORT" --db "$ROOT/db" > "$RUN/sql.log" 2>&1 &
    echo $! > "$RUN/sql.pid"
+fi
+flock -u 9
+if [ -d stubs/SqlServer ]; then
    wait_port "$SQL_PORT" "SQL Server stand-in"
 fi
 
 export MONO_IOMAP=all
-fastcgi-mono-server4 /applications=/:"$ROOT/web" /socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN/fcgi.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$RUN/web" /socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN/fcgi.log" 2>&1 &
 echo $! > "$RUN/fcgi.pid"
 wait_port "$FCGI_PORT" "fastcgi-mono-server4"
 
@@ -53,7 +61,7 @@ http {
    proxy_temp_path $RUN/nginx-tmp;
    server {
       listen 127.0.0.1:$SHOP_PORT;
-      root $ROOT/web;
+      root $RUN/web;
       location / {
          index Default.aspx;
          fastcgi_index Default.aspx;

@@ -27,8 +27,8 @@ namespace Quaretix.InShop.Modules
             if (!shop.GetConfigValue(ConfigSection, "Enabled", false))
                 return;
 
-            // ShopBasePage reads this key from the page cache as it is written here
-            shop.PageCache["LiveChatIncluded"] = true;
+            // ShopBasePage reads this key back through LoadDataFromPageCache
+            shop.SaveDataToPageCache("LiveChatIncluded", true);
 
             string scriptUrl = shop.GetConfigValue(ConfigSection, "ScriptUrl", string.Empty);
             string code = shop.GetConfigValue(ConfigSection, "Code", string.Empty);

@@ -366,7 +366,7 @@ namespace Quaretix.InShop.ShopManager
         {
             if ((!string.IsNullOrEmpty(_AppPath)) && (url.StartsWith("~/")))
             {
-                string retval = _AppPath + url.Replace("/", @"\");
+                string retval = _AppPath + url.Substring(2).Replace("/", @"\");
 
                 return retval;
             }

@@ -104,7 +104,7 @@ namespace Quaretix.InShop.ShopManager
                 {
                     string applicationPath = this._AppPath;
                     applicationPath = Path.Combine(applicationPath, @"..\inshop_files");
-                    fullpath = Path.Combine(applicationPath, fullpath.Replace("/", @"\"));
+                    fullpath = Path.Combine(applicationPath, fullpath.Substring(2).Replace("/", @"\"));
                 }
                 else
                 {
@@ -134,7 +134,7 @@ namespace Quaretix.InShop.ShopManager
                 {
                     string applicationPath = this._AppPath;
                     applicationPath = Path.Combine(applicationPath, @"..\inshop_files");
-                    fullpath = Path.Combine(applicationPath, fullpath.Replace("/", @"\"));
+                    fullpath = Path.Combine(applicationPath, fullpath.Substring(2).Replace("/", @"\"));
                 }
                 else
                 {

@@ -576,7 +576,7 @@ namespace Quaretix.InShop.ShopManager
 			if (!shopManager.IsInlineScriptDisabled)
 				return;
 
-			Dictionary<string, List<ShopManager.JSEventHandler>> dict = shopManager.LoadDataFromPageCache("") as Dictionary<string, List<ShopManager.JSEventHandler>>;
+			Dictionary<string, List<ShopManager.JSEventHandler>> dict = shopManager.LoadDataFromPageCache("RegisteredControlsWithEvent") as Dictionary<string, List<ShopManager.JSEventHandler>>;
 			if (dict != null)
 			{
 				System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -754,7 +754,7 @@ namespace Quaretix.InShop.ShopManager
 
 					if (IncSchemaCss && this.ShopManager != null && this.ShopManager.PageCache != null)
 					{
-						object SchemaUsedObj = this.ShopManager.PageCache["SchemaCssLinkUsed"];
+						object SchemaUsedObj = this.ShopManager.LoadDataFromPageCache("SchemaCssLinkUsed");
 
 						if (SchemaUsedObj != null && SchemaUsedObj is bool)
 							IncSchemaCss = !(bool)SchemaUsedObj;
@@ -886,7 +886,7 @@ namespace Quaretix.InShop.ShopManager
 				try
 				{
 					if (shopManager.ActualSelectedProduct != null)
-						productUniqueID = ((SelectedProductPart)shopManager.ActualSelectedProduct).Product.UniqueID;
+						productUniqueID = shopManager.ActualSelectedProduct.Product.UniqueID;
 				}
 				catch { }
 
@@ -1007,7 +1007,7 @@ namespace Quaretix.InShop.ShopManager
 			{
 				bool includeLiveChat = true;
 				
-				object liveChatIncludedObj = this.ShopManager.PageCache["LiveChatIncluded"];
+				object liveChatIncludedObj = this.ShopManager.LoadDataFromPageCache("LiveChatIncluded");
 				if (liveChatIncludedObj != null && liveChatIncludedObj is bool)
 					includeLiveChat = !(bool)liveChatIncludedObj;
 				

@@ -142,7 +142,7 @@ namespace Quaretix.InShop.ShopManager
         private static async Task<int> readModuleIDAsync(DBEngine dbEngine, string moduleName)
         {
             string cmd = "select intIDModule from dbo.SMA_InShopModule where strModuleName like @strModuleName";
-            object objID = await dbEngine.ExecuteScalarAsync(System.Data.CommandType.Text, cmd);
+            object objID = await dbEngine.ExecuteScalarAsync(System.Data.CommandType.Text, cmd, new SqlParameter("@strModuleName", moduleName));
             if (objID != null && objID is int)
                 return (int)objID;
             return 0;

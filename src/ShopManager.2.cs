@@ -96,6 +96,8 @@ namespace Quaretix.InShop.ShopManager
                     return AsyncActionTypeEnum.GENERATEXML;
                 case "GENERATESMALLCHANGESXML":
                     return AsyncActionTypeEnum.GENERATESMALLCHANGESXML;
+                case "CLEARCACHE":
+                    return AsyncActionTypeEnum.CLEARCACHE;
                 case "AUTOUPDATECURRENCYRATES":
                 case "LOADCURRENCYRATES":
                     return AsyncActionTypeEnum.LOADCURRENCYRATES;

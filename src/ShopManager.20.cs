@@ -965,6 +965,7 @@ namespace Quaretix.InShop.ShopManager
         private static RunLocker _remindCartsLock = new RunLocker("remindCartsLock");
         private static RunLocker _processAsyncActionLock = new RunLocker("processAsyncActionLock");
         private static RunLocker _deleteRemovedFilesLock = new RunLocker("deleteRemovedFilesLock");
+        private static RunLocker _downloadProductFilesLock = new RunLocker("downloadProductFilesLock");
 
         /// <summary>
         /// Keys compare case-insensitively under the current culture, so names differing only in

@@ -503,6 +503,9 @@ namespace Quaretix.InShop.ShopManager
                     case AsyncActionTypeEnum.DELETEREMOVEDPRODUCTFILES:
                         return _deleteRemovedFilesLock;
 
+                    case AsyncActionTypeEnum.DOWNLOADPRODUCTFILES:
+                        return _downloadProductFilesLock;
+
                     default:
                         throw new ArgumentException("Unknown async action type " + type.ToString());
 

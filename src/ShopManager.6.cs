@@ -202,7 +202,7 @@ namespace Quaretix.InShop.ShopManager
                         if (product != null)
                         {
                             returnValue = new SelectedProduct(BusinessCore, product);
-                            UpdatePageCache("ActualSelectedProduct", returnValue);
+                            PageCache["ActualSelectedProduct"] = returnValue;
                         }
                     }
                     catch (EdbItmNotExists)

@@ -535,9 +535,8 @@ namespace Quaretix.InShop.ShopManager
                 url.StartsWith("~/"))
             {
                 // For example, with _AppPath "C:\shop\", "~/files/12/a.pdf" becomes
-                // "C:\shop\~\files\12\a.pdf". The tilde is kept as a folder name, and GetFullPath
-                // in isInsideFolder does not remove it.
-                string res = _AppPath + url.Replace("/", "\\");
+                // "C:\shop\files\12\a.pdf".
+                string res = _AppPath + url.Substring(2).Replace("/", "\\");
                 return res;
             }
             else if (url.StartsWith("http:")

@@ -135,12 +135,9 @@ namespace Quaretix.InShop.ShopManager.AppChecks
             return result;
         }
 
-        /// <summary>
-        /// Only the synchronous check is available; callers must use RunCheck.
-        /// </summary>
         public Task<AppCheckResult> RunCheckAsync(ShopManager shopMan, AppCheckOptions options)
         {
-            throw new NotSupportedException();
+            return Task.FromResult(RunCheck(shopMan, options));
         }
     }
 }

@@ -163,7 +163,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
 
         public Task<AppCheckResult> RunCheckAsync(ShopManager shopMan, AppCheckOptions options)
         {
-            throw new NotSupportedException();
+            return Task.FromResult(RunCheck(shopMan, options));
         }
     }
 }

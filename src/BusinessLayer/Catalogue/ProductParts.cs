@@ -250,16 +250,6 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
-    /// A selected product that is a part (component) of a composed product.
-    /// </summary>
-    public class SelectedProductPart : SelectedProduct
-    {
-        public SelectedProductPart(BusinessCore businessCore, Product product) : base(businessCore, product)
-        {
-        }
-    }
-
-    /// <summary>
     /// A product parameter (dbo.Property).
     /// </summary>
     public class Property : ISObjectBusinessObject

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Quaretix.InShop.ShopManager.WebServices.MiscWebService, Quaretix.InShop.ShopManager" %>
