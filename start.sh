@@ -2,18 +2,20 @@
 # Builds the shop and starts it on 127.0.0.1: the SQL Server stand-in (stubs/SqlServer),
 # Debian's fastcgi-mono-server4 and nginx in front of it. `./start.sh stop` stops them;
 # `./start.sh test` starts them, runs the tests against them and stops them again.
-# Ports: SHOP_PORT (site, 8080), FCGI_PORT (9000), SQL_PORT (14330). The site runs from a copy of
-# web/ in RUN_DIR (/tmp/inshop-run), its connection string pointed at SQL_PORT.
+# Ports: SHOP_PORT (site, 8080), FCGI_PORT (9000), SQL_PORT (14330), SERVICE_PORT (8125, the HTTP
+# service stand-in), SMTP_PORT (2525, Debian's aiosmtpd). The site runs from a copy of web/ in
+# RUN_DIR (/tmp/inshop-run), its settings pointed at these ports.
 set -e
 cd "$(dirname "$0")"
 ROOT=$(pwd)
 SHOP_PORT=${SHOP_PORT:-8080}; FCGI_PORT=${FCGI_PORT:-9000}; SQL_PORT=${SQL_PORT:-14330}
+SERVICE_PORT=${SERVICE_PORT:-8125}; SMTP_PORT=${SMTP_PORT:-2525}
 RUN=${RUN_DIR:-/tmp/inshop-run}
 mkdir -p "$RUN"
 
 stop() {
    [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s stop 2>/dev/null || true
-   for p in fcgi sql; do [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true; rm -f "$RUN/$p.pid"; done
+   for p in fcgi sql service smtp; do [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true; rm -f "$RUN/$p.pid"; done
    pkill -f "fastcgi-mono-server4.exe.*tcp:127.0.0.1:$FCGI_PORT" 2>/dev/null || true
 }
 wait_port() {
@@ -32,6 +34,7 @@ if [ -d TestovaciTagy ]; then
    dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll "$RUN/web/bin/"
 fi
 sed -i "s/127.0.0.1,14330;/127.0.0.1,$SQL_PORT;/" "$RUN/web/bin/config/config.xml"
+sed -i "s/127.0.0.1:8125\//127.0.0.1:$SERVICE_PORT\//g; s/port=\"2525\"/port=\"$SMTP_PORT\"/" "$RUN/web/web.config"
 
 if [ -d stubs/SqlServer ]; then
    dotnet build stubs/SqlServer -c Release -nologo -v q
@@ -42,6 +45,13 @@ flock -u 9
 if [ -d stubs/SqlServer ]; then
    wait_port "$SQL_PORT" "SQL Server stand-in"
 fi
+
+python3 stubs/ServiceStub/service_stub.py --port "$SERVICE_PORT" > "$RUN/service.log" 2>&1 &
+echo $! > "$RUN/service.pid"
+/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:$SMTP_PORT -c aiosmtpd.handlers.Debugging > "$RUN/smtp.log" 2>&1 &
+echo $! > "$RUN/smtp.pid"
+wait_port "$SERVICE_PORT" "service stand-in"
+wait_port "$SMTP_PORT" "SMTP server"
 
 export MONO_IOMAP=all
 fastcgi-mono-server4 /applications=/:"$RUN/web" /socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN/fcgi.log" 2>&1 &
@@ -78,7 +88,7 @@ wait_port "$SHOP_PORT" "nginx"
 echo "The shop runs at http://127.0.0.1:$SHOP_PORT/  (logs in $RUN, stop with ./start.sh stop)"
 if [ "$1" = "test" ]; then
    set +e
-   SHOP_URL="http://127.0.0.1:$SHOP_PORT/" SQL_PORT=$SQL_PORT dotnet test tests/ShopManager.Tests
+   SHOP_URL="http://127.0.0.1:$SHOP_PORT/" SQL_PORT=$SQL_PORT RUN_DIR=$RUN dotnet test tests/ShopManager.Tests
    rc=$?
    stop
    exit $rc

@@ -172,6 +172,13 @@ INSERT INTO dbo.CART_CartItem (intIDCart, intIDProduct, numAmount, datCreatedOn)
 INSERT INTO dbo.CART_CartItem (intIDCart, intIDProduct, numAmount, datCreatedOn) VALUES (3, 7, 3, DateAdd(day, -12, GetDate()))
 GO
 
+-- a registered customer who left a cart three days ago (abandoned-cart reminder)
+INSERT INTO dbo.Account (strUsername, strPasswordSalt, strPasswordHash, strEmail, intIDRole, intIDLanguage, intIDCurrency, intIDSubject, bitAnonymous, bitDealer, bitHasOnlyEndPrices, bitEnabled, datCreatedOn)
+VALUES ('jana', '0c9e4d1a7b2f3e58', '', 'jana@sample-shop.test', 1, NULL, NULL, NULL, 0, 0, 0, 1, DateAdd(day, -40, GetDate()))
+INSERT INTO dbo.CART_Cart (intIDAccount, strSessionID, datCreatedOn) VALUES ((SELECT intIDAccount FROM dbo.Account WHERE strUsername = 'jana'), 'sess-0005', DateAdd(day, -3, GetDate()))
+INSERT INTO dbo.CART_CartItem (intIDCart, intIDProduct, numAmount, datCreatedOn) VALUES ((SELECT MAX(intIDCart) FROM dbo.CART_Cart), 2, 1, DateAdd(day, -3, GetDate()))
+GO
+
 INSERT INTO dbo.[Order] (intIDCart, strOrderNumber, intIDCurrency, numTotalPrice, datCreatedOn) VALUES (2, '2024000101', 1, 21990, DateAdd(hour, -5, GetDate()))
 INSERT INTO dbo.[Order] (intIDCart, strOrderNumber, intIDCurrency, numTotalPrice, datCreatedOn) VALUES (NULL, '2024000100', 1, 947, DateAdd(day, -3, GetDate()))
 INSERT INTO dbo.[Order] (intIDCart, strOrderNumber, intIDCurrency, numTotalPrice, datCreatedOn) VALUES (3, '2024000099', 2, 71.9, DateAdd(day, -11, GetDate()))
@@ -226,10 +233,10 @@ INSERT INTO dbo.EXCH_Exchange (strExchangeID, strExchangeType, intExchangeDirect
 GO
 
 -- ---- system checks ----
-INSERT INTO dbo.SystemCheck (strCheckIdent, strDescription, bitEnabled, datInserted, intFreqType, intMinHours, strAction, strClassName, strParams) VALUES ('AppChecks', N'Health checks of the application', 1, DateAdd(day, -100, GetDate()), 1, 1, 'RunAppChecks', NULL, NULL)
-INSERT INTO dbo.SystemCheck (strCheckIdent, strDescription, bitEnabled, datInserted, intFreqType, intMinHours, strAction, strClassName, strParams) VALUES ('ClearCache', N'Clears the object cache every night', 1, DateAdd(day, -100, GetDate()), 2, 24, NULL, NULL, NULL)
+INSERT INTO dbo.SystemCheck (strCheckIdent, strDescription, bitEnabled, datInserted, intFreqType, intMinHours, strAction, strClassName, strParams) VALUES ('FileCleanup', N'Deletes the product files queued for removal', 1, DateAdd(day, -100, GetDate()), 1, 1, 'DeleteRemovedProductFiles', NULL, NULL)
+INSERT INTO dbo.SystemCheck (strCheckIdent, strDescription, bitEnabled, datInserted, intFreqType, intMinHours, strAction, strClassName, strParams) VALUES ('RemindAbandonedCarts', N'Reminds customers of their abandoned carts every day', 1, DateAdd(day, -100, GetDate()), 2, 24, NULL, NULL, NULL)
 INSERT INTO dbo.SystemCheck (strCheckIdent, strDescription, bitEnabled, datInserted, intFreqType, intMinHours, strAction, strClassName, strParams) VALUES ('OldCheck', N'Disabled check', 0, DateAdd(day, -300, GetDate()), 1, 1, NULL, NULL, NULL)
-EXEC dbo.sp_write_SystemCheckLog 1, 'AppChecks', 1, NULL, '2000-01-01', '2000-01-01', 0, NULL, 'All checks OK'
+EXEC dbo.sp_write_SystemCheckLog 1, 'FileCleanup', 1, NULL, '2000-01-01', '2000-01-01', 0, NULL, 'No files to delete'
 UPDATE dbo.SystemCheckLog SET datStartDate = DateAdd(hour, -5, GetDate()), datEndDate = DateAdd(second, -17990, GetDate())
 GO
 

@@ -34,11 +34,14 @@ INSERT INTO dbo.FriendlyUrl (intIDISObject, intIDLanguage, strUrl) SELECT intIDI
 INSERT INTO dbo.FriendlyUrl (intIDISObject, intIDLanguage, strUrl) SELECT intIDISObject, NULL, 'notebook-acme-14' FROM dbo.Product WHERE intIDProduct = 4
 GO
 
--- URL references: a manual (PDF) and a protected licence file of product 1, a link of product 4.
+-- URL references: a manual (PDF) and a protected licence file of product 1, links of products 4 and 2.
 INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, bitLangInDependent, bitProtected, intReferenceType)
     SELECT intIDISObject, '2f1d6c9e-0c1a-4a52-9a55-1b7f0e5d7a01', 'manual.pdf', 'manual.pdf;manual-short.pdf', 1, 0, 0 FROM dbo.Product WHERE intIDProduct = 1
 INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, bitLangInDependent, bitProtected, intReferenceType)
     SELECT intIDISObject, '2f1d6c9e-0c1a-4a52-9a55-1b7f0e5d7a02', 'licence.txt', 'licence.txt', 1, 1, 0 FROM dbo.Product WHERE intIDProduct = 1
 INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, bitLangInDependent, bitProtected, intReferenceType)
     SELECT intIDISObject, '2f1d6c9e-0c1a-4a52-9a55-1b7f0e5d7a03', 'https://www.example.com/acme-14', '', 1, 0, 1 FROM dbo.Product WHERE intIDProduct = 4
+-- a picture of product 2 linked from the supplier's server (the service stand-in), for downloadproductfiles
+INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, bitLangInDependent, bitProtected, intReferenceType)
+    SELECT intIDISObject, '2f1d6c9e-0c1a-4a52-9a55-1b7f0e5d7a04', 'http://127.0.0.1:8125/files/acme-one.png', '', 1, 0, 1 FROM dbo.Product WHERE intIDProduct = 2
 GO

@@ -609,6 +609,8 @@ namespace Quaretix.InShop.ShopManager
         {
             String key = getPropertyKey(section, subSection, property);
 
+            if (key == "common.status.allfeeds")
+                return new PropertyCalculator(section, subSection, property, this);
             return null;
         }
 

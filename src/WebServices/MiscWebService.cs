@@ -104,5 +104,196 @@ namespace Quaretix.InShop.ShopManager.WebServices {
                 return res.ToArray();
             }
         }
+
+        /// <summary>
+        /// The licence and edition restrictions checked against the database; the invalid ones
+        /// are reported to the restriction logger service.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public System.Collections.Generic.List<RestrictionValidityInfoProxy> GetServerRestrictions(bool all) {
+            using (ShopManager shopMan = createShopManager("GetServerRestrictions")) {
+                System.Collections.Generic.List<RestrictionValidityInfoProxy> invalid = shopMan.GetServerRestrictions(false);
+                if (invalid.Count > 0) {
+                    System.Text.StringBuilder message = new System.Text.StringBuilder(shopMan.GetLicence());
+                    foreach (RestrictionValidityInfoProxy restriction in invalid)
+                        message.Append("; ").Append(restriction.Name).Append(": ").Append(restriction.Message);
+                    try {
+                        using (RestrictionLoggerService logger = new RestrictionLoggerService())
+                            logger.WriteToLog(message.ToString());
+                    }
+                    catch (System.Exception ex) {
+                        shopMan.LogToDB("RestrictionLoggerService refused: " + ex.Message, ex.ToString());
+                    }
+                }
+                return all ? shopMan.GetServerRestrictions(true) : invalid;
+            }
+        }
+
+        #region XML-feed settings
+
+        private const string xmlFeedsStorageName = "XMLFeedsStatus";
+        private const string xmlFeedsEditSessionKey = "MiscWebService.XMLFeedsStatus";
+
+        /// <summary>
+        /// The XML-feed settings provider with the shop manager it was initialized with. Kept in
+        /// the session from the first add/delete until SaveXmlFeeds, so the changes are saved
+        /// together as the provider expects.
+        /// </summary>
+        private sealed class XmlFeedsEdit : System.IDisposable {
+            public ShopManager ShopManager;
+            public IInshopSettingStorageProvider Provider;
+
+            public void Dispose() {
+                ShopManager.Dispose();
+            }
+        }
+
+        private static XmlFeedsEdit createXmlFeedsEdit(string reason) {
+            ShopManager shopMan = createShopManager(reason);
+            try {
+                IInshopSettingStorageProvider provider = Quaretix.InShop.Modules.Settings.SettingStorageProviders.Create(xmlFeedsStorageName);
+                if (provider == null)
+                    throw new System.InvalidOperationException("No setting storage provider " + xmlFeedsStorageName);
+                if (!provider.Init(shopMan, new Quaretix.InShop.Modules.Settings.ClientSetting(shopMan.WebAdminLangCode)))
+                    throw new System.InvalidOperationException("The setting storage provider " + xmlFeedsStorageName + " did not initialize");
+                return new XmlFeedsEdit { ShopManager = shopMan, Provider = provider };
+            }
+            catch {
+                shopMan.Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>The edit with unsaved changes of this session, or a new one kept in the session.</summary>
+        private XmlFeedsEdit beginXmlFeedsEdit(string reason) {
+            checkAdmin();
+            XmlFeedsEdit edit = Session[xmlFeedsEditSessionKey] as XmlFeedsEdit;
+            if (edit == null) {
+                edit = createXmlFeedsEdit(reason);
+                Session[xmlFeedsEditSessionKey] = edit;
+            }
+            return edit;
+        }
+
+        private static Quaretix.InShop.Modules.Settings.ISettingStorage getXmlFeedsStorage(IInshopSettingStorageProvider provider, string property) {
+            return provider.GetStorage("common", "status", property, new Quaretix.InShop.Modules.Settings.ObjectScheme(xmlFeedsStorageName));
+        }
+
+        private static string formatXmlFeedsValue(object value) {
+            if (value == null)
+                return "-";
+            if (value is System.DateTime)
+                return ((System.DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            return System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The export state ("common.status.*" values) and one line per feed of the
+        /// "common.status.allfeeds" list, with a line per domain the feed was generated for.
+        /// </summary>
+        private static string[] formatXmlFeeds(IInshopSettingStorageProvider provider, bool unsaved) {
+            System.Collections.Generic.List<string> res = new System.Collections.Generic.List<string>();
+            foreach (string property in new string[] { "state", "isinprogress", "isnewexportrequired", "newexportreason", "lastrunstarted", "lastcatalogchange", "possibledomains", "possibledomainscaptions" })
+                res.Add(property + ": " + formatXmlFeedsValue(getXmlFeedsStorage(provider, property).GetValue()));
+            res.Add("unsaved changes: " + (unsaved ? "yes" : "no"));
+
+            Quaretix.InShop.Modules.Settings.ISettingStorage feedsStorage = getXmlFeedsStorage(provider, "allfeeds");
+            Quaretix.InShop.Modules.Settings.IUpdatableList feeds = feedsStorage.GetUpdatableList();
+            foreach (object item in feeds.Items) {
+                Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo> holder = item as Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo>;
+                XMLFeedsSettingStorageProvider.FeedInfo feed = holder != null ? holder.Item : item as XMLFeedsSettingStorageProvider.FeedInfo;
+                if (feed == null)
+                    continue;
+                object forDomains = feedsStorage.PropertyCalculator != null ? feedsStorage.PropertyCalculator.CalculateObjectProperty(feed, string.Empty, "ForDomains") : feed.Domain;
+                res.Add("feed " + feed.Name + (holder != null && holder.IsBuiltIn ? " (built-in)" : " (custom)")
+                    + ": type=" + feed.ItemType + ", enabled=" + feed.Enabled + ", domains=" + formatXmlFeedsValue(forDomains)
+                    + ", description=" + formatXmlFeedsValue(feed.Description)
+                    + ", last status=" + feed.LastStatus + (feed.GenerationStatusName != null ? " (" + feed.GenerationStatusName + ")" : "")
+                    + ", items=" + formatXmlFeedsValue(feed.ExportedItemsCount) + ", size=" + formatXmlFeedsValue(feed.FeedSize)
+                    + ", generated=" + formatXmlFeedsValue(feed.LastGenerated) + ", duration=" + formatXmlFeedsValue(feed.Duration));
+                if (feed.StatusByDomain != null) {
+                    foreach (XMLFeedsSettingStorageProvider.DomainFeedInfo domain in feed.StatusByDomain)
+                        res.Add("  " + domain.Domain + ": exists=" + domain.FeedExists + ", size=" + domain.FeedSize + ", url=" + domain.FeedUrl
+                            + (domain.FeedExists ? ", generated=" + formatXmlFeedsValue(domain.LastGenerated) : ""));
+                }
+            }
+            return res.ToArray();
+        }
+
+        /// <summary>
+        /// The XML feeds and their export state, through the "XMLFeedsStatus" setting storage
+        /// provider: the session's unsaved changes when there are some, else the saved settings.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public string[] GetXmlFeeds() {
+            checkAdmin();
+            XmlFeedsEdit edit = Session[xmlFeedsEditSessionKey] as XmlFeedsEdit;
+            if (edit != null)
+                return formatXmlFeeds(edit.Provider, true);
+            using (XmlFeedsEdit read = createXmlFeedsEdit("GetXmlFeeds"))
+                return formatXmlFeeds(read.Provider, false);
+        }
+
+        /// <summary>
+        /// Adds a custom feed to the feed list (name, type heureka/zbozi/google, domains "*" or
+        /// separated by ';', description; empty values keep the provider's defaults). Saved by
+        /// SaveXmlFeeds.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public string[] AddXmlFeed(string name, string itemType, string domain, string description) {
+            XmlFeedsEdit edit = beginXmlFeedsEdit("AddXmlFeed");
+            Quaretix.InShop.Modules.Settings.IUpdatableList feeds = getXmlFeedsStorage(edit.Provider, "allfeeds").GetUpdatableList();
+            if (!string.IsNullOrEmpty(name) && feeds.FindItem(name) != null)
+                return new string[] { "A feed named " + name + " already exists." };
+
+            XMLFeedsSettingStorageProvider.FeedInfo feed = feeds.AddItem(string.Empty, null) as XMLFeedsSettingStorageProvider.FeedInfo;
+            if (feed == null)
+                return new string[] { "The feed list did not create a feed." };
+            if (!string.IsNullOrEmpty(name))
+                feed.Name = name;
+            if (!string.IsNullOrEmpty(itemType))
+                feed.ItemType = itemType;
+            if (!string.IsNullOrEmpty(domain))
+                feed.Domain = domain;
+            if (!string.IsNullOrEmpty(description))
+                feed.Description = description;
+            feeds.UpdateItem(feed);
+            return formatXmlFeeds(edit.Provider, true);
+        }
+
+        /// <summary>
+        /// Deletes a custom feed from the feed list (built-in feeds stay). Saved by SaveXmlFeeds.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public string[] DeleteXmlFeed(string name) {
+            XmlFeedsEdit edit = beginXmlFeedsEdit("DeleteXmlFeed");
+            Quaretix.InShop.Modules.Settings.IUpdatableList feeds = getXmlFeedsStorage(edit.Provider, "allfeeds").GetUpdatableList();
+            object item = feeds.FindItem(name);
+            if (item == null)
+                return new string[] { "No feed named " + name + "." };
+            Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo> holder = item as Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo>;
+            if (holder != null && holder.IsBuiltIn)
+                return new string[] { "The feed " + name + " is built in and cannot be deleted." };
+            feeds.DeleteItem(item);
+            return formatXmlFeeds(edit.Provider, true);
+        }
+
+        /// <summary>
+        /// Saves the session's feed changes (the user feed config and, when changed, the shop's
+        /// feed settings) and returns the feeds read again from the saved settings.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public string[] SaveXmlFeeds() {
+            checkAdmin();
+            XmlFeedsEdit edit = Session[xmlFeedsEditSessionKey] as XmlFeedsEdit;
+            if (edit == null)
+                return new string[] { "No unsaved changes." };
+            edit.Provider.SaveChanges();
+            Session.Remove(xmlFeedsEditSessionKey);
+            edit.Dispose();
+            return GetXmlFeeds();
+        }
+
+        #endregion XML-feed settings
     }
 }

@@ -146,7 +146,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 "INNER JOIN dbo.ISObject ON ISObject.intIDISObject = Product.intIDISObject AND ISObject.bitIsDeleted = 0 " +
                 "WHERE URLReference.intReferenceType = @link AND URLReference.bitProtected = 0 AND URLReference.strURLAddress IS NOT NULL" +
                 (onlyProduct > 0 ? " AND Product.intIDProduct = @product" : string.Empty),
-                new SqlParameter("@link", (int)URLReference.EnumUrlReferenceType.Link),
+                new SqlParameter("@link", (object)(int)URLReference.EnumUrlReferenceType.Link),
                 new SqlParameter("@product", onlyProduct)))
             {
                 while (await r.ReadAsync())
@@ -211,7 +211,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 await Core.DBEngineMod.ExecuteNonQueryAsync(CommandType.Text,
                     "UPDATE dbo.URLReference SET strFileList = @file, intReferenceType = @type WHERE intIDURLReference = @id",
                     new SqlParameter("@file", fileName),
-                    new SqlParameter("@type", (int)URLReference.EnumUrlReferenceType.File),
+                    new SqlParameter("@type", (object)(int)URLReference.EnumUrlReferenceType.File),
                     new SqlParameter("@id", link.Item1));
             }
 

@@ -11,7 +11,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
     /// The cart of the visitor's session in the shop database: dbo.CART_Cart (found by the
     /// session ID the shop manager names, MainCartSessionID), its items (dbo.CART_CartItem) and
     /// its named data (dbo.CART_CartData). Data set through <see cref="SetData"/> stays in memory
-    /// until <see cref="SaveUpdated"/> writes it.
+    /// until <see cref="SaveUpdated"/> writes it. Without a session ID (background work) the
+    /// cart is empty and nothing is written.
     /// </summary>
     public class FrontendCart
     {
@@ -38,6 +39,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         {
             get
             {
+                if (!_idCart.HasValue && _sessionID.Length == 0)
+                    _idCart = 0;
                 if (!_idCart.HasValue)
                 {
                     object id = _core.DBEngineMod.ExecuteScalar(CommandType.Text,
@@ -53,6 +56,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         {
             if (IDCart > 0)
                 return IDCart;
+            if (_sessionID.Length == 0)
+                throw new InvalidOperationException("There is no visitor session to keep a cart for.");
             int idAccount = _core.UserSession != null ? _core.UserSession.IDAccount : 0;
             object id = _core.DBEngineMod.ExecuteScalar(CommandType.Text,
                 "INSERT INTO dbo.CART_Cart (intIDAccount, strSessionID, datCreatedOn) VALUES (@intIDAccount, @strSessionID, GetDate()); SELECT CAST(SCOPE_IDENTITY() AS INT)",
@@ -166,6 +171,18 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             return Items.Find(i => i.IDCartItem == idCartItem);
         }
 
+        /// <summary>Sets the amount of a line.</summary>
+        public void SetAmount(int idCartItem, double amount)
+        {
+            _core.DBEngineMod.ExecuteNonQuery(CommandType.Text,
+                "UPDATE dbo.CART_CartItem SET numAmount = @numAmount WHERE intIDCartItem = @intIDCartItem AND intIDCart = @intIDCart",
+                new SqlParameter("@numAmount", amount),
+                new SqlParameter("@intIDCartItem", idCartItem),
+                new SqlParameter("@intIDCart", IDCart));
+            touch();
+            Refresh();
+        }
+
         /// <summary>Removes the line; false when the cart has no such line.</summary>
         public bool RemoveItem(int idCartItem)
         {
@@ -199,6 +216,12 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         {
             if (_pending.Count == 0)
                 return false;
+            if (_sessionID.Length == 0)
+            {
+                // outside a visitor's session (background work) there is no cart to keep data in
+                _pending.Clear();
+                return false;
+            }
             int idCart = ensureCart();
             foreach (KeyValuePair<string, PendingValue> entry in _pending)
             {

@@ -5,9 +5,9 @@
 <shop:Collection runat="server" ID="cartitems" Tag="CartItems">
     <ItemTemplate>
         <div class="cartitem">
-            <shop:GetValue runat="server" Expression="$var.Name" /> &times; <shop:GetValue runat="server" Expression="$var.Amount" />
-            = <shop:GetValue runat="server" Expression="$var.Price" />
-            <shop:Link runat="server" Action="DoRemoveFromCart" Params="IDProduct=$var.IDProduct" Text="Remove" />
+            <shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Name')" /> &times; <shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Amount')" />
+            = <shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Price')" /> <shop:GetCart runat="server" Property="Currency" />
+            <shop:Link runat="server" Action="DoRemoveFromCart" Params="IDCartItem=shop:GetVarValue(Name='IDCartItem')">Remove</shop:Link>
         </div>
     </ItemTemplate>
     <EmptyTemplate><p>The cart is empty.</p></EmptyTemplate>

@@ -5,45 +5,52 @@
   ShopBasePage loads it with Page.LoadTemplate; <head runat="server"> becomes Page.Header (base href,
   schema style sheet, live chat are added there), <body runat="server"> receives the cookie bar.
   Shop tags are server controls with the prefix "shop"; their string attributes are evaluated by the
-  Parser when they hold "shop:Tag(...)" or "$"-variables ($var.X = variable / current collection item
-  value, $par.X = template parameter, $cfg.Section.Value = configuration value).
-  Tags used by the templates of this set:
+  Parser (ShopManager.GetTagParams) when they hold "shop:Tag(...)": shop:GetVarValue(Name='X') = variable /
+  current collection item value, shop:GetTemplateParameter(Parameter='X') = request parameter,
+  shop:Config(config='Section.Value') = configuration value. (The Parser gives an empty value for an
+  expression that is a lone $-variable, so the tag forms are used.)
+  Tags used by the templates of this set (src/Modules/Tags, tags of src/Modules/Modules/Frontend):
     shop:GetValue        Expression -> writes the value of the expression (HTML-encoded)
-    shop:Link            Action, Params ("Name=value&..."), Text -> <a href="?action=Action&Params">Text</a>
-    shop:Collection      Tag (collection tag name), PageSize, PageIdx, Ordering -> ItemTemplate per item,
-                         EmptyTemplate when empty; inside, $var.<property> reads the current item
-    shop:Pager           Collection (Identity of a shop:Collection) -> page links (PageIdx)
+    shop:Link            Action, Params ("Name=value&...", values may be shop: expressions) -> <a href="/?action=Action&Params">;
+                         Url (an expression) instead of Action/Params; Text (an expression) or the content as the text
+    shop:Collection      Tag (collection tag name), PageSize, PageIdx -> ItemTemplate per item of the page,
+                         EmptyTemplate when empty; inside, shop:GetVarValue(Name='<property>') reads the current item
+    shop:Pager           Collection (ID of a shop:Collection of the product list) -> page links
     shop:GetCart         Property -> a value of the cart (ItemsCount, TotalPrice, Currency)
     shop:IncludeTemplate Position -> renders the template of the layout position (mainbar, part1, ...)
+  Visitor actions: DoChangeLevel (Level, ordering, ordertype, PageIdx), DoChangeLanguage (LangID),
+  DoChangeCurrency (CurrID), DoViewProductDetail (IDProduct), ShowCart, DoAddToCart (IDProduct, Amount),
+  DoRemoveFromCart (IDCartItem).
 --%>
 <!DOCTYPE html>
 <html>
 <head runat="server">
     <meta charset="utf-8" />
-    <title><shop:GetValue runat="server" Expression="$cfg.Basic.ShopName" /></title>
+    <title><shop:GetValue runat="server" Expression="shop:Config(config='Basic.ShopName')" /></title>
 </head>
 <body runat="server">
     <header class="top">
-        <shop:Link runat="server" CssClass="logo" Action="DoChangeLevel" Params="Level=$var.DefaultLevelID" Text="$cfg.Basic.ShopName" />
+        <shop:Link runat="server" CssClass="logo" Action="DoChangeLevel" Params="Level=shop:GetVarValue(Name='DefaultLevelID')" Text="shop:Config(config='Basic.ShopName')" />
         <div class="switches">
             <shop:Collection runat="server" ID="languages" Tag="Languages">
-                <ItemTemplate><shop:Link runat="server" Action="DoChangeLanguage" Params="LangID=$var.IDLanguage" Text="$var.Code" /></ItemTemplate>
+                <ItemTemplate><shop:Link runat="server" Action="DoChangeLanguage" Params="LangID=shop:GetVarValue(Name='IDLanguage')" Text="shop:GetVarValue(Name='Code')" /></ItemTemplate>
             </shop:Collection>
             <shop:Collection runat="server" ID="currencies" Tag="Currencies">
-                <ItemTemplate><shop:Link runat="server" Action="DoChangeCurrency" Params="CurrID=$var.IDCurrency" Text="$var.Code" /></ItemTemplate>
+                <ItemTemplate><shop:Link runat="server" Action="DoChangeCurrency" Params="CurrID=shop:GetVarValue(Name='IDCurrency')" Text="shop:GetVarValue(Name='Code')" /></ItemTemplate>
             </shop:Collection>
         </div>
         <div class="cart">
-            <shop:Link runat="server" Action="ShowCart" Params="" Text="Cart" />:
+            <shop:Link runat="server" Action="ShowCart">Cart</shop:Link>:
             <shop:GetCart runat="server" Property="ItemsCount" /> /
             <shop:GetCart runat="server" Property="TotalPrice" /> <shop:GetCart runat="server" Property="Currency" />
         </div>
     </header>
     <nav class="levels">
         <shop:Collection runat="server" ID="levels" Tag="LevelTree">
-            <ItemTemplate><div class="level"><shop:Link runat="server" Action="DoChangeLevel" Params="Level=$var.IDLevel" Text="$var.Name" /></div></ItemTemplate>
+            <ItemTemplate><div class="level"><shop:Link runat="server" CssClass="shop:GetVarValue(Name='CssClass')" Action="DoChangeLevel" Params="Level=shop:GetVarValue(Name='IDLevel')" Text="shop:GetVarValue(Name='Name')" /></div></ItemTemplate>
         </shop:Collection>
     </nav>
+    <div class="message"><shop:GetValue runat="server" Expression="shop:ErrorMessages()" /></div>
     <main class="mainbar">
         <shop:IncludeTemplate runat="server" Position="mainbar" />
     </main>

@@ -3,11 +3,11 @@
 <%-- Product detail (position "mainbar" of the page identifier "productdetail"). --%>
 <shop:Collection runat="server" ID="detail" Tag="SelectedProduct">
     <ItemTemplate>
-        <h1><shop:GetValue runat="server" Expression="$var.Name" /></h1>
-        <p>Code: <shop:GetValue runat="server" Expression="$var.Code" /></p>
-        <p>In store: <shop:GetValue runat="server" Expression="$var.AmountInStore" /></p>
-        <p class="price"><shop:GetValue runat="server" Expression="$var.Price" /></p>
-        <shop:Link runat="server" Action="DoAddToCart" Params="IDProduct=$var.IDProduct&Amount=1" Text="Buy" />
+        <h1><shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Name')" /></h1>
+        <p>Code: <shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Code')" /></p>
+        <p>In store: <shop:GetValue runat="server" Expression="shop:GetVarValue(Name='AmountInStore')" /></p>
+        <p class="price"><shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Price')" /> <shop:GetCart runat="server" Property="Currency" /></p>
+        <shop:Link runat="server" Action="DoAddToCart" Params="IDProduct=shop:GetVarValue(Name='IDProduct')&Amount=1">Buy</shop:Link>
     </ItemTemplate>
     <EmptyTemplate><p>The product was not found.</p></EmptyTemplate>
 </shop:Collection>

@@ -1,18 +1,19 @@
 <%@ Control Language="C#" AutoEventWireup="false" %>
 <%@ Register TagPrefix="shop" Namespace="Quaretix.InShop.Modules.Tags" Assembly="Quaretix.InShop.ShopManager" %>
 <%-- Product list of the selected category (position "mainbar"): ordering links, the page of products, paging. --%>
-<h1><shop:GetValue runat="server" Expression="$var.LevelName" /></h1>
+<h1><shop:GetValue runat="server" Expression="shop:GetVarValue(Name='SelectedLevel.Name')" /></h1>
 <div class="ordering">
-    <shop:Link runat="server" Action="DoChangeOrdering" Params="Ordering=Name" Text="Name" />
-    <shop:Link runat="server" Action="DoChangeOrdering" Params="Ordering=Price" Text="Price" />
-    <shop:Link runat="server" Action="DoChangeOrdering" Params="Ordering=Price&OrderingDesc=1" Text="Price (desc)" />
+    <shop:Link runat="server" Url="shop:GetProductListProperty(Property='orderingurl', Ordering='ProductName', OrderType=0)">Name</shop:Link>
+    <shop:Link runat="server" Url="shop:GetProductListProperty(Property='orderingurl', Ordering='ProductName', OrderType=1)">Name (desc)</shop:Link>
+    <shop:Link runat="server" Url="shop:GetProductListProperty(Property='orderingurl', Ordering='ProductCatalogueNumber', OrderType=0)">Code</shop:Link>
+    <shop:Link runat="server" Url="shop:GetProductListProperty(Property='orderingurl', Ordering='AmountInStore', OrderType=1)">In store</shop:Link>
 </div>
-<shop:Collection runat="server" ID="products" Tag="ProductList" PageSize="10" PageIdx="$par.PageIdx" Ordering="$var.Ordering">
+<shop:Collection runat="server" ID="products" Tag="ProductList" PageSize="4" PageIdx="shop:GetTemplateParameter(Parameter='PageIdx')">
     <ItemTemplate>
         <div class="product">
-            <shop:Link runat="server" Action="DoShowProduct" Params="IDProduct=$var.IDProduct" Text="$var.Name" />
-            <span class="price"><shop:GetValue runat="server" Expression="$var.Price" /></span>
-            <shop:Link runat="server" Action="DoAddToCart" Params="IDProduct=$var.IDProduct&Amount=1" Text="Buy" />
+            <shop:Link runat="server" Action="DoViewProductDetail" Params="IDProduct=shop:GetVarValue(Name='IDProduct')" Text="shop:GetVarValue(Name='Name')" />
+            <span class="price"><shop:GetValue runat="server" Expression="shop:GetVarValue(Name='Price')" /> <shop:GetCart runat="server" Property="Currency" /></span>
+            <shop:Link runat="server" Action="DoAddToCart" Params="IDProduct=shop:GetVarValue(Name='IDProduct')&Amount=1">Buy</shop:Link>
         </div>
     </ItemTemplate>
     <EmptyTemplate><p>No products.</p></EmptyTemplate>

@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>App health checks through MiscWebService (job 8).</summary>
+   [Collection("Site")]
+   public class AppChecksTests
+   {
+      private static readonly string[] CheckNames =
+      {
+         "Availability", "Memory", "DB Health", "Email", "Shopping Cart", "Submit Order", "Catalog Updates",
+         "XML Feeds", "Statistics and visit log", "Scheduled Tasks", "Error log", "User requests", "Balikobot"
+      };
+
+      [Theory]
+      [InlineData("RunAppChecks")]
+      [InlineData("RunAppChecksAsync")]
+      public void AllThirteenCheckersReportAStatus(string method)
+      {
+         string[] heads = Site.Lines(method).Where(l => !l.StartsWith(" ")).ToArray();
+
+         Assert.Equal(CheckNames, heads.Select(h => h.Substring(0, h.LastIndexOf(": ", StringComparison.Ordinal))).ToArray());
+         // CHECK_FAILED would mean the checker itself broke, UNKNOWN that it reached no verdict
+         Assert.All(heads, h => Assert.Matches(": (OK|WITHPROBLEMS|FAILED)$", h));
+      }
+
+      /// <summary>
+      /// The error log check lists the newest entries, the stack trace cut off: serious ones
+      /// (severity above 2) of today as errors, the others as warnings.
+      /// </summary>
+      [Theory]
+      [InlineData(5, "ERROR: ")]
+      [InlineData(2, "WARNING: ")]
+      public void ErrorLogCheckListsNewestEntryBySeverity(int severity, string kind)
+      {
+         string action = "TestAction" + Guid.NewGuid().ToString("N").Substring(0, 8);
+         Site.Exec("EXEC dbo.sp_write_log_error @severity, 0, NULL, @action, @error",
+            "@severity", severity, "@action", action, "@error", "Disk is full  at Shop.Save()\n  at Shop.Run()");
+
+         string[] report = Site.AppCheck("Error log");
+
+         // the sample log holds serious errors of today
+         Assert.Equal("Error log: FAILED", report[0]);
+         Assert.Contains(report, l => l.StartsWith("  " + kind + DateTime.Today.ToString("yyyy-MM-dd")) && l.EndsWith("– " + action + ": Disk is full"));
+      }
+   }
+}

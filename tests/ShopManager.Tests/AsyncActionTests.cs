@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>Async actions queued through MiscWebService (job 10).</summary>
+   [Collection("Site")]
+   public class AsyncActionTests
+   {
+      /// <summary>
+      /// A queued action runs to success and shows among the finished ones; a persistent type is
+      /// stored in dbo.AsyncActions while it runs (it gets a row ID) and its row is deleted when
+      /// it ends, while CLEARCACHE is never stored.
+      /// </summary>
+      [Theory]
+      [InlineData("CLEARCACHE", false)]
+      [InlineData("PRODUCTSAVERULES", true)]
+      public void QueuedActionRunsAndLeavesNoStoredRow(string actionType, bool persistent)
+      {
+         string finished = Site.RunAsyncAction(actionType);
+         Assert.True(finished.Contains("Result: True"), finished);
+         Assert.Contains(Site.Lines("GetAsyncActionRegistrations"), l => l.StartsWith(actionType + " finished "));
+
+         int id = Regex.Matches(Site.ReadLog("AsyncActions.log"), @"RunAsyncActionInternal\(ID=(\d+), actionType=" + actionType + ",")
+            .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).Last();
+         if (persistent)
+         {
+            Assert.True(id > 0, "not stored in dbo.AsyncActions");
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.AsyncActions WHERE intID = @id", "@id", id)));
+         }
+         else
+            Assert.Equal(0, id);
+      }
+   }
+
+   /// <summary>The async-action names the scheduler and callers send (job 10).</summary>
+   [Collection("InProcess")]
+   public class AsyncActionNameTests
+   {
+      public AsyncActionNameTests()
+      {
+         InProcess.Start();
+      }
+
+      [Theory]
+      [InlineData("clearCache", ShopManager.AsyncActionTypeEnum.CLEARCACHE)]
+      [InlineData("PRECALCFINALPRICES", ShopManager.AsyncActionTypeEnum.PRICEPRECALCULATION)]
+      [InlineData("AutoUpdateCurrencyRates", ShopManager.AsyncActionTypeEnum.LOADCURRENCYRATES)]
+      [InlineData("DoGrouping", ShopManager.AsyncActionTypeEnum.AUTOGROUPING)]
+      [InlineData("AsyncAction", ShopManager.AsyncActionTypeEnum.PROCESSASYNCACTION)]
+      [InlineData("GENERATESMALLCHANGESXML", ShopManager.AsyncActionTypeEnum.GENERATESMALLCHANGESXML)]
+      [InlineData("PROCESSASYNCACTION", null)]
+      [InlineData("nosuchaction", null)]
+      public void KnownAsyncActionNames(string name, ShopManager.AsyncActionTypeEnum? expected)
+      {
+         Assert.Equal(expected, ShopManager.GetKnownAsyncAction(name));
+      }
+   }
+}

@@ -1,0 +1,37 @@
+using System;
+using Xunit;
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>System checks from dbo.SystemCheck run through MiscWebService (job 11).</summary>
+   [Collection("Site")]
+   public class SystemCheckTests
+   {
+      /// <summary>
+      /// A check runs its action (or class), and every run of an enabled check is written to
+      /// dbo.SystemCheckLog with its result; a disabled or unknown check is not run nor logged.
+      /// </summary>
+      [Theory]
+      [InlineData(1, "PerformSystemChecks", null, "Freq=77", "SUCCESS:", 1)]
+      [InlineData(1, "NoSuchTestAction", null, null, "FAILED:  Quaretix.InShop.LayoutModule.EInShopModuleActionIsNotExists", -1)]
+      [InlineData(1, null, "Quaretix.InShop.ShopManager.FilenameComparer, Quaretix.InShop.ShopManager", null, "FAILED:", -1)]
+      [InlineData(0, "PerformSystemChecks", null, null, "CHECKDEACTIVATED:", null)]
+      [InlineData(-1, null, null, null, "CHECKNOTFOUND:", null)]
+      public void SystemCheckRunIsLogged(int enabled, string action, string className, string parameters, string expected, int? logged)
+      {
+         string ident = "TestCheck" + Guid.NewGuid().ToString("N").Substring(0, 8);
+         if (enabled >= 0)
+            Site.Exec("INSERT INTO dbo.SystemCheck (strCheckIdent, strDescription, bitEnabled, datInserted, intFreqType, intMinHours, strAction, strClassName, strParams) "
+               + "VALUES (@ident, 'test', @enabled, GetDate(), 1, 1, @action, @class, @params)",
+               "@ident", ident, "@enabled", enabled == 1, "@action", action, "@class", className, "@params", parameters);
+
+         string result = Assert.Single(Site.Lines("PerformSystemChecks", "freq", "0", "checkIdent", ident));
+
+         Assert.StartsWith(expected, result);
+         if (className != null)
+            Assert.Contains("doesnt implement interface ISystemChecker", result);
+         object loggedResult = Site.Scalar("SELECT MAX(intResult) FROM dbo.SystemCheckLog WHERE strCheckIdent = @ident", "@ident", ident);
+         Assert.Equal(logged, loggedResult == null ? (int?)null : Convert.ToInt32(loggedResult));
+      }
+   }
+}
