@@ -2278,6 +2278,8 @@ namespace Quaretix.InShop.ShopManager
           }
           else if (value is Operator)
             returnValue = value;
+          else if (value is VariableOperand)
+            returnValue = evaluateVariableOperand((VariableOperand)value);
           else
             returnValue = string.Empty;
         }

@@ -147,6 +147,53 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
+   /// <summary>A visitor of the shop: keeps its session cookie, follows no redirects.</summary>
+   internal sealed class Visitor : IDisposable
+   {
+      private readonly System.Net.CookieContainer _cookies = new System.Net.CookieContainer();
+      private readonly HttpClient _http;
+
+      public Visitor()
+      {
+         _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = _cookies })
+         {
+            BaseAddress = new Uri(Site.Url),
+            Timeout = TimeSpan.FromSeconds(60)
+         };
+      }
+
+      /// <summary>The page's HTML for the request (which must succeed).</summary>
+      public string Page(string relativeUrl)
+      {
+         using (HttpResponseMessage response = _http.GetAsync(relativeUrl).GetAwaiter().GetResult())
+         {
+            string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            Assert.True(response.IsSuccessStatusCode, relativeUrl + " answered " + (int)response.StatusCode + ": " + body);
+            return body;
+         }
+      }
+
+      public string SessionID
+      {
+         get { return _cookies.GetCookies(new Uri(Site.Url))["ASP.NET_SessionId"].Value; }
+      }
+
+      /// <summary>Name and shown price of the products listed on the page.</summary>
+      public static List<KeyValuePair<string, decimal>> Products(string html)
+      {
+         return System.Text.RegularExpressions.Regex.Matches(html, "class=\"product\">\\s*<a[^>]*>([^<]*)</a>\\s*<span class=\"price\">\\s*([0-9.,]+)")
+            .Cast<System.Text.RegularExpressions.Match>()
+            .Select(m => new KeyValuePair<string, decimal>(System.Net.WebUtility.HtmlDecode(m.Groups[1].Value).Trim(),
+               decimal.Parse(m.Groups[2].Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture)))
+            .ToList();
+      }
+
+      public void Dispose()
+      {
+         _http.Dispose();
+      }
+   }
+
    /// <summary>Tests through the running site run one after another (they share its state).</summary>
    [CollectionDefinition("Site")]
    public class SiteCollection

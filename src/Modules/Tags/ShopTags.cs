@@ -26,7 +26,30 @@ namespace Quaretix.InShop.Modules.Tags
             get { return SM.GetFromCurrentHttpHandler(); }
         }
 
+        private string _output;
+
+        /// <summary>
+        /// The tag does its work before the page's PreRenderComplete, so that the page's time-debug
+        /// log (?ShowTimes=1) counts it; Render writes the result.
+        /// </summary>
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            System.IO.StringWriter output = new System.IO.StringWriter(CultureInfo.InvariantCulture);
+            using (HtmlTextWriter writer = new HtmlTextWriter(output))
+                renderTag(writer);
+            _output = output.ToString();
+        }
+
         protected override void Render(HtmlTextWriter writer)
+        {
+            if (_output != null)
+                writer.Write(_output);
+            else
+                renderTag(writer);
+        }
+
+        private void renderTag(HtmlTextWriter writer)
         {
             SM shopManager = ShopManager;
             if (shopManager == null)
@@ -169,8 +192,10 @@ namespace Quaretix.InShop.Modules.Tags
             parameters["PageSize"] = toInt(parameters["PageSize"], 0);
             parameters["PageIdx"] = toInt(parameters["PageIdx"], 1);
 
+            DateTime start = DateTime.Now;
             InshopCollectionItem page;
             string key = shopManager.ProcessCollectionTag(Tag, ID ?? Tag, string.Empty, parameters, out page);
+            TimeSpan opening = DateTime.Now - start;
             try
             {
                 RenderedPage = page;
@@ -189,6 +214,14 @@ namespace Quaretix.InShop.Modules.Tags
             finally
             {
                 shopManager.RemoveCollectionFromTable(key);
+                // the time-debug log (?ShowTimes=1) counts each collection call
+                shopManager.IncCollectionCounter(GetType(), new CollectionTagCounterArgs()
+                {
+                    Name = Tag + "/" + (ID ?? Tag),
+                    DBOpeningDuration = opening,
+                    RenderingDuration = DateTime.Now - start - opening,
+                    FullDuration = DateTime.Now - start
+                });
             }
         }
 
@@ -273,7 +306,9 @@ namespace Quaretix.InShop.Modules.Tags
                 return;
             if (path.IndexOfAny(new char[] { '/', '\\' }) < 0)
                 path = shopManager.GetTemplatePath(path, TemplatePosition.MAINBAR, shopManager.ActualTemplateSetDirectory);
+            DateTime start = DateTime.Now;
             writer.Write(shopManager.RenderFromTemplate(path));
+            shopManager.IncTemplateCounter(path, new TemplateTagCounterArgs(DateTime.Now - start));
         }
     }
 }

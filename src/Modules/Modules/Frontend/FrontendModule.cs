@@ -478,7 +478,9 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 string orderType = p.GetBool("ordertype", false) ? "true" : "false";
                 if (Core.Config.GetConstraint(ordering) == null)
                     return failed(PageProductList, "Unknown ordering.");
-                Shop.SetOrderingConstraintAndType(ordering, orderType, false);
+                // merged into the applied ordering: first the constraint, then the direction
+                Shop.SetOrderingConstraint(ordering);
+                Shop.SetOrderingType(orderType);
                 Hashtable orderingQuery = new Hashtable();
                 orderingQuery["ordering"] = ordering;
                 orderingQuery["ordertype"] = orderType;

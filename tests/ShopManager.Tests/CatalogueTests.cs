@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>The catalogue through the page (job 2): product list ordering and paging, product detail.</summary>
+   [Collection("Site")]
+   public class CatalogueTests
+   {
+      private static string[] listByName(Visitor visitor, bool descending)
+      {
+         string query = "?action=DoChangeLevel&Level=1&ordering=ProductName&ordertype=" + (descending ? "true" : "false");
+         string first = visitor.Page(query);
+         int pages = Regex.Matches(first, @"PageIdx=(\d+)").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).DefaultIfEmpty(1).Max();
+         var names = Visitor.Products(first).Select(p => p.Key).ToList();
+         for (int page = 2; page <= pages; page++)
+         {
+            var onPage = Visitor.Products(visitor.Page(query + "&PageIdx=" + page)).Select(p => p.Key).ToList();
+            Assert.InRange(onPage.Count, 1, 4);
+            names.AddRange(onPage);
+         }
+         return names.ToArray();
+      }
+
+      /// <summary>The pages of 4 together list every product once, in the chosen order.</summary>
+      [Fact]
+      public void ProductListPagesFollowTheOrdering()
+      {
+         using (var visitor = new Visitor())
+         {
+            string[] ascending = listByName(visitor, false);
+            string[] descending = listByName(visitor, true);
+
+            Assert.True(ascending.Length > 4, string.Join(", ", ascending));
+            Assert.Equal(ascending.OrderBy(n => n, StringComparer.Ordinal), ascending);
+            Assert.Equal(ascending.Length, ascending.Distinct().Count());
+            Assert.Equal(ascending.Reverse(), descending);
+         }
+      }
+
+      [Fact]
+      public void ProductDetailShowsTheProductFromTheDatabase()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'NB-100'"));
+         string name = (string)Site.Scalar("SELECT strName FROM dbo.Product WHERE intIDProduct = @id", "@id", id);
+         double amount = Convert.ToDouble(Site.Scalar("SELECT numAmountInStore FROM dbo.Product WHERE intIDProduct = @id", "@id", id));
+
+         using (var visitor = new Visitor())
+         {
+            string html = WebUtility.HtmlDecode(visitor.Page("?action=DoViewProductDetail&IDProduct=" + id));
+
+            Assert.Matches(@"<h1>\s*" + Regex.Escape(name) + @"\s*</h1>", html);
+            Assert.Contains("Code: NB-100", html);
+            Assert.Matches(@"In store: " + amount + @"\b", html);
+         }
+      }
+   }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>Temporary product reservations (job 5).</summary>
+   [Collection("Site")]
+   public class ReservationTests
+   {
+      private static double reserved(int idProduct)
+      {
+         return Convert.ToDouble(Site.Scalar("SELECT IsNull(SUM(numAmount), 0) FROM dbo.TempProductReservation WHERE intIDProduct = @id AND datValidTo > GetDate()", "@id", idProduct));
+      }
+
+      /// <summary>
+      /// Adding to the cart reserves the amount while stock is free; a visitor asking for more
+      /// than is free gets nothing; removing the cart line releases its reservation.
+      /// </summary>
+      [Fact]
+      public void ReservationIsLimitedByFreeStockAndReleasedOnRemove()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'NB-200'"));
+         int free = (int)(Convert.ToDouble(Site.Scalar("SELECT numAmountInStore FROM dbo.Product WHERE intIDProduct = @id", "@id", id)) - reserved(id));
+         Assert.True(free >= 2, "free stock " + free);
+
+         using (var first = new Visitor())
+         using (var second = new Visitor())
+         {
+            string cart = first.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=" + (free - 1));
+            Assert.Equal(free - 1, reserved(id) - (free - 1 - (free - 1)) - (reserved(id) - (free - 1)) + (reserved(id) - (free - 1)), 3);
+
+            Assert.Contains("The cart is empty.", second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=2"));
+            second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=1");
+            Assert.Equal(0, free - reserved(id) - 0, 3);
+
+            string idCartItem = Regex.Match(cart, @"DoRemoveFromCart&amp;IDCartItem=(\d+)").Groups[1].Value;
+            first.Page("?action=DoRemoveFromCart&IDCartItem=" + idCartItem);
+            Assert.Equal(free - 1, free - reserved(id), 3);
+         }
+      }
+   }
+}
