@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Web.UI;
 
 namespace Quaretix.InShop.Modules
@@ -39,14 +38,6 @@ namespace Quaretix.InShop.Modules
         {
             object value = _shopManager.GetConfigValue(section, name, typeof(T), (object)defaultValue);
             return value is T ? (T)value : defaultValue;
-        }
-
-        /// <summary>
-        /// The page cache of the request (keys as the readers use them).
-        /// </summary>
-        internal Hashtable PageCache
-        {
-            get { return (Hashtable)_shopManager.PageCache; }
         }
 
         /// <summary>

@@ -106,6 +106,18 @@ namespace Quaretix.InShop.ShopManager.WebServices {
         }
 
         /// <summary>
+        /// The scheduler watchdog: checks that the scheduler called the scheduled tasks lately;
+        /// true while the system error of their calling lasts.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public bool CheckScheduledTasksCalling() {
+            using (ShopManager shopMan = createShopManager("CheckScheduledTasksCalling")) {
+                ShopManager.CheckScheduledTasksCallingAsync().GetAwaiter().GetResult();
+                return ShopManager.IsSystemErrorInProgressAsync(shopMan.DBEngine, ShopManager.KnownSystemError.SCHEDULEDTASKSCALLING).GetAwaiter().GetResult();
+            }
+        }
+
+        /// <summary>
         /// The licence and edition restrictions checked against the database; the invalid ones
         /// are reported to the restriction logger service.
         /// </summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
@@ -44,6 +45,24 @@ namespace Quaretix.InShop.ShopManager.Tests
          // the sample log holds serious errors of today
          Assert.Equal("Error log: FAILED", report[0]);
          Assert.Contains(report, l => l.StartsWith("  " + kind + DateTime.Today.ToString("yyyy-MM-dd")) && l.EndsWith("– " + action + ": Disk is full"));
+      }
+
+      private static int submitOrderErrorsToday()
+      {
+         Match count = Regex.Match(string.Join("\n", Site.AppCheck("Submit Order")), @"There are (\d+) errors in log, today!");
+         return count.Success ? int.Parse(count.Groups[1].Value) : 0;
+      }
+
+      /// <summary>The order check counts today's SubmitOrder errors, except a missing delivery point.</summary>
+      [Theory]
+      [InlineData("Card declined by the payment gateway", 1)]
+      [InlineData("Order refused +EDeliveryPointNotSelected", 0)]
+      public void SubmitOrderCheckCountsTodaysErrors(string error, int counted)
+      {
+         int before = submitOrderErrorsToday();
+         Site.Exec("EXEC dbo.sp_write_log_error 6, 0, NULL, 'SubmitOrder', @error", "@error", error);
+
+         Assert.Equal(before + counted, submitOrderErrorsToday());
       }
    }
 }

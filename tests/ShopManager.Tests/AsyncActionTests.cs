@@ -33,6 +33,21 @@ namespace Quaretix.InShop.ShopManager.Tests
          else
             Assert.Equal(0, id);
       }
+
+      /// <summary>
+      /// An action type's handler reaches the module action it names: the currency rates and the
+      /// pickup points come from the outside service (its stand-in) into the database.
+      /// </summary>
+      [Theory]
+      [InlineData("LOADCURRENCYRATES", "SELECT COUNT(*) FROM dbo.Currency WHERE strCode = 'EUR' AND numExchangeRate = 25.12")]
+      [InlineData("RELOADPICKUPPOINTS", "SELECT COUNT(*) FROM dbo.PS_PickupPoint WHERE datLoadedOn > @started")]
+      public void HandlerReachesItsModuleAction(string actionType, string check)
+      {
+         DateTime started = DateTime.Now.AddSeconds(-2);
+         string finished = Site.RunAsyncAction(actionType);
+         Assert.True(finished.Contains("Result: True"), finished);
+         Assert.True(Convert.ToInt32(Site.Scalar(check, "@started", started)) > 0, check);
+      }
    }
 
    /// <summary>The async-action names the scheduler and callers send (job 10).</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Quaretix.InShop.BusinessLayer;
@@ -93,6 +94,33 @@ namespace Quaretix.InShop.ShopManager.Tests
             foreach (TimeSpanCounterToken token in added)
                token.Counter.DecCounter(token);
          }
+      }
+
+      /// <summary>
+      /// Logs/Availability.log gets a line of the counters; a log created 7 or more days ago
+      /// (though written since) is first moved to Availability1.log, that one to
+      /// Availability2.log, and the new log starts with the header.
+      /// </summary>
+      [Theory]
+      [InlineData(8, true)]
+      [InlineData(6, false)]
+      public void AvailabilityLogIsRotatedWhenAWeekOld(int daysOld, bool rotated)
+      {
+         string logs = Path.Combine(InProcess.AppDir, "Logs");
+         string log = Path.Combine(logs, "Availability.log");
+         File.WriteAllText(Path.Combine(logs, "Availability2.log"), "oldest\n");
+         File.WriteAllText(Path.Combine(logs, "Availability1.log"), "older\n");
+         File.WriteAllText(log, "header\nold line\n");
+         File.SetCreationTime(log, DateTime.Now.AddDays(-daysOld));
+
+         typeof(ShopManager).GetMethod("SaveAvailabilityLog", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+         Assert.True(Site.WaitFor(() => File.ReadAllText(log).Contains(";\t"), 10));
+         string[] lines = File.ReadAllLines(log);
+         Assert.Equal(rotated ? "header\nold line\n" : "older\n", File.ReadAllText(Path.Combine(logs, "Availability1.log")));
+         Assert.Equal(rotated ? "older\n" : "oldest\n", File.ReadAllText(Path.Combine(logs, "Availability2.log")));
+         Assert.Equal(rotated ? 2 : 3, lines.Length);
+         Assert.Equal(rotated, lines[0].StartsWith("Time;"));
       }
    }
 }

@@ -57,5 +57,14 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.Matches(@"In store: " + amount + @"\b", html);
          }
       }
+
+      /// <summary>A product's friendly URL (dbo.FriendlyUrl, Shop.FriendlyUrl enabled) shows its detail.</summary>
+      [Fact]
+      public void FriendlyUrlShowsTheProduct()
+      {
+         string url = (string)Site.Scalar("SELECT TOP 1 F.strUrl FROM dbo.FriendlyUrl F INNER JOIN dbo.Product P ON P.intIDISObject = F.intIDISObject WHERE P.strCode = 'NB-100'");
+         using (var visitor = new Visitor())
+            Assert.Matches(@"<h1>\s*Notebook Acme 14\s*</h1>", visitor.Page(url));
+      }
    }
 }

@@ -7,7 +7,7 @@ namespace Quaretix.InShop.ShopManager.Tests
    /// <summary>
    /// Runs the first commit's classes inside the test process. Before ShopManager's static start
    /// (which restores and saves the availability counters under the application path) an
-   /// application folder is made, with a counters file saved 15 minutes ago: 1-hour and 24-hour
+   /// application folder is made, with the running site's configuration and a counters file saved 15 minutes ago: 1-hour and 24-hour
    /// windows must come back from it, 10-minute ones must not.
    /// </summary>
    internal static class InProcess
@@ -35,6 +35,14 @@ namespace Quaretix.InShop.ShopManager.Tests
             if (_started)
                return;
             Directory.CreateDirectory(Path.Combine(AppDir, "Logs"));
+            // the site's configuration (its connection string points at the stand-in of this run)
+            string config = Path.Combine(Site.WebDir, "bin", "config");
+            if (Directory.Exists(config))
+            {
+               Directory.CreateDirectory(Path.Combine(AppDir, "bin", "config"));
+               foreach (string file in Directory.GetFiles(config))
+                  File.Copy(file, Path.Combine(AppDir, "bin", "config", Path.GetFileName(file)));
+            }
             string xml = "<AvailabilityCounters>"
                + counter("Restarts1Hour", 5 * Minute, 1)
                + counter("Restarts24Hours", 60 * Minute, 2)

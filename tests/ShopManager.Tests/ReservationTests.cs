@@ -21,22 +21,24 @@ namespace Quaretix.InShop.ShopManager.Tests
       public void ReservationIsLimitedByFreeStockAndReleasedOnRemove()
       {
          int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'NB-200'"));
-         int free = (int)(Convert.ToDouble(Site.Scalar("SELECT numAmountInStore FROM dbo.Product WHERE intIDProduct = @id", "@id", id)) - reserved(id));
+         double before = reserved(id);
+         int free = (int)(Convert.ToDouble(Site.Scalar("SELECT numAmountInStore FROM dbo.Product WHERE intIDProduct = @id", "@id", id)) - before);
          Assert.True(free >= 2, "free stock " + free);
 
          using (var first = new Visitor())
          using (var second = new Visitor())
          {
             string cart = first.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=" + (free - 1));
-            Assert.Equal(free - 1, reserved(id) - (free - 1 - (free - 1)) - (reserved(id) - (free - 1)) + (reserved(id) - (free - 1)), 3);
+            Assert.Equal(before + free - 1, reserved(id));
 
             Assert.Contains("The cart is empty.", second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=2"));
+            Assert.Equal(before + free - 1, reserved(id));
             second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=1");
-            Assert.Equal(0, free - reserved(id) - 0, 3);
+            Assert.Equal(before + free, reserved(id));
 
             string idCartItem = Regex.Match(cart, @"DoRemoveFromCart&amp;IDCartItem=(\d+)").Groups[1].Value;
             first.Page("?action=DoRemoveFromCart&IDCartItem=" + idCartItem);
-            Assert.Equal(free - 1, free - reserved(id), 3);
+            Assert.Equal(before + 1, reserved(id));
          }
       }
    }

@@ -39,10 +39,15 @@ namespace Quaretix.InShop.ShopManager.Tests
       /// <summary>Calls a MiscWebService method with HTTP POST form data; the response document.</summary>
       public static XDocument Call(string method, params string[] nameValues)
       {
+         return Call(_http, method, nameValues);
+      }
+
+      public static XDocument Call(HttpClient http, string method, params string[] nameValues)
+      {
          var form = new List<KeyValuePair<string, string>>();
          for (int i = 0; i + 1 < nameValues.Length; i += 2)
             form.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
-         using (HttpResponseMessage response = _http.PostAsync(Url + "MiscWebService.asmx/" + method, new FormUrlEncodedContent(form)).GetAwaiter().GetResult())
+         using (HttpResponseMessage response = http.PostAsync(Url + "MiscWebService.asmx/" + method, new FormUrlEncodedContent(form)).GetAwaiter().GetResult())
          {
             string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             Assert.True(response.IsSuccessStatusCode, method + " answered " + (int)response.StatusCode + ": " + body);
@@ -53,7 +58,12 @@ namespace Quaretix.InShop.ShopManager.Tests
       /// <summary>The string array a MiscWebService method returns.</summary>
       public static string[] Lines(string method, params string[] nameValues)
       {
-         return Call(method, nameValues).Descendants().Where(e => e.Name.LocalName == "string").Select(e => e.Value).ToArray();
+         return Lines(_http, method, nameValues);
+      }
+
+      public static string[] Lines(HttpClient http, string method, params string[] nameValues)
+      {
+         return Call(http, method, nameValues).Descendants().Where(e => e.Name.LocalName == "string").Select(e => e.Value).ToArray();
       }
 
       public static object Scalar(string sql, params object[] nameValues)
@@ -122,10 +132,16 @@ namespace Quaretix.InShop.ShopManager.Tests
       /// </summary>
       public static string RunAsyncAction(string actionType)
       {
-         string marker = "Finished action " + actionType + ", returns ";
+         return Finished(actionType, () => Call("RunAsyncAction", "actionType", actionType));
+      }
+
+      /// <summary>Starts the action and returns its new "Finished action NAME, returns ..." log line.</summary>
+      public static string Finished(string actionName, Action start)
+      {
+         string marker = "Finished action " + actionName + ", returns ";
          int before = Count(ReadLog("AsyncActions.log"), marker);
-         Call("RunAsyncAction", "actionType", actionType);
-         Assert.True(WaitFor(() => Count(ReadLog("AsyncActions.log"), marker) > before), actionType + " did not finish in 60 s");
+         start();
+         Assert.True(WaitFor(() => Count(ReadLog("AsyncActions.log"), marker) > before), actionName + " did not finish in 60 s");
          string log = ReadLog("AsyncActions.log");
          int at = -1;
          for (int i = 0; i <= before; i++)
@@ -171,6 +187,12 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.True(response.IsSuccessStatusCode, relativeUrl + " answered " + (int)response.StatusCode + ": " + body);
             return body;
          }
+      }
+
+      /// <summary>A MiscWebService method called in the visitor's session.</summary>
+      public string[] Lines(string method, params string[] nameValues)
+      {
+         return Site.Lines(_http, method, nameValues);
       }
 
       public string SessionID

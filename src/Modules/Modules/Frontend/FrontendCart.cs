@@ -34,6 +34,12 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             _sessionID = sessionID ?? string.Empty;
         }
 
+        /// <summary>The session the cart belongs to.</summary>
+        public string SessionID
+        {
+            get { return _sessionID; }
+        }
+
         /// <summary>ID of the session's cart; 0 while the session has none.</summary>
         public int IDCart
         {

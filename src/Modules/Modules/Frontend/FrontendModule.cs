@@ -89,8 +89,10 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         {
             get
             {
-                if (_cart == null)
-                    _cart = new FrontendCart(Core, Shop.MainCartSessionID);
+                // a shared cart (?share_id) changes the cart's session during the request
+                string sessionID = Shop.MainCartSessionID;
+                if (_cart == null || _cart.SessionID != sessionID)
+                    _cart = new FrontendCart(Core, sessionID);
                 return _cart;
             }
         }

@@ -1,0 +1,32 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using Xunit;
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>
+   /// Client caching (jobs 1 and 14): a catalogue page the visitor got within the caching
+   /// interval (ClientCaching.Catalogue.Interval, 3 minutes) is answered 304 Not Modified; an
+   /// older copy gets the page again.
+   /// </summary>
+   [Collection("Site")]
+   public class ClientCachingTests
+   {
+      [Theory]
+      [InlineData(0, HttpStatusCode.NotModified)]
+      [InlineData(-10, HttpStatusCode.OK)]
+      public void ProductDetailAnswersNotModifiedWithinTheInterval(int minutes, HttpStatusCode expected)
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-100'"));
+         using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+         {
+            client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
+            var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
+            request.Headers.IfModifiedSince = DateTimeOffset.UtcNow.AddMinutes(minutes);
+            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
+               Assert.Equal(expected, response.StatusCode);
+         }
+      }
+   }
+}
