@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -71,6 +72,25 @@ namespace Quaretix.InShop.ShopManager.Tests
       public void KnownAsyncActionNames(string name, ShopManager.AsyncActionTypeEnum? expected)
       {
          Assert.Equal(expected, ShopManager.GetKnownAsyncAction(name));
+      }
+
+      /// <summary>
+      /// At start the actions left in dbo.AsyncActions by the last run are restored: run again
+      /// (not sooner than 5 s) under their stored ID, and their row deleted when they end.
+      /// </summary>
+      [Fact]
+      public void UnfinishedActionIsRestoredRunAndRemoved()
+      {
+         string caller = "RestoreTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+         Site.Exec("INSERT INTO dbo.AsyncActions (intActionType, intInitDelay, strParameters, strCaller, datStartTime) VALUES (@type, 0, NULL, @caller, DateAdd(day, -10, GetDate()))",
+            "@type", (short)ShopManager.AsyncActionTypeEnum.CLEARCACHE, "@caller", caller);
+         int id = Convert.ToInt32(Site.Scalar("SELECT intID FROM dbo.AsyncActions WHERE strCaller = @caller", "@caller", caller));
+
+         ShopManager.LoadUnfinishedAsyncTasks(DateTime.Now.AddDays(-9));
+
+         Assert.True(Site.WaitFor(() => Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.AsyncActions WHERE intID = @id", "@id", id)) == 0, 30));
+         string log = Path.Combine(InProcess.AppDir, "Logs", "AsyncActions.log");
+         Assert.True(Site.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("RunAsyncActionInternal(ID=" + id + ", actionType=CLEARCACHE, initDelay=5,"), 10));
       }
    }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
@@ -32,6 +33,30 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.Contains("doesnt implement interface ISystemChecker", result);
          object loggedResult = Site.Scalar("SELECT MAX(intResult) FROM dbo.SystemCheckLog WHERE strCheckIdent = @ident", "@ident", ident);
          Assert.Equal(logged, loggedResult == null ? (int?)null : Convert.ToInt32(loggedResult));
+      }
+
+      /// <summary>The site's start runs the database start-up check, which records its run.</summary>
+      [Fact]
+      public void StartupCheckRecordsItsRun()
+      {
+         Site.Get("").Dispose();
+         Assert.True(Site.WaitFor(() => Site.Scalar("SELECT strValue FROM dbo.SVRGarbage WHERE strKey = 'CheckMaxTableIDs.Last'") != null));
+      }
+
+      /// <summary>
+      /// The scheduler watchdog: tasks not called for more than 90 minutes are a system error in
+      /// progress, which ends once they are called again.
+      /// </summary>
+      [Theory]
+      [InlineData(120, true)]
+      [InlineData(5, false)]
+      public void WatchdogReportsSchedulerNotCallingTasks(int minutesAgo, bool error)
+      {
+         Site.Exec("DELETE FROM dbo.SVRGarbage WHERE strKey = 'SCHEDULER.RUNTASKS.LASTCALL'");
+         Site.Exec("INSERT INTO dbo.SVRGarbage (strKey, strValue, datChangedOn) VALUES ('SCHEDULER.RUNTASKS.LASTCALL', @value, GetDate())",
+            "@value", DateTime.Now.AddMinutes(-minutesAgo).ToString("o", CultureInfo.InvariantCulture));
+
+         Assert.Equal(error, bool.Parse(Site.Call("CheckScheduledTasksCalling").Root.Value));
       }
    }
 }

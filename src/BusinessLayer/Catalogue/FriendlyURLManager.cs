@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using System.Web;
+using Quaretix.InShop.DatabaseLayer;
 using Quaretix.InShop.Misc.Configuration;
 using Quaretix.InShop.Modules;
 
@@ -43,6 +44,13 @@ namespace Quaretix.InShop.BusinessLayer
         /// <param name="appendParameters">Append the remaining parameters.</param>
         /// <param name="url">The URL made.</param>
         bool CreateFriendlyURLForObject(ISObjectBase obj, bool rooted, Hashtable parameters, Language language, InShopModuleInfrastructure infrastructure, bool appendParameters, out string url);
+
+        /// <summary>
+        /// The product or category whose friendly name is the given path (without the leading
+        /// and trailing "/"); false when no friendly name matches. Exactly one of idProduct and
+        /// idLevel is set (non-zero) when true.
+        /// </summary>
+        bool FindObjectByFriendlyURL(string friendlyName, out int idProduct, out int idLevel);
     }
 
     /// <summary>
@@ -250,6 +258,38 @@ namespace Quaretix.InShop.BusinessLayer
 
             url = sb.ToString();
             return true;
+        }
+
+        public bool FindObjectByFriendlyURL(string friendlyName, out int idProduct, out int idLevel)
+        {
+            idProduct = 0;
+            idLevel = 0;
+            if (string.IsNullOrEmpty(friendlyName))
+                return false;
+
+            using (DBEngine dbEngine = new DBEngine(_connectionString))
+            using (SqlDataReader r = dbEngine.ExecuteReader("FriendlyURLManager.FindObjectByFriendlyURL", CommandType.Text,
+                "SELECT p.intIDProduct, l.intIDLevel FROM dbo.FriendlyUrl f "
+                + "LEFT JOIN dbo.Product p ON p.intIDISObject = f.intIDISObject "
+                + "LEFT JOIN dbo.Level l ON l.intIDISObject = f.intIDISObject "
+                + "WHERE f.strUrl = @url ORDER BY f.intIDFriendlyUrl",
+                new SqlParameter("@url", friendlyName)))
+            {
+                while (r.Read())
+                {
+                    if (!r.IsDBNull(0))
+                    {
+                        idProduct = Convert.ToInt32(r[0]);
+                        return true;
+                    }
+                    if (!r.IsDBNull(1))
+                    {
+                        idLevel = Convert.ToInt32(r[1]);
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>

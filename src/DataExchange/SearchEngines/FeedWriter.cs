@@ -213,7 +213,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         /// </summary>
         internal string ProductUrl(FeedProduct product)
         {
-            return Protocol + "//" + Domain + "/?action=DoShowProduct&IDProduct=" + product.IDProduct.ToString(CultureInfo.InvariantCulture);
+            return Protocol + "//" + Domain + "/?action=DoViewProductDetail&IDProduct=" + product.IDProduct.ToString(CultureInfo.InvariantCulture);
         }
     }
 

@@ -117,7 +117,8 @@ namespace Quaretix.InShop.Modules.Tags
         {
             string href = ToText(parameters["Url"]);
             if (string.IsNullOrEmpty(href))
-                href = BuildUrl(ToText(parameters["Action"]), ToText(parameters["Params"]));
+                href = friendlyUrl(shopManager, ToText(parameters["Action"]), ToText(parameters["Params"]))
+                    ?? BuildUrl(ToText(parameters["Action"]), ToText(parameters["Params"]));
 
             writer.AddAttribute(HtmlTextWriterAttribute.Href, href);
             string cssClass = ToText(parameters["CssClass"]);
@@ -129,6 +130,28 @@ namespace Quaretix.InShop.Modules.Tags
             else
                 RenderChildren(writer);
             writer.RenderEndTag();
+        }
+
+        /// <summary>
+        /// The friendly address (ShopManager.CreateFriendlyUrl) of a product detail or a level;
+        /// null when the object has no friendly name.
+        /// </summary>
+        private static string friendlyUrl(SM shopManager, string action, string parameters)
+        {
+            System.Collections.Hashtable table = new System.Collections.Hashtable(StringComparer.OrdinalIgnoreCase);
+            foreach (string pair in (parameters ?? string.Empty).Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = pair.IndexOf('=');
+                table[(eq < 0 ? pair : pair.Substring(0, eq)).Trim()] = eq < 0 ? string.Empty : pair.Substring(eq + 1).Trim();
+            }
+            int id;
+            string url = null;
+            if (string.Equals(action, "DoViewProductDetail", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(table["IDProduct"]), out id))
+                url = SM.CreateFriendlyUrl(shopManager, shopManager.BusinessCore.GetSelectedProduct(id), action, table);
+            else if (string.Equals(action, "DoChangeLevel", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(table["Level"]), out id))
+                url = SM.CreateFriendlyUrl(shopManager, shopManager.BusinessCore.GetLevel(id, false), action, table);
+            // without a friendly name CreateFriendlyUrl gives the plain page address
+            return url != null && url.StartsWith("/") ? UrlPath.MakeVirtualPathAppAbsolute("~" + url) : null;
         }
 
         /// <summary>
