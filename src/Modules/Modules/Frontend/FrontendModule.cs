@@ -551,7 +551,10 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             }
             Shop.ActualProductID = product.IDProduct;
             Shop.ActualSelectedProduct = new SelectedProduct(Core, product);
-            return new InShopModuleActionProcessorResult(true, PageProductDetail);
+            // the visitor's copy from within the client caching interval is answered 304
+            InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(true, PageProductDetail);
+            result.ReturnNotChanged = Shop.IsClientCacheValid();
+            return result;
         }
 
         /// <summary>
