@@ -28,7 +28,7 @@ stop
 exec 9> /tmp/inshop-build.lock
 flock 9   # one build at a time in this checkout
 dotnet build src/ShopManager.csproj -c Release -nologo -v q
-rm -rf "$RUN/web" && cp -r web "$RUN/web" && mkdir -p "$RUN/web/bin"
+rm -rf "$RUN/web" && cp -r web "$RUN/web" && mkdir -p "$RUN/web/bin" "$RUN/web/Logs"
 cp src/bin/Release/net48/*.dll "$RUN/web/bin/"
 if [ -d TestovaciTagy ]; then
    dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll "$RUN/web/bin/"
@@ -38,7 +38,8 @@ sed -i "s/127.0.0.1:8125\//127.0.0.1:$SERVICE_PORT\//g; s/port=\"2525\"/port=\"$
 
 if [ -d stubs/SqlServer ]; then
    dotnet build stubs/SqlServer -c Release -nologo -v q
-   dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$SQL_PORT" --db "$ROOT/db" > "$RUN/sql.log" 2>&1 &
+   rm -rf "$RUN/db" && cp -r db "$RUN/db" && sed -i "s/127.0.0.1:8125\//127.0.0.1:$SERVICE_PORT\//g" "$RUN"/db/*.sql
+   dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$SQL_PORT" --db "$RUN/db" > "$RUN/sql.log" 2>&1 &
    echo $! > "$RUN/sql.pid"
 fi
 flock -u 9

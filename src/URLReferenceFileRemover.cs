@@ -685,7 +685,7 @@ namespace Quaretix.InShop.ShopManager
                 // "C:\a\files\123\x" does not count as inside it. GetFullPath resolves ".."
                 // segments first, so a path that climbs out of the base folder fails the prefix
                 // test.
-                string fullFolder = Path.GetFullPath(folder).TrimEnd('\\', '/') + "\\";
+                string fullFolder = Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string fullPath = Path.GetFullPath(path);
                 return fullPath.StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase);
             }

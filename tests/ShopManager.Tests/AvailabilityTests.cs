@@ -111,7 +111,9 @@ namespace Quaretix.InShop.ShopManager.Tests
          File.WriteAllText(Path.Combine(logs, "Availability2.log"), "oldest\n");
          File.WriteAllText(Path.Combine(logs, "Availability1.log"), "older\n");
          File.WriteAllText(log, "header\nold line\n");
-         File.SetCreationTime(log, DateTime.Now.AddDays(-daysOld));
+         // Mono on Linux reports the older of the last write and the last status change as the
+         // creation time, and cannot set it
+         File.SetLastWriteTime(log, DateTime.Now.AddDays(-daysOld));
 
          typeof(ShopManager).GetMethod("SaveAvailabilityLog", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 

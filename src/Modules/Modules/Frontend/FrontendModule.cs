@@ -628,12 +628,22 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             FrontendCartItem before = Cart.Items.Find(i => i.IDProduct == idProduct);
             double previousAmount = before != null ? before.Amount : 0;
             FrontendCartItem item = Cart.AddItem(product, amount);
+            // the reservation follows the shop's rules (free stock, validity per setting)
+            IProductReservationTransaction transaction = Shop.CreateNewProductReservationTransaction();
             try
             {
-                Shop.AddTempProductReservation(item);
+                if (transaction != null)
+                {
+                    if (previousAmount > 0)
+                        Shop.PrepareUpdateTempProductReservation(item, transaction);
+                    else
+                        Shop.PrepareAddTempProductReservation(item, transaction);
+                    transaction.Commit(Shop);
+                }
             }
             catch (ENotEnoughFreeAmount ex)
             {
+                transaction.Cancel();
                 if (previousAmount > 0)
                     Cart.SetAmount(item.IDCartItem, previousAmount);
                 else
