@@ -22,6 +22,9 @@ namespace Quaretix.InShop.ShopManager.Tests
          using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
          {
             client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
+            // If-Modified-Since holds whole seconds: the visitor's copy is younger than the
+            // session's first changes only a second later
+            System.Threading.Thread.Sleep(1100);
             var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
             request.Headers.IfModifiedSince = DateTimeOffset.UtcNow.AddMinutes(minutes);
             using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
