@@ -234,7 +234,70 @@ INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, st
 GO
 INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'staticpage', 'layout', 'layout.ascx')
 GO
-INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALUES ('ShopName', NULL, NULL, 'Sample shop')
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'adminlogin', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'adminlogin', 'mainbar', 'adminlogin.ascx')
+GO
+-- texts of the templates and the actions' messages (message codes Msg...): cs (1) and en (2)
+INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALUES
+    (N'Cart', 1, NULL, N'Košík'),
+    (N'Cart', 2, NULL, N'Cart'),
+    (N'Remove', 1, NULL, N'Odebrat'),
+    (N'Remove', 2, NULL, N'Remove'),
+    (N'CartEmpty', 1, NULL, N'Košík je prázdný.'),
+    (N'CartEmpty', 2, NULL, N'The cart is empty.'),
+    (N'Total', 1, NULL, N'Celkem:'),
+    (N'Total', 2, NULL, N'Total:'),
+    (N'Code', 1, NULL, N'Kód:'),
+    (N'Code', 2, NULL, N'Code:'),
+    (N'InStore', 1, NULL, N'Skladem:'),
+    (N'InStore', 2, NULL, N'In store:'),
+    (N'Buy', 1, NULL, N'Koupit'),
+    (N'Buy', 2, NULL, N'Buy'),
+    (N'ProductNotFound', 1, NULL, N'Produkt nebyl nalezen.'),
+    (N'ProductNotFound', 2, NULL, N'The product was not found.'),
+    (N'OrderName', 1, NULL, N'Název'),
+    (N'OrderName', 2, NULL, N'Name'),
+    (N'OrderNameDesc', 1, NULL, N'Název (sestupně)'),
+    (N'OrderNameDesc', 2, NULL, N'Name (desc)'),
+    (N'OrderCode', 1, NULL, N'Kód'),
+    (N'OrderCode', 2, NULL, N'Code'),
+    (N'OrderInStore', 1, NULL, N'Skladem'),
+    (N'OrderInStore', 2, NULL, N'In store'),
+    (N'NoProducts', 1, NULL, N'Žádné produkty.'),
+    (N'NoProducts', 2, NULL, N'No products.'),
+    (N'AdminLogin', 1, NULL, N'Přihlášení správce'),
+    (N'AdminLogin', 2, NULL, N'Administrator login'),
+    (N'UserName', 1, NULL, N'Uživatelské jméno'),
+    (N'UserName', 2, NULL, N'User name'),
+    (N'Password', 1, NULL, N'Heslo'),
+    (N'Password', 2, NULL, N'Password'),
+    (N'LogIn', 1, NULL, N'Přihlásit'),
+    (N'LogIn', 2, NULL, N'Log in'),
+    (N'MsgCategoryNotFound', 1, NULL, N'Kategorie neexistuje.'),
+    (N'MsgCategoryNotFound', 2, NULL, N'The category does not exist.'),
+    (N'MsgUnknownOrdering', 1, NULL, N'Neznámé řazení.'),
+    (N'MsgUnknownOrdering', 2, NULL, N'Unknown ordering.'),
+    (N'MsgLanguageNotAvailable', 1, NULL, N'Jazyk není k dispozici.'),
+    (N'MsgLanguageNotAvailable', 2, NULL, N'The language is not available.'),
+    (N'MsgCurrencyNotAvailable', 1, NULL, N'Měna není k dispozici.'),
+    (N'MsgCurrencyNotAvailable', 2, NULL, N'The currency is not available.'),
+    (N'MsgProductNotFound', 1, NULL, N'Produkt neexistuje.'),
+    (N'MsgProductNotFound', 2, NULL, N'The product does not exist.'),
+    (N'MsgMissingUserName', 1, NULL, N'Chybí uživatelské jméno.'),
+    (N'MsgMissingUserName', 2, NULL, N'Missing user name.'),
+    (N'MsgLoginFailed', 1, NULL, N'Přihlášení se nezdařilo.'),
+    (N'MsgLoginFailed', 2, NULL, N'Login failed.'),
+    (N'MsgLoginBlocked', 1, NULL, N'Příliš mnoho nezdařených přihlášení, zkuste to později.'),
+    (N'MsgLoginBlocked', 2, NULL, N'Too many failed logins, try again later.'),
+    (N'MsgAmountNotPositive', 1, NULL, N'Množství musí být kladné.'),
+    (N'MsgAmountNotPositive', 2, NULL, N'The amount must be positive.'),
+    (N'MsgProductNotForSale', 1, NULL, N'Produkt nelze koupit.'),
+    (N'MsgProductNotForSale', 2, NULL, N'The product cannot be bought.'),
+    (N'MsgNotEnoughFreeAmount', 1, NULL, N'Na skladě není dost volného zboží.'),
+    (N'MsgNotEnoughFreeAmount', 2, NULL, N'Not enough free stock.'),
+    (N'MsgCartItemNotFound', 1, NULL, N'Košík takovou položku nemá.'),
+    (N'MsgCartItemNotFound', 2, NULL, N'The cart has no such item.')
 GO
 INSERT INTO dbo.LAY_Image (strExternalID, intIDSchema, intIDLanguage, strPath, intWidth, intHeight, strAlt) VALUES ('logo', 1, NULL, 'img/logo.svg', 160, 40, 'Sample shop')
 GO

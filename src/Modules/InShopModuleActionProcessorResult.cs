@@ -15,6 +15,7 @@ namespace Quaretix.InShop.Modules
         public const string GoogleDataPrefix = "google.";
 
         private Hashtable _resultData = new Hashtable(StringComparer.OrdinalIgnoreCase);
+        private string _error;
 
         public InShopModuleActionProcessorResult()
         {
@@ -47,8 +48,20 @@ namespace Quaretix.InShop.Modules
         /// <summary>The error of a failed action.</summary>
         public Error ActionError { get; set; }
 
-        /// <summary>Error text of a failed action (when there is no <see cref="ActionError"/>).</summary>
-        public string Error { get; set; }
+        /// <summary>
+        /// Error text of a failed action; when none is set, the text of <see cref="ActionError"/>
+        /// (its exception's message, else its message for the visitor).
+        /// </summary>
+        public string Error
+        {
+            get
+            {
+                if (_error != null || ActionError == null)
+                    return _error;
+                return ActionError.LastException != null ? ActionError.LastException.Message : ActionError.UserMessage;
+            }
+            set { _error = value; }
+        }
 
         /// <summary>Message for the visitor (text, or a value turned into text).</summary>
         public object SystemMessage { get; set; }

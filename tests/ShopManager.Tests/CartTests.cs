@@ -17,7 +17,7 @@ namespace Quaretix.InShop.ShopManager.Tests
          using (var guest = new Visitor())
          {
             Assert.Contains("Konev 10 l &times; 2", owner.Page("?action=DoAddToCart&Amount=2&IDProduct=" + id));
-            Assert.Contains("The cart is empty.", guest.Page("?action=ShowCart"));
+            Assert.Contains("Košík je prázdný.", WebUtility.HtmlDecode(guest.Page("?action=ShowCart")));
 
             using (var shared = new Visitor())
             {

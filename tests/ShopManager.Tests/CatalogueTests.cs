@@ -53,8 +53,8 @@ namespace Quaretix.InShop.ShopManager.Tests
             string html = WebUtility.HtmlDecode(visitor.Page("?action=DoViewProductDetail&IDProduct=" + id));
 
             Assert.Matches(@"<h1>\s*" + Regex.Escape(name) + @"\s*</h1>", html);
-            Assert.Contains("Code: NB-100", html);
-            Assert.Matches(@"In store: " + amount + @"\b", html);
+            Assert.Contains("Kód: NB-100", html);
+            Assert.Matches(@"Skladem: " + amount + @"\b", html);
          }
       }
 

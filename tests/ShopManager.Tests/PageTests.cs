@@ -29,7 +29,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       /// <summary>jsonresult=1 answers the action's result as JSON instead of the page.</summary>
       [Theory]
       [InlineData("?jsonresult=1", "{\"result\": true}")]
-      [InlineData("?action=NoSuchTestAction&jsonresult=1", "{\"result\": false, \"error\": ")]
+      [InlineData("?action=NoSuchTestAction&jsonresult=1", "{\"result\": false, \"error\": \"Action 'NoSuchTestAction' does not exist or is disabled.\"")]
       public void JsonResultAnswersTheActionResult(string query, string expected)
       {
          using (HttpResponseMessage response = Site.Get(query))

@@ -31,7 +31,7 @@ namespace Quaretix.InShop.ShopManager.Tests
             string cart = first.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=" + (free - 1));
             Assert.Equal(before + free - 1, reserved(id));
 
-            Assert.Contains("The cart is empty.", second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=2"));
+            Assert.Contains("Košík je prázdný.", System.Net.WebUtility.HtmlDecode(second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=2")));
             Assert.Equal(before + free - 1, reserved(id));
             second.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=1");
             Assert.Equal(before + free, reserved(id));

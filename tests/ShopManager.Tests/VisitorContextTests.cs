@@ -28,5 +28,18 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.All(inCrowns, p => Assert.Equal(Math.Round(p.Value / rate, 2), inEuros[p.Key]));
          }
       }
+
+      /// <summary>The layout's texts and the actions' messages (by message code) follow the language.</summary>
+      [Fact]
+      public void LanguageChangeShowsTextsAndMessagesOfTheLanguage()
+      {
+         using (var visitor = new Visitor())
+         {
+            Assert.Contains(">Buy</a>", visitor.Page("?action=DoChangeLanguage&LangID=" + Site.Scalar("SELECT intIDLanguage FROM dbo.Language WHERE strCode = 'en'")));
+            Assert.Contains("<div class=\"message\">The product does not exist.</div>", visitor.Page("?action=DoViewProductDetail&IDProduct=0"));
+            Assert.Contains(">Košík</a>", System.Net.WebUtility.HtmlDecode(visitor.Page("?action=DoChangeLanguage&LangID=" + Site.Scalar("SELECT intIDLanguage FROM dbo.Language WHERE strCode = 'cs'"))));
+            Assert.Contains("\"error\": \"Produkt neexistuje.\", \"msgcode\": \"MsgProductNotFound\"", visitor.Page("?action=DoViewProductDetail&IDProduct=0&jsonresult=1"));
+         }
+      }
    }
 }

@@ -27,6 +27,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         public const string PageProductDetail = "productdetail";
         public const string PageCart = "cart";
         public const string PageWelcome = "welcome";
+        public const string PageAdminLogin = "adminlogin";
 
         private InShopModuleInfrastructure _infrastructure;
         private FrontendCart _cart;
@@ -69,6 +70,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             registrar.RegisterActionProcessor(new FrontendAction("DoChangeCurrency", doChangeCurrency));
             registrar.RegisterActionProcessor(new FrontendAction("DoViewProductDetail", doViewProductDetail));
             registrar.RegisterActionProcessor(new FrontendAction("DoLoginAsAdmin", doLoginAsAdmin));
+            registrar.RegisterActionProcessor(new FrontendAction("AdminLogin", adminLogin));
             registrar.RegisterActionProcessor(new FrontendAction("RefreshCartContentTag", refreshCartContent));
             registrar.RegisterActionProcessor(new FrontendAction("ShowCart", p => new InShopModuleActionProcessorResult(true, PageCart)));
             registrar.RegisterActionProcessor(new FrontendAction("DoAddToCart", doAddToCart));
@@ -109,6 +111,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
 
         /// <summary>
         /// Value of "Section.Property" of the layout configuration; null when not configured.
+        /// The section "Texts" gives the layout's text of that ID in the visitor's language.
         /// </summary>
         private object getConfig(InShopModuleParametersTable p)
         {
@@ -118,6 +121,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             int dot = config.IndexOf('.');
             if (dot <= 0 || dot == config.Length - 1)
                 return null;
+            if (string.Equals(config.Substring(0, dot), "Texts", StringComparison.OrdinalIgnoreCase))
+                return Shop.GetTextValue(config.Substring(dot + 1));
             return Shop.GetConfigValue(config.Substring(0, dot), config.Substring(dot + 1));
         }
 
@@ -161,8 +166,12 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                     value = product.GetValue(name);
                 if (value == null && string.Equals(name, "Price", StringComparison.OrdinalIgnoreCase))
                 {
-                    double? price = FrontendPrices.GetPrice(Core, product);
+                    // with the price log asked for (?pricelog=1) the steps go to the page's log
+                    System.Text.StringBuilder log = Shop.ShowPriceLog ? new System.Text.StringBuilder() : null;
+                    double? price = FrontendPrices.GetPrice(Core, product, log);
                     value = price.HasValue ? FrontendPrices.Format(price.Value) : null;
+                    if (log != null)
+                        Shop.SaveDataToPageCache("PriceCalcLog", Shop.LoadDataFromPageCache("PriceCalcLog") as string + log);
                 }
             }
             return value;
@@ -218,7 +227,12 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                     addErrorMessage(messages, last);
             }
             if (messages.Count == 0 && Shop.SystemMessage != null)
-                messages.Add(Convert.ToString(Shop.SystemMessage));
+            {
+                // a message code shows its text in the visitor's language
+                string message = Convert.ToString(Shop.SystemMessage);
+                string text = Shop.GetTextValue(message);
+                messages.Add(string.IsNullOrEmpty(text) ? message : text);
+            }
             return string.Join("\n", messages);
         }
 
@@ -455,11 +469,15 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             return string.IsNullOrEmpty(page) ? PageWelcome : page;
         }
 
-        private static InShopModuleActionProcessorResult failed(string pageIdentifier, string message)
+        /// <summary>
+        /// A failed action with its message code: the ID of the message's text (dbo.LAY_Text) in
+        /// the visitor's language.
+        /// </summary>
+        private static InShopModuleActionProcessorResult failed(string pageIdentifier, string messageCode)
         {
             InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(false, pageIdentifier);
-            result.Error = message;
-            result.SystemMessage = message;
+            result.SystemMessage = messageCode;
+            result.ResultData["msgcode"] = messageCode;
             return result;
         }
 
@@ -471,7 +489,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         {
             int idLevel = p.GetInt("Level", Shop.ActualLevelID);
             if (Core.GetLevel(idLevel, false) == null)
-                return failed(PageProductList, "The category does not exist.");
+                return failed(PageProductList, "MsgCategoryNotFound");
             Shop.SetActualLevelID(idLevel);
 
             string ordering = p.GetValue("ordering", typeof(string), null) as string;
@@ -479,7 +497,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             {
                 string orderType = p.GetBool("ordertype", false) ? "true" : "false";
                 if (Core.Config.GetConstraint(ordering) == null)
-                    return failed(PageProductList, "Unknown ordering.");
+                    return failed(PageProductList, "MsgUnknownOrdering");
                 // merged into the applied ordering: first the constraint, then the direction
                 Shop.SetOrderingConstraint(ordering);
                 Shop.SetOrderingType(orderType);
@@ -506,7 +524,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             }
             Profile profile = Core.ActiveProfile as Profile;
             if (language == null || (profile != null && !profile.IsLanguageEnabled(language)))
-                return failed(actualPageIdentifier(), "The language is not available.");
+                return failed(actualPageIdentifier(), "MsgLanguageNotAvailable");
 
             Currency currency = language.Currency;
             if (currency != null && profile != null && !profile.IsCurrencyEnabled(currency))
@@ -525,7 +543,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             Currency currency = Core.PriceModule.Currencies.FindByPrimaryKey(idCurrency);
             Profile profile = Core.ActiveProfile as Profile;
             if (currency == null || (profile != null && !profile.IsCurrencyEnabled(currency)))
-                return failed(actualPageIdentifier(), "The currency is not available.");
+                return failed(actualPageIdentifier(), "MsgCurrencyNotAvailable");
             Shop.SetLanguageAndCurrencyToBusinessCore(null, currency);
             Shop.SetCartData("IDCurrency", Shop.ActualCurrencyID.ToString(CultureInfo.InvariantCulture), 1);
             return new InShopModuleActionProcessorResult(true, actualPageIdentifier());
@@ -547,7 +565,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             if (product == null || product.IsDeleted || (product.IsDraft && !Core.PreviewMode))
             {
                 Shop.ActualProductID = 0;
-                return failed(PageProductDetail, "The product does not exist.");
+                return failed(PageProductDetail, "MsgProductNotFound");
             }
             Shop.ActualProductID = product.IDProduct;
             Shop.ActualSelectedProduct = new SelectedProduct(Core, product);
@@ -558,15 +576,34 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         }
 
         /// <summary>
+        /// The admin login form (page "adminlogin"); the posted form (UserName, Password) logs
+        /// in through ShopManager.DoAdminLogin.
+        /// </summary>
+        private InShopModuleActionProcessorResult adminLogin(InShopModuleParametersTable p)
+        {
+            if (!p.ContainsKey("UserName"))
+                return new InShopModuleActionProcessorResult(true, PageAdminLogin);
+            if (Shop.DoAdminLogin())
+                return new InShopModuleActionProcessorResult(true, PageWelcome);
+            return failed(PageAdminLogin, "MsgLoginFailed");
+        }
+
+        /// <summary>
         /// username / password of an administrator account (role 2 or 3): the session is given
-        /// to that account; a failed login leaves the visitor a guest.
+        /// to that account; a failed login leaves the visitor a guest and is recorded by the
+        /// shop's login protector, which refuses logins from an address or to an account with
+        /// too many recent failures.
         /// </summary>
         private InShopModuleActionProcessorResult doLoginAsAdmin(InShopModuleParametersTable p)
         {
             string username = p.GetValue("username", typeof(string), string.Empty) as string;
             string password = p.GetValue("password", typeof(string), string.Empty) as string;
             if (string.IsNullOrEmpty(username))
-                return failed(actualPageIdentifier(), "Missing user name.");
+                return failed(actualPageIdentifier(), "MsgMissingUserName");
+            IInShopLoginProtector protector = Shop.LoginProtector;
+            string ip = System.Web.HttpContext.Current != null ? System.Web.HttpContext.Current.Request.UserHostAddress : null;
+            if (protector != null && !protector.CanLogin(ip))
+                return failed(actualPageIdentifier(), "MsgLoginBlocked");
 
             Core.LogOut();
             Session session = null;
@@ -578,15 +615,18 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             {
                 session = null;
             }
-            if (session != null && session.UserAccount.IDRole != 2 && session.UserAccount.IDRole != 3)
+            if (session != null && ((session.UserAccount.IDRole != 2 && session.UserAccount.IDRole != 3)
+                || (protector != null && !protector.CanLogin(session.UserAccount))))
             {
                 Core.LogOut();
                 session = null;
             }
             if (session == null)
             {
+                if (protector != null)
+                    protector.WriteFailedLogin("password", username, ip);
                 openSession(Core.Login("Guest", "guest"), false);
-                return failed(actualPageIdentifier(), "Login failed.");
+                return failed(actualPageIdentifier(), "MsgLoginFailed");
             }
             openSession(session, true);
             return new InShopModuleActionProcessorResult(true, actualPageIdentifier());
@@ -612,7 +652,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             int idProduct = p.GetInt("IDProduct", 0);
             double amount = (double)p.GetValue("Amount", typeof(double), 1.0);
             if (amount <= 0)
-                return failed(PageCart, "The amount must be positive.");
+                return failed(PageCart, "MsgAmountNotPositive");
             Product product;
             try
             {
@@ -620,10 +660,10 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             }
             catch (EdbItmNotExists)
             {
-                return failed(PageCart, "The product does not exist.");
+                return failed(PageCart, "MsgProductNotFound");
             }
             if (product.IsDeleted || product.Forbidden)
-                return failed(PageCart, "The product cannot be bought.");
+                return failed(PageCart, "MsgProductNotForSale");
 
             FrontendCartItem before = Cart.Items.Find(i => i.IDProduct == idProduct);
             double previousAmount = before != null ? before.Amount : 0;
@@ -641,14 +681,14 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                     transaction.Commit(Shop);
                 }
             }
-            catch (ENotEnoughFreeAmount ex)
+            catch (ENotEnoughFreeAmount)
             {
                 transaction.Cancel();
                 if (previousAmount > 0)
                     Cart.SetAmount(item.IDCartItem, previousAmount);
                 else
                     Cart.RemoveItem(item.IDCartItem);
-                return failed(PageCart, ex.Message);
+                return failed(PageCart, "MsgNotEnoughFreeAmount");
             }
             return new InShopModuleActionProcessorResult(true, PageCart);
         }
@@ -659,7 +699,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             int idCartItem = p.GetInt("IDCartItem", 0);
             FrontendCartItem item = Cart.Items.Find(i => i.IDCartItem == idCartItem);
             if (item == null)
-                return failed(PageCart, "The cart has no such item.");
+                return failed(PageCart, "MsgCartItemNotFound");
             Shop.RemoveTempProductReservations(new List<ICartItem> { item }, true);
             Cart.RemoveItem(idCartItem);
             return new InShopModuleActionProcessorResult(true, PageCart);
@@ -839,23 +879,42 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             return core.PriceModule.ActiveCurrency ?? core.PriceModule.DefaultCurrency;
         }
 
-        /// <summary>Unit price of the product in the active currency; null when it has none.</summary>
-        public static double? GetPrice(BusinessCore core, Product product)
+        /// <summary>
+        /// Unit price of the product in the active currency; null when it has none. The steps
+        /// of the calculation are appended to the log when one is given.
+        /// </summary>
+        public static double? GetPrice(BusinessCore core, Product product, System.Text.StringBuilder log = null)
         {
             Currency active = ActiveCurrency(core);
             ProductPriceCollection prices = ProductPriceCollection.LoadForProduct(core, product.IDProduct);
-            if (prices.Count == 0 || active == null)
-                return null;
-            ProductPrice own = prices.Find(pr => pr.IDCurrency == active.IDCurrency);
+            if (log != null)
+                log.AppendFormat(CultureInfo.InvariantCulture, "IDProduct={0}: currency {1}, {2} price(s); ", product.IDProduct, active != null ? active.Code : "none", prices.Count);
+            double? result = null;
+            ProductPrice own = active != null ? prices.Find(pr => pr.IDCurrency == active.IDCurrency) : null;
             if (own != null)
-                return own.Price;
-            foreach (ProductPrice price in prices)
             {
-                Currency currency = core.PriceModule.Currencies.FindByPrimaryKey(price.IDCurrency);
-                if (currency != null && currency.ExchangeRate > 0 && active.ExchangeRate > 0)
-                    return Math.Round(price.Price * currency.ExchangeRate / active.ExchangeRate, 2);
+                result = own.Price;
+                if (log != null)
+                    log.AppendFormat(CultureInfo.InvariantCulture, "own price {0}", Format(own.Price));
             }
-            return null;
+            else if (active != null)
+            {
+                foreach (ProductPrice price in prices)
+                {
+                    Currency currency = core.PriceModule.Currencies.FindByPrimaryKey(price.IDCurrency);
+                    if (currency != null && currency.ExchangeRate > 0 && active.ExchangeRate > 0)
+                    {
+                        result = Math.Round(price.Price * currency.ExchangeRate / active.ExchangeRate, 2);
+                        if (log != null)
+                            log.AppendFormat(CultureInfo.InvariantCulture, "{0} {1} * rate {2} / rate {3} = {4}",
+                                Format(price.Price), currency.Code, currency.ExchangeRate, active.ExchangeRate, Format(result.Value));
+                        break;
+                    }
+                }
+            }
+            if (log != null)
+                log.Append(result.HasValue ? "\n" : "no price\n");
+            return result;
         }
 
         public static string Format(double value)

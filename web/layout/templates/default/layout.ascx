@@ -8,7 +8,8 @@
   Parser (ShopManager.GetTagParams) when they hold "shop:Tag(...)": shop:GetVarValue(Name='X') = variable /
   current collection item value, shop:GetTemplateParameter(Parameter='X') = request parameter,
   shop:Config(config='Section.Value') = configuration value. (The Parser gives an empty value for an
-  expression that is a lone $-variable, so the tag forms are used.)
+  expression that is a lone $-variable, so the tag forms are used.) The texts of the templates are
+  shop:Config(config='Texts.X'): the text X of dbo.LAY_Text in the visitor's language.
   Tags used by the templates of this set (src/Modules/Tags, tags of src/Modules/Modules/Frontend):
     shop:GetValue        Expression -> writes the value of the expression (HTML-encoded)
     shop:Link            Action, Params ("Name=value&...", values may be shop: expressions) -> <a href="/?action=Action&Params">;
@@ -40,7 +41,7 @@
             </shop:Collection>
         </div>
         <div class="cart">
-            <shop:Link runat="server" Action="ShowCart">Cart</shop:Link>:
+            <shop:Link runat="server" Action="ShowCart" Text="shop:Config(config='Texts.Cart')" />:
             <shop:GetCart runat="server" Property="ItemsCount" /> /
             <shop:GetCart runat="server" Property="TotalPrice" /> <shop:GetCart runat="server" Property="Currency" />
         </div>
