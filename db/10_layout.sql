@@ -234,6 +234,10 @@ INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, st
 GO
 INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'staticpage', 'layout', 'layout.ascx')
 GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'register', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'register', 'mainbar', 'register.ascx')
+GO
 INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALUES ('ShopName', NULL, NULL, 'Sample shop')
 GO
 INSERT INTO dbo.LAY_Image (strExternalID, intIDSchema, intIDLanguage, strPath, intWidth, intHeight, strAlt) VALUES ('logo', 1, NULL, 'img/logo.svg', 160, 40, 'Sample shop')

@@ -16,6 +16,34 @@ GO
 INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (11, 'IsDescOrdering', 'bool', 'false', 1)
 GO
 
+-- The obliged entries of the registration form (action DoCreateAccount; the firm's entries are left
+-- out for a person) and checkvalidity: the form's entries are checked by the Shop.InputValidation
+-- patterns of config.xml.
+INSERT INTO dbo.LAY_ConfigTag (intIDTag, strName) VALUES (12, 'ObligedRegistrationEntries')
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Account.Email', 'bool', 'true', 0)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Account.Password', 'bool', 'true', 1)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.FirstName', 'bool', 'true', 2)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.LastName', 'bool', 'true', 3)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.Firm.CompanyName', 'bool', 'true', 4)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.Firm.TaxID', 'bool', 'true', 5)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.InvoiceAddress.Street', 'bool', 'true', 6)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.InvoiceAddress.City', 'bool', 'true', 7)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.InvoiceAddress.ZipCode', 'bool', 'true', 8)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'Subject.InvoiceAddress.CountryTextCode', 'bool', 'true', 9)
+GO
+INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (12, 'checkvalidity', 'bool', 'true', 10)
+GO
+
 -- a shop administrator of the sample shop (role 2) for the admin login (action DoLoginAsAdmin):
 -- user admin, password admin-sample
 INSERT INTO dbo.Account (strUsername, strPasswordSalt, strPasswordHash, strEmail, intIDRole, intIDLanguage, intIDCurrency, intIDSubject, bitAnonymous, bitDealer, bitHasOnlyEndPrices, bitEnabled, datCreatedOn)

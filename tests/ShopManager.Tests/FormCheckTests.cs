@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Misc.Security.InputFilter;
@@ -65,6 +66,58 @@ namespace Quaretix.InShop.ShopManager.Tests
       {
          using (var shop = new ShopManager("FormCheckTests"))
             Assert.Equal(expected, shop.CheckInputQuality(form("Name", name, "Street", street)));
+      }
+   }
+
+   /// <summary>Registration through the site (job 6): the form of the layout posted to DoCreateAccount.</summary>
+   [Collection("Site")]
+   public class RegistrationTests
+   {
+      private static string register(Visitor visitor, string regType, string email, params string[] more)
+      {
+         return visitor.Post("?action=DoCreateAccount", new[] { "RegType", regType, "Account.Email", email, "Account.Password", "secret-1",
+            "Subject.FirstName", "Jan", "Subject.LastName", "Novak", "Subject.InvoiceAddress.Street", "Dlouha", "Subject.InvoiceAddress.StreetNo", "12",
+            "Subject.InvoiceAddress.City", "Praha 1", "Subject.InvoiceAddress.ZipCode", "110 00", "Subject.InvoiceAddress.CountryTextCode", "CZ" }.Concat(more).ToArray());
+      }
+
+      /// <summary>The checks run in turn (obliged entries, e-mail, input quality); the first failing one refuses the form.</summary>
+      [Theory]
+      [InlineData("", "", "A required entry is missing. account.email")]
+      [InlineData("jan@example", "", "An entry is not valid. Account.Email")]
+      [InlineData("jan@example.cz", "<script>alert(1)</script>", "The form contains a value that is not allowed.")]
+      public void RefusedFormShowsTheCheckMessage(string email, string phone, string message)
+      {
+         using (var visitor = new Visitor())
+         {
+            string page = register(visitor, "person", email, "Subject.Phone", phone);
+            Assert.Contains("<div class=\"message\">" + message + "</div>", page);
+            Assert.Contains("Signed in as Guest", page);
+         }
+      }
+
+      /// <summary>A valid form saves the account with its subject and invoice address and logs the visitor in; a firm's VAT ID is verified in the VAT register stand-in.</summary>
+      [Theory]
+      [InlineData("person", "0 0 0 Praha 1")]
+      [InlineData("firm", "1 2 2 Praha 1")]
+      public void ValidFormCreatesTheAccountAndLogsIn(string regType, string saved)
+      {
+         string email = Guid.NewGuid().ToString("N") + "@example.cz";
+         using (var visitor = new Visitor())
+         {
+            string page = register(visitor, regType, email, "Subject.Firm.CompanyName", "Sample Firm s.r.o.", "Subject.Firm.TaxID", "CZ12345678");
+            Assert.Contains("Your account was created.", page);
+            Assert.Contains("Signed in as " + email, page);
+         }
+         Assert.Equal(saved, (string)Site.Scalar("SELECT CONVERT(NVARCHAR(10), s.intSubjectType) + ' ' + CONVERT(NVARCHAR(10), s.intTaxPayerVerification) + ' ' + CONVERT(NVARCHAR(10), ad.intTaxPayerVerification) + ' ' + ad.strCity "
+            + "FROM dbo.Account a INNER JOIN dbo.Subject s ON s.intIDSubject = a.intIDSubject INNER JOIN dbo.Address ad ON ad.intIDAddress = s.intIDInvoiceAddress WHERE a.strUsername = @u", "@u", email));
+      }
+
+      /// <summary>The VAT ID check's JSON result gives its date as a JSON string.</summary>
+      [Fact]
+      public void CheckTaxIDJsonQuotesTheDate()
+      {
+         using (var visitor = new Visitor())
+            Assert.Matches("\"VERIFIED_ON\": \"\\d{4}-\\d\\d-\\d\\dT", visitor.Page("?action=CheckTaxID&TaxID=CZ12345678&CountryCode=CZ&jsonresult=1"));
       }
    }
 }

@@ -189,6 +189,20 @@ namespace Quaretix.InShop.ShopManager.Tests
          }
       }
 
+      /// <summary>The page's HTML for a form posted to the address (which must succeed).</summary>
+      public string Post(string relativeUrl, params string[] nameValues)
+      {
+         var form = new List<KeyValuePair<string, string>>();
+         for (int i = 0; i + 1 < nameValues.Length; i += 2)
+            form.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
+         using (HttpResponseMessage response = _http.PostAsync(relativeUrl, new FormUrlEncodedContent(form)).GetAwaiter().GetResult())
+         {
+            string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            Assert.True(response.IsSuccessStatusCode, relativeUrl + " answered " + (int)response.StatusCode + ": " + body);
+            return body;
+         }
+      }
+
       /// <summary>A MiscWebService method called in the visitor's session.</summary>
       public string[] Lines(string method, params string[] nameValues)
       {

@@ -18,7 +18,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
     /// ?country=CC&amp;number=N answering JSON {valid, name, address}). ResultData: STATUS
     /// (VERIFIED, REJECTED or UNAVAILABLE), VERIFICATION_LEVEL (EnumTaxPayerVerificationLevel:
     /// TAXID_AND_NAME when the registered name and address match the given ones, else TAXID),
-    /// VERIFICATION_STATE (EnumTaxIDVerificationState) and VERIFIED_ON; the shop manager stores
+    /// VERIFICATION_STATE (EnumTaxIDVerificationState) and VERIFIED_ON (sortable date string); the shop manager stores
     /// them on the firm and invoice address.
     /// </summary>
     public class CheckTaxIDAction : AdminActionProcessor
@@ -100,7 +100,8 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             result.ResultData["STATUS"] = "VERIFIED";
             result.ResultData["VERIFICATION_LEVEL"] = (nameMatches ? EnumTaxPayerVerificationLevel.TAXID_AND_NAME : EnumTaxPayerVerificationLevel.TAXID).ToString();
             result.ResultData["VERIFICATION_STATE"] = (nameMatches ? EnumTaxIDVerificationState.VERIFIED : EnumTaxIDVerificationState.PART1).ToString();
-            result.ResultData["VERIFIED_ON"] = DateTime.Now;
+            // a string, which the JSON result quotes; the shop manager reads it with Convert.ToDateTime
+            result.ResultData["VERIFIED_ON"] = DateTime.Now.ToString("s", CultureInfo.InvariantCulture);
             result.ResultData["REGISTERED_NAME"] = registeredName;
             result.ResultData["REGISTERED_ADDRESS"] = registeredAddress;
             return result;

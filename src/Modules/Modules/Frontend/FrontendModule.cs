@@ -17,10 +17,10 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
     /// The shop's front-end module: the tags the shop manager, the parser and the layout
     /// templates call by name (values, variables, configuration, cart data, the catalogue
     /// collections) and the visitor actions (level, language, currency, product detail, cart,
-    /// admin login). Named in the configuration (Shop.Modules / Modules) as
+    /// admin login, registration). Named in the configuration (Shop.Modules / Modules) as
     /// "Quaretix.InShop.Modules.Modules.Frontend.FrontendModule".
     /// </summary>
-    public class FrontendModule : IInShopModule
+    public partial class FrontendModule : IInShopModule
     {
         /// <summary>Page identifiers of the layout (dbo.LAY_Layout) the actions lead to.</summary>
         public const string PageProductList = "productlist";
@@ -73,6 +73,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             registrar.RegisterActionProcessor(new FrontendAction("ShowCart", p => new InShopModuleActionProcessorResult(true, PageCart)));
             registrar.RegisterActionProcessor(new FrontendAction("DoAddToCart", doAddToCart));
             registrar.RegisterActionProcessor(new FrontendAction("DoRemoveFromCart", doRemoveFromCart));
+            registrar.RegisterActionProcessor(new FrontendAction("DoCreateAccount", doCreateAccount));
         }
 
         private SM Shop
