@@ -234,6 +234,10 @@ INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, st
 GO
 INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'staticpage', 'layout', 'layout.ascx')
 GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'register', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'register', 'mainbar', 'register.ascx')
+GO
 INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'adminlogin', 'layout', 'layout.ascx')
 GO
 INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'adminlogin', 'mainbar', 'adminlogin.ascx')

@@ -29,7 +29,7 @@ namespace Quaretix.InShop.ShopManager.Tests
          {
             try
             {
-               string failed = visitor.Post("action", "AdminLogin", "UserName", "admin-test-wrong", "Password", "x");
+               string failed = visitor.Post("", "action", "AdminLogin", "UserName", "admin-test-wrong", "Password", "x");
                Assert.Contains("Přihlášení se nezdařilo.", System.Net.WebUtility.HtmlDecode(failed));
                Assert.Equal(1, Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.LoginFailure WHERE strLogin = 'admin-test-wrong' AND strKind = 'password'")));
             }
@@ -38,7 +38,7 @@ namespace Quaretix.InShop.ShopManager.Tests
                Site.Exec("DELETE FROM dbo.LoginFailure WHERE strLogin = 'admin-test-wrong'");
             }
             int sessions = Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.Session WHERE intIDAccount = @id", "@id", admin));
-            Assert.Contains("<div class=\"message\"></div>", visitor.Post("action", "AdminLogin", "UserName", "admin", "Password", "admin-sample"));
+            Assert.Contains("<div class=\"message\"></div>", visitor.Post("", "action", "AdminLogin", "UserName", "admin", "Password", "admin-sample"));
             Assert.Equal(sessions + 1, Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.Session WHERE intIDAccount = @id", "@id", admin)));
          }
       }

@@ -189,16 +189,16 @@ namespace Quaretix.InShop.ShopManager.Tests
          }
       }
 
-      /// <summary>The page's HTML for a form posted to the shop page (which must succeed).</summary>
-      public string Post(params string[] nameValues)
+      /// <summary>The page's HTML for a form posted to the address (which must succeed).</summary>
+      public string Post(string relativeUrl, params string[] nameValues)
       {
          var form = new List<KeyValuePair<string, string>>();
          for (int i = 0; i + 1 < nameValues.Length; i += 2)
             form.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
-         using (HttpResponseMessage response = _http.PostAsync("", new FormUrlEncodedContent(form)).GetAwaiter().GetResult())
+         using (HttpResponseMessage response = _http.PostAsync(relativeUrl, new FormUrlEncodedContent(form)).GetAwaiter().GetResult())
          {
             string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            Assert.True(response.IsSuccessStatusCode, "POST answered " + (int)response.StatusCode + ": " + body);
+            Assert.True(response.IsSuccessStatusCode, relativeUrl + " answered " + (int)response.StatusCode + ": " + body);
             return body;
          }
       }
