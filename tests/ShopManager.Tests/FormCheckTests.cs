@@ -75,23 +75,23 @@ namespace Quaretix.InShop.ShopManager.Tests
    {
       private static string register(Visitor visitor, string regType, string email, params string[] more)
       {
-         return visitor.Post("?action=DoCreateAccount", new[] { "RegType", regType, "Account.Email", email, "Account.Password", "secret-1",
+         return System.Net.WebUtility.HtmlDecode(visitor.Post("?action=DoCreateAccount", new[] { "RegType", regType, "Account.Email", email, "Account.Password", "secret-1",
             "Subject.FirstName", "Jan", "Subject.LastName", "Novak", "Subject.InvoiceAddress.Street", "Dlouha", "Subject.InvoiceAddress.StreetNo", "12",
-            "Subject.InvoiceAddress.City", "Praha 1", "Subject.InvoiceAddress.ZipCode", "110 00", "Subject.InvoiceAddress.CountryTextCode", "CZ" }.Concat(more).ToArray());
+            "Subject.InvoiceAddress.City", "Praha 1", "Subject.InvoiceAddress.ZipCode", "110 00", "Subject.InvoiceAddress.CountryTextCode", "CZ" }.Concat(more).ToArray()));
       }
 
       /// <summary>The checks run in turn (obliged entries, e-mail, input quality); the first failing one refuses the form.</summary>
       [Theory]
       [InlineData("", "", "A required entry is missing. account.email")]
       [InlineData("jan@example", "", "An entry is not valid. Account.Email")]
-      [InlineData("jan@example.cz", "<script>alert(1)</script>", "The form contains a value that is not allowed.")]
+      [InlineData("jan@example.cz", "<script>alert(1)</script>", "Formulář obsahuje nepovolenou hodnotu.")]
       public void RefusedFormShowsTheCheckMessage(string email, string phone, string message)
       {
          using (var visitor = new Visitor())
          {
             string page = register(visitor, "person", email, "Subject.Phone", phone);
             Assert.Contains("<div class=\"message\">" + message + "</div>", page);
-            Assert.Contains("Signed in as Guest", page);
+            Assert.Contains("Přihlášen jako Guest", page);
          }
       }
 
@@ -105,8 +105,8 @@ namespace Quaretix.InShop.ShopManager.Tests
          using (var visitor = new Visitor())
          {
             string page = register(visitor, regType, email, "Subject.Firm.CompanyName", "Sample Firm s.r.o.", "Subject.Firm.TaxID", "CZ12345678");
-            Assert.Contains("Your account was created.", page);
-            Assert.Contains("Signed in as " + email, page);
+            Assert.Contains("Váš účet byl vytvořen.", page);
+            Assert.Contains("Přihlášen jako " + email, page);
          }
          Assert.Equal(saved, (string)Site.Scalar("SELECT CONVERT(NVARCHAR(10), s.intSubjectType) + ' ' + CONVERT(NVARCHAR(10), s.intTaxPayerVerification) + ' ' + CONVERT(NVARCHAR(10), ad.intTaxPayerVerification) + ' ' + ad.strCity "
             + "FROM dbo.Account a INNER JOIN dbo.Subject s ON s.intIDSubject = a.intIDSubject INNER JOIN dbo.Address ad ON ad.intIDAddress = s.intIDInvoiceAddress WHERE a.strUsername = @u", "@u", email));

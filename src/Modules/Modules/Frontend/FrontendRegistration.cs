@@ -37,7 +37,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             if (error != null)
                 return failed(PageRegister, error.LastException.Message + " " + string.Join(", ", (string[])error.UserArray.ToArray(typeof(string))));
             if (Shop.CheckInputQuality(p) == InputQuality.HighlySuspect)
-                return failed(PageRegister, "The form contains a value that is not allowed.");
+                return failed(PageRegister, "MsgFormValueNotAllowed");
 
             Address invoice = new Address(Core);
             invoice.Street = entry(p, "Subject.InvoiceAddress.Street");
@@ -63,7 +63,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 firm.TaxID = invoice.TaxID = entry(p, "Subject.Firm.TaxID");
                 Shop.CheckAndSetTaxIDValidation(firm, invoice, invoice.CountryTextCode, true);
                 if (firm.TaxPayerVerification < 0)
-                    return failed(PageRegister, "The VAT ID is not in the VAT register.");
+                    return failed(PageRegister, "MsgVatIdNotInRegister");
                 // a new verification is kept for the session
                 if (firm.TaxPayerVerification > 0 && firm.TaxIDVerificationState != EnumTaxIDVerificationState.NONE)
                 {
@@ -75,11 +75,11 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
 
             Account account = Account.Create(Core, subject.Email, p.GetValue("Account.Password", typeof(string), string.Empty) as string, subject);
             if (account == null)
-                return failed(PageRegister, "An account with this e-mail already exists.");
+                return failed(PageRegister, "MsgAccountExists");
             Core.LogOut();
             openSession(Core.Login(account), false);
             InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(true, PageRegister);
-            result.SystemMessage = "Your account was created.";
+            result.SystemMessage = "MsgAccountCreated";
             return result;
         }
 

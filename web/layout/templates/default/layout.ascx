@@ -45,7 +45,7 @@
             <shop:GetCart runat="server" Property="ItemsCount" /> /
             <shop:GetCart runat="server" Property="TotalPrice" /> <shop:GetCart runat="server" Property="Currency" />
         </div>
-        <shop:Link runat="server" CssClass="register" Action="DoCreateAccount">Register</shop:Link>
+        <shop:Link runat="server" CssClass="register" Action="DoCreateAccount" Text="shop:Config(config='Texts.Register')" />
     </header>
     <nav class="levels">
         <shop:Collection runat="server" ID="levels" Tag="LevelTree">
