@@ -51,10 +51,6 @@ namespace Quaretix.InShop
     /// </summary>
     public class TemplateTagCounterArgs
     {
-        public TemplateTagCounterArgs()
-        {
-        }
-
         public TemplateTagCounterArgs(TimeSpan duration)
         {
             Duration = duration;

@@ -106,14 +106,6 @@ namespace Quaretix.InShop.BusinessLayer
             get { return _blConfig; }
         }
 
-        /// <summary>
-        /// Folder of the modules configuration ("ConfigPath" of the construction settings).
-        /// </summary>
-        public string ConfigPath
-        {
-            get { return Convert.ToString(_configTable["ConfigPath"]); }
-        }
-
         #endregion
 
         #region State of the request

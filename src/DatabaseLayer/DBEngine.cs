@@ -11,8 +11,7 @@ namespace Quaretix.InShop.DatabaseLayer
     /// <summary>
     /// The shop's access to its SQL Server database through System.Data.SqlClient. Every command
     /// runs on a pooled connection of its own (a reader keeps its connection until the reader is
-    /// closed), except while a transaction is active: then all commands share the transaction's
-    /// connection. SQL errors are raised as <see cref="ESQLError"/> with the SqlException inside.
+    /// closed). SQL errors are raised as <see cref="ESQLError"/> with the SqlException inside.
     /// Commands that take longer than a threshold are recorded in <see cref="LongQueries"/>;
     /// commands and failures are counted in the performance counters and failures are written
     /// to the log object, when the engine was given them.
@@ -45,14 +44,9 @@ namespace Quaretix.InShop.DatabaseLayer
         private const int ERROR_MESSAGE_PRIORITY = 2;
 
         private readonly string _connectionString;
-        private readonly string _personalDataKeyPassword;
         private readonly Misc.Logging.LogObject _logObject;
         private readonly Misc.Monitoring.PerformanceCounterProvider _perfcntProvider;
         private readonly LongQueryList _longQueries = new LongQueryList();
-        private readonly object _transactionLock = new object();
-
-        private SqlConnection _transactionConnection;
-        private SqlTransaction _transaction;
         private bool _disposed;
 
         /// <summary>
@@ -64,18 +58,14 @@ namespace Quaretix.InShop.DatabaseLayer
         }
 
         /// <summary>
-        /// Creates an engine for the given connection string, with the personal-data key password,
-        /// the log object, the performance counter provider and the reason it was created for
+        /// Creates an engine for the given connection string (the personal-data key password is not
+        /// used: the database keeps no encrypted data), the log object, the performance counter provider and the reason it was created for
         /// (kept for debugging).
         /// </summary>
         public DBEngine(string connectionString, string personalDataKeyPassword, Misc.Logging.LogObject logObject,
             Misc.Monitoring.PerformanceCounterProvider perfcntProvider, string creationReason)
         {
-            if (string.IsNullOrEmpty(connectionString))
-                throw new ArgumentException("Connection string is empty.", "connectionString");
-
             _connectionString = connectionString;
-            _personalDataKeyPassword = personalDataKeyPassword;
             _logObject = logObject;
             _perfcntProvider = perfcntProvider;
             CreationReason = creationReason;
@@ -97,25 +87,12 @@ namespace Quaretix.InShop.DatabaseLayer
         public string CreationReason { get; set; }
 
         /// <summary>
-        /// Password of the key that protects personal data in the database.
-        /// </summary>
-        internal string PersonalDataKeyPassword
-        {
-            get { return _personalDataKeyPassword; }
-        }
-
-        /// <summary>
-        /// True while a transaction started by BeginTransaction is neither committed nor rolled back.
+        /// False: each command runs on a connection of its own, so no transaction stays open
+        /// between commands.
         /// </summary>
         public bool IsTransactionActive
         {
-            get
-            {
-                lock (_transactionLock)
-                {
-                    return _transaction != null;
-                }
-            }
+            get { return false; }
         }
 
         /// <summary>
@@ -124,95 +101,6 @@ namespace Quaretix.InShop.DatabaseLayer
         public LongQueryList LongQueries
         {
             get { return _longQueries; }
-        }
-
-        #endregion
-
-        #region Transactions
-
-        /// <summary>
-        /// Starts a transaction; every command of this engine runs in it until it is committed or
-        /// rolled back.
-        /// </summary>
-        public void BeginTransaction()
-        {
-            checkDisposed();
-            lock (_transactionLock)
-            {
-                if (_transaction != null)
-                    throw new InvalidOperationException("A transaction is already active.");
-
-                SqlConnection conn = new SqlConnection(_connectionString);
-                try
-                {
-                    conn.Open();
-                    _transaction = conn.BeginTransaction();
-                    _transactionConnection = conn;
-                }
-                catch (SqlException ex)
-                {
-                    conn.Dispose();
-                    throw createError("BeginTransaction", "BEGIN TRANSACTION", ex);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Commits the active transaction.
-        /// </summary>
-        public void CommitTransaction()
-        {
-            lock (_transactionLock)
-            {
-                if (_transaction == null)
-                    throw new InvalidOperationException("No transaction is active.");
-                try
-                {
-                    _transaction.Commit();
-                }
-                catch (SqlException ex)
-                {
-                    throw createError("CommitTransaction", "COMMIT", ex);
-                }
-                finally
-                {
-                    endTransaction();
-                }
-            }
-        }
-
-        /// <summary>
-        /// Rolls the active transaction back; does nothing when none is active.
-        /// </summary>
-        public void RollbackTransaction()
-        {
-            lock (_transactionLock)
-            {
-                if (_transaction == null)
-                    return;
-                try
-                {
-                    _transaction.Rollback();
-                }
-                catch (SqlException ex)
-                {
-                    throw createError("RollbackTransaction", "ROLLBACK", ex);
-                }
-                finally
-                {
-                    endTransaction();
-                }
-            }
-        }
-
-        private void endTransaction()
-        {
-            if (_transaction != null)
-                _transaction.Dispose();
-            if (_transactionConnection != null)
-                _transactionConnection.Dispose();
-            _transaction = null;
-            _transactionConnection = null;
         }
 
         #endregion
@@ -260,24 +148,12 @@ namespace Quaretix.InShop.DatabaseLayer
             checkDisposed();
             SqlParameter[] pars = prepareParameters(parameters, false);
             Stopwatch sw = Stopwatch.StartNew();
-            SqlConnection ownConnection = null;
+            SqlConnection ownConnection = new SqlConnection(_connectionString);
             try
             {
-                SqlCommand cmd;
-                CommandBehavior behavior = CommandBehavior.Default;
-                SqlTransaction trans = currentTransaction();
-                if (trans != null)
-                {
-                    cmd = createCommand(trans.Connection, trans, commandType, commandText, pars);
-                }
-                else
-                {
-                    ownConnection = new SqlConnection(_connectionString);
-                    await ownConnection.OpenAsync().ConfigureAwait(false);
-                    cmd = createCommand(ownConnection, null, commandType, commandText, pars);
-                    behavior = CommandBehavior.CloseConnection;
-                }
-                SqlDataReader reader = await cmd.ExecuteReaderAsync(behavior).ConfigureAwait(false);
+                await ownConnection.OpenAsync().ConfigureAwait(false);
+                SqlCommand cmd = createCommand(ownConnection, commandType, commandText, pars);
+                SqlDataReader reader = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection).ConfigureAwait(false);
                 ownConnection = null;
                 return reader;
             }
@@ -297,24 +173,12 @@ namespace Quaretix.InShop.DatabaseLayer
         {
             checkDisposed();
             Stopwatch sw = Stopwatch.StartNew();
-            SqlConnection ownConnection = null;
+            SqlConnection ownConnection = new SqlConnection(_connectionString);
             try
             {
-                SqlCommand cmd;
-                CommandBehavior behavior = CommandBehavior.Default;
-                SqlTransaction trans = currentTransaction();
-                if (trans != null)
-                {
-                    cmd = createCommand(trans.Connection, trans, commandType, commandText, pars);
-                }
-                else
-                {
-                    ownConnection = new SqlConnection(_connectionString);
-                    ownConnection.Open();
-                    cmd = createCommand(ownConnection, null, commandType, commandText, pars);
-                    behavior = CommandBehavior.CloseConnection;
-                }
-                SqlDataReader reader = cmd.ExecuteReader(behavior);
+                ownConnection.Open();
+                SqlCommand cmd = createCommand(ownConnection, commandType, commandText, pars);
+                SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 ownConnection = null;
                 return reader;
             }
@@ -429,49 +293,19 @@ namespace Quaretix.InShop.DatabaseLayer
         #region Page end, dispose
 
         /// <summary>
-        /// Called when the page that used the engine is finished: a transaction left open by the
-        /// page is rolled back (its work was never committed).
+        /// Called when the page that used the engine is finished. Each command has closed its own
+        /// connection (a reader's with the reader), so nothing of the page is left open here.
         /// </summary>
         public void PageFinished()
         {
-            RollbackTransaction();
         }
 
         /// <summary>
-        /// Rolls back a transaction left open and releases its connection.
+        /// Marks the engine as disposed; later commands throw ObjectDisposedException.
         /// </summary>
         public void Dispose()
         {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        /// <summary>
-        /// Releases the engine's resources.
-        /// </summary>
-        protected virtual void Dispose(bool disposing)
-        {
-            if (_disposed)
-                return;
             _disposed = true;
-            if (disposing)
-            {
-                lock (_transactionLock)
-                {
-                    if (_transaction != null)
-                    {
-                        try
-                        {
-                            _transaction.Rollback();
-                        }
-                        catch (Exception)
-                        {
-                            // The connection may already be broken; it is released below anyway.
-                        }
-                        endTransaction();
-                    }
-                }
-            }
         }
 
         #endregion
@@ -484,17 +318,9 @@ namespace Quaretix.InShop.DatabaseLayer
                 throw new ObjectDisposedException("DBEngine", "DBEngine (" + CreationReason + ") is disposed.");
         }
 
-        private SqlTransaction currentTransaction()
+        private static SqlCommand createCommand(SqlConnection conn, CommandType commandType, string commandText, SqlParameter[] pars)
         {
-            lock (_transactionLock)
-            {
-                return _transaction;
-            }
-        }
-
-        private static SqlCommand createCommand(SqlConnection conn, SqlTransaction trans, CommandType commandType, string commandText, SqlParameter[] pars)
-        {
-            SqlCommand cmd = new SqlCommand(commandText, conn, trans);
+            SqlCommand cmd = new SqlCommand(commandText, conn);
             cmd.CommandType = commandType;
             if (pars != null && pars.Length > 0)
                 cmd.Parameters.AddRange(pars);
@@ -507,20 +333,10 @@ namespace Quaretix.InShop.DatabaseLayer
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                SqlTransaction trans = currentTransaction();
-                if (trans != null)
-                {
-                    using (SqlCommand cmd = createCommand(trans.Connection, trans, commandType, commandText, pars))
-                    {
-                        T result = run(cmd);
-                        cmd.Parameters.Clear();
-                        return result;
-                    }
-                }
                 using (SqlConnection conn = new SqlConnection(_connectionString))
                 {
                     conn.Open();
-                    using (SqlCommand cmd = createCommand(conn, null, commandType, commandText, pars))
+                    using (SqlCommand cmd = createCommand(conn, commandType, commandText, pars))
                     {
                         T result = run(cmd);
                         cmd.Parameters.Clear();
@@ -544,20 +360,10 @@ namespace Quaretix.InShop.DatabaseLayer
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                SqlTransaction trans = currentTransaction();
-                if (trans != null)
-                {
-                    using (SqlCommand cmd = createCommand(trans.Connection, trans, commandType, commandText, pars))
-                    {
-                        T result = await run(cmd).ConfigureAwait(false);
-                        cmd.Parameters.Clear();
-                        return result;
-                    }
-                }
                 using (SqlConnection conn = new SqlConnection(_connectionString))
                 {
                     await conn.OpenAsync().ConfigureAwait(false);
-                    using (SqlCommand cmd = createCommand(conn, null, commandType, commandText, pars))
+                    using (SqlCommand cmd = createCommand(conn, commandType, commandText, pars))
                     {
                         T result = await run(cmd).ConfigureAwait(false);
                         cmd.Parameters.Clear();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Globalization;
-using System.Runtime.Serialization;
 using System.Web;
 using System.Xml.Linq;
 
@@ -54,11 +53,6 @@ namespace Quaretix.InShop.Modules
                 readXml(text);
             else
                 readPairs(text);
-        }
-
-        protected InShopModuleParametersTable(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
         }
 
         /// <summary>

@@ -78,8 +78,6 @@ namespace Quaretix.InShop.Modules
     public interface IInshopParser
     {
         object Parse(object expression);
-
-        object Parse(object expression, ParseType parseType);
     }
 
     /// <summary>

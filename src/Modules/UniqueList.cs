@@ -12,11 +12,6 @@ namespace Quaretix.InShop.Modules
         {
         }
 
-        public UniqueList(IEnumerable<string> values)
-        {
-            AddRange(values);
-        }
-
         /// <summary>Adds the value unless it is already there; tells whether it was added.</summary>
         public new bool Add(string value)
         {

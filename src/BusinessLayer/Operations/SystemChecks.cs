@@ -13,10 +13,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public enum EnumSystemCheckFrequencyType
     {
-        Hourly = 1,
-        Daily = 2,
-        Weekly = 3,
-        Monthly = 4,
         Other = 99
     }
 
@@ -26,7 +22,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public enum SystemCheckResultType
     {
-        Failed = -1,
         Success = 1
     }
 

@@ -11,7 +11,6 @@ namespace Quaretix.InShop.BusinessLayer.ParcelServices
     public enum EnumDeliveringParcelSetState
     {
         FAILED = -1,
-        NEW = 0
     }
 
     /// <summary>

@@ -7,13 +7,6 @@ namespace Quaretix.InShop.BusinessLayer
   /// </summary>
   public class SentenceSplitOptions
   {
-    public SentenceSplitOptions()
-    {
-      this.MinSentenceLen = 0;
-      this.SpaceBetweenSentencesRequired = true;
-      this.SplitNumbers = false;
-    }
-
     /// <summary>
     /// A separator ends a sentence only when the collected text is longer than this.
     /// </summary>

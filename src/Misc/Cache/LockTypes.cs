@@ -48,11 +48,6 @@ namespace Quaretix.InShop.Misc.Cache
         {
         }
 
-        public LockLong(long value)
-        {
-            _value = value;
-        }
-
         public long Long
         {
             get { return Interlocked.Read(ref _value); }
@@ -144,11 +139,6 @@ namespace Quaretix.InShop.Misc.Cache
         public DateTime AddTicks(long ticks)
         {
             return new DateTime(Interlocked.Add(ref _ticks, ticks));
-        }
-
-        public string ToString(string format)
-        {
-            return DateTime.ToString(format);
         }
 
         public override string ToString()

@@ -63,12 +63,6 @@ namespace Quaretix.InShop.Misc.Configuration
             return Path.Combine(applicationPath ?? ApplicationPath, "bin", "config", "config.xml");
         }
 
-        /// <summary>Full path of the loaded file (null before LoadConfig).</summary>
-        public string ConfigPath
-        {
-            get { return _configPath; }
-        }
-
         /// <summary>
         /// Loads (or reloads) the configuration from the given file. Throws when the file is
         /// missing or is not well-formed XML.

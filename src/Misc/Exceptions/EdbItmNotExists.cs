@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Serialization;
 
 namespace Quaretix.InShop.Misc.Exceptions
 {
@@ -9,23 +8,8 @@ namespace Quaretix.InShop.Misc.Exceptions
     [Serializable]
     public class EdbItmNotExists : Exception
     {
-        public EdbItmNotExists()
-            : base("The requested database item does not exist.")
-        {
-        }
-
         public EdbItmNotExists(string message)
             : base(message)
-        {
-        }
-
-        public EdbItmNotExists(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
-
-        protected EdbItmNotExists(SerializationInfo info, StreamingContext context)
-            : base(info, context)
         {
         }
     }

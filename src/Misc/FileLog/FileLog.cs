@@ -60,12 +60,6 @@ namespace Quaretix.InShop.Misc.FileLog
                 _timer = new Timer(state => Flush(), null, flushInterval, flushInterval);
         }
 
-        /// <summary>Full path of the log file.</summary>
-        public string FilePath
-        {
-            get { return _path; }
-        }
-
         /// <summary>
         /// Number of lines kept in memory before they are written (1 = write at once).
         /// </summary>

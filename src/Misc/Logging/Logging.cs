@@ -21,10 +21,8 @@ namespace Quaretix.InShop.Misc.Logging
     /// </summary>
     public static class LogLevel
     {
-        public const int Information = 1;
         public const int Warning = 3;
         public const int Error = 5;
-        public const int Critical = 10;
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Quaretix.InShop.Misc.Monitoring
@@ -38,28 +37,6 @@ namespace Quaretix.InShop.Misc.Monitoring
                 return 0;
             Counter counter = _counters.GetOrAdd(counterName, n => new Counter());
             return Interlocked.Add(ref counter.Value, amount);
-        }
-
-        public long Decrement(string counterName)
-        {
-            return Increment(counterName, -1);
-        }
-
-        public long GetValue(string counterName)
-        {
-            Counter counter;
-            if (!Enabled || counterName == null || !_counters.TryGetValue(counterName, out counter))
-                return 0;
-            return Interlocked.Read(ref counter.Value);
-        }
-
-        /// <summary>All counters with their current values.</summary>
-        public IDictionary<string, long> GetSnapshot()
-        {
-            Dictionary<string, long> result = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, Counter> pair in _counters)
-                result[pair.Key] = Interlocked.Read(ref pair.Value.Value);
-            return result;
         }
     }
 }

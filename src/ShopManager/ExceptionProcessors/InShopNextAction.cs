@@ -9,6 +9,5 @@ namespace Quaretix.InShop.ShopManager.ExceptionProcessors
     [Serializable]
     public class InShopNextAction
     {
-        public string ActionName { get; set; }
     }
 }
