@@ -58,8 +58,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// <param name="paramsSubQuery">Sub-query that parameter filter pairs are tested in, or null.</param>
         protected BasicCollection(BusinessCore businessCore, string name, string selectList, string fromSql, string paramsSubQuery)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _businessCore = businessCore;
             _name = name ?? GetType().Name;
             _dynamicSql = new DynamicSql(selectList, fromSql, paramsSubQuery);
@@ -571,8 +569,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void AddPatchCollection(PatchCollection patch)
         {
-            if (patch == null)
-                throw new ArgumentNullException("patch");
             _patches.Add(patch);
             if (patch.LoadingMode == LoadingModeEnum.Immediately && _items != null)
                 applyPatchToLoaded(patch);
@@ -679,8 +675,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         protected PatchCollection(BasicCollection collection, Type patchType, string name, BasicCollection.LoadingModeEnum loadingMode)
         {
-            if (collection == null)
-                throw new ArgumentNullException("collection");
             Collection = collection;
             PatchType = patchType ?? GetType();
             Name = string.IsNullOrEmpty(name) ? PatchType.Name : name;

@@ -50,8 +50,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// <param name="blConfig">Business layer configuration (constraints).</param>
         public BusinessCore(DBEngine dbEngine, LogObject logObject, CacheManager cacheManager, Hashtable config, BusinessLayerConfig blConfig)
         {
-            if (dbEngine == null)
-                throw new ArgumentNullException("dbEngine");
             _dbEngine = dbEngine;
             _logObject = logObject;
             _cacheManager = cacheManager;
@@ -254,8 +252,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public Session Login(Account account)
         {
-            if (account == null)
-                throw new ArgumentNullException("account");
             if (_userSession != null)
                 throw new EUserAlreadyLogin();
             if (!account.Enabled)
@@ -681,8 +677,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void RegisterMaxCountValidator(Type objectType, IMaxCountValidator validator)
         {
-            if (objectType == null)
-                throw new ArgumentNullException("objectType");
             lock (_maxCountValidators)
                 _maxCountValidators[objectType] = validator;
         }
@@ -692,8 +686,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void RegisterCollectionValidator(Type collectionType, ICollectionValidator validator)
         {
-            if (collectionType == null)
-                throw new ArgumentNullException("collectionType");
             lock (_collectionValidators)
                 _collectionValidators[collectionType] = validator;
         }

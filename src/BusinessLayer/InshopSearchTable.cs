@@ -17,8 +17,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void Add(InshopSearchTableItem item)
         {
-            if (item == null)
-                throw new ArgumentNullException("item");
             _items.Add(item);
         }
 
@@ -99,8 +97,6 @@ namespace Quaretix.InShop.BusinessLayer
         public InshopSearchTableOperator(string bindOperator)
             : base(null, null, (int)EnumSearchOperator.Equal)
         {
-            if (string.IsNullOrEmpty(bindOperator))
-                throw new ArgumentException("Bind operator is empty.", "bindOperator");
             BindOperator = bindOperator;
         }
 

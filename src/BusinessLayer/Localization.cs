@@ -24,8 +24,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// <exception cref="Misc.Exceptions.EdbItmNotExists">No such currency.</exception>
         public Currency(BusinessCore businessCore, int idCurrency)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             using (SqlDataReader r = businessCore.DBEngineMod.ExecuteReader(CommandType.Text,
                 "SELECT intIDCurrency, strCode, strName, numExchangeRate FROM dbo.Currency WHERE intIDCurrency = @intIDCurrency",
                 new SqlParameter("@intIDCurrency", idCurrency)))

@@ -60,8 +60,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void Add(Ordering ordering)
         {
-            if (ordering == null)
-                throw new ArgumentNullException("ordering");
             _items.Add(ordering);
         }
 

@@ -30,8 +30,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         internal static async Task WriteAsync(DBEngine db, string key, object value)
         {
-            if (string.IsNullOrEmpty(key))
-                throw new ArgumentNullException("key");
             string text = Format(value);
             DateTime now = DateTime.Now;
             int updated = await db.ExecuteNonQueryAsync(CommandType.Text, UpdateSql,

@@ -89,8 +89,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public SelectConditionNode(BusinessCore businessCore, int idSelectConditionNode, EnumBindOperator bindOperator)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _businessCore = businessCore;
             IDSelectConditionNode = idSelectConditionNode;
             Operator = bindOperator;
@@ -176,8 +174,6 @@ namespace Quaretix.InShop.BusinessLayer
                 "sc.intIDSelectCondition, sc.strConstraint, sc.strPossibleValues, sc.intSearchOperator, sc.bitValueAsParameter",
                 "dbo.DYN_SelectCondition AS sc", null)
         {
-            if (parent == null)
-                throw new ArgumentNullException("parent");
             DefineConstraint("IDSelectConditionNode", "sc.intIDSelectConditionNode", EnumConstraintDataType.Integer);
             DefineConstraint("Order", "sc.intOrder", EnumConstraintDataType.Integer);
             DefineConstraint("IDSelectCondition", "sc.intIDSelectCondition", EnumConstraintDataType.Integer);
@@ -222,8 +218,6 @@ namespace Quaretix.InShop.BusinessLayer
                 "n.intIDSelectConditionNode, n.intOperator",
                 "dbo.DYN_SelectConditionNode AS n", null)
         {
-            if (parent == null)
-                throw new ArgumentNullException("parent");
             DefineConstraint("IDParentNode", "n.intIDParentNode", EnumConstraintDataType.Integer);
             DefineConstraint("Order", "n.intOrder", EnumConstraintDataType.Integer);
             DefineConstraint("IDSelectConditionNode", "n.intIDSelectConditionNode", EnumConstraintDataType.Integer);

@@ -316,8 +316,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void RegisterUserID(string userID, int idAccount)
         {
-            if (string.IsNullOrEmpty(userID))
-                throw new ArgumentNullException("userID");
             removeExpired();
             _entries[userID] = new Entry { IDAccount = idAccount, Expires = DateTime.Now + Validity };
         }

@@ -21,8 +21,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public SubQueryCollection(BusinessCore businessCore, string name, string column, string fromSql, string paramsSubQuery)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _businessCore = businessCore;
             Name = name ?? GetType().Name;
             _dynamicSql = new DynamicSql(column, fromSql, paramsSubQuery);

@@ -78,8 +78,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public void RegisterActionProcessor(IInShopModuleActionProcessor processor)
         {
-            if (processor == null || string.IsNullOrEmpty(processor.ActionName))
-                throw new ArgumentException("An action processor needs an action name.", "processor");
             _actions[processor.ActionName] = processor;
         }
 
@@ -88,8 +86,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public void RegisterTag(IInShopTag tag)
         {
-            if (tag == null || string.IsNullOrEmpty(tag.TagName))
-                throw new ArgumentException("A tag needs a name.", "tag");
             _tags[tag.TagName] = tag;
         }
 

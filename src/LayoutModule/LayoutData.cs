@@ -51,8 +51,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         internal static LayoutData Get(DBEngine db)
         {
-            if (db == null)
-                throw new ArgumentNullException("db");
             string key = db.ConnectionString ?? string.Empty;
             LayoutData data;
             if (_snapshots.TryGetValue(key, out data) && DateTime.Now - data._loadedOn < MaxAge)

@@ -52,14 +52,10 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public LayoutModule(InShopModuleInfrastructure infrastructure, HttpRequest request)
         {
-            if (infrastructure == null)
-                throw new ArgumentNullException("infrastructure");
             _shopManager = infrastructure.BaseShopManager as ShopManagerClass;
             _businessCore = infrastructure.BusinessCore;
             if (_businessCore == null && _shopManager != null)
                 _businessCore = _shopManager.BusinessCore;
-            if (_businessCore == null)
-                throw new ArgumentException("The infrastructure has no business core.", "infrastructure");
             if (_shopManager != null)
                 _logObject = _shopManager.LogObject;
             _request = request;
@@ -70,8 +66,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public LayoutModule(LogObject logObject, ShopManagerClass shopManager)
         {
-            if (shopManager == null)
-                throw new ArgumentNullException("shopManager");
             _shopManager = shopManager;
             _businessCore = shopManager.BusinessCore;
             _logObject = logObject;
@@ -322,9 +316,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public LayoutInfo GetLayoutInfo(InShopModuleActionProcessorResult actionResult, HttpRequest request)
         {
-            if (actionResult == null)
-                throw new ArgumentNullException("actionResult");
-
             int idSkin = _shopManager != null ? _shopManager.ActualSkinID : 0;
             Skin skin = GetSkin(idSkin) ?? GetSkin(_businessCore.ActiveProfile);
             _businessCore.ActiveSkin = skin;

@@ -22,8 +22,6 @@ namespace Quaretix.InShop.LayoutModule
 
         internal Profile(BusinessCore businessCore, LayoutData data, LayoutData.ProfileRow row)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _businessCore = businessCore;
             IDProfile = row.ID;
             UniqueID = row.UniqueID;
@@ -199,8 +197,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public ProfileLanguage(Language language, int order)
         {
-            if (language == null)
-                throw new ArgumentNullException("language");
             Language = language;
             Order = order;
         }
@@ -267,8 +263,6 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public ProfileFilter(ProfileFilterDefinition filter)
         {
-            if (filter == null)
-                throw new ArgumentNullException("filter");
             Filter = filter;
         }
 

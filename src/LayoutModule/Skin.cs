@@ -42,8 +42,6 @@ namespace Quaretix.InShop.LayoutModule
 
         private static BusinessCore requireCore(BusinessCore businessCore)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             return businessCore;
         }
 

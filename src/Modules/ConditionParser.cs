@@ -35,10 +35,6 @@ namespace Quaretix.InShop.Modules
         /// </summary>
         public static void ApplyRestrictions(BusinessCore businessCore, BasicCollection collection, string restrictions, string bindOperator)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
-            if (collection == null)
-                throw new ArgumentNullException("collection");
             if (string.IsNullOrWhiteSpace(restrictions))
                 return;
 

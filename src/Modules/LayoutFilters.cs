@@ -130,16 +130,12 @@ namespace Quaretix.InShop.Modules
 
         protected override void InsertItem(int index, InshopTreeNode item)
         {
-            if (item == null)
-                throw new ArgumentNullException("item");
             base.InsertItem(index, item);
             attach(item);
         }
 
         protected override void SetItem(int index, InshopTreeNode item)
         {
-            if (item == null)
-                throw new ArgumentNullException("item");
             detach(this[index]);
             base.SetItem(index, item);
             attach(item);

@@ -38,10 +38,6 @@ namespace Quaretix.InShop.BusinessLayer.BusinessConfig
         /// </summary>
         public ConstraintDef(string name, string fieldSql, EnumConstraintDataType dataType, string existsSql)
         {
-            if (string.IsNullOrEmpty(name))
-                throw new ArgumentException("Constraint name is empty.", "name");
-            if (string.IsNullOrEmpty(fieldSql))
-                throw new ArgumentException("Constraint " + name + " has no field SQL.", "fieldSql");
             _name = name;
             _fieldSql = fieldSql;
             _dataType = dataType;

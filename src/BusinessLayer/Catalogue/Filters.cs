@@ -161,8 +161,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void LoadFromString(string text)
         {
-            if (text == null)
-                throw new ArgumentNullException("text");
             _levels = null;
             _manufacturers = null;
             _matchCache.Clear();

@@ -175,8 +175,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         public SelectedProduct(BusinessCore businessCore, Product product)
         {
-            if (product == null)
-                throw new ArgumentNullException("product");
             _businessCore = businessCore;
             _product = product;
         }

@@ -15,8 +15,6 @@ namespace Quaretix.InShop.BusinessLayer.Communication
     {
         public CommService(BusinessCore businessCore, string ident)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             Ident = ident;
             using (SqlDataReader reader = businessCore.DBEngineMod.ExecuteReader(CommandType.Text,
                 "SELECT intIDCommService, strName, bitActive FROM dbo.CommService WHERE strIdent = @strIdent",
@@ -70,8 +68,6 @@ namespace Quaretix.InShop.BusinessLayer.Communication
 
         public CommRequestCollection(BusinessCore businessCore, string name)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _businessCore = businessCore;
             Name = name;
         }

@@ -27,10 +27,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         /// (SELECT ... WHERE link to the row), or null when the rows have no parameters.</param>
         public DynamicSql(string selectList, string fromSql, string paramsSubQuery)
         {
-            if (string.IsNullOrEmpty(selectList))
-                throw new ArgumentException("The query has no columns.", "selectList");
-            if (string.IsNullOrEmpty(fromSql))
-                throw new ArgumentException("The query has no FROM part.", "fromSql");
             SelectList = selectList;
             FromSQL = fromSql;
             _paramsFilterRoot.PairedSubQuery = paramsSubQuery;

@@ -30,8 +30,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         /// </summary>
         public WhereFilterValue(ConstraintDef constraint)
         {
-            if (constraint == null)
-                throw new ArgumentNullException("constraint");
             Constraint = constraint;
             CompareOperator = EnumCompareOperator.Equal;
         }

@@ -30,9 +30,6 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
         /// </summary>
         public static ServerFileRemover GetInstance(BusinessCore businessCore)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
-
             string appPath = ConfigManager.ApplicationPath;
 
             string connectionString = businessCore.DBEngineMod != null ? businessCore.DBEngineMod.ConnectionString : null;

@@ -15,9 +15,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         public BriefActionResult(InShopModuleActionProcessorResult result)
         {
-            if (result == null)
-                throw new ArgumentNullException("result");
-
             Result = result.Result;
             Error = result.Error;
             if (result.SystemMessage != null)

@@ -11,8 +11,6 @@ namespace Quaretix.InShop.BusinessLayer
     {
         public MicroContext(Uri url)
         {
-            if (url == null)
-                throw new ArgumentNullException("url");
             Url = url;
         }
 

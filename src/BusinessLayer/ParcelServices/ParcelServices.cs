@@ -24,8 +24,6 @@ namespace Quaretix.InShop.BusinessLayer.ParcelServices
 
         public ParcelService(BusinessCore businessCore, string ident)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             Ident = ident;
 
             const string cmd = "SELECT s.intIDParcelService, s.bitActive, a.strName, a.strValue "

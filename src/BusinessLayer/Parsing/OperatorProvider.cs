@@ -93,9 +93,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public static Operator CreateOperator(object op, global::Quaretix.InShop.ShopManager.Parser parser)
     {
-      if (op == null)
-        throw new ArgumentNullException("op");
-
       string symbol = op.ToString().Trim();
 
       if (symbol.Equals("shop", StringComparison.OrdinalIgnoreCase))

@@ -127,9 +127,6 @@ namespace Quaretix.InShop.BusinessLayer
 
     private static Regex buildRegex(string[] delimiters)
     {
-      if (delimiters == null || delimiters.Length == 0)
-        throw new ArgumentException("At least one delimiter is required.", "delimiters");
-
       IEnumerable<string> ordered = delimiters
         .Where(d => !string.IsNullOrEmpty(d))
         .Distinct()

@@ -45,8 +45,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         protected MaxCountRestrictionValidator(BusinessCore businessCore, string restrictionName, bool count)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _core = businessCore;
             _restrictionName = restrictionName;
             if (count)
@@ -174,8 +172,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         public PricesCollectionValidator(BusinessCore businessCore)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _core = businessCore;
         }
 
@@ -211,8 +207,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         public ProfileLanguagesValidator(BusinessCore businessCore)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _core = businessCore;
         }
 

@@ -46,10 +46,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// <param name="ignoredSlots">Newest slots left out of GetCount.</param>
         public TimeSpanCounter(TimeSpan window, int slotCount, int ignoredSlots)
         {
-            if (slotCount < 1)
-                throw new ArgumentOutOfRangeException("slotCount");
-            if (window <= TimeSpan.Zero)
-                throw new ArgumentOutOfRangeException("window");
             _slotCount = slotCount;
             _slotTicks = Math.Max(1, window.Ticks / slotCount);
             _ignoredSlots = Math.Max(0, Math.Min(ignoredSlots, slotCount - 1));

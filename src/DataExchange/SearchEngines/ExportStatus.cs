@@ -139,8 +139,6 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         /// </summary>
         public void Save(string fileName)
         {
-            if (string.IsNullOrEmpty(fileName))
-                throw new ArgumentNullException("fileName");
             string directory = Path.GetDirectoryName(fileName);
             if (!string.IsNullOrEmpty(directory))
                 Directory.CreateDirectory(directory);

@@ -51,10 +51,6 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         /// </summary>
         public SearchEngineSettings(string configDir, string outputDir)
         {
-            if (string.IsNullOrEmpty(configDir))
-                throw new ArgumentNullException("configDir");
-            if (string.IsNullOrEmpty(outputDir))
-                throw new ArgumentNullException("outputDir");
             _configDir = normalizeDir(configDir);
             _outputDir = normalizeDir(outputDir);
             ProtocolForSeo = "http:";
@@ -389,9 +385,6 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         public async Task<FeedsExportResult> ExportXmlAsync(BusinessCore businessCore, IFriendlyFilterTranslator friendlyFilterTranslator,
             bool force, IList<string> feedNames, ILogger logger, bool smallChangeOnly, IAbortableAction abortableAction)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
-
             FeedsExportResult result = new FeedsExportResult();
             LastException = null;
 

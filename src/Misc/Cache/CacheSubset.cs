@@ -10,8 +10,6 @@ namespace Quaretix.InShop.Misc.Cache
     {
         public CacheSubset(string key)
         {
-            if (key == null)
-                throw new ArgumentNullException("key");
             Key = key;
         }
 

@@ -69,8 +69,6 @@ namespace Quaretix.InShop.Misc.Configuration
         /// </summary>
         public void LoadConfig(string path)
         {
-            if (string.IsNullOrEmpty(path))
-                throw new ArgumentNullException("path");
             path = Quaretix.Util.Environment.ToPlatformPath(path);
             if (!File.Exists(path))
                 throw new FileNotFoundException("Configuration file not found: " + path, path);

@@ -50,8 +50,6 @@ namespace Quaretix.InShop.Misc.FileLog
         /// <param name="maxSize">Size (bytes) at which the file is rotated.</param>
         public FileLog(string path, int flushInterval, LoggingPriority level, long maxSize)
         {
-            if (string.IsNullOrEmpty(path))
-                throw new ArgumentNullException("path");
             path = Quaretix.Util.Environment.ToPlatformPath(path);
             _path = Path.GetFullPath(path);
             _level = level;

@@ -213,9 +213,6 @@ namespace Quaretix.InShop.Misc.General
         /// </summary>
         public static object ConvertToSystemType(object value, Type type)
         {
-            if (type == null)
-                throw new ArgumentNullException("type");
-
             Type underlying = Nullable.GetUnderlyingType(type);
             if (isEmpty(value) && !(value is string && type == typeof(string)))
             {
@@ -342,8 +339,6 @@ namespace Quaretix.InShop.Misc.General
         /// <summary>Sets (or adds) the attribute of an element.</summary>
         public static void SetAttributeValue(XmlNode node, string attributeName, string value)
         {
-            if (node == null)
-                throw new ArgumentNullException("node");
             XmlAttribute attribute = node.Attributes[attributeName];
             if (attribute == null)
             {

@@ -16,9 +16,6 @@ namespace Quaretix.InShop.Modules.Settings
         /// </summary>
         public static IInshopSettingStorageProvider Create(string storageName)
         {
-            if (string.IsNullOrEmpty(storageName))
-                throw new ArgumentNullException("storageName");
-
             foreach (Type type in typeof(IInshopSettingStorageProvider).Assembly.GetTypes())
             {
                 if (type.IsAbstract || !typeof(IInshopSettingStorageProvider).IsAssignableFrom(type))

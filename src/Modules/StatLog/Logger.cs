@@ -36,8 +36,6 @@ namespace Quaretix.InShop.Modules.StatLog
 
         public Logger(InShopModuleInfrastructure infrastructure)
         {
-            if (infrastructure == null)
-                throw new ArgumentNullException("infrastructure");
             _infrastructure = infrastructure;
         }
 

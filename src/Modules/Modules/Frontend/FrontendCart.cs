@@ -212,8 +212,6 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         /// </summary>
         public void SetData(string name, string value, DateTime? validTo)
         {
-            if (string.IsNullOrEmpty(name))
-                throw new ArgumentException("Cart data need a name.", "name");
             _pending[name] = new PendingValue { Value = value, ValidTo = validTo };
         }
 
