@@ -20,7 +20,7 @@ namespace Quaretix.InShop.BusinessLayer
     /// items from rows; constraints (named fields) come from DefineConstraint or, when not
     /// defined there, from the business layer configuration.
     /// </summary>
-    public abstract class BasicCollection : IInShopCollection, IEnumerable
+    public abstract class BasicCollection : InShopCursorCollection, IEnumerable
     {
         /// <summary>
         /// When a patch collection does its work.
@@ -44,7 +44,6 @@ namespace Quaretix.InShop.BusinessLayer
         private int _itemsStart;
         private int? _count;
         private DateTime _loadedAt;
-        private int _recNo;
         private int _maxCount;
         private int _pageSize;
 
@@ -157,7 +156,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>
         /// Number of rows.
         /// </summary>
-        public int Count
+        public override int Count
         {
             get
             {
@@ -607,45 +606,9 @@ namespace Quaretix.InShop.BusinessLayer
 
         #region IInShopCollection
 
-        /// <summary>
-        /// Zero-based position of the cursor.
-        /// </summary>
-        public int RecNo
+        protected override IInShopItem ItemAt(int index)
         {
-            get { return _recNo; }
-            set { _recNo = value; }
-        }
-
-        /// <summary>
-        /// Moves the cursor to the first item.
-        /// </summary>
-        public void First()
-        {
-            _recNo = 0;
-        }
-
-        /// <summary>
-        /// Moves the cursor to the next item.
-        /// </summary>
-        public void Next()
-        {
-            _recNo++;
-        }
-
-        /// <summary>
-        /// True when the cursor is past the last item.
-        /// </summary>
-        public bool Eof()
-        {
-            return _recNo >= Count;
-        }
-
-        /// <summary>
-        /// The item under the cursor.
-        /// </summary>
-        public IInShopItem CurrentItem()
-        {
-            return GetObject(_recNo);
+            return GetObject(index);
         }
 
         /// <summary>

@@ -14,14 +14,13 @@ namespace Quaretix.InShop.BusinessLayer
     /// (equal / one of), walkable as an IInShopCollection. Removed items are deleted and new or
     /// changed items are written by SaveCollection.
     /// </summary>
-    public abstract class BusinessObjectCollection<T> : IInShopCollection, IEnumerable<T> where T : BaseBusinessObject
+    public abstract class BusinessObjectCollection<T> : InShopCursorCollection, IEnumerable<T> where T : BaseBusinessObject
     {
         private readonly BusinessCore _businessCore;
         private readonly string _name;
         private readonly List<KeyValuePair<string, object[]>> _filters = new List<KeyValuePair<string, object[]>>();
         private readonly List<T> _removed = new List<T>();
         private List<T> _items;
-        private int _recNo;
 
         protected BusinessObjectCollection(BusinessCore businessCore, string name)
         {
@@ -218,7 +217,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         #endregion
 
-        public int Count
+        public override int Count
         {
             get { return Items.Count; }
         }
@@ -323,30 +322,9 @@ namespace Quaretix.InShop.BusinessLayer
 
         #region IInShopCollection
 
-        public int RecNo
+        protected override IInShopItem ItemAt(int index)
         {
-            get { return _recNo; }
-            set { _recNo = value; }
-        }
-
-        public void First()
-        {
-            _recNo = 0;
-        }
-
-        public void Next()
-        {
-            _recNo++;
-        }
-
-        public bool Eof()
-        {
-            return _recNo >= Count;
-        }
-
-        public IInShopItem CurrentItem()
-        {
-            return Eof() ? null : Items[_recNo];
+            return Items[index];
         }
 
         #endregion

@@ -25,6 +25,53 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
+    /// The cursor of a collection whose items are reached by position.
+    /// </summary>
+    public abstract class InShopCursorCollection : IInShopCollection
+    {
+        private int _recNo;
+
+        public abstract int Count { get; }
+
+        /// <summary>
+        /// The item at the position (0 &lt;= index &lt; Count).
+        /// </summary>
+        protected abstract IInShopItem ItemAt(int index);
+
+        public int RecNo
+        {
+            get { return _recNo; }
+            set { _recNo = value; }
+        }
+
+        public void First()
+        {
+            _recNo = 0;
+        }
+
+        public void Next()
+        {
+            _recNo++;
+        }
+
+        /// <summary>
+        /// True when the cursor is outside the items.
+        /// </summary>
+        public bool Eof()
+        {
+            return _recNo < 0 || _recNo >= Count;
+        }
+
+        /// <summary>
+        /// The item under the cursor (null at Eof).
+        /// </summary>
+        public IInShopItem CurrentItem()
+        {
+            return Eof() ? null : ItemAt(_recNo);
+        }
+    }
+
+    /// <summary>
     /// One collection registered for a page: its key, the collection, the item name the tag
     /// uses for it and its paging.
     /// </summary>
