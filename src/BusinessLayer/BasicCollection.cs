@@ -20,7 +20,7 @@ namespace Quaretix.InShop.BusinessLayer
     /// items from rows; constraints (named fields) come from DefineConstraint or, when not
     /// defined there, from the business layer configuration.
     /// </summary>
-    public abstract class BasicCollection : IInShopCollection, IEnumerable
+    public abstract class BasicCollection : InShopCursorCollection, IEnumerable
     {
         /// <summary>
         /// When a patch collection does its work.
@@ -44,7 +44,6 @@ namespace Quaretix.InShop.BusinessLayer
         private int _itemsStart;
         private int? _count;
         private DateTime _loadedAt;
-        private int _recNo;
         private int _maxCount;
         private int _pageSize;
 
@@ -58,8 +57,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// <param name="paramsSubQuery">Sub-query that parameter filter pairs are tested in, or null.</param>
         protected BasicCollection(BusinessCore businessCore, string name, string selectList, string fromSql, string paramsSubQuery)
         {
-            if (businessCore == null)
-                throw new ArgumentNullException("businessCore");
             _businessCore = businessCore;
             _name = name ?? GetType().Name;
             _dynamicSql = new DynamicSql(selectList, fromSql, paramsSubQuery);
@@ -159,7 +156,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>
         /// Number of rows.
         /// </summary>
-        public int Count
+        public override int Count
         {
             get
             {
@@ -571,8 +568,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public void AddPatchCollection(PatchCollection patch)
         {
-            if (patch == null)
-                throw new ArgumentNullException("patch");
             _patches.Add(patch);
             if (patch.LoadingMode == LoadingModeEnum.Immediately && _items != null)
                 applyPatchToLoaded(patch);
@@ -611,45 +606,9 @@ namespace Quaretix.InShop.BusinessLayer
 
         #region IInShopCollection
 
-        /// <summary>
-        /// Zero-based position of the cursor.
-        /// </summary>
-        public int RecNo
+        protected override IInShopItem ItemAt(int index)
         {
-            get { return _recNo; }
-            set { _recNo = value; }
-        }
-
-        /// <summary>
-        /// Moves the cursor to the first item.
-        /// </summary>
-        public void First()
-        {
-            _recNo = 0;
-        }
-
-        /// <summary>
-        /// Moves the cursor to the next item.
-        /// </summary>
-        public void Next()
-        {
-            _recNo++;
-        }
-
-        /// <summary>
-        /// True when the cursor is past the last item.
-        /// </summary>
-        public bool Eof()
-        {
-            return _recNo >= Count;
-        }
-
-        /// <summary>
-        /// The item under the cursor.
-        /// </summary>
-        public IInShopItem CurrentItem()
-        {
-            return GetObject(_recNo);
+            return GetObject(index);
         }
 
         /// <summary>
@@ -679,8 +638,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         protected PatchCollection(BasicCollection collection, Type patchType, string name, BasicCollection.LoadingModeEnum loadingMode)
         {
-            if (collection == null)
-                throw new ArgumentNullException("collection");
             Collection = collection;
             PatchType = patchType ?? GetType();
             Name = string.IsNullOrEmpty(name) ? PatchType.Name : name;

@@ -50,20 +50,12 @@ namespace Quaretix.InShop.Misc.FileLog
         /// <param name="maxSize">Size (bytes) at which the file is rotated.</param>
         public FileLog(string path, int flushInterval, LoggingPriority level, long maxSize)
         {
-            if (string.IsNullOrEmpty(path))
-                throw new ArgumentNullException("path");
             path = Quaretix.Util.Environment.ToPlatformPath(path);
             _path = Path.GetFullPath(path);
             _level = level;
             _maxSize = maxSize > 0 ? maxSize : DEF_MAX_LOG_SIZE;
             if (flushInterval > 0)
                 _timer = new Timer(state => Flush(), null, flushInterval, flushInterval);
-        }
-
-        /// <summary>Full path of the log file.</summary>
-        public string FilePath
-        {
-            get { return _path; }
         }
 
         /// <summary>
