@@ -26,14 +26,28 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         public virtual object GetValue(string name)
         {
-            if (string.IsNullOrEmpty(name))
-                return null;
+            return ReadProperty(this, name);
+        }
 
-            PropertyInfo pi = GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
-            if (pi == null || !pi.CanRead || pi.GetIndexParameters().Length > 0)
+        /// <summary>
+        /// Value of the object's public property with the given name (any case); null when there
+        /// is none or it cannot be read (ambiguous name, failing getter).
+        /// </summary>
+        public static object ReadProperty(object obj, string name)
+        {
+            if (obj == null || string.IsNullOrEmpty(name))
                 return null;
-
-            return pi.GetValue(this, null);
+            try
+            {
+                PropertyInfo pi = obj.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
+                if (pi == null || !pi.CanRead || pi.GetIndexParameters().Length > 0)
+                    return null;
+                return pi.GetValue(obj, null);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
     }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
-using System.Reflection;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.InShopModuleInterface;
 using Quaretix.InShop.LayoutModule;
@@ -145,11 +144,11 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                     value = readItemValue(item, parts[0]);
             }
             if (value == null)
-                value = readProperty(Shop, parts[0]);
+                value = InShopItem.ReadProperty(Shop, parts[0]);
             for (int i = 1; i < parts.Length && value != null; i++)
             {
                 IInShopItem item = value as IInShopItem;
-                value = item != null ? readItemValue(item, parts[i]) : readProperty(value, parts[i]);
+                value = item != null ? readItemValue(item, parts[i]) : InShopItem.ReadProperty(value, parts[i]);
             }
             return value;
         }
@@ -176,24 +175,6 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 }
             }
             return value;
-        }
-
-        private static object readProperty(object obj, string name)
-        {
-            if (obj == null || string.IsNullOrEmpty(name))
-                return null;
-            try
-            {
-                PropertyInfo pi = obj.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
-                if (pi == null || !pi.CanRead || pi.GetIndexParameters().Length > 0)
-                    return null;
-                return pi.GetValue(obj, null);
-            }
-            catch (Exception)
-            {
-                // a property that cannot be read (ambiguous name, failing getter) has no value
-                return null;
-            }
         }
 
         /// <summary>A parameter of the request (query string or form) the page was made for.</summary>
