@@ -421,13 +421,12 @@ namespace Quaretix.InShop.ShopManager.TempProductReservations
                 {
                     try
                     {
-                        // An update calls the same create procedure as an add, with the
-                        // reservation's current values.
+                        // An update calls the same create procedure as an add, with the new amount.
                         shopMan.DBEngine.ExecuteNonQuery(CommandType.StoredProcedure, "sp_create_TempProductReservation",
                             new System.Data.SqlClient.SqlParameter("@intIDProduct", this.Reservation.IDProduct),
                             new System.Data.SqlClient.SqlParameter("@intIDCartItem", this.Reservation.IDCartItem),
                             new System.Data.SqlClient.SqlParameter("@datValidTo", this.Reservation.ValidTo),
-                            new System.Data.SqlClient.SqlParameter("@numAmount", this.Reservation.Amount),
+                            new System.Data.SqlClient.SqlParameter("@numAmount", this.NewAmount),
                             new System.Data.SqlClient.SqlParameter("@bitRemoveFromCartOnExpire", this.Reservation.RemoveFromCartOnExpire));
                     }
                     catch (Exception ex)

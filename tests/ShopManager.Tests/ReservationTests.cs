@@ -41,5 +41,21 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.Equal(before + 1, reserved(id));
          }
       }
+
+      /// <summary>Adding more of a product in the cart stores the line's new amount in its reservation row.</summary>
+      [Fact]
+      public void ChangedAmountIsStoredInTheReservationRow()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-200'"));
+         using (var visitor = new Visitor())
+         {
+            string cart = visitor.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=1");
+            visitor.Page("?action=DoAddToCart&IDProduct=" + id + "&Amount=5");
+            int idCartItem = int.Parse(Regex.Match(cart, @"DoRemoveFromCart&amp;IDCartItem=(\d+)").Groups[1].Value);
+            Assert.Equal(6.0, Convert.ToDouble(Site.Scalar("SELECT numAmount FROM dbo.TempProductReservation WHERE intIDProduct = @id AND intIDCartItem = @item",
+               "@id", id, "@item", idCartItem)));
+            visitor.Page("?action=DoRemoveFromCart&IDCartItem=" + idCartItem);
+         }
+      }
    }
 }
