@@ -58,6 +58,47 @@ namespace Quaretix.InShop.ShopManager.Tests
          }
       }
 
+      private static string[] names(string html)
+      {
+         return Visitor.Products(html).Select(p => p.Key).OrderBy(n => n, StringComparer.Ordinal).ToArray();
+      }
+
+      /// <summary>
+      /// The layout's search field sends DoSearch to scripts/shop.aspx: it finds products by name
+      /// and by a parameter value; an empty phrase and a search that finds nothing get the shop's
+      /// message.
+      /// </summary>
+      [Fact]
+      public void SearchFindsProductsByNameAndParameterValue()
+      {
+         using (var visitor = new Visitor())
+         {
+            Assert.Contains("<form class=\"search\" method=\"get\" action=\"scripts/shop.aspx\">", visitor.Page(""));
+            Assert.Equal(new[] { "Notebook Nordic 15", "Telefon Nordic Basic" }, names(visitor.Page("scripts/shop.aspx?action=dosearch&SEARCHPHRASE=nordic")));
+            Assert.Equal(new[] { "Telefon Acme One", "Telefon Nordic Basic" }, names(visitor.Page("scripts/shop.aspx?action=dosearch&ParamID_1=%C4%8Dern%C3%A1")));
+            Assert.Contains("Enter what to search for.", visitor.Page("scripts/shop.aspx?action=dosearch&SEARCHPHRASE=+"));
+            string none = visitor.Page("scripts/shop.aspx?action=dosearch&SEARCHPHRASE=xyzzy");
+            Assert.Empty(names(none));
+            Assert.Contains("No products match the search.", none);
+         }
+      }
+
+      /// <summary>The draft NB-300 is listed only in preview mode and is not put into the cart.</summary>
+      [Fact]
+      public void DraftIsListedOnlyInPreviewAndNotAddedToTheCart()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'NB-300'"));
+         string name = (string)Site.Scalar("SELECT strName FROM dbo.Product WHERE intIDProduct = @id", "@id", id);
+         string list = "?action=DoChangeLevel&Level=" + Site.Scalar("SELECT intIDLevel FROM dbo.Inlevels WHERE intIDProduct = @id", "@id", id);
+         using (var visitor = new Visitor())
+         using (var preview = new Visitor())
+         {
+            Assert.DoesNotContain(name, names(visitor.Page(list)));
+            Assert.Contains(name, names(preview.Page(list + "&Preview=1")));
+            Assert.Contains("The cart is empty.", visitor.Page("?action=DoAddToCart&Amount=1&IDProduct=" + id));
+         }
+      }
+
       /// <summary>A product's friendly URL (dbo.FriendlyUrl, Shop.FriendlyUrl enabled) shows its detail.</summary>
       [Fact]
       public void FriendlyUrlShowsTheProduct()

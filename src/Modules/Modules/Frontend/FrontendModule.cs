@@ -28,6 +28,9 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         public const string PageCart = "cart";
         public const string PageWelcome = "welcome";
 
+        /// <summary>The shop page the search and its list's links go to (ShopManager.GetOrderingFormData).</summary>
+        public const string ShopScript = "~/scripts/shop.aspx";
+
         private InShopModuleInfrastructure _infrastructure;
         private FrontendCart _cart;
 
@@ -65,6 +68,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
 
             // visitor actions
             registrar.RegisterActionProcessor(new FrontendAction("DoChangeLevel", doChangeLevel));
+            registrar.RegisterActionProcessor(new FrontendAction("DoSearch", doSearch));
             registrar.RegisterActionProcessor(new FrontendAction("DoChangeLanguage", doChangeLanguage));
             registrar.RegisterActionProcessor(new FrontendAction("DoChangeCurrency", doChangeCurrency));
             registrar.RegisterActionProcessor(new FrontendAction("DoViewProductDetail", doViewProductDetail));
@@ -247,6 +251,9 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 case "pageurl":
                     {
                         int pageIndex = p.GetInt("pageindex", 1);
+                        if (Shop.IsTextSearch || Shop.IsParamSearch())
+                            return UrlPath.MakeVirtualPathAppAbsolute(ShopScript) + "?action=dosearch" + Shop.GetBasicSearchQueryForListingAsString(false, false)
+                                + "&PageIdx=" + pageIndex.ToString(CultureInfo.InvariantCulture);
                         return ListUrl(Shop.ActualLevelID, pageIndex);
                     }
                 case "orderingurl":
@@ -271,8 +278,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         }
 
         /// <summary>
-        /// The products of the actual level and its sub-levels, with the shop manager's filters
-        /// and ordering (ApplyAllFilters); paged by ShopManager.ProcessCollectionTag.
+        /// The products of the actual level and its sub-levels; paged by
+        /// ShopManager.ProcessCollectionTag.
         /// </summary>
         private IInShopCollection getProductList(InShopModuleParametersTable p)
         {
@@ -282,10 +289,23 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 Level root = Shop.GetLevelRoot();
                 idLevel = root != null ? root.IDLevel : 0;
             }
-            ProductCollection products = new ProductCollection(Core, "ProductList");
-            products.setFilterConditionIn("InLevelID", FrontendLevels.Load(Core).GetSubtreeIDs(idLevel));
-            Shop.ApplyAllFilters(products, true);
+            ProductCollection products = productList(idLevel);
             Shop.ProductListLevelID = idLevel;
+            return products;
+        }
+
+        /// <summary>
+        /// The products of the level and its sub-levels (drafts in preview mode only) with the
+        /// shop manager's filters and ordering (ApplyAllFilters): the search's constraints, its
+        /// parameter constraints through ApplyParamSearch.
+        /// </summary>
+        private ProductCollection productList(int idLevel)
+        {
+            ProductCollection products = new ProductCollection(Core, "ProductList", Core.PreviewMode);
+            products.setFilterConditionIn("InLevelID", FrontendLevels.Load(Core).GetSubtreeIDs(idLevel));
+            Shop.ApplyAllFilters(products, true, true, true, false, true);
+            Shop.ApplySearchFilters(products, true, false, null, null);
+            Shop.ApplyParamSearch(products);
             return products;
         }
 
@@ -473,22 +493,83 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             if (Core.GetLevel(idLevel, false) == null)
                 return failed(PageProductList, "The category does not exist.");
             Shop.SetActualLevelID(idLevel);
-
-            string ordering = p.GetValue("ordering", typeof(string), null) as string;
-            if (!string.IsNullOrEmpty(ordering))
-            {
-                string orderType = p.GetBool("ordertype", false) ? "true" : "false";
-                if (Core.Config.GetConstraint(ordering) == null)
-                    return failed(PageProductList, "Unknown ordering.");
-                // merged into the applied ordering: first the constraint, then the direction
-                Shop.SetOrderingConstraint(ordering);
-                Shop.SetOrderingType(orderType);
-                Hashtable orderingQuery = new Hashtable();
-                orderingQuery["ordering"] = ordering;
-                orderingQuery["ordertype"] = orderType;
-                Shop.OrderingTypeQueryString = orderingQuery;
-            }
+            // the category is listed without the last search
+            Shop.SearchFilters.Clear();
+            if (!setOrdering(p))
+                return failed(PageProductList, "Unknown ordering.");
             return new InShopModuleActionProcessorResult(true, PageProductList);
+        }
+
+        /// <summary>
+        /// "ordering" / "ordertype" (true = descending) become the product list's ordering; false
+        /// for an unknown ordering.
+        /// </summary>
+        private bool setOrdering(InShopModuleParametersTable p)
+        {
+            string ordering = p.GetValue("ordering", typeof(string), null) as string;
+            if (string.IsNullOrEmpty(ordering))
+                return true;
+            string orderType = p.GetBool("ordertype", false) ? "true" : "false";
+            if (Core.Config.GetConstraint(ordering) == null)
+                return false;
+            // merged into the applied ordering: first the constraint, then the direction
+            Shop.SetOrderingConstraint(ordering);
+            Shop.SetOrderingType(orderType);
+            Hashtable orderingQuery = new Hashtable();
+            orderingQuery["ordering"] = ordering;
+            orderingQuery["ordertype"] = orderType;
+            Shop.OrderingTypeQueryString = orderingQuery;
+            return true;
+        }
+
+        /// <summary>
+        /// SEARCHPHRASE: the products whose name or code holds every word of the phrase;
+        /// ParamID_&lt;IDProperty&gt;: the products with that parameter value; "ordering" /
+        /// "ordertype" as in DoChangeLevel. The search (ShopManager.SetSearchFilters) lists the
+        /// whole catalogue and holds for the list's pages until the next search or level change.
+        /// </summary>
+        private InShopModuleActionProcessorResult doSearch(InShopModuleParametersTable p)
+        {
+            string phrase = (p.GetValue("SEARCHPHRASE", typeof(string), string.Empty) as string ?? string.Empty).Trim();
+            Hashtable query = new Hashtable();
+            InshopSearchTable searchTable = new InshopSearchTable();
+            if (phrase.Length > 0)
+            {
+                query["SEARCHPHRASE"] = phrase;
+                InshopSearchTableOperator nameOrCode = new InshopSearchTableOperator("OR");
+                nameOrCode.Items.Add(new InshopSearchTableItem(new ArrayList { "ProductName" }, new ArrayList { phrase }, (int)EnumSearchOperator.Contains));
+                nameOrCode.Items.Add(new InshopSearchTableItem(new ArrayList { "ProductCatalogueNumber" }, new ArrayList { phrase }, (int)EnumSearchOperator.Contains));
+                searchTable.Add(nameOrCode);
+            }
+            // each parameter is a pair of items: the property, then its value
+            InshopSearchTable paramSearchTable = new InshopSearchTable();
+            foreach (DictionaryEntry entry in p.GetParamsWithKeyPrefix("ParamID_"))
+            {
+                string value = Convert.ToString(entry.Value, CultureInfo.InvariantCulture).Trim();
+                int idProperty;
+                if (value.Length == 0 || !int.TryParse(((string)entry.Key).Substring(8), NumberStyles.Integer, CultureInfo.InvariantCulture, out idProperty))
+                    continue;
+                query[entry.Key] = value;
+                paramSearchTable.Add(new InshopSearchTableItem(new ArrayList { "PropertyID" }, new ArrayList { idProperty.ToString(CultureInfo.InvariantCulture) }, (int)EnumSearchOperator.Equal));
+                paramSearchTable.Add(new InshopSearchTableItem(new ArrayList { "PropertyTextValue" }, new ArrayList { value }, (int)EnumSearchOperator.Equal));
+            }
+
+            InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(true, PageProductList);
+            if (query.Count == 0)
+            {
+                Shop.SearchFilters.Clear();
+                result.SystemMessage = "Enter what to search for.";
+                return result;
+            }
+            Shop.SetSearchFilters(searchTable, paramSearchTable, null);
+            Shop.AssignBasicSearchQueryForListing(query);
+            Shop.LastSearchPhrase = phrase;
+            Shop.SetActualLevelID(Shop.GetLevelRoot().IDLevel);
+            if (!setOrdering(p))
+                return failed(PageProductList, "Unknown ordering.");
+            if (productList(Shop.ActualLevelID).Count == 0)
+                result.SystemMessage = "No products match the search.";
+            return result;
         }
 
         /// <summary>LangID: the language (and its currency) of the visitor.</summary>
@@ -622,7 +703,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             {
                 return failed(PageCart, "The product does not exist.");
             }
-            if (product.IsDeleted || product.Forbidden)
+            if (product.IsDeleted || product.IsDraft || product.Forbidden)
                 return failed(PageCart, "The product cannot be bought.");
 
             FrontendCartItem before = Cart.Items.Find(i => i.IDProduct == idProduct);

@@ -21,6 +21,8 @@
   Visitor actions: DoChangeLevel (Level, ordering, ordertype, PageIdx), DoChangeLanguage (LangID),
   DoChangeCurrency (CurrID), DoViewProductDetail (IDProduct), ShowCart, DoAddToCart (IDProduct, Amount),
   DoRemoveFromCart (IDCartItem).
+  The search field sends DoSearch (SEARCHPHRASE; also ParamID_<IDProperty>, ordering, ordertype,
+  PageIdx) to scripts/shop.aspx.
 --%>
 <!DOCTYPE html>
 <html>
@@ -39,6 +41,11 @@
                 <ItemTemplate><shop:Link runat="server" Action="DoChangeCurrency" Params="CurrID=shop:GetVarValue(Name='IDCurrency')" Text="shop:GetVarValue(Name='Code')" /></ItemTemplate>
             </shop:Collection>
         </div>
+        <form class="search" method="get" action="scripts/shop.aspx">
+            <input type="hidden" name="action" value="dosearch" />
+            <input type="search" name="SEARCHPHRASE" />
+            <button type="submit">Search</button>
+        </form>
         <div class="cart">
             <shop:Link runat="server" Action="ShowCart">Cart</shop:Link>:
             <shop:GetCart runat="server" Property="ItemsCount" /> /
