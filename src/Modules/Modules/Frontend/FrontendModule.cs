@@ -296,8 +296,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
 
         /// <summary>
         /// The products of the level and its sub-levels (drafts in preview mode only) with the
-        /// shop manager's filters and ordering (ApplyAllFilters): the search's constraints, its
-        /// parameter constraints through ApplyParamSearch.
+        /// shop manager's filters and ordering (ApplyAllFilters), the search's constraints
+        /// (ApplySearchFilters) and its parameter constraints (ApplyParamSearch).
         /// </summary>
         private ProductCollection productList(int idLevel)
         {
@@ -563,7 +563,6 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             }
             Shop.SetSearchFilters(searchTable, paramSearchTable, null);
             Shop.AssignBasicSearchQueryForListing(query);
-            Shop.LastSearchPhrase = phrase;
             Shop.SetActualLevelID(Shop.GetLevelRoot().IDLevel);
             if (!setOrdering(p))
                 return failed(PageProductList, "Unknown ordering.");
