@@ -343,7 +343,13 @@ INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALU
     (N'MsgAccountExists', 1, NULL, N'Účet s tímto e-mailem již existuje.'),
     (N'MsgAccountExists', 2, NULL, N'An account with this e-mail already exists.'),
     (N'MsgAccountCreated', 1, NULL, N'Váš účet byl vytvořen.'),
-    (N'MsgAccountCreated', 2, NULL, N'Your account was created.')
+    (N'MsgAccountCreated', 2, NULL, N'Your account was created.'),
+    (N'Search', 1, NULL, N'Hledat'),
+    (N'Search', 2, NULL, N'Search'),
+    (N'MsgEnterSearchPhrase', 1, NULL, N'Zadejte, co hledáte.'),
+    (N'MsgEnterSearchPhrase', 2, NULL, N'Enter what to search for.'),
+    (N'MsgNoSearchResults', 1, NULL, N'Hledání nenašlo žádné produkty.'),
+    (N'MsgNoSearchResults', 2, NULL, N'No products match the search.')
 GO
 INSERT INTO dbo.LAY_Image (strExternalID, intIDSchema, intIDLanguage, strPath, intWidth, intHeight, strAlt) VALUES ('logo', 1, NULL, 'img/logo.svg', 160, 40, 'Sample shop')
 GO

@@ -22,6 +22,8 @@
   Visitor actions: DoChangeLevel (Level, ordering, ordertype, PageIdx), DoChangeLanguage (LangID),
   DoChangeCurrency (CurrID), DoViewProductDetail (IDProduct), ShowCart, DoAddToCart (IDProduct, Amount),
   DoRemoveFromCart (IDCartItem).
+  The search field sends DoSearch (SEARCHPHRASE; also ParamID_<IDProperty>, ordering, ordertype,
+  PageIdx) to scripts/shop.aspx.
 --%>
 <!DOCTYPE html>
 <html>
@@ -40,6 +42,11 @@
                 <ItemTemplate><shop:Link runat="server" Action="DoChangeCurrency" Params="CurrID=shop:GetVarValue(Name='IDCurrency')" Text="shop:GetVarValue(Name='Code')" /></ItemTemplate>
             </shop:Collection>
         </div>
+        <form class="search" method="get" action="scripts/shop.aspx">
+            <input type="hidden" name="action" value="dosearch" />
+            <input type="search" name="SEARCHPHRASE" />
+            <button type="submit"><shop:GetValue runat="server" Expression="shop:Config(config='Texts.Search')" /></button>
+        </form>
         <div class="cart">
             <shop:Link runat="server" Action="ShowCart" Text="shop:Config(config='Texts.Cart')" />:
             <shop:GetCart runat="server" Property="ItemsCount" /> /
