@@ -246,6 +246,9 @@ namespace Quaretix.InShop.ShopManager
                 else
                     this.cacheManager = (CacheManager)HttpContext.Current.Application["objectCacheManager"];
             }
+            // Work outside a request shares the live cache too, once one is registered.
+            else if (_shopCache != null && !_shopCache.IsDisposed)
+                this.cacheManager = _shopCache;
 
             // [HttpContext is valid -> CacheManager not there -> the following is about to be executed]
             if (this.cacheManager == null)

@@ -99,6 +99,30 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
+        /// Data read from the core's database, kept under the key in the shop cache
+        /// (<see cref="AnotherCache"/>) for the given time; read again when it is not there.
+        /// </summary>
+        internal T GetCachedData<T>(string key, TimeSpan validTime, Func<DBEngine, T> load) where T : class
+        {
+            string subKey = _dbEngine.ConnectionString ?? string.Empty;
+            T data = _cacheManager != null ? _cacheManager.Get(key, subKey, 0, 0, 0, 0, 0) as T : null;
+            if (data == null)
+            {
+                data = load(_dbEngine);
+                if (_cacheManager != null)
+                    _cacheManager.Add(key, subKey, data, 0, 0, 0, 0, 0, 5, DateTime.Now + validTime);
+            }
+            return data;
+        }
+
+        /// <summary>Drops the data kept by <see cref="GetCachedData{T}"/> under the key.</summary>
+        internal void RemoveCachedData(string key)
+        {
+            if (_cacheManager != null)
+                _cacheManager.Remove(key, _dbEngine.ConnectionString ?? string.Empty, 0, 0, 0, 0, 0);
+        }
+
+        /// <summary>
         /// Business layer configuration (constraints of the dynamic SQL).
         /// </summary>
         public BusinessLayerConfig Config

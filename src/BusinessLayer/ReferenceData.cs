@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -9,24 +8,19 @@ namespace Quaretix.InShop.BusinessLayer
 {
     /// <summary>
     /// The shop's languages, currencies and countries as read from the database. One read-only
-    /// snapshot per database is shared by all cores and read again after <see cref="MaxAge"/>
-    /// or after <see cref="Invalidate"/>.
+    /// snapshot per database is kept in the shop's cache (so clearing the cache reads it again)
+    /// for <see cref="MaxAge"/>.
     /// </summary>
     internal sealed class ReferenceData
     {
         internal static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(60);
 
-        private static readonly ConcurrentDictionary<string, ReferenceData> _snapshots =
-            new ConcurrentDictionary<string, ReferenceData>(StringComparer.Ordinal);
-
-        private readonly DateTime _loadedOn;
         private readonly List<Language> _languages = new List<Language>();
         private readonly CurrencyCollection _currencies = new CurrencyCollection();
         private readonly CountryCollection _countries = new CountryCollection();
 
         private ReferenceData(DBEngine db)
         {
-            _loadedOn = DateTime.Now;
             load(db);
         }
 
@@ -35,21 +29,15 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         internal static ReferenceData Get(BusinessCore core)
         {
-            string key = core.DBEngineMod.ConnectionString ?? string.Empty;
-            ReferenceData data;
-            if (_snapshots.TryGetValue(key, out data) && DateTime.Now - data._loadedOn < MaxAge)
-                return data;
-            data = new ReferenceData(core.DBEngineMod);
-            _snapshots[key] = data;
-            return data;
+            return core.GetCachedData("ReferenceData", MaxAge, db => new ReferenceData(db));
         }
 
         /// <summary>
-        /// Drops all snapshots, so the next access reads the database again.
+        /// Drops the core's snapshot, so the next access reads the database again.
         /// </summary>
-        internal static void Invalidate()
+        internal static void Invalidate(BusinessCore core)
         {
-            _snapshots.Clear();
+            core.RemoveCachedData("ReferenceData");
         }
 
         internal CurrencyCollection Currencies

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -10,17 +9,12 @@ namespace Quaretix.InShop.LayoutModule
 {
     /// <summary>
     /// The layout data of the shop database (tables dbo.LAY_*) as one read-only snapshot per
-    /// database, shared by all layout modules and read again after <see cref="MaxAge"/> or after
-    /// <see cref="Invalidate"/>.
+    /// database, kept in the shop's cache (so clearing the cache reads it again) for
+    /// <see cref="MaxAge"/>.
     /// </summary>
     internal sealed class LayoutData
     {
         internal static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(60);
-
-        private static readonly ConcurrentDictionary<string, LayoutData> _snapshots =
-            new ConcurrentDictionary<string, LayoutData>(StringComparer.Ordinal);
-
-        private readonly DateTime _loadedOn;
 
         internal readonly List<TemplateSetRow> TemplateSets = new List<TemplateSetRow>();
         internal readonly List<TemplateSetVersionRow> TemplateSetVersions = new List<TemplateSetVersionRow>();
@@ -42,32 +36,15 @@ namespace Quaretix.InShop.LayoutModule
 
         private LayoutData(DBEngine db)
         {
-            _loadedOn = DateTime.Now;
             load(db);
         }
 
         /// <summary>
-        /// The current snapshot of the engine's database.
+        /// The current snapshot of the core's database.
         /// </summary>
-        internal static LayoutData Get(DBEngine db)
+        internal static LayoutData Get(BusinessCore core)
         {
-            if (db == null)
-                throw new ArgumentNullException("db");
-            string key = db.ConnectionString ?? string.Empty;
-            LayoutData data;
-            if (_snapshots.TryGetValue(key, out data) && DateTime.Now - data._loadedOn < MaxAge)
-                return data;
-            data = new LayoutData(db);
-            _snapshots[key] = data;
-            return data;
-        }
-
-        /// <summary>
-        /// Drops all snapshots, so the next access reads the database again.
-        /// </summary>
-        internal static void Invalidate()
-        {
-            _snapshots.Clear();
+            return core.GetCachedData("LayoutData", MaxAge, db => new LayoutData(db));
         }
 
         internal TemplateSetRow FindTemplateSet(int id)

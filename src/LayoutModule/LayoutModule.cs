@@ -80,7 +80,7 @@ namespace Quaretix.InShop.LayoutModule
 
         private LayoutData Data
         {
-            get { return LayoutData.Get(_businessCore.DBEngineMod); }
+            get { return LayoutData.Get(_businessCore); }
         }
 
         #region Profiles

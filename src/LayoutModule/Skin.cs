@@ -14,7 +14,7 @@ namespace Quaretix.InShop.LayoutModule
         /// Reads the skin with the given ID (throws EdbItmNotExists when there is none).
         /// </summary>
         public Skin(BusinessCore businessCore, int idSkin)
-            : this(LayoutData.Get(requireCore(businessCore).DBEngineMod), idSkin)
+            : this(LayoutData.Get(requireCore(businessCore)), idSkin)
         {
         }
 

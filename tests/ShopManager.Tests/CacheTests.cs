@@ -39,3 +39,33 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 }
+
+namespace Quaretix.InShop.ShopManager.Tests
+{
+   /// <summary>Clear-cache on the running site (job 13).</summary>
+   [Collection("Site")]
+   public class ClearCacheTests
+   {
+      /// <summary>A change of dbo.LAY_Layout shows on the next request after CLEARCACHE.</summary>
+      [Fact]
+      public void LayoutChangeShowsAfterClearCache()
+      {
+         const string sql = "UPDATE dbo.LAY_Layout SET strTemplate = @template WHERE strPageIdentifier = 'cart' AND strPosition = 'mainbar'";
+         using (var visitor = new Visitor())
+         {
+            Assert.Contains("The cart is empty.", visitor.Page("?action=ShowCart"));
+            try
+            {
+               Site.Exec(sql, "@template", "productlist.ascx");
+               Site.RunAsyncAction("CLEARCACHE");
+               Assert.DoesNotContain("The cart is empty.", visitor.Page("?action=ShowCart"));
+            }
+            finally
+            {
+               Site.Exec(sql, "@template", "cart.ascx");
+               Site.RunAsyncAction("CLEARCACHE");
+            }
+         }
+      }
+   }
+}

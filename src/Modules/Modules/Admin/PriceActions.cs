@@ -191,7 +191,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                     new SqlParameter("@rate", Math.Round(rate / baseRate, 6)),
                     new SqlParameter("@id", currency.IDCurrency));
             }
-            ReferenceData.Invalidate();
+            ReferenceData.Invalidate(Core);
             string message = string.Format("Exchange rates of {0} currencies updated from {1}.", updated, url);
             Write(logger, message);
             return Done(message);
