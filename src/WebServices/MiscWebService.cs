@@ -141,6 +141,31 @@ namespace Quaretix.InShop.ShopManager.WebServices {
             }
         }
 
+        #region Admin application stand-in
+
+        // Stands in for the shop's admin application, which is not part of this site: deletes a
+        // product or a category by its ID through the business layer as that application does
+        // (marked deleted, then saved), which hands the object's files to the file removers.
+
+        [WebMethod(EnableSession = true)]
+        public void DeleteProduct(int idProduct) {
+            using (ShopManager shopMan = createShopManager("DeleteProduct"))
+                deleteObject(new Product(shopMan.BusinessCore, idProduct));
+        }
+
+        [WebMethod(EnableSession = true)]
+        public void DeleteLevel(int idLevel) {
+            using (ShopManager shopMan = createShopManager("DeleteLevel"))
+                deleteObject(shopMan.BusinessCore.GetLevel(idLevel, true));
+        }
+
+        private static void deleteObject(BaseBusinessObject obj) {
+            obj.SignedAsDeleted(true);
+            obj.Save();
+        }
+
+        #endregion Admin application stand-in
+
         #region XML-feed settings
 
         private const string xmlFeedsStorageName = "XMLFeedsStatus";

@@ -69,5 +69,59 @@ namespace Quaretix.InShop.ShopManager.Tests
          Assert.Equal(queued ? 1 : 0, Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.FileRemove_UrlReference WHERE strRefGuid = @guid AND strFilePath = @path",
             "@guid", guid, "@path", idObject + "\\" + name)));
       }
+
+      /// <summary>
+      /// The admin stand-in deletes a sample category through the business layer: its ISObject
+      /// is marked deleted and the level file remover deletes its thumbnail.
+      /// </summary>
+      [Fact]
+      public void AdminStandInDeletesLevelWithItsThumbnail()
+      {
+         string thumb = Path.Combine(Site.WebDir, "catalogue", "levels", "thumbs", "garden.jpg");
+         Directory.CreateDirectory(Path.GetDirectoryName(thumb));
+         File.WriteAllText(thumb, "jpg");
+         const string deleted = "SELECT bitIsDeleted FROM dbo.ISObject WHERE intIDISObject = (SELECT intIDISObject FROM dbo.Level WHERE intIDLevel = 5)";
+         try
+         {
+            Site.Call("DeleteLevel", "idLevel", "5");
+            Assert.True(Convert.ToBoolean(Site.Scalar(deleted)));
+            Assert.False(File.Exists(thumb));
+         }
+         finally
+         {
+            Site.Exec("UPDATE dbo.ISObject SET bitIsDeleted = 0 WHERE intIDISObject = (SELECT intIDISObject FROM dbo.Level WHERE intIDLevel = 5)");
+            Site.Exec("INSERT INTO dbo.Inlevels (intIDProduct, intIDLevel) SELECT intIDProduct, 5 FROM dbo.Product WHERE strCode LIKE 'GA-%' "
+               + "AND intIDProduct NOT IN (SELECT intIDProduct FROM dbo.Inlevels WHERE intIDLevel = 5)");
+         }
+      }
+
+      /// <summary>
+      /// After the admin stand-in deletes a sample product, DELETEREMOVEDPRODUCTFILES deletes
+      /// its queued file, though the deleted product's reference still lists it.
+      /// </summary>
+      [Fact]
+      public void QueuedFileOfDeletedProductIsDeleted()
+      {
+         string guid = Guid.NewGuid().ToString("N");
+         object idObject = Site.Scalar("SELECT intIDISObject FROM dbo.Product WHERE strCode = 'CMP-1'");
+         Site.Exec("INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, intReferenceType) VALUES (@object, @guid, 'manual.pdf', 'manual.pdf', 0)",
+            "@object", idObject, "@guid", guid);
+         string file = Path.Combine(Site.WebDir, "files", idObject.ToString(), "manual.pdf");
+         Directory.CreateDirectory(Path.GetDirectoryName(file));
+         File.WriteAllText(file, "manual");
+         try
+         {
+            Site.Call("DeleteProduct", "idProduct", Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'CMP-1'").ToString());
+            Assert.Equal(1, Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.FileRemove_UrlReference WHERE strRefGuid = @guid", "@guid", guid)));
+            string finished = Site.RunAsyncAction("DELETEREMOVEDPRODUCTFILES");
+            Assert.True(finished.Contains("Result: True"), finished);
+            Assert.False(File.Exists(file));
+         }
+         finally
+         {
+            Site.Exec("UPDATE dbo.ISObject SET bitIsDeleted = 0 WHERE intIDISObject = @object", "@object", idObject);
+            Site.Exec("DELETE FROM dbo.URLReference WHERE strGuid = @guid", "@guid", guid);
+         }
+      }
    }
 }

@@ -14,8 +14,8 @@ namespace Quaretix.InShop.Modules.Modules.Admin
     /// <summary>
     /// "DeleteRemovedProductFiles": deletes the files the file removers queued in
     /// dbo.FileRemove_UrlReference (paths relative to the shop's files folder, or full paths) and
-    /// removes their rows; a file that a reference of the same object lists again is kept. Empty
-    /// object folders are removed too.
+    /// removes their rows; a file that another reference of the same object lists again is kept,
+    /// unless the object is deleted. Empty object folders are removed too.
     /// </summary>
     public class DeleteRemovedProductFilesAction : AdminActionProcessor
     {
@@ -30,26 +30,26 @@ namespace Quaretix.InShop.Modules.Modules.Admin
 
         protected override async Task<InShopModuleActionProcessorResult> RunAsync(InShopModuleParametersTable parameters, ILogger logger, IAbortableAction abortable)
         {
-            List<Tuple<int, int, string>> queued = new List<Tuple<int, int, string>>();
+            List<Tuple<int, int, string, int>> queued = new List<Tuple<int, int, string, int>>();
             using (SqlDataReader r = await Core.DBEngineMod.ExecuteReaderAsync(CommandType.Text,
-                "SELECT intIDRow, intIDISObject, strFilePath FROM dbo.FileRemove_UrlReference ORDER BY intIDRow"))
+                "SELECT intIDRow, intIDISObject, strFilePath, intIDUrlReference FROM dbo.FileRemove_UrlReference ORDER BY intIDRow"))
             {
                 while (await r.ReadAsync())
-                    queued.Add(Tuple.Create(Convert.ToInt32(r[0]), r.IsDBNull(1) ? 0 : Convert.ToInt32(r[1]), Convert.ToString(r[2])));
+                    queued.Add(Tuple.Create(Convert.ToInt32(r[0]), r.IsDBNull(1) ? 0 : Convert.ToInt32(r[1]), Convert.ToString(r[2]), Convert.ToInt32(r[3])));
             }
 
             Phase(abortable, "Delete files");
             int deleted = 0;
             int kept = 0;
             int done = 0;
-            foreach (Tuple<int, int, string> item in queued)
+            foreach (Tuple<int, int, string, int> item in queued)
             {
                 if (IsAborted(abortable))
                     return new InShopModuleAsyncActionProcessorResult(false, null) { Error = "Aborted" };
 
                 string relative = item.Item3.Replace('\\', '/');
                 string fileName = Path.GetFileName(relative);
-                if (item.Item2 > 0 && await isStillListed(item.Item2, fileName))
+                if (item.Item2 > 0 && await isStillListed(item.Item2, item.Item4, fileName))
                 {
                     kept++;
                 }
@@ -88,11 +88,16 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             return full;
         }
 
-        private async Task<bool> isStillListed(int idISObject, string fileName)
+        /// <summary>
+        /// True when a reference of the object other than the queued one lists the file and the
+        /// object is not deleted (a deleted object keeps its reference rows).
+        /// </summary>
+        private async Task<bool> isStillListed(int idISObject, int idReference, string fileName)
         {
             using (SqlDataReader r = await Core.DBEngineMod.ExecuteReaderAsync(CommandType.Text,
-                "SELECT strFileList FROM dbo.URLReference WHERE intIDISObject = @id AND strFileList IS NOT NULL",
-                new SqlParameter("@id", idISObject)))
+                "SELECT strFileList FROM dbo.URLReference WHERE intIDISObject = @id AND intIDURLReference <> @ref AND strFileList IS NOT NULL " +
+                "AND NOT EXISTS (SELECT 1 FROM dbo.ISObject WHERE ISObject.intIDISObject = URLReference.intIDISObject AND ISObject.bitIsDeleted = 1)",
+                new SqlParameter("@id", idISObject), new SqlParameter("@ref", idReference)))
             {
                 while (await r.ReadAsync())
                 {
