@@ -37,6 +37,26 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.Null(shop.LoadDataFromCache(typeof(List<string>), hash, 7));
          }
       }
+
+      /// <summary>
+      /// The final-price precalculation of a product, run in the background as the site runs it,
+      /// sets the catalogue update time of the product's category and its parent in the shop cache.
+      /// </summary>
+      [Fact]
+      public void PricePrecalculationSetsCatalogueTimeOfProductLevels()
+      {
+         using (var shop = new ShopManager("CacheTests"))
+         {
+            ShopManager.RegisterShopCache(shop.CacheManager);
+            DateTime started = DateTime.Now.AddSeconds(-1);
+            var parameters = new Quaretix.InShop.Modules.InShopModuleParametersTable { { "IDProduct", 1 } };
+            Assert.True(ShopManager.RunAsyncActionAsync(ShopManager.AsyncActionTypeEnum.PRICEPRECALCULATION, 0, parameters, "CacheTests", null).GetAwaiter().GetResult().Result);
+
+            Assert.True(shop.GetCatalogUpdateTimeForLevel(3) >= started);
+            Assert.True(shop.GetCatalogUpdateTimeForLevel(2) >= started);
+            Assert.Null(shop.GetCatalogUpdateTimeForLevel(5));
+         }
+      }
    }
 }
 

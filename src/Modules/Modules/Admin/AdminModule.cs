@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -7,6 +10,7 @@ using Quaretix.InShop.InShopModuleInterface;
 using Quaretix.InShop.LayoutModule;
 using Quaretix.InShop.Misc.Configuration;
 using Quaretix.InShop.Misc.Logging;
+using ShopManagerClass = Quaretix.InShop.ShopManager.ShopManager;
 
 namespace Quaretix.InShop.Modules.Modules.Admin
 {
@@ -128,6 +132,30 @@ namespace Quaretix.InShop.Modules.Modules.Admin
         {
             if (logger != null)
                 logger.Write(message);
+        }
+
+        /// <summary>
+        /// Sets the catalogue update time of the categories holding the products (all categories
+        /// when idProducts is null), and of their parents, in the shop manager, so the product
+        /// lists read after the change go by it.
+        /// </summary>
+        protected async Task SetCatalogUpdatedAsync(ICollection<int> idProducts, DateTime updateTime)
+        {
+            ShopManagerClass shop = Infrastructure.BaseShopManager as ShopManagerClass;
+            if (shop == null)
+                return;
+            HashSet<int> levels = new HashSet<int>();
+            foreach (int idProduct in idProducts ?? new int[] { 0 })
+            {
+                using (SqlDataReader r = await Core.DBEngineMod.ExecuteReaderAsync(CommandType.Text,
+                    "SELECT intIDLevel FROM dbo.Inlevels" + (idProducts == null ? string.Empty : " WHERE intIDProduct = @id"),
+                    new SqlParameter("@id", idProduct)))
+                {
+                    while (await r.ReadAsync())
+                        levels.Add(Convert.ToInt32(r[0]));
+                }
+            }
+            shop.SetCatalogUpdatedForIDLevels(new List<int>(levels), updateTime);
         }
 
         /// <summary>web.config appSettings value (text).</summary>

@@ -168,8 +168,9 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 group.Add(item);
             }
 
+            DateTime started = DateTime.Now;
             int nest = await getNestID();
-            int changed = 0;
+            List<int> changed = new List<int>();
             int sets = 0;
             Phase(abortable, "Group products");
             HashSet<int> grouped = new HashSet<int>();
@@ -196,7 +197,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                     if (item.IDProductBase != idBase)
                     {
                         await setBase(item, idBase, nest);
-                        changed++;
+                        changed.Add(item.IDProduct);
                     }
                 }
             }
@@ -207,13 +208,14 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 if (!grouped.Contains(item.IDProduct) && autoBaseIDs.Contains(item.IDProductBase))
                 {
                     await setBase(item, await newBase(1), nest);
-                    changed++;
+                    changed.Add(item.IDProduct);
                 }
             }
             await Core.DBEngineMod.ExecuteNonQueryAsync(CommandType.Text,
                 "DELETE FROM dbo.AutoGroupingBase WHERE NOT EXISTS (SELECT 1 FROM dbo.Product WHERE Product.intIDProductBase = AutoGroupingBase.intIDProductBase)");
 
-            string message = string.Format("Automatic grouping: {0} variant sets, {1} products changed.", sets, changed);
+            await SetCatalogUpdatedAsync(changed, started);
+            string message = string.Format("Automatic grouping: {0} variant sets, {1} products changed.", sets, changed.Count);
             Write(logger, message);
             return Done(message);
         }

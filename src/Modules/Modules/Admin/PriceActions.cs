@@ -31,6 +31,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
 
         protected override async Task<InShopModuleActionProcessorResult> RunAsync(InShopModuleParametersTable parameters, ILogger logger, IAbortableAction abortable)
         {
+            DateTime started = DateTime.Now;
             int onlyProduct = parameters.GetInt("IDProduct", 0);
             double vatRate = readVatRate();
 
@@ -112,6 +113,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 done++;
                 Progress(abortable, done, prices.Count);
             }
+            await SetCatalogUpdatedAsync(onlyProduct > 0 ? new int[] { onlyProduct } : null, started);
             string message = string.Format("Final prices of {0} products precalculated ({1} prices).", done, rows);
             Write(logger, message);
             return Done(message);

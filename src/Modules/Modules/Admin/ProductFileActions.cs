@@ -144,9 +144,10 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             List<string> exts = split(comparer.DownloadProductFilesExts);
             int onlyProduct = parameters.GetInt("IDProduct", 0);
 
-            List<Tuple<int, int, string>> links = new List<Tuple<int, int, string>>();
+            DateTime started = DateTime.Now;
+            List<Tuple<int, int, string, int>> links = new List<Tuple<int, int, string, int>>();
             using (SqlDataReader r = await Core.DBEngineMod.ExecuteReaderAsync(CommandType.Text,
-                "SELECT URLReference.intIDURLReference, URLReference.intIDISObject, URLReference.strURLAddress FROM dbo.URLReference " +
+                "SELECT URLReference.intIDURLReference, URLReference.intIDISObject, URLReference.strURLAddress, Product.intIDProduct FROM dbo.URLReference " +
                 "INNER JOIN dbo.Product ON Product.intIDISObject = URLReference.intIDISObject " +
                 "INNER JOIN dbo.ISObject ON ISObject.intIDISObject = Product.intIDISObject AND ISObject.bitIsDeleted = 0 " +
                 "WHERE URLReference.intReferenceType = @link AND URLReference.bitProtected = 0 AND URLReference.strURLAddress IS NOT NULL" +
@@ -155,7 +156,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 new SqlParameter("@product", onlyProduct)))
             {
                 while (await r.ReadAsync())
-                    links.Add(Tuple.Create(Convert.ToInt32(r[0]), Convert.ToInt32(r[1]), Convert.ToString(r[2])));
+                    links.Add(Tuple.Create(Convert.ToInt32(r[0]), Convert.ToInt32(r[1]), Convert.ToString(r[2]), Convert.ToInt32(r[3])));
             }
 
             Phase(abortable, "Download files");
@@ -164,7 +165,8 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             int skipped = 0;
             int failed = 0;
             int done = 0;
-            foreach (Tuple<int, int, string> link in links)
+            List<int> changed = new List<int>();
+            foreach (Tuple<int, int, string, int> link in links)
             {
                 if (IsAborted(abortable))
                     return new InShopModuleAsyncActionProcessorResult(false, null) { Error = "Aborted" };
@@ -218,7 +220,9 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                     new SqlParameter("@file", fileName),
                     new SqlParameter("@type", (object)(int)URLReference.EnumUrlReferenceType.File),
                     new SqlParameter("@id", link.Item1));
+                changed.Add(link.Item4);
             }
+            await SetCatalogUpdatedAsync(changed, started);
 
             string message = string.Format("Product files: {0} links, {1} downloaded, {2} already present, {3} skipped, {4} failed.",
                 links.Count, downloaded, existing, skipped, failed);

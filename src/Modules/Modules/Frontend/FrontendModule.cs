@@ -285,6 +285,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             ProductCollection products = new ProductCollection(Core, "ProductList");
             products.setFilterConditionIn("InLevelID", FrontendLevels.Load(Core).GetSubtreeIDs(idLevel));
             Shop.ApplyAllFilters(products, true);
+            Shop.OverrideCacheOnProductsCollection(idLevel, false, products);
             Shop.ProductListLevelID = idLevel;
             return products;
         }
