@@ -302,6 +302,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             Shop.ApplyAllFilters(products, true, true, true, false, true);
             Shop.ApplySearchFilters(products, true, false, null, null);
             Shop.ApplyParamSearch(products);
+            Shop.OverrideCacheOnProductsCollection(idLevel, false, products);
             return products;
         }
 
