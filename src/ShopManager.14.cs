@@ -481,7 +481,7 @@ namespace Quaretix.InShop.ShopManager
                         // Call micromodule's Process Method
                         mmod.ProcessRequest(microContext);
                         // Get back transformed URL
-                        UrlOut = microContext.Url.AbsolutePath;
+                        UrlOut = microContext.Url.PathAndQuery;
                     }
                     // True means the micromodule was created and initialised. It does not mean the
                     // URL changed.

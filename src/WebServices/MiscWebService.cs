@@ -50,13 +50,17 @@ namespace Quaretix.InShop.ShopManager.WebServices {
         }
 
         /// <summary>
-        /// Queues an async action of the given type (ShopManager.AsyncActionTypeEnum).
+        /// Queues the async action of the given name (the names ShopManager.GetKnownAsyncAction
+        /// knows, e.g. PRECALCFINALPRICES) with its parameters as "key=value" pairs separated by
+        /// '&amp;' (URL-encoded), e.g. "IDProduct=5".
         /// </summary>
         [WebMethod(EnableSession = true)]
-        public void RunAsyncAction(string actionType) {
+        public void RunAsyncAction(string actionType, string parameters) {
             checkAdmin();
-            ShopManager.AsyncActionTypeEnum type = (ShopManager.AsyncActionTypeEnum)System.Enum.Parse(typeof(ShopManager.AsyncActionTypeEnum), actionType, true);
-            ShopManager.RunAsyncAction(type, 0, new Quaretix.InShop.Modules.InShopModuleParametersTable(), "MiscWebService", null);
+            ShopManager.AsyncActionTypeEnum? type = ShopManager.GetKnownAsyncAction(actionType);
+            if (type == null)
+                throw new System.ArgumentException("Not an async action: " + actionType, "actionType");
+            ShopManager.RunAsyncAction(type.Value, 0, new Quaretix.InShop.Modules.InShopModuleParametersTable(parameters), "MiscWebService", null);
         }
 
         /// <summary>
@@ -73,7 +77,7 @@ namespace Quaretix.InShop.ShopManager.WebServices {
             using (ShopManager shopMan = createShopManager("GetAsyncActionRegistrations")) {
                 System.Collections.Generic.List<string> res = new System.Collections.Generic.List<string>();
                 foreach (AsyncActionRegistration reg in shopMan.GetAsyncActionRegistrations())
-                    res.Add(reg.ActionName + (reg.InProgress ? " in progress" : " waiting") + (reg.IsAbortRequested() ? ", abort requested" : ""));
+                    res.Add(reg.ActionName + (reg.Waiting ? " waiting" : " in progress") + (reg.IsAbortRequested() ? ", abort requested" : ""));
                 foreach (AsyncActionRegistration reg in shopMan.GetLastFinishedAsyncActions())
                     res.Add(reg.ActionName + " finished " + reg.FinishTime + (string.IsNullOrEmpty(reg.Error) ? "" : ": " + reg.Error));
                 return res.ToArray();

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
@@ -48,6 +52,54 @@ namespace Quaretix.InShop.ShopManager.Tests
          string finished = Site.RunAsyncAction(actionType);
          Assert.True(finished.Contains("Result: True"), finished);
          Assert.True(Convert.ToInt32(Site.Scalar(check, "@started", started)) > 0, check);
+      }
+
+      /// <summary>An action queued by the name the shop uses gets its parameters (one product's final prices).</summary>
+      [Fact]
+      public void ActionByItsShopNameTakesItsParameters()
+      {
+         string finished = Site.Finished("PRICEPRECALCULATION", () => Site.Call("RunAsyncAction", "actionType", "PRECALCFINALPRICES", "parameters", "IDProduct=4"));
+         Assert.True(finished.Contains("Result: True"), finished);
+         string log = Site.ReadLog("AsyncActions.log");
+         Assert.StartsWith("Final prices of 1 products", log.Substring(log.LastIndexOf("Final prices of")));
+      }
+
+      /// <summary>
+      /// While a product file download hangs, a second download waits for the run-locker and is
+      /// reported as waiting, not in progress.
+      /// </summary>
+      [Fact]
+      public void RegistrationWaitingForTheRunLockerIsNotInProgress()
+      {
+         var listener = new TcpListener(IPAddress.Loopback, 0);
+         listener.Start();
+         string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/waiting.txt";
+         int idObject = Convert.ToInt32(Site.Scalar("SELECT intIDISObject FROM dbo.Product WHERE intIDProduct = 4"));
+         Site.Exec("INSERT INTO dbo.URLReference (intIDISObject, strURLAddress, intReferenceType) VALUES (@object, @url, 1)", "@object", idObject, "@url", url);
+         try
+         {
+            Site.Call("RunAsyncAction", "actionType", "DOWNLOADPRODUCTFILES", "parameters", "IDProduct=4");
+            Task<TcpClient> download = listener.AcceptTcpClientAsync();
+            Assert.True(download.Wait(30000), "no download");
+            Site.Call("RunAsyncAction", "actionType", "DOWNLOADPRODUCTFILES", "parameters", "IDProduct=4");
+            Assert.True(Site.WaitFor(() => Site.Lines("GetAsyncActionRegistrations").Contains("DOWNLOADPRODUCTFILES waiting"), 10));
+            Assert.Single(Site.Lines("GetAsyncActionRegistrations"), "DOWNLOADPRODUCTFILES in progress");
+            using (NetworkStream stream = download.Result.GetStream())
+            {
+               stream.Read(new byte[8192], 0, 8192);
+               byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
+               stream.Write(answer, 0, answer.Length);
+            }
+            Assert.True(Site.WaitFor(() => !Site.Lines("GetAsyncActionRegistrations").Any(l => l.StartsWith("DOWNLOADPRODUCTFILES") && !l.Contains(" finished ")), 30));
+         }
+         finally
+         {
+            listener.Stop();
+            string file = (string)Site.Scalar("SELECT strFileList FROM dbo.URLReference WHERE strURLAddress = @url", "@url", url);
+            if (!string.IsNullOrEmpty(file))
+               File.Delete(Path.Combine(Site.WebDir, "files", idObject.ToString(), file));
+            Site.Exec("DELETE FROM dbo.URLReference WHERE strURLAddress = @url", "@url", url);
+         }
       }
    }
 

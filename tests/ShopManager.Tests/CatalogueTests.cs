@@ -66,5 +66,18 @@ namespace Quaretix.InShop.ShopManager.Tests
          using (var visitor = new Visitor())
             Assert.Matches(@"<h1>\s*Notebook Acme 14\s*</h1>", visitor.Page(url));
       }
+
+      /// <summary>The request's query goes with a level's friendly URL through the micromodules.</summary>
+      [Fact]
+      public void FriendlyUrlKeepsTheQuery()
+      {
+         using (var visitor = new Visitor())
+         {
+            var ascending = Visitor.Products(visitor.Page("elektronika/notebooky?ordering=ProductName&ordertype=false"));
+            var descending = Visitor.Products(visitor.Page("elektronika/notebooky?ordering=ProductName&ordertype=true"));
+            Assert.True(ascending.Count > 1);
+            Assert.Equal(ascending.Select(p => p.Key).Reverse(), descending.Select(p => p.Key));
+         }
+      }
    }
 }

@@ -31,5 +31,26 @@ namespace Quaretix.InShop.ShopManager.Tests
                Assert.Equal(expected, response.StatusCode);
          }
       }
+
+      /// <summary>A copy from before a change of the visitor's cart gets the page again.</summary>
+      [Fact]
+      public void CopyFromBeforeACartChangeGetsThePage()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-300'"));
+         using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+         {
+            client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
+            System.Threading.Thread.Sleep(1100);
+            DateTimeOffset copy = DateTimeOffset.UtcNow;
+            System.Threading.Thread.Sleep(1100);
+            string cart = client.GetStringAsync(Site.Url + "?action=DoAddToCart&IDProduct=" + id).GetAwaiter().GetResult();
+            var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
+            request.Headers.IfModifiedSince = copy;
+            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
+               Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            string idCartItem = System.Text.RegularExpressions.Regex.Match(cart, @"IDCartItem=(\d+)").Groups[1].Value;
+            client.GetStringAsync(Site.Url + "?action=DoRemoveFromCart&IDCartItem=" + idCartItem).GetAwaiter().GetResult();
+         }
+      }
    }
 }

@@ -132,7 +132,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       /// </summary>
       public static string RunAsyncAction(string actionType)
       {
-         return Finished(actionType, () => Call("RunAsyncAction", "actionType", actionType));
+         return Finished(actionType, () => Call("RunAsyncAction", "actionType", actionType, "parameters", ""));
       }
 
       /// <summary>Starts the action and returns its new "Finished action NAME, returns ..." log line.</summary>

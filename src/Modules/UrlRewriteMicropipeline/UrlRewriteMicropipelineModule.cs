@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Modules.UrlRewriteMicropipeline.Configuration;
-using Quaretix.InShop.Modules.UrlRewriteMicropipeline.Micromodules;
+using SM = Quaretix.InShop.ShopManager.ShopManager;
 
 namespace Quaretix.InShop.Modules.UrlRewriteMicropipeline
 {
@@ -16,73 +14,45 @@ namespace Quaretix.InShop.Modules.UrlRewriteMicropipeline
     /// </summary>
     public class UrlRewriteMicropipelineModule : IHttpModule
     {
-        private readonly List<IMicromodule> _micromodules = new List<IMicromodule>();
-
         public void Init(HttpApplication context)
         {
-            string appPath = HttpRuntime.AppDomainAppVirtualPath;
-            foreach (MicromoduleConfigurationElement elem in UrlRewriteMicropipelineSection.Section.Micromodules)
-            {
-                if (!elem.Enabled)
-                    continue;
-                IMicromodule mmod = createMicromodule(elem);
-                if (mmod.Init(appPath))
-                    _micromodules.Add(mmod);
-                else
-                    disposeMicromodule(mmod);
-            }
             context.BeginRequest += onBeginRequest;
         }
 
         public void Dispose()
         {
-            foreach (IMicromodule mmod in _micromodules)
-                disposeMicromodule(mmod);
-            _micromodules.Clear();
         }
 
         /// <summary>
-        /// Creates the micromodule of the configuration: an assembly ending in ".dll" is a file
-        /// in the application's search path, anything else an assembly name.
+        /// Each enabled micromodule is created, run over the URL and disposed by the shop
+        /// manager (RunMicromoduleProcessRequestSimpleContext); the next one gets its result.
         /// </summary>
-        private static IMicromodule createMicromodule(MicromoduleConfigurationElement elem)
-        {
-            string assembly = elem.Assembly;
-            if (assembly.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
-            {
-                assembly = Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath, assembly);
-                return (IMicromodule)Activator.CreateInstanceFrom(assembly, elem.Type).Unwrap();
-            }
-            return (IMicromodule)Activator.CreateInstance(assembly, elem.Type).Unwrap();
-        }
-
-        private static void disposeMicromodule(IMicromodule mmod)
-        {
-            IDisposable disposable = mmod as IDisposable;
-            if (disposable != null)
-                disposable.Dispose();
-        }
-
         private void onBeginRequest(object sender, EventArgs e)
         {
-            if (_micromodules.Count == 0)
-                return;
-
             HttpContext context = ((HttpApplication)sender).Context;
             string physicalPath = context.Request.PhysicalPath;
             if (File.Exists(physicalPath) || Directory.Exists(physicalPath))
                 return;
+            MicromoduleConfigurationElementCollection micromodules = UrlRewriteMicropipelineSection.Section.Micromodules;
+            if (micromodules.Count == 0)
+                return;
 
-            Uri original = context.Request.Url;
-            MicroContext microContext = new MicroContext(original);
-            foreach (IMicromodule mmod in _micromodules)
-                mmod.ProcessRequest(microContext);
-
-            Uri rewritten = microContext.Url;
-            if (rewritten != null && rewritten.PathAndQuery != original.PathAndQuery)
+            string original = context.Request.Url.PathAndQuery;
+            string url = original;
+            using (SM shopMan = new SM("UrlRewriteMicropipelineModule"))
             {
-                string query = rewritten.Query.Length > 0 ? rewritten.Query.Substring(1) : string.Empty;
-                context.RewritePath(rewritten.AbsolutePath, string.Empty, query);
+                foreach (MicromoduleConfigurationElement elem in micromodules)
+                {
+                    string urlOut;
+                    if (shopMan.IsMicromoduleEnabled(elem) && shopMan.RunMicromoduleProcessRequestSimpleContext(elem, url, out urlOut) && urlOut.Length > 0)
+                        url = urlOut;
+                }
+            }
+
+            if (url != original)
+            {
+                int query = url.IndexOf('?');
+                context.RewritePath(query < 0 ? url : url.Substring(0, query), string.Empty, query < 0 ? string.Empty : url.Substring(query + 1));
             }
         }
     }

@@ -650,6 +650,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                     Cart.RemoveItem(item.IDCartItem);
                 return failed(PageCart, ex.Message);
             }
+            cartChanged();
             return new InShopModuleActionProcessorResult(true, PageCart);
         }
 
@@ -662,7 +663,17 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 return failed(PageCart, "The cart has no such item.");
             Shop.RemoveTempProductReservations(new List<ICartItem> { item }, true);
             Cart.RemoveItem(idCartItem);
+            cartChanged();
             return new InShopModuleActionProcessorResult(true, PageCart);
+        }
+
+        /// <summary>
+        /// Stamps the cart's change in the visitor's session: a copy of a page from before it is
+        /// no longer answered 304 (ShopManager.IsClientCacheValid).
+        /// </summary>
+        private void cartChanged()
+        {
+            Shop.FrontEndSession["CartModificationTime"] = DateTime.Now;
         }
 
         #endregion
