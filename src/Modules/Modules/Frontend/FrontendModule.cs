@@ -753,6 +753,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                     Cart.RemoveItem(item.IDCartItem);
                 return failed(PageCart, "MsgNotEnoughFreeAmount");
             }
+            cartChanged();
             return new InShopModuleActionProcessorResult(true, PageCart);
         }
 
@@ -765,7 +766,17 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 return failed(PageCart, "MsgCartItemNotFound");
             Shop.RemoveTempProductReservations(new List<ICartItem> { item }, true);
             Cart.RemoveItem(idCartItem);
+            cartChanged();
             return new InShopModuleActionProcessorResult(true, PageCart);
+        }
+
+        /// <summary>
+        /// Stamps the cart's change in the visitor's session: a copy of a page from before it is
+        /// no longer answered 304 (ShopManager.IsClientCacheValid).
+        /// </summary>
+        private void cartChanged()
+        {
+            Shop.FrontEndSession["CartModificationTime"] = DateTime.Now;
         }
 
         #endregion
