@@ -16,7 +16,6 @@ mkdir -p "$RUN"
 stop() {
    [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s stop 2>/dev/null || true
    for p in fcgi sql service smtp; do [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true; rm -f "$RUN/$p.pid"; done
-   pkill -f "fastcgi-mono-server4.exe.*tcp:127.0.0.1:$FCGI_PORT" 2>/dev/null || true
 }
 wait_port() {
    for i in $(seq 1 ${3:-120}); do (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0; sleep 0.5; done
@@ -28,7 +27,11 @@ stop
 exec 9> /tmp/inshop-build.lock
 flock 9   # one build at a time in this checkout
 dotnet build src/ShopManager.csproj -c Release -nologo -v q
-rm -rf "$RUN/web" && cp -r web "$RUN/web" && mkdir -p "$RUN/web/bin" "$RUN/web/Logs"
+# a fresh copy of web/, but the site's Logs/ (counters, logs) and App_Data/ stay across starts;
+# the tests start from a clean copy
+if [ "$1" = "test" ]; then rm -rf "$RUN/web"; fi
+mkdir -p "$RUN/web" && find "$RUN/web" -mindepth 1 -maxdepth 1 ! -name Logs ! -name App_Data -exec rm -rf {} +
+tar -C web -cf - . | tar -C "$RUN/web" --skip-old-files -xf - && mkdir -p "$RUN/web/bin" "$RUN/web/Logs"
 cp src/bin/Release/net48/*.dll "$RUN/web/bin/"
 if [ -d TestovaciTagy ]; then
    dotnet build TestovaciTagy -c Release -nologo -v q && cp TestovaciTagy/bin/Release/net48/TestovaciTagy.dll "$RUN/web/bin/"
@@ -89,7 +92,8 @@ wait_port "$SHOP_PORT" "nginx"
 echo "The shop runs at http://127.0.0.1:$SHOP_PORT/  (logs in $RUN, stop with ./start.sh stop)"
 if [ "$1" = "test" ]; then
    set +e
-   SHOP_URL="http://127.0.0.1:$SHOP_PORT/" SQL_PORT=$SQL_PORT RUN_DIR=$RUN dotnet test tests/ShopManager.Tests
+   export SHOP_PORT FCGI_PORT SQL_PORT SERVICE_PORT SMTP_PORT RUN_DIR=$RUN
+   SHOP_URL="http://127.0.0.1:$SHOP_PORT/" dotnet test tests/ShopManager.Tests
    rc=$?
    stop
    exit $rc

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -31,6 +32,28 @@ namespace Quaretix.InShop.ShopManager.Tests
 
          XDocument saved = XDocument.Load(Path.Combine(Site.WebDir, "Logs", "_AvailabilityCounters.xml"));
          Assert.True(saved.Root.Element("Restarts24Hours").Elements("slot").Sum(s => (int)s.Attribute("count")) >= 1);
+      }
+   }
+
+   /// <summary>A new start of the site keeps its counters (job 9); runs alone, after the other tests.</summary>
+   [CollectionDefinition("Restart", DisableParallelization = true), Collection("Restart")]
+   public class AvailabilityRestartTests
+   {
+      [Fact]
+      public void StartKeepsTheCounters()
+      {
+         Assert.True(Environment.GetEnvironmentVariable("FCGI_PORT") != null, "run through ./start.sh test (the site's ports)");
+         string startSh = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../start.sh");
+         using (Process start = Process.Start(new ProcessStartInfo("bash", "-c \"" + startSh + " > $RUN_DIR/restart.log 2>&1\"") { UseShellExecute = false }))
+         {
+            start.WaitForExit();
+            Assert.Equal(0, start.ExitCode);
+         }
+         // the first page starts the site, which saves the counters: this run's start and the new one
+         using (var visitor = new Visitor())
+            visitor.Page("");
+         XDocument saved = XDocument.Load(Path.Combine(Site.WebDir, "Logs", "_AvailabilityCounters.xml"));
+         Assert.True(saved.Root.Element("Restarts1Hour").Elements("slot").Sum(s => (int)s.Attribute("count")) >= 2);
       }
    }
 
