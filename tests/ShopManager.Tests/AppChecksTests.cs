@@ -64,5 +64,16 @@ namespace Quaretix.InShop.ShopManager.Tests
 
          Assert.Equal(before + counted, submitOrderErrorsToday());
       }
+
+      /// <summary>The sample's failed run of the XML export is reported; the task's last run succeeded.</summary>
+      [Fact]
+      public void FailedTaskRunIsReported()
+      {
+         string[] report = Site.AppCheck("Scheduled Tasks");
+
+         Assert.Equal("Scheduled Tasks: WITHPROBLEMS", report[0]);
+         Assert.StartsWith("  WARNING: TASK 'Nightly XML export' Failed 1x, but last run at ", report[1]);
+         Assert.EndsWith(": Export failed: the feed directory is not writable", report[2]);
+      }
    }
 }

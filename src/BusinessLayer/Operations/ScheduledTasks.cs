@@ -4,12 +4,14 @@ using System.Data.SqlClient;
 namespace Quaretix.InShop.BusinessLayer
 {
     /// <summary>
-    /// Result of a scheduled task run (dbo.SCHED_ScheduledTaskRun.intTaskResult); 1 is success.
+    /// Result of a scheduled task run (dbo.SCHED_ScheduledTaskRun.intTaskResult); 1 is success,
+    /// 2, 3 and 4 are failures. The checks read each result above TASK_RESULT_FAILED that is not
+    /// TASK_RESULT_DONE as a failed run.
     /// </summary>
     public enum TaskRunResultEnum
     {
-        TASK_RESULT_DONE = 1,
-        TASK_RESULT_FAILED = 2
+        TASK_RESULT_FAILED = 0,
+        TASK_RESULT_DONE = 1
     }
 
     /// <summary>
