@@ -1,4 +1,4 @@
--- Schema of the shop database: the tables and stored procedures that the first commit's SQL
+-- Schema of the shop database: the tables and stored procedures that the shop library's SQL
 -- names (src/*.cs, src/AppChecks, src/TempProductReservations, the file removers).
 -- Loaded by the SQL Server stand-in (stubs/SqlServer) in file-name order; batches end at GO lines.
 -- Tables and columns that other areas need are added in db/10_<area>.sql files.

@@ -26,5 +26,17 @@ namespace Quaretix.InShop.ShopManager.Tests
             }
          }
       }
+
+      [Fact]
+      public void AmountThatIsNoNumberIsRefusedAsANegativeOne()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-300'"));
+         using (var visitor = new Visitor())
+         {
+            string page = visitor.Page("?action=DoAddToCart&Amount=abc&IDProduct=" + id);
+            Assert.Contains("The amount must be positive.", page);
+            Assert.Contains("The cart is empty.", page);
+         }
+      }
    }
 }

@@ -5,7 +5,7 @@ using Xunit;
 namespace Quaretix.InShop.ShopManager.Tests
 {
    /// <summary>
-   /// Runs the first commit's classes inside the test process. Before ShopManager's static start
+   /// Runs the shop library's classes inside the test process. Before ShopManager's static start
    /// (which restores and saves the availability counters under the application path) an
    /// application folder is made, with the running site's configuration and a counters file saved 15 minutes ago: 1-hour and 24-hour
    /// windows must come back from it, 10-minute ones must not.

@@ -40,7 +40,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         {
             _infrastructure = infrastructure;
 
-            // tags the first commit and the parser call by name
+            // tags the shop manager, the page and the parser call by name
             registrar.RegisterTag(new FrontendTag("GetValue", getValue));
             registrar.RegisterTag(new FrontendTag("Config", getConfig));
             registrar.RegisterTag(new FrontendTag("GetVarValue", p => ResolveVariable(p.GetValue("Name", typeof(string), null) as string)));
@@ -610,7 +610,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         private InShopModuleActionProcessorResult doAddToCart(InShopModuleParametersTable p)
         {
             int idProduct = p.GetInt("IDProduct", 0);
-            double amount = (double)p.GetValue("Amount", typeof(double), 1.0);
+            // a given amount that is not a number is refused like a negative one
+            double amount = p.IsDefined("Amount", null) ? (double)p.GetValue("Amount", typeof(double), 0.0) : 1.0;
             if (amount <= 0)
                 return failed(PageCart, "The amount must be positive.");
             Product product;
