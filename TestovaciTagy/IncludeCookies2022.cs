@@ -31,7 +31,7 @@ namespace Quaretix.InShop.Modules
                 return;
 
             // the bar is placed once per page
-            shop.SaveDataToPageCache("cookies2022included", true);
+            shop.SetPageCache("cookies2022included", true);
 
             if (!shop.GetConfigValue(ConfigSection, "Enabled", true))
                 return;

@@ -27,8 +27,8 @@ namespace Quaretix.InShop.Modules
             if (!shop.GetConfigValue(ConfigSection, "Enabled", false))
                 return;
 
-            // ShopBasePage reads this key back through LoadDataFromPageCache
-            shop.SaveDataToPageCache("LiveChatIncluded", true);
+            // ShopBasePage reads this key back through the page cache's indexer
+            shop.SetPageCache("LiveChatIncluded", true);
 
             string scriptUrl = shop.GetConfigValue(ConfigSection, "ScriptUrl", string.Empty);
             string code = shop.GetConfigValue(ConfigSection, "Code", string.Empty);

@@ -41,11 +41,11 @@ namespace Quaretix.InShop.Modules
         }
 
         /// <summary>
-        /// Stores a value to the page cache through ShopManager.SaveDataToPageCache.
+        /// Stores a value in ShopManager.PageCache under the key as given.
         /// </summary>
-        internal void SaveDataToPageCache(string key, object value)
+        internal void SetPageCache(string key, object value)
         {
-            _shopManager.SaveDataToPageCache((object)key, value);
+            _shopManager.PageCache[key] = value;
         }
 
         /// <summary>

@@ -754,7 +754,7 @@ namespace Quaretix.InShop.ShopManager
 
 					if (IncSchemaCss && this.ShopManager != null && this.ShopManager.PageCache != null)
 					{
-						object SchemaUsedObj = this.ShopManager.LoadDataFromPageCache("SchemaCssLinkUsed");
+						object SchemaUsedObj = this.ShopManager.PageCache["SchemaCssLinkUsed"];
 
 						if (SchemaUsedObj != null && SchemaUsedObj is bool)
 							IncSchemaCss = !(bool)SchemaUsedObj;
@@ -886,7 +886,7 @@ namespace Quaretix.InShop.ShopManager
 				try
 				{
 					if (shopManager.ActualSelectedProduct != null)
-						productUniqueID = shopManager.ActualSelectedProduct.Product.UniqueID;
+						productUniqueID = ((SelectedProductPart)shopManager.ActualSelectedProduct).Product.UniqueID;
 				}
 				catch { }
 
@@ -1007,7 +1007,7 @@ namespace Quaretix.InShop.ShopManager
 			{
 				bool includeLiveChat = true;
 				
-				object liveChatIncludedObj = this.ShopManager.LoadDataFromPageCache("LiveChatIncluded");
+				object liveChatIncludedObj = this.ShopManager.PageCache["LiveChatIncluded"];
 				if (liveChatIncludedObj != null && liveChatIncludedObj is bool)
 					includeLiveChat = !(bool)liveChatIncludedObj;
 				

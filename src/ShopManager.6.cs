@@ -202,7 +202,7 @@ namespace Quaretix.InShop.ShopManager
                         if (product != null)
                         {
                             returnValue = new SelectedProduct(BusinessCore, product);
-                            PageCache["ActualSelectedProduct"] = returnValue;
+                            UpdatePageCache("ActualSelectedProduct", returnValue);
                         }
                     }
                     catch (EdbItmNotExists)

@@ -646,7 +646,7 @@ namespace Quaretix.InShop.ShopManager
                 if (key == "common.status.allfeeds") {
                     // The name match here is exact and case-sensitive, unlike the case-insensitive
                     // lookups elsewhere in this class.
-                    SettingItem feedSetting = _seSettings.Items.Find(item => item.Name == (e.Item as ListItemHolder<FeedInfo>).Item.Name);
+                    SettingItem feedSetting = _seSettings.Items.Find(item => item.Name == (e.Item as FeedInfo).Name);
                     // Built-in feeds are never removed, so deleting one in the list leaves the
                     // configuration unchanged.
                     if (feedSetting != null && !feedSetting.BuiltIn) {

@@ -164,20 +164,14 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
-    /// The product shown in detail (or put in the cart), with its variant set.
+    /// A part of the product detail that carries its product.
     /// </summary>
-    public class SelectedProduct : InShopItem
+    public class SelectedProductPart : InShopItem
     {
-        private readonly BusinessCore _businessCore;
         private readonly Product _product;
-        private bool _groupingResolved;
-        private GroupingProduct _mainGroupingProduct;
 
-        public SelectedProduct(BusinessCore businessCore, Product product)
+        public SelectedProductPart(Product product)
         {
-            if (product == null)
-                throw new ArgumentNullException("product");
-            _businessCore = businessCore;
             _product = product;
         }
 
@@ -185,10 +179,28 @@ namespace Quaretix.InShop.BusinessLayer
         {
             get { return _product; }
         }
+    }
+
+    /// <summary>
+    /// The product shown in detail (or put in the cart), with its variant set.
+    /// </summary>
+    public class SelectedProduct : SelectedProductPart
+    {
+        private readonly BusinessCore _businessCore;
+        private bool _groupingResolved;
+        private GroupingProduct _mainGroupingProduct;
+
+        public SelectedProduct(BusinessCore businessCore, Product product)
+            : base(product)
+        {
+            if (product == null)
+                throw new ArgumentNullException("product");
+            _businessCore = businessCore;
+        }
 
         public int IDProduct
         {
-            get { return _product.IDProduct; }
+            get { return Product.IDProduct; }
         }
 
         /// <summary>
@@ -202,9 +214,9 @@ namespace Quaretix.InShop.BusinessLayer
                 if (!_groupingResolved)
                 {
                     _groupingResolved = true;
-                    if (_product.ProductBaseType == 2 && _product.IDProductBase > 0)
+                    if (Product.ProductBaseType == 2 && Product.IDProductBase > 0)
                     {
-                        List<int> members = Product.LoadGroupMembers(_businessCore, _product.IDProductBase);
+                        List<int> members = Product.LoadGroupMembers(_businessCore, Product.IDProductBase);
                         if (members.Count > 0)
                             _mainGroupingProduct = new GroupingProduct(_businessCore, members);
                     }

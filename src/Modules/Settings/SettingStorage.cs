@@ -183,7 +183,7 @@ namespace Quaretix.InShop.Modules.Settings
             if (!_items.Remove(item))
                 return false;
             if (OnItemDeleted != null)
-                OnItemDeleted(this, new ItemEventArgs(item, null, null));
+                OnItemDeleted(this, new ItemEventArgs(unwrap(item), null, null));
             return true;
         }
 
