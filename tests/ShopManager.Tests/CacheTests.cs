@@ -73,12 +73,12 @@ namespace Quaretix.InShop.ShopManager.Tests
          const string sql = "UPDATE dbo.LAY_Layout SET strTemplate = @template WHERE strPageIdentifier = 'cart' AND strPosition = 'mainbar'";
          using (var visitor = new Visitor())
          {
-            Assert.Contains("The cart is empty.", visitor.Page("?action=ShowCart"));
+            Assert.Contains("Košík je prázdný.", System.Net.WebUtility.HtmlDecode(visitor.Page("?action=ShowCart")));
             try
             {
                Site.Exec(sql, "@template", "productlist.ascx");
                Site.RunAsyncAction("CLEARCACHE");
-               Assert.DoesNotContain("The cart is empty.", visitor.Page("?action=ShowCart"));
+               Assert.DoesNotContain("Košík je prázdný.", System.Net.WebUtility.HtmlDecode(visitor.Page("?action=ShowCart")));
             }
             finally
             {

@@ -33,9 +33,9 @@ namespace Quaretix.InShop.ShopManager.Tests
          int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-300'"));
          using (var visitor = new Visitor())
          {
-            string page = visitor.Page("?action=DoAddToCart&Amount=abc&IDProduct=" + id);
-            Assert.Contains("The amount must be positive.", page);
-            Assert.Contains("The cart is empty.", page);
+            string page = WebUtility.HtmlDecode(visitor.Page("?action=DoAddToCart&Amount=abc&IDProduct=" + id));
+            Assert.Contains("Množství musí být kladné.", page);
+            Assert.Contains("Košík je prázdný.", page);
          }
       }
    }

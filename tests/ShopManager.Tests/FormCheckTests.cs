@@ -84,7 +84,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       [Theory]
       [InlineData("", "", "A required entry is missing. account.email")]
       [InlineData("jan@example", "", "An entry is not valid. Account.Email")]
-      [InlineData("jan@example.cz", "<script>alert(1)</script>", "Formulář obsahuje nepovolenou hodnotu.")]
+      [InlineData("jan@example.cz", "1'; DROP TABLE dbo.Account --", "Formulář obsahuje nepovolenou hodnotu.")]
       public void RefusedFormShowsTheCheckMessage(string email, string phone, string message)
       {
          using (var visitor = new Visitor())
