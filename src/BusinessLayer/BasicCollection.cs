@@ -75,14 +75,6 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
-        /// Name of the collection.
-        /// </summary>
-        public string Name
-        {
-            get { return _name; }
-        }
-
-        /// <summary>
         /// The collection's own query. Changing it after a load needs <see cref="Refresh"/>.
         /// </summary>
         public DynamicSql DynamicSql
@@ -128,19 +120,6 @@ namespace Quaretix.InShop.BusinessLayer
         public string UsedQuery { get; private set; }
 
         /// <summary>
-        /// Upper limit of rows; 0 means no limit.
-        /// </summary>
-        public int MaxCount
-        {
-            get { return _maxCount; }
-            set
-            {
-                _maxCount = value < 0 ? 0 : value;
-                Refresh();
-            }
-        }
-
-        /// <summary>
         /// Rows read per query; 0 reads all rows at once.
         /// </summary>
         public int PageSize
@@ -163,14 +142,6 @@ namespace Quaretix.InShop.BusinessLayer
                 ensureCount();
                 return _count.Value;
             }
-        }
-
-        /// <summary>
-        /// Item by position.
-        /// </summary>
-        public IInShopItem this[int index]
-        {
-            get { return GetObject(index); }
         }
 
         #endregion
@@ -249,28 +220,6 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
-        /// A yes/no field has the value.
-        /// </summary>
-        public void setBoolFilterCondition(string constraint, bool value)
-        {
-            setFilterCondition(constraint, value, EnumCompareOperator.Equal);
-        }
-
-        /// <summary>
-        /// A yes/no field has the value, a missing value (NULL) counting as false.
-        /// </summary>
-        public void setBoolFilterConditionNullable(string constraint, bool value)
-        {
-            if (value)
-            {
-                setFilterCondition(constraint, true, EnumCompareOperator.Equal);
-                return;
-            }
-            // "not true" holds for false and for NULL
-            setFilterCondition(constraint, true, EnumCompareOperator.NotEqual);
-        }
-
-        /// <summary>
         /// The field has one of the values.
         /// </summary>
         public void setFilterConditionIn(string constraint, IEnumerable values)
@@ -295,17 +244,6 @@ namespace Quaretix.InShop.BusinessLayer
                 return;
             }
             setFilterCondition(constraint, list, EnumCompareOperator.Equal);
-        }
-
-        /// <summary>
-        /// The first field equals the first value or the second field equals the second value.
-        /// </summary>
-        public void setOrFilterCondition(string constraint1, object value1, string constraint2, object value2)
-        {
-            FilterBindOperator or = ((FilterBindOperator)_dynamicSql.FilterRoot).AddFilterOperator(EnumBindOperator.OR);
-            or.AddFilterValue(getConstraintOrThrow(constraint1)).Value = value1;
-            or.AddFilterValue(getConstraintOrThrow(constraint2)).Value = value2;
-            Refresh();
         }
 
         /// <summary>

@@ -21,14 +21,6 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
-        /// Number of items.
-        /// </summary>
-        public int Count
-        {
-            get { return _items.Count; }
-        }
-
-        /// <summary>
         /// True when there is no item.
         /// </summary>
         public bool IsEmpty

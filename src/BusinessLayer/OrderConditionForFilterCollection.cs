@@ -28,7 +28,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>
         /// Ordering request by position.
         /// </summary>
-        public new OrderCondition this[int index]
+        public OrderCondition this[int index]
         {
             get { return (OrderCondition)GetObject(index); }
         }

@@ -185,7 +185,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>
         /// Condition by position.
         /// </summary>
-        public new SelectCondition this[int index]
+        public SelectCondition this[int index]
         {
             get { return (SelectCondition)GetObject(index); }
         }
@@ -229,7 +229,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>
         /// Sub-group by position.
         /// </summary>
-        public new SelectConditionNode this[int index]
+        public SelectConditionNode this[int index]
         {
             get { return (SelectConditionNode)GetObject(index); }
         }

@@ -14,9 +14,6 @@ namespace Quaretix.InShop.InShopModuleInterface
     /// </summary>
     public interface IInShopModule
     {
-        /// <summary>Module name, as in dbo.SMA_InShopModule.strModuleName.</summary>
-        string ModuleName { get; }
-
         void Init(InShopModuleInfrastructure infrastructure, IInShopModuleRegistrar registrar);
     }
 
@@ -91,11 +88,6 @@ namespace Quaretix.InShop.InShopModuleInterface
     /// </summary>
     public class InShopTagPrecompilationResult
     {
-        public InShopTagPrecompilationResult()
-        {
-            IsPrecompilable = true;
-        }
-
         public bool IsPrecompilable { get; set; }
     }
 }

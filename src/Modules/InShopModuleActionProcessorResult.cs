@@ -134,10 +134,6 @@ namespace Quaretix.InShop.Modules
     /// </summary>
     public class InShopModuleAsyncActionProcessorResult : InShopModuleActionProcessorResult
     {
-        public InShopModuleAsyncActionProcessorResult()
-        {
-        }
-
         public InShopModuleAsyncActionProcessorResult(bool result, string pageIdentifier)
             : base(result, pageIdentifier)
         {
@@ -153,14 +149,5 @@ namespace Quaretix.InShop.Modules
     /// </summary>
     public class InShopModuleCheckActionProcessorResult : InShopModuleActionProcessorResult
     {
-        public InShopModuleCheckActionProcessorResult()
-        {
-        }
-
-        public InShopModuleCheckActionProcessorResult(bool result, string pageIdentifier)
-            : base(result, pageIdentifier)
-        {
-        }
-
     }
 }

@@ -61,10 +61,6 @@ namespace Quaretix.InShop.BusinessLayer
         private bool _isInserted = true;
         private bool _isDeleted;
 
-        protected BaseBusinessObject()
-        {
-        }
-
         protected BaseBusinessObject(BusinessCore businessCore)
         {
             _businessCore = businessCore;
@@ -234,10 +230,6 @@ namespace Quaretix.InShop.BusinessLayer
     public class BaseBusinessObjectList : List<BaseBusinessObject>
     {
         public BaseBusinessObjectList()
-        {
-        }
-
-        public BaseBusinessObjectList(IEnumerable<BaseBusinessObject> items) : base(items)
         {
         }
     }

@@ -33,11 +33,6 @@ namespace Quaretix.InShop.BusinessLayer
             get { return _businessCore; }
         }
 
-        public string Name
-        {
-            get { return _name; }
-        }
-
         /// <summary>
         /// SELECT ... FROM ... of the query (without WHERE).
         /// </summary>
@@ -204,15 +199,6 @@ namespace Quaretix.InShop.BusinessLayer
             if (_items == null)
                 _items = await loadAsync();
             return _items;
-        }
-
-        /// <summary>
-        /// Drops the loaded items, so the next read queries the database again.
-        /// </summary>
-        public void Reload()
-        {
-            _items = null;
-            _removed.Clear();
         }
 
         #endregion

@@ -53,13 +53,5 @@ namespace Quaretix.InShop.BusinessLayer
             }
             return null;
         }
-
-        /// <summary>
-        /// Removes all nodes below the root.
-        /// </summary>
-        public void Clear()
-        {
-            Root.Nodes.Clear();
-        }
     }
 }

@@ -11,7 +11,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public enum EnumLevelType
     {
-        Standard = 0,
         /// <summary>Top category of a shop department; its subtree belongs to the department.</summary>
         Department = 1,
         /// <summary>Category that groups its subtree by one categorization.</summary>
@@ -29,11 +28,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         private LevelTree _tree;
         private List<Level> _parentLevels;
-
-        public Level(BusinessCore businessCore) : base(businessCore)
-        {
-            Name = string.Empty;
-        }
 
         internal Level(BusinessCore businessCore, IDataRecord r) : base(businessCore)
         {

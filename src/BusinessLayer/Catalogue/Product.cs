@@ -24,11 +24,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public class Product : ISObjectBusinessObject
     {
-        /// <summary>
-        /// Marks unlimited stock in AmountInStore.
-        /// </summary>
-        public const double UnlimitedAmount = int.MinValue;
-
         internal const string SelectColumns = "Product.intIDProduct, Product.intIDProductBase, Product.intIDManufacturer, Product.strCode, Product.strName, Product.numAmountInStore, Product.numReservedAmount, Product.bitSubtractReserved, Product.bitForbidden, Product.bitAction, Product.bitTip, Product.bitSale, Product.bitNewBie, ProductBase.Type AS intProductBaseType, "
             + ISObjectColumns;
 
@@ -56,13 +51,6 @@ namespace Quaretix.InShop.BusinessLayer
         private InlevelsCollection _inlevels;
         private List<CoupledProduct> _groupedWith;
         private Dictionary<int, string> _propertyValues;
-
-        public Product(BusinessCore businessCore) : base(businessCore)
-        {
-            Name = string.Empty;
-            Code = string.Empty;
-            ProductBaseType = 1;
-        }
 
         /// <summary>
         /// Loads the product; throws EdbItmNotExists when there is none (or it is deleted).

@@ -26,14 +26,6 @@ namespace Quaretix.InShop.BusinessLayer
                 : "ISObject.bitIsDeleted = 0 AND ISObject.bitIsDraft = 0";
         }
 
-        /// <summary>
-        /// Product by position.
-        /// </summary>
-        public new Product this[int index]
-        {
-            get { return (Product)GetObject(index); }
-        }
-
         protected override IInShopItem CreateItem(SqlDataReader reader)
         {
             return new Product(BusinessCore, reader);

@@ -78,21 +78,6 @@ namespace Quaretix.InShop.BusinessLayer
             return _items.Exists(i => i.IDLevel == idLevel);
         }
 
-        public void Add(int idLevel)
-        {
-            if (!Contains(idLevel))
-            {
-                _items.Add(new Inlevel(_businessCore, _idProduct, idLevel));
-                IsChanged = true;
-            }
-        }
-
-        public void Remove(int idLevel)
-        {
-            if (_items.RemoveAll(i => i.IDLevel == idLevel) > 0)
-                IsChanged = true;
-        }
-
         internal void Load()
         {
             _items.Clear();
@@ -230,7 +215,6 @@ namespace Quaretix.InShop.BusinessLayer
     public class GroupingProduct
     {
         private readonly BusinessCore _businessCore;
-        private Product _product;
 
         internal GroupingProduct(BusinessCore businessCore, List<int> memberIDs)
         {
@@ -242,16 +226,6 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         public int IDProduct { get; private set; }
-
-        public Product Product
-        {
-            get
-            {
-                if (_product == null)
-                    _product = new Product(_businessCore, IDProduct);
-                return _product;
-            }
-        }
 
         /// <summary>
         /// All products of the set (the head included).

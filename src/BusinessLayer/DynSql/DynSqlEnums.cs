@@ -14,8 +14,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         And = AND,
         /// <summary>At least one member must hold.</summary>
         OR = 2,
-        /// <summary>Same as OR.</summary>
-        Or = OR,
         /// <summary>The members (joined with AND) must not hold.</summary>
         NOT = 3,
         /// <summary>A group of LIKE phrases; its members are joined with AND.</summary>
@@ -30,14 +28,10 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
     {
         /// <summary>Equal; a comma separated value means "one of".</summary>
         Equal = 0,
-        /// <summary>Same as Equal.</summary>
-        EQ = Equal,
         /// <summary>The field has no value (NULL, or an empty text).</summary>
         Empty = 1,
         /// <summary>Greater than.</summary>
         GreaterThan = 2,
-        /// <summary>Same as GreaterThan.</summary>
-        GT = GreaterThan,
         /// <summary>Greater or equal.</summary>
         GreaterEqual = 3,
         /// <summary>Same as GreaterEqual.</summary>
@@ -48,8 +42,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         LT = LessThan,
         /// <summary>Less or equal.</summary>
         LessEqual = 5,
-        /// <summary>Same as LessEqual.</summary>
-        LE = LessEqual,
         /// <summary>Full-text search expression (terms with AND / OR / NOT, quotes, * wildcards).</summary>
         Contains = 6,
         /// <summary>LIKE pattern.</summary>

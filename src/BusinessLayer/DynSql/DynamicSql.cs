@@ -48,14 +48,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         public string BaseCondition { get; set; }
 
         /// <summary>
-        /// Parameters used by BaseCondition (named so they cannot clash with @f0, @f1, ...).
-        /// </summary>
-        public List<SqlParameter> BaseParameters
-        {
-            get { return _baseParameters; }
-        }
-
-        /// <summary>
         /// Top group of the collection's own filter.
         /// </summary>
         public FilterRoot FilterRoot
@@ -212,28 +204,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         public OrderingSet Ordering
         {
             get { return _ordering; }
-        }
-
-        /// <summary>
-        /// True when the view adds no condition.
-        /// </summary>
-        public bool IsEmpty
-        {
-            get
-            {
-                return _filterRoot.IsEmpty && _paramFilterRoot.IsEmpty && (_innerFilterRoot == null || _innerFilterRoot.IsEmpty);
-            }
-        }
-
-        /// <summary>
-        /// Removes all conditions and the ordering.
-        /// </summary>
-        public void Clear()
-        {
-            _filterRoot.Clear();
-            _paramFilterRoot.Clear();
-            _innerFilterRoot = null;
-            _ordering.Clear();
         }
 
         /// <summary>

@@ -59,11 +59,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         }
 
         /// <summary>
-        /// True when the node adds no condition.
-        /// </summary>
-        public abstract bool IsEmpty { get; }
-
-        /// <summary>
         /// Appends the node's SQL condition (parameters go to the context); returns false when
         /// the node adds nothing.
         /// </summary>
@@ -86,22 +81,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         }
 
         /// <summary>
-        /// True when no member adds a condition.
-        /// </summary>
-        public override bool IsEmpty
-        {
-            get
-            {
-                foreach (FilterNode node in _nodes)
-                {
-                    if (!node.IsEmpty)
-                        return false;
-                }
-                return true;
-            }
-        }
-
-        /// <summary>
         /// Adds a sub-group joined by the given operator and returns it.
         /// </summary>
         public FilterBindOperator AddFilterOperator(EnumBindOperator bindOperator)
@@ -109,16 +88,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
             FilterBindOperator op = new FilterBindOperator(bindOperator);
             AddNode(op);
             return op;
-        }
-
-        /// <summary>
-        /// Removes every member.
-        /// </summary>
-        public void Clear()
-        {
-            foreach (FilterNode node in _nodes)
-                node.Parent = null;
-            _nodes.Clear();
         }
 
         /// <summary>

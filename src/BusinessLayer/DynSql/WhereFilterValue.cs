@@ -68,14 +68,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         public EnumLanguageTerm CurrentLanguageTerm { get; set; }
 
         /// <summary>
-        /// A condition always adds SQL.
-        /// </summary>
-        public override bool IsEmpty
-        {
-            get { return false; }
-        }
-
-        /// <summary>
         /// Appends the condition.
         /// </summary>
         public override bool BuildSql(StringBuilder sql, SqlBuildContext context)

@@ -8,11 +8,7 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
     /// </summary>
     public interface IFileRemover
     {
-        bool RemoveFiles(BaseBusinessObject owner);
-
         bool RemoveFiles(BaseBusinessObject owner, string Reason);
-
-        Task<bool> RemoveFilesAsync(BaseBusinessObject owner, string Reason);
     }
 
     /// <summary>
@@ -20,9 +16,6 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
     /// </summary>
     public interface ILevelPictureRemover
     {
-        void RemovePicture(Level level, string fileName, BusinessCore.EnumProductPicture type);
-
-        void RemovePicture(Level level, string fileName, BusinessCore.EnumProductPicture type, string Reason);
     }
 
     /// <summary>
@@ -30,8 +23,5 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
     /// </summary>
     public interface IURLReferenceFileRemover : IFileRemover
     {
-        bool RemoveFile(URLReference reference, string fileName);
-
-        Task<bool> RemoveFileAsync(URLReference reference, string fileName);
     }
 }

@@ -59,16 +59,6 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
             get { return _dbConnectionString; }
         }
 
-        public ILevelPictureRemover LevelPictureRemover
-        {
-            get { return _levelRemover; }
-        }
-
-        public IURLReferenceFileRemover URLReferenceFileRemover
-        {
-            get { return _urlReferenceRemover; }
-        }
-
         private IFileRemover getRemover(BaseBusinessObject owner)
         {
             if (_objectRemover == null)
@@ -83,11 +73,6 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
             return null;
         }
 
-        public bool RemoveFiles(BaseBusinessObject owner)
-        {
-            return RemoveFiles(owner, string.Empty);
-        }
-
         /// <summary>
         /// Removes the owner's files; false when nothing was removed or the owner has no files.
         /// </summary>
@@ -97,26 +82,11 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
             return remover != null && remover.RemoveFiles(owner, Reason);
         }
 
-        public Task<bool> RemoveFilesAsync(BaseBusinessObject owner, string Reason)
-        {
-            IFileRemover remover = getRemover(owner);
-            if (remover == null)
-                return Task.FromResult(false);
-            return remover.RemoveFilesAsync(owner, Reason);
-        }
-
         public void RemovePicture(Level level, string fileName, BusinessCore.EnumProductPicture type, string Reason)
         {
             if (_levelRemover == null)
                 createRemovers();
             _levelRemover.RemovePicture(level, fileName, type, Reason);
-        }
-
-        public bool RemoveFile(URLReference reference, string fileName)
-        {
-            if (_urlReferenceRemover == null)
-                createRemovers();
-            return _urlReferenceRemover.RemoveFile(reference, fileName);
         }
     }
 }

@@ -20,9 +20,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public interface IAsyncAction
     {
-        string ActionName { get; }
-        string TargetID { get; }
-        int ID { get; }
     }
 
     /// <summary>
@@ -58,14 +55,6 @@ namespace Quaretix.InShop.BusinessLayer
         public string Source
         {
             get { return _source; }
-        }
-
-        /// <summary>
-        /// The scheduled job behind this registration; null for ad-hoc registrations.
-        /// </summary>
-        public IAsyncAction Action
-        {
-            get { return _action; }
         }
 
         public DateTime StartTime { get; private set; }

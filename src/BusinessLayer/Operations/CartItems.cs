@@ -44,11 +44,6 @@ namespace Quaretix.InShop.BusinessLayer
             : base("Not enough free amount of the product in stock")
         {
         }
-
-        public ENotEnoughFreeAmount(string message)
-            : base(message)
-        {
-        }
     }
 
     /// <summary>
@@ -70,7 +65,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public interface IProductReservationTransaction
     {
-        bool HasActions { get; }
         void Add(IProductReservationAction action);
         void Commit(IBaseShopManager shopMan);
         void Cancel();

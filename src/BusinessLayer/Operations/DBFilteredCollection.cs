@@ -50,16 +50,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         protected abstract T CreateItem(SqlDataReader reader);
 
-        public BusinessCore BusinessCore
-        {
-            get { return _businessCore; }
-        }
-
-        public string Name
-        {
-            get { return _name; }
-        }
-
         /// <summary>
         /// When true, the collection is not read from the database and holds only added items.
         /// </summary>
@@ -71,19 +61,6 @@ namespace Quaretix.InShop.BusinessLayer
                 _manuallyFilled = value;
                 if (value && _items == null)
                     _items = new List<T>();
-            }
-        }
-
-        /// <summary>
-        /// Upper limit of loaded items; 0 means no limit.
-        /// </summary>
-        public int MaxCount
-        {
-            get { return _maxCount; }
-            set
-            {
-                _maxCount = value;
-                reset();
             }
         }
 
@@ -100,14 +77,6 @@ namespace Quaretix.InShop.BusinessLayer
         public void Add(T item)
         {
             ensureLoaded().Add(item);
-        }
-
-        /// <summary>
-        /// Field equals value.
-        /// </summary>
-        public void setFilterCondition(string field, object value)
-        {
-            setCondition(field, "=", new FilterCondition(getColumnOrThrow(field), "=", value, false));
         }
 
         /// <summary>

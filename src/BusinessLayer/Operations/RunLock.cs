@@ -41,18 +41,5 @@ namespace Quaretix.InShop.BusinessLayer
         {
             Interlocked.Exchange(ref _locked, 0);
         }
-
-        /// <summary>
-        /// When the current holder took the lock, or null when it is free.
-        /// </summary>
-        public DateTime? LockedSince
-        {
-            get
-            {
-                if (!IsLocked())
-                    return null;
-                return new DateTime(Interlocked.Read(ref _lockedSinceTicks));
-            }
-        }
     }
 }

@@ -18,11 +18,6 @@ namespace Quaretix.InShop.BusinessLayer
         private int _maxFailures = 10;
         private int _blockMinutes = 15;
 
-        public BaseLoginProtector()
-        {
-            IsEnabled = true;
-        }
-
         public bool IsEnabled { get; set; }
 
         public void Initialize(Quaretix.InShop.ShopManager.ShopManager shopManager, string physicalAppPath)

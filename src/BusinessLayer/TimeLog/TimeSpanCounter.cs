@@ -55,11 +55,6 @@ namespace Quaretix.InShop.BusinessLayer
                 _slotIds[i] = -1;
         }
 
-        public TimeSpan Window
-        {
-            get { return new TimeSpan(_slotTicks * _slotCount); }
-        }
-
         private long currentSlot()
         {
             return DateTime.Now.Ticks / _slotTicks;

@@ -27,7 +27,6 @@ namespace Quaretix.InShop.Misc.Cache
     {
         public const string MemoryImplementation = "MemoryCache";
         public const string DiskImplementation = "DiskCache";
-        public const string EmptyImplementation = "CacheEmpty";
 
         private const char KeySeparator = '\u001F';
 
@@ -127,12 +126,6 @@ namespace Quaretix.InShop.Misc.Cache
         /// <summary>Collection caching setting: store the query a cached collection was built from.</summary>
         public bool CollectionSaveUsedQuery { get; set; }
 
-        /// <summary>Current directory of the disk tier.</summary>
-        public string DiskCacheRoot
-        {
-            get { return _diskCacheRoot; }
-        }
-
         public CacheStateAndStatistics CacheStateAndStatistics
         {
             get { return _state; }
@@ -141,12 +134,6 @@ namespace Quaretix.InShop.Misc.Cache
         public bool IsDisposed
         {
             get { return _disposed; }
-        }
-
-        /// <summary>Number of items held (both tiers).</summary>
-        public int Count
-        {
-            get { return _memory.Count + _disk.Count; }
         }
 
         #endregion

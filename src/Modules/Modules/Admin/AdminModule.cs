@@ -23,11 +23,6 @@ namespace Quaretix.InShop.Modules.Modules.Admin
     /// </summary>
     public class AdminModule : IInShopModule
     {
-        public string ModuleName
-        {
-            get { return "Admin"; }
-        }
-
         public void Init(InShopModuleInfrastructure infrastructure, IInShopModuleRegistrar registrar)
         {
             registrar.RegisterActionProcessor(new CreateAutoCSPHeaderAction(infrastructure));

@@ -34,11 +34,6 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         private InShopModuleInfrastructure _infrastructure;
         private FrontendCart _cart;
 
-        public string ModuleName
-        {
-            get { return "Frontend"; }
-        }
-
         public void Init(InShopModuleInfrastructure infrastructure, IInShopModuleRegistrar registrar)
         {
             _infrastructure = infrastructure;
