@@ -73,6 +73,8 @@ http {
    server {
       listen 127.0.0.1:$SHOP_PORT;
       root $RUN/web;
+      # the feed URLs the XML-feed settings report (XMLFeedsSettingStorageProvider)
+      location /inshop/robots/ { alias $RUN/web/robots/; }
       location / {
          index Default.aspx;
          fastcgi_index Default.aspx;

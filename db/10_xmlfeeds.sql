@@ -1,3 +1,8 @@
+-- Product flags the XML feeds list by (FeedWriter; a feed lists such products only when set to):
+-- bitXmlForbidden excluded from the feeds (ShowXmlForbidden), bitHidden hidden in the shop
+-- (ShowHidden), bitSaleForbidden not for sale (ShowSaleForbidden).
+ALTER TABLE dbo.Product ADD bitXmlForbidden BIT NOT NULL DEFAULT 0, bitHidden BIT NOT NULL DEFAULT 0, bitSaleForbidden BIT NOT NULL DEFAULT 0
+GO
 -- Sample shop configuration that the XML-feed export reads (ShopManager.getElectronicGoodsSetting
 -- reads "ElectronicGoods"/"Enabled" without a default, so the section must exist).
 INSERT INTO dbo.LAY_ConfigTag (intIDTag, strName) VALUES (60, 'ElectronicGoods')

@@ -399,7 +399,7 @@ namespace Quaretix.InShop.ShopManager
                                             break;
                                         default: break;
                                     }
-                                } break;
+                                } return rValue;
                             default: break;
                         }
                     }

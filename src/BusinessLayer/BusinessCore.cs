@@ -37,8 +37,9 @@ namespace Quaretix.InShop.BusinessLayer
         private bool? _autoGroupingEnabled;
         private string _domainForSEO;
 
-        private readonly Dictionary<Type, IMaxCountValidator> _maxCountValidators = new Dictionary<Type, IMaxCountValidator>();
-        private readonly Dictionary<Type, ICollectionValidator> _collectionValidators = new Dictionary<Type, ICollectionValidator>();
+        // the licence's validators are the shop's (registered at its start), shared by every core
+        private static readonly Dictionary<Type, IMaxCountValidator> _maxCountValidators = new Dictionary<Type, IMaxCountValidator>();
+        private static readonly Dictionary<Type, ICollectionValidator> _collectionValidators = new Dictionary<Type, ICollectionValidator>();
 
         /// <summary>
         /// Creates the business core over an open database engine.

@@ -15,6 +15,18 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
+    /// A save would break a restriction of the licence (e.g. a count limit); the message tells which.
+    /// </summary>
+    [Serializable]
+    public class ERestrictionExceeded : Exception
+    {
+        public ERestrictionExceeded(string message)
+            : base(message)
+        {
+        }
+    }
+
+    /// <summary>
     /// The session to connect does not exist or was logged out.
     /// </summary>
     [Serializable]

@@ -199,6 +199,12 @@ namespace Quaretix.InShop.ShopManager.WebServices {
             return System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The feed of a feed list item (held by a ListItemHolder or added as it is).</summary>
+        private static XMLFeedsSettingStorageProvider.FeedInfo feedOf(object item) {
+            Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo> holder = item as Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo>;
+            return holder != null ? holder.Item : item as XMLFeedsSettingStorageProvider.FeedInfo;
+        }
+
         /// <summary>
         /// The export state ("common.status.*" values) and one line per feed of the
         /// "common.status.allfeeds" list, with a line per domain the feed was generated for.
@@ -213,7 +219,7 @@ namespace Quaretix.InShop.ShopManager.WebServices {
             Quaretix.InShop.Modules.Settings.IUpdatableList feeds = feedsStorage.GetUpdatableList();
             foreach (object item in feeds.Items) {
                 Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo> holder = item as Quaretix.InShop.Modules.Settings.ListItemHolder<XMLFeedsSettingStorageProvider.FeedInfo>;
-                XMLFeedsSettingStorageProvider.FeedInfo feed = holder != null ? holder.Item : item as XMLFeedsSettingStorageProvider.FeedInfo;
+                XMLFeedsSettingStorageProvider.FeedInfo feed = feedOf(item);
                 if (feed == null)
                     continue;
                 object forDomains = feedsStorage.PropertyCalculator != null ? feedsStorage.PropertyCalculator.CalculateObjectProperty(feed, string.Empty, "ForDomains") : feed.Domain;
@@ -222,7 +228,8 @@ namespace Quaretix.InShop.ShopManager.WebServices {
                     + ", description=" + formatXmlFeedsValue(feed.Description)
                     + ", last status=" + feed.LastStatus + (feed.GenerationStatusName != null ? " (" + feed.GenerationStatusName + ")" : "")
                     + ", items=" + formatXmlFeedsValue(feed.ExportedItemsCount) + ", size=" + formatXmlFeedsValue(feed.FeedSize)
-                    + ", generated=" + formatXmlFeedsValue(feed.LastGenerated) + ", duration=" + formatXmlFeedsValue(feed.Duration));
+                    + ", generated=" + formatXmlFeedsValue(feed.LastGenerated) + ", duration=" + formatXmlFeedsValue(feed.Duration)
+                    + (feed.Options != null && feed.Options.Count > 0 ? ", options=" + string.Join(";", System.Linq.Enumerable.Select(feed.Options, o => o.Key + "=" + formatXmlFeedsValue(o.Value))) : ""));
                 if (feed.StatusByDomain != null) {
                     foreach (XMLFeedsSettingStorageProvider.DomainFeedInfo domain in feed.StatusByDomain)
                         res.Add("  " + domain.Domain + ": exists=" + domain.FeedExists + ", size=" + domain.FeedSize + ", url=" + domain.FeedUrl
@@ -248,21 +255,29 @@ namespace Quaretix.InShop.ShopManager.WebServices {
 
         /// <summary>
         /// Adds a custom feed to the feed list (name, type heureka/zbozi/google, domains "*" or
-        /// separated by ';', description; empty values keep the provider's defaults). Saved by
+        /// separated by ';', description; empty type, domains or description keep the provider's
+        /// defaults). A name the feed refuses is reported and the feed is not added. Saved by
         /// SaveXmlFeeds.
         /// </summary>
         [WebMethod(EnableSession = true)]
         public string[] AddXmlFeed(string name, string itemType, string domain, string description) {
             XmlFeedsEdit edit = beginXmlFeedsEdit("AddXmlFeed");
             Quaretix.InShop.Modules.Settings.IUpdatableList feeds = getXmlFeedsStorage(edit.Provider, "allfeeds").GetUpdatableList();
-            if (!string.IsNullOrEmpty(name) && feeds.FindItem(name) != null)
+            if (feeds.FindItem(name) != null)
                 return new string[] { "A feed named " + name + " already exists." };
 
             XMLFeedsSettingStorageProvider.FeedInfo feed = feeds.AddItem(string.Empty, null) as XMLFeedsSettingStorageProvider.FeedInfo;
             if (feed == null)
                 return new string[] { "The feed list did not create a feed." };
-            if (!string.IsNullOrEmpty(name))
+            try {
                 feed.Name = name;
+            }
+            catch (System.ArgumentException ex) {
+                // the list read again holds the new feed, which its deletion takes out of the settings
+                Quaretix.InShop.Modules.Settings.IUpdatableList added = getXmlFeedsStorage(edit.Provider, "allfeeds").GetUpdatableList();
+                added.DeleteItem(added.FindItem(feed.Name));
+                return new string[] { ex.Message };
+            }
             if (!string.IsNullOrEmpty(itemType))
                 feed.ItemType = itemType;
             if (!string.IsNullOrEmpty(domain))
@@ -271,6 +286,54 @@ namespace Quaretix.InShop.ShopManager.WebServices {
                 feed.Description = description;
             feeds.UpdateItem(feed);
             return formatXmlFeeds(edit.Provider, true);
+        }
+
+        /// <summary>
+        /// Sets a setting of a feed as the provider's feed offers it: a property (Enabled, the
+        /// filters ShowForbidden … ShowSaleForbidden, MinAmountInStoreEnabled/Value, …; empty
+        /// value = not set for a bool?) or "Options.&lt;key&gt;" of the feed's Options. Saved by
+        /// SaveXmlFeeds.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public string[] SetXmlFeed(string name, string property, string value) {
+            XmlFeedsEdit edit = beginXmlFeedsEdit("SetXmlFeed");
+            Quaretix.InShop.Modules.Settings.IUpdatableList feeds = getXmlFeedsStorage(edit.Provider, "allfeeds").GetUpdatableList();
+            object item = feeds.FindItem(name);
+            XMLFeedsSettingStorageProvider.FeedInfo feed = feedOf(item);
+            if (feed == null)
+                return new string[] { "No feed named " + name + "." };
+
+            if (property.StartsWith("Options.", System.StringComparison.OrdinalIgnoreCase)) {
+                if (feed.Options == null)
+                    return new string[] { "The feed " + name + " has no options." };
+                // Options are taken over when assigned
+                System.Collections.Generic.Dictionary<string, object> options = new System.Collections.Generic.Dictionary<string, object>(feed.Options);
+                options[property.Substring("Options.".Length)] = value;
+                feed.Options = options;
+            }
+            else {
+                System.Reflection.PropertyInfo pi = typeof(XMLFeedsSettingStorageProvider.FeedInfo).GetProperty(property);
+                if (pi == null || !pi.CanWrite || pi.GetSetMethod() == null)
+                    return new string[] { "The feed has no setting " + property + "." };
+                System.Type type = System.Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+                pi.SetValue(feed, string.IsNullOrEmpty(value) && type != pi.PropertyType ? null
+                    : System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            feeds.UpdateItem(item);
+            return formatXmlFeeds(edit.Provider, true);
+        }
+
+        /// <summary>
+        /// A per-feed value of the provider: subSection "config" (a setting of the feed, e.g.
+        /// DefShowHidden, MinAmountInStore, OutputFile) or "status" (FeedExists, LastGenerated,
+        /// FeedUrl); of the session's unsaved changes when there are some.
+        /// </summary>
+        [WebMethod(EnableSession = true)]
+        public string GetXmlFeedValue(string name, string subSection, string property) {
+            checkAdmin();
+            XmlFeedsEdit edit = Session[xmlFeedsEditSessionKey] as XmlFeedsEdit;
+            using (XmlFeedsEdit read = edit == null ? createXmlFeedsEdit("GetXmlFeedValue") : null)
+                return formatXmlFeedsValue((edit ?? read).Provider.GetStorage(name, subSection, property, new Quaretix.InShop.Modules.Settings.ObjectScheme(xmlFeedsStorageName)).GetValue());
         }
 
         /// <summary>

@@ -24,5 +24,45 @@ namespace Quaretix.InShop.ShopManager.Tests
          Assert.Equal(1, Convert.ToInt32(Site.Scalar(
             "SELECT COUNT(*) FROM dbo.Log_Messages WHERE intIDRow > @row AND strMessage LIKE 'RestrictionLoggerService refused%'", "@row", lastRow)));
       }
+
+      /// <summary>
+      /// The validators registered at the shop's start guard the saves: with enabled products up
+      /// to the demo limit, the save rules (over ten, so each product is saved) may not enable
+      /// one more; the save is refused with the validator's message.
+      /// </summary>
+      [Fact]
+      public void InDemoModeEnablingAProductPastTheLimitIsRefused()
+      {
+         string code = "LIM" + Guid.NewGuid().ToString("N").Substring(0, 8);
+         const string product = "INSERT INTO dbo.ISObject (intIDISObjectType, strUniqueID) VALUES (4, @code); "
+            + "INSERT INTO dbo.Product (intIDISObject, intIDProductBase, strCode, strName, numAmountInStore, bitForbidden) VALUES ((SELECT MAX(intIDISObject) FROM dbo.ISObject), 1, @code, @code, 5, @forbidden)";
+         const string rule = "INSERT INTO dbo.ProductSaveRule (intIDISObject, strName, bitActive, intOrder, strConditionField, strConditionOperator, strConditionValue, strTargetField, strTargetValue) "
+            + "VALUES (0, @code, 1, 9, 'Code', '=', @value, @target, @targetValue)";
+         int finished = Site.Count(Site.ReadLog("AsyncActions.log"), "Finished action PRODUCTSAVERULES");
+         try
+         {
+            // the sample rule forbids the products not in store before
+            int enabled = Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.Product INNER JOIN dbo.ISObject ON ISObject.intIDISObject = Product.intIDISObject "
+               + "WHERE ISObject.bitIsDeleted = 0 AND Product.bitForbidden = 0 AND Product.numAmountInStore > 0"));
+            for (int i = enabled; i < 100; i++)
+               Site.Exec(product, "@code", code + "-" + i, "@forbidden", false);
+            Site.Exec(product, "@code", code, "@forbidden", true);
+            for (int i = 0; i < 10; i++)
+               Site.Exec(rule, "@code", code, "@value", code + "-none", "@target", "NewBie", "@targetValue", "1");
+            Site.Exec(rule, "@code", code, "@value", code, "@target", "Forbidden", "@targetValue", "0");
+
+            Site.RunAsyncAction("PRODUCTSAVERULES");
+            Assert.Contains("max_products: 100 used, 100 allowed in demo mode.", Site.ReadLog("AsyncActions.log"));
+            Assert.True(Convert.ToBoolean(Site.Scalar("SELECT bitForbidden FROM dbo.Product WHERE strCode = @code", "@code", code)));
+         }
+         finally
+         {
+            Site.Exec("DELETE FROM dbo.ProductSaveRule WHERE strName = @code", "@code", code);
+            Site.Exec("DELETE FROM dbo.Product WHERE strCode LIKE @code", "@code", code + "%");
+            Site.Exec("DELETE FROM dbo.ISObject WHERE strUniqueID LIKE @code", "@code", code + "%");
+            // the refused action is tried again (without the test's data)
+            Site.WaitFor(() => Site.Count(Site.ReadLog("AsyncActions.log"), "Finished action PRODUCTSAVERULES") > finished + 1);
+         }
+      }
    }
 }

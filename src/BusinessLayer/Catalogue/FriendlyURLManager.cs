@@ -59,6 +59,12 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public interface IFriendlyFilterTranslator
     {
+        /// <summary>
+        /// The friendly address (rooted, "/name" with the remaining parameters) of the action with
+        /// its parameters: a product detail (IDProduct) or a level (Level) with its filters; null
+        /// when the object has no friendly name.
+        /// </summary>
+        string Translate(string action, Hashtable parameters);
     }
 
     /// <summary>

@@ -373,9 +373,25 @@ namespace Quaretix.InShop.BusinessLayer
             rules.ApplyOn(this);
         }
 
+        /// <summary>
+        /// A save that enables the product (a new one not forbidden, or a forbidden one allowed)
+        /// must keep the licence's count of enabled products (the validator registered for
+        /// Product); otherwise it is refused with the validator's message.
+        /// </summary>
+        private void checkEnabledCount()
+        {
+            IMaxCountValidator validator = Core != null ? Core.GetMaxCountValidator(typeof(Product)) : null;
+            if (validator == null || Forbidden || (!IsInserted && _loadedValues != null && !(bool)_loadedValues["Forbidden"]))
+                return;
+            validator.Refresh();
+            if (!validator.CanAdd(1))
+                throw new ERestrictionExceeded(validator.Message);
+        }
+
         protected override void InsertIntoDB(DBEngine db)
         {
             applySaveRules();
+            checkEnabledCount();
             InsertISObject(db);
             if (IDProductBase <= 0)
             {
@@ -396,6 +412,7 @@ namespace Quaretix.InShop.BusinessLayer
         protected override void UpdateInDB(DBEngine db)
         {
             applySaveRules();
+            checkEnabledCount();
             List<SqlParameter> pars = valueParameters();
             pars.Add(new SqlParameter("@id", IDProduct));
             db.ExecuteNonQuery(CommandType.Text,

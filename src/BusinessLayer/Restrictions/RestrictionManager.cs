@@ -238,11 +238,23 @@ namespace Quaretix.InShop.BusinessLayer
                 int limit = GetCountLimit(name);
                 int count = RestrictionCounter.Count(dbEngine, name);
                 bool valid = count <= limit;
-                string limitText = limit == int.MaxValue ? "unlimited" : limit.ToString(CultureInfo.InvariantCulture);
-                info.Add(new RestrictionValidityInfo(name, limitText, count.ToString(CultureInfo.InvariantCulture), valid,
-                    valid ? string.Empty : string.Format(CultureInfo.InvariantCulture, "{0}: {1} used, {2} allowed{3}.", name, count, limitText, demo ? " in demo mode" : string.Empty)));
+                info.Add(new RestrictionValidityInfo(name, limitText(limit), count.ToString(CultureInfo.InvariantCulture), valid,
+                    valid ? string.Empty : CountMessage(name, count, limit)));
             }
             return info;
+        }
+
+        private static string limitText(int limit)
+        {
+            return limit == int.MaxValue ? "unlimited" : limit.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// "name: count used, limit allowed" (with " in demo mode" in demo mode).
+        /// </summary>
+        public string CountMessage(string restrictionName, int count, int limit)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0}: {1} used, {2} allowed{3}.", restrictionName, count, limitText(limit), IsDemo ? " in demo mode" : string.Empty);
         }
 
         /// <summary>

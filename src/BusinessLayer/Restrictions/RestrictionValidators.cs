@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Threading.Tasks;
+using Quaretix.InShop.DatabaseLayer;
 
 namespace Quaretix.InShop.BusinessLayer
 {
@@ -21,6 +22,9 @@ namespace Quaretix.InShop.BusinessLayer
 
         /// <summary>True when count more objects still fit the limit.</summary>
         bool CanAdd(int count);
+
+        /// <summary>The limit and the count, as a save past the limit is refused with.</summary>
+        string Message { get; }
     }
 
     /// <summary>
@@ -35,19 +39,20 @@ namespace Quaretix.InShop.BusinessLayer
     }
 
     /// <summary>
-    /// Base of the validators of a count restriction: counts the objects in the database and
-    /// compares with the limit of <see cref="RestrictionManager"/>.
+    /// Base of the validators of a count restriction: counts the objects in the database (of
+    /// the core it was made with, through its own engine, so it serves the shop after that core
+    /// is gone) and compares with the limit of <see cref="RestrictionManager"/>.
     /// </summary>
     public abstract class MaxCountRestrictionValidator : IMaxCountValidator
     {
-        private readonly BusinessCore _core;
+        private readonly string _connectionString;
         private readonly string _restrictionName;
 
         protected MaxCountRestrictionValidator(BusinessCore businessCore, string restrictionName, bool count)
         {
             if (businessCore == null)
                 throw new ArgumentNullException("businessCore");
-            _core = businessCore;
+            _connectionString = businessCore.DBEngineMod.ConnectionString;
             _restrictionName = restrictionName;
             if (count)
                 Refresh();
@@ -70,12 +75,19 @@ namespace Quaretix.InShop.BusinessLayer
 
         public void Refresh()
         {
-            CurrentCount = RestrictionCounter.Count(_core.DBEngineMod, _restrictionName);
+            using (DBEngine db = new DBEngine(_connectionString))
+                CurrentCount = RestrictionCounter.Count(db, _restrictionName);
         }
 
         protected async Task RefreshAsync()
         {
-            CurrentCount = await RestrictionCounter.CountAsync(_core.DBEngineMod, _restrictionName);
+            using (DBEngine db = new DBEngine(_connectionString))
+                CurrentCount = await RestrictionCounter.CountAsync(db, _restrictionName);
+        }
+
+        public string Message
+        {
+            get { return RestrictionManager.Instance.CountMessage(_restrictionName, CurrentCount, MaxCount); }
         }
 
         public bool CanAdd(int count)

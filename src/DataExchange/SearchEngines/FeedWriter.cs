@@ -13,12 +13,11 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 {
     /// <summary>
     /// The products of the shop as the feeds need them (not deleted products with their
-    /// manufacturer, prices, category path and parameters), read once per export.
+    /// manufacturer, listing flags, category path and parameters), read once per export.
     /// </summary>
     internal sealed class FeedCatalog
     {
         internal readonly List<FeedProduct> Products = new List<FeedProduct>();
-        internal readonly List<FeedCurrency> Currencies = new List<FeedCurrency>();
 
         internal static FeedCatalog Load(BusinessCore businessCore)
         {
@@ -27,7 +26,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             Dictionary<int, FeedProduct> byID = new Dictionary<int, FeedProduct>();
 
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
-                "SELECT p.intIDProduct, p.strCode, p.strName, p.numAmountInStore, p.bitForbidden, o.bitIsDraft, m.strName AS strManufacturer " +
+                "SELECT p.intIDProduct, p.strCode, p.strName, p.numAmountInStore, p.bitForbidden, o.bitIsDraft, m.strName AS strManufacturer, " +
+                "p.bitXmlForbidden, p.bitHidden, p.bitSaleForbidden, " +
+                // electronic goods: a product with a protected file (downloaded by its buyers)
+                "(SELECT COUNT(*) FROM dbo.URLReference AS u WHERE u.intIDISObject = p.intIDISObject AND u.bitProtected = 1 AND u.intReferenceType = 0) AS intProtectedFiles " +
                 "FROM dbo.Product AS p INNER JOIN dbo.ISObject AS o ON o.intIDISObject = p.intIDISObject " +
                 "LEFT JOIN dbo.Manufacturer AS m ON m.intIDManufacturer = p.intIDManufacturer " +
                 "WHERE o.bitIsDeleted = 0 ORDER BY p.intIDProduct"))
@@ -42,37 +44,14 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         AmountInStore = r.IsDBNull(3) ? 0 : Convert.ToDouble(r.GetValue(3), CultureInfo.InvariantCulture),
                         Forbidden = !r.IsDBNull(4) && Convert.ToBoolean(r.GetValue(4)),
                         Draft = !r.IsDBNull(5) && Convert.ToBoolean(r.GetValue(5)),
-                        Manufacturer = r.IsDBNull(6) ? string.Empty : Convert.ToString(r.GetValue(6))
+                        Manufacturer = r.IsDBNull(6) ? string.Empty : Convert.ToString(r.GetValue(6)),
+                        XmlForbidden = Convert.ToBoolean(r.GetValue(7)),
+                        Hidden = Convert.ToBoolean(r.GetValue(8)),
+                        SaleForbidden = Convert.ToBoolean(r.GetValue(9)),
+                        Electronic = Convert.ToInt32(r.GetValue(10)) > 0
                     };
                     catalog.Products.Add(product);
                     byID[product.IDProduct] = product;
-                }
-            }
-
-            using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
-                "SELECT intIDCurrency, strCode, numExchangeRate FROM dbo.Currency ORDER BY intIDCurrency"))
-            {
-                while (r.Read())
-                    catalog.Currencies.Add(new FeedCurrency
-                    {
-                        IDCurrency = Convert.ToInt32(r.GetValue(0)),
-                        Code = Convert.ToString(r.GetValue(1)),
-                        ExchangeRate = r.IsDBNull(2) ? 1 : Convert.ToDouble(r.GetValue(2), CultureInfo.InvariantCulture)
-                    });
-            }
-
-            using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
-                "SELECT intIDProduct, intIDCurrency, numPrice FROM dbo.Price ORDER BY intIDProduct, intIDPrice"))
-            {
-                while (r.Read())
-                {
-                    FeedProduct product;
-                    if (byID.TryGetValue(Convert.ToInt32(r.GetValue(0)), out product))
-                    {
-                        int idCurrency = Convert.ToInt32(r.GetValue(1));
-                        if (!product.Prices.ContainsKey(idCurrency))
-                            product.Prices[idCurrency] = Convert.ToDouble(r.GetValue(2), CultureInfo.InvariantCulture);
-                    }
                 }
             }
 
@@ -128,49 +107,22 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
 
         /// <summary>
         /// The currency of a domain: its start condition "Currency" (code) or "CurrID", else
-        /// the base currency (exchange rate 1), else the first one.
+        /// the shop's default currency.
         /// </summary>
-        internal FeedCurrency CurrencyForDomain(InShopModuleParametersTable conditions)
+        internal static Currency CurrencyForDomain(BusinessCore businessCore, InShopModuleParametersTable conditions)
         {
             if (conditions != null)
             {
                 string code = Convert.ToString(conditions["Currency"]);
-                if (!string.IsNullOrEmpty(code))
-                {
-                    FeedCurrency byCode = Currencies.Find(c => string.Equals(c.Code, code.Trim(), StringComparison.OrdinalIgnoreCase));
-                    if (byCode != null)
-                        return byCode;
-                }
+                Currency byCode = string.IsNullOrEmpty(code) ? null : businessCore.GetCurrency(code.Trim());
+                if (byCode != null)
+                    return byCode;
                 int id;
-                if (int.TryParse(Convert.ToString(conditions["CurrID"]), out id))
-                {
-                    FeedCurrency byID = Currencies.Find(c => c.IDCurrency == id);
-                    if (byID != null)
-                        return byID;
-                }
+                Currency byID = int.TryParse(Convert.ToString(conditions["CurrID"]), out id) ? businessCore.GetCurrency(id) : null;
+                if (byID != null)
+                    return byID;
             }
-            FeedCurrency baseCurrency = Currencies.Find(c => Math.Abs(c.ExchangeRate - 1) < 1e-9);
-            return baseCurrency ?? (Currencies.Count > 0 ? Currencies[0] : null);
-        }
-
-        /// <summary>
-        /// The price of the product in the currency: its own price there, else a price in another
-        /// currency converted by the exchange rates; null when it has no price.
-        /// </summary>
-        internal double? PriceIn(FeedProduct product, FeedCurrency currency)
-        {
-            if (currency == null)
-                return null;
-            double price;
-            if (product.Prices.TryGetValue(currency.IDCurrency, out price))
-                return price;
-            foreach (KeyValuePair<int, double> entry in product.Prices)
-            {
-                FeedCurrency source = Currencies.Find(c => c.IDCurrency == entry.Key);
-                if (source != null && currency.ExchangeRate > 0)
-                    return Math.Round(entry.Value * source.ExchangeRate / currency.ExchangeRate, 2);
-            }
-            return null;
+            return businessCore.PriceModule.DefaultCurrency;
         }
     }
 
@@ -184,36 +136,48 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         internal bool Draft;
         internal string Manufacturer;
         internal string CategoryPath;
-        internal readonly Dictionary<int, double> Prices = new Dictionary<int, double>();
+        internal bool XmlForbidden;
+        internal bool Hidden;
+        internal bool SaleForbidden;
+        internal bool Electronic;
         internal readonly List<KeyValuePair<string, string>> Parameters = new List<KeyValuePair<string, string>>();
     }
 
-    internal sealed class FeedCurrency
-    {
-        internal int IDCurrency;
-        internal string Code;
-        internal double ExchangeRate;
-    }
-
     /// <summary>
-    /// What one feed file is written for: domain, link protocol, currency, the shop's feed
-    /// settings and the cancel/progress hooks of the run.
+    /// What one feed file is written for: domain, its web address (protocol and domain),
+    /// currency, the shop's prices, friendly addresses, feed and electronic goods settings and
+    /// the cancel/progress hooks of the run.
     /// </summary>
     internal sealed class FeedContext
     {
         internal string Domain;
-        internal string Protocol;
-        internal FeedCurrency Currency;
+        internal string BaseUrl;
+        internal Currency Currency;
+        internal Func<FeedProduct, double?> Price;
+        internal IFriendlyFilterTranslator Translator;
         internal XmlFeedSettings Settings;
+        internal ElectronicGoodsSetting ElectronicGoods;
         internal Func<bool> Cancelled;
         internal Action<long, long> Progress;
 
         /// <summary>
-        /// Link of the product detail on the domain.
+        /// Link of the product detail on the domain: its friendly address, else the page's action.
         /// </summary>
         internal string ProductUrl(FeedProduct product)
         {
-            return Protocol + "//" + Domain + "/?action=DoViewProductDetail&IDProduct=" + product.IDProduct.ToString(CultureInfo.InvariantCulture);
+            string id = product.IDProduct.ToString(CultureInfo.InvariantCulture);
+            System.Collections.Hashtable parameters = new System.Collections.Hashtable(StringComparer.OrdinalIgnoreCase) { { "IDProduct", id } };
+            string friendly = Translator != null ? Translator.Translate("DoViewProductDetail", parameters) : null;
+            return BaseUrl + (friendly ?? "/?action=DoViewProductDetail&IDProduct=" + id);
+        }
+
+        /// <summary>
+        /// True when the product can be delivered at once: in store, or electronic goods while
+        /// the shop sells them.
+        /// </summary>
+        internal bool Available(FeedProduct product)
+        {
+            return product.AmountInStore > 0 || (product.Electronic && ElectronicGoods != null && ElectronicGoods.ElectronicGoodsEnabled);
         }
     }
 
@@ -249,7 +213,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     w.WriteAttributeString("xmlns", "g", null, GoogleNamespace);
                     w.WriteStartElement("channel");
                     w.WriteElementString("title", context.Domain);
-                    w.WriteElementString("link", context.Protocol + "//" + context.Domain + "/");
+                    w.WriteElementString("link", context.BaseUrl + "/");
                     w.WriteElementString("description", string.IsNullOrEmpty(feed.Description) ? feed.Name : feed.Description);
                 }
                 else if (type == FeedFormats.Zbozi)
@@ -268,8 +232,10 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                         if (context.Progress != null)
                             context.Progress(done, total);
                     }
-                    double? price = catalog.PriceIn(product, context.Currency);
-                    if (!isListed(feed, product, price))
+                    if (!isListed(feed, product))
+                        continue;
+                    double? price = context.Price(product);
+                    if (!price.HasValue && feed.DefShowWithNullPrice != true)
                         continue;
 
                     if (type == FeedFormats.Google)
@@ -291,15 +257,19 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             return count;
         }
 
-        private static bool isListed(SettingItem feed, FeedProduct product, double? price)
+        private static bool isListed(SettingItem feed, FeedProduct product)
         {
             if (product.Forbidden && !feed.ShowForbidden)
+                return false;
+            if (product.XmlForbidden && !feed.ShowXmlForbidden)
+                return false;
+            if (product.Hidden && feed.DefShowHidden != true)
+                return false;
+            if (product.SaleForbidden && feed.DefShowSaleForbidden != true)
                 return false;
             if (product.Draft && feed.DefShowPreparing != true)
                 return false;
             if (feed.DefShowOnlyInStore == true && product.AmountInStore <= 0)
-                return false;
-            if (!price.HasValue && feed.DefShowWithNullPrice != true)
                 return false;
             if (feed.MinAmountInStore != int.MinValue && product.AmountInStore < feed.MinAmountInStore)
                 return false;
@@ -321,8 +291,8 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 w.WriteElementString("CATEGORYTEXT", ns, product.CategoryPath);
             if (!string.IsNullOrEmpty(product.Code))
                 w.WriteElementString("PRODUCTNO", ns, product.Code);
-            // 0 = in store now; products not in store carry no date
-            if (product.AmountInStore > 0)
+            // 0 = deliverable now; other products carry no date
+            if (context.Available(product))
                 w.WriteElementString("DELIVERY_DATE", ns, "0");
 
             bool zbozi = ns != null;
@@ -366,7 +336,7 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
             w.WriteElementString("link", context.ProductUrl(product));
             if (price.HasValue && context.Currency != null)
                 w.WriteElementString("price", GoogleNamespace, price.Value.ToString("0.00", CultureInfo.InvariantCulture) + " " + context.Currency.Code);
-            w.WriteElementString("availability", GoogleNamespace, product.AmountInStore > 0 ? "in stock" : "out of stock");
+            w.WriteElementString("availability", GoogleNamespace, context.Available(product) ? "in stock" : "out of stock");
             w.WriteElementString("condition", GoogleNamespace, "new");
             if (!string.IsNullOrEmpty(product.Manufacturer))
                 w.WriteElementString("brand", GoogleNamespace, product.Manufacturer);

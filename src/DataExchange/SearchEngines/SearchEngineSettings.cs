@@ -471,12 +471,17 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                             ExportStatusForDomain domainStatus = new ExportStatusForDomain(domain);
                             feedStatus.DomainStatusList.Add(domainStatus);
 
+                            // the shop's prices in the domain's currency
+                            businessCore.PriceModule.ActiveCurrency = FeedCatalog.CurrencyForDomain(businessCore, getStartupConditions(domain));
                             FeedContext context = new FeedContext
                             {
                                 Domain = domain,
-                                Protocol = string.IsNullOrEmpty(ProtocolForSeo) ? "http:" : ProtocolForSeo,
-                                Currency = catalog.CurrencyForDomain(getStartupConditions(domain)),
+                                BaseUrl = baseUrl(businessCore, domain, mainDomain),
+                                Currency = businessCore.PriceModule.ActiveCurrency,
+                                Price = product => Quaretix.InShop.Modules.Modules.Frontend.FrontendPrices.GetPrice(businessCore, product.IDProduct),
+                                Translator = friendlyFilterTranslator,
                                 Settings = businessCore.XmlFeedSettings,
+                                ElectronicGoods = businessCore.ElectronicGoodsSetting,
                                 Cancelled = () => isCancelRequested(abortableAction),
                                 Progress = (done, total) => { if (abortableAction != null) abortableAction.Progress(done, total); }
                             };
@@ -564,6 +569,18 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 BusinessCore.SetXmlExportCancelled();
                 BusinessCore.ClearXmlExportCancelRequest();
             }
+        }
+
+        /// <summary>
+        /// Web address of the domain's links: for the main domain the web's own address
+        /// (BusinessCore.WebAppDomain) when it names one, else the protocol with the domain.
+        /// </summary>
+        private string baseUrl(BusinessCore businessCore, string domain, string mainDomain)
+        {
+            Uri web;
+            if (domain == mainDomain && Uri.TryCreate(businessCore.WebAppDomain, UriKind.Absolute, out web))
+                return businessCore.WebAppDomain.TrimEnd('/');
+            return (string.IsNullOrEmpty(ProtocolForSeo) ? "http:" : ProtocolForSeo) + "//" + domain;
         }
 
         private InShopModuleParametersTable getStartupConditions(string domain)

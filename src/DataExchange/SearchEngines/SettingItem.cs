@@ -56,21 +56,25 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         public string Domain { get; set; }
 
         /// <summary>
-        /// Output file name of the feed (relative to the output directory).
+        /// Output file name of the feed (relative to the output directory); empty gives the
+        /// default name (see <see cref="DefOutputFile"/>).
         /// </summary>
         public string OutputFile
         {
-            get { return string.IsNullOrEmpty(_outputFile) ? DefOutputFile : _outputFile; }
+            get { return DefOutputFile; }
             set { _outputFile = value; }
         }
 
         /// <summary>
-        /// The default output file name: the feed name in lower case with ".xml".
+        /// The file the export writes: the output file set for the feed, else the feed name in
+        /// lower case with ".xml".
         /// </summary>
         public string DefOutputFile
         {
             get
             {
+                if (!string.IsNullOrEmpty(_outputFile))
+                    return _outputFile;
                 string name = string.IsNullOrEmpty(Name) ? "feed" : Name.ToLowerInvariant();
                 foreach (char c in System.IO.Path.GetInvalidFileNameChars())
                     name = name.Replace(c, '_');

@@ -133,8 +133,8 @@ namespace Quaretix.InShop.Modules.Tags
         }
 
         /// <summary>
-        /// The friendly address (ShopManager.CreateFriendlyUrl) of a product detail or a level;
-        /// null when the object has no friendly name.
+        /// The friendly address (FriendlyFilterTranslator) of a product detail or a level; null
+        /// when the object has no friendly name.
         /// </summary>
         private static string friendlyUrl(SM shopManager, string action, string parameters)
         {
@@ -144,14 +144,8 @@ namespace Quaretix.InShop.Modules.Tags
                 int eq = pair.IndexOf('=');
                 table[(eq < 0 ? pair : pair.Substring(0, eq)).Trim()] = eq < 0 ? string.Empty : pair.Substring(eq + 1).Trim();
             }
-            int id;
-            string url = null;
-            if (string.Equals(action, "DoViewProductDetail", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(table["IDProduct"]), out id))
-                url = SM.CreateFriendlyUrl(shopManager, shopManager.BusinessCore.GetSelectedProduct(id), action, table);
-            else if (string.Equals(action, "DoChangeLevel", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(table["Level"]), out id))
-                url = SM.CreateFriendlyUrl(shopManager, shopManager.BusinessCore.GetLevel(id, false), action, table);
-            // without a friendly name CreateFriendlyUrl gives the plain page address
-            return url != null && url.StartsWith("/") ? UrlPath.MakeVirtualPathAppAbsolute("~" + url) : null;
+            string url = new Quaretix.InShop.Modules.Modules.Frontend.FriendlyFilterTranslator(shopManager).Translate(action, table);
+            return url != null ? UrlPath.MakeVirtualPathAppAbsolute("~" + url) : null;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             registrar.RegisterTag(new FrontendTag("GetTemplateParameter", getTemplateParameter));
             registrar.RegisterTag(new FrontendTag("getstaticurl", getStaticUrl));
             registrar.RegisterTag(new FrontendTag("GetProductListProperty", getProductListProperty));
-            registrar.RegisterTag(new FrontendTag("GetFriendlyFilterTranslator", p => new FriendlyFilterTranslator()));
+            registrar.RegisterTag(new FrontendTag("GetFriendlyFilterTranslator", p => new FriendlyFilterTranslator(Shop)));
             registrar.RegisterTag(new FrontendTag("ErrorMessages", getErrorMessages));
             registrar.RegisterTag(new FrontendTag("IsEETActive", p => Shop.GetConfigValue("EET", "Enabled", false)));
             registrar.RegisterTag(new FrontendTag("GetCart", getCart));
@@ -735,6 +735,24 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
     /// </summary>
     public class FriendlyFilterTranslator : IFriendlyFilterTranslator
     {
+        private readonly SM _shop;
+
+        public FriendlyFilterTranslator(SM shop)
+        {
+            _shop = shop;
+        }
+
+        public string Translate(string action, Hashtable parameters)
+        {
+            int id;
+            string url = null;
+            if (string.Equals(action, "DoViewProductDetail", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(parameters["IDProduct"]), out id))
+                url = SM.CreateFriendlyUrl(_shop, _shop.BusinessCore.GetSelectedProduct(id), action, parameters);
+            else if (string.Equals(action, "DoChangeLevel", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(parameters["Level"]), out id))
+                url = SM.CreateFriendlyUrl(_shop, _shop.BusinessCore.GetLevel(id, false), action, parameters);
+            // without a friendly name CreateFriendlyUrl gives the plain page address
+            return url != null && url.StartsWith("/") ? url : null;
+        }
     }
 
     /// <summary>A level in the navigation tree: the level, its depth and whether it is the actual one.</summary>
@@ -842,8 +860,14 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         /// <summary>Unit price of the product in the active currency; null when it has none.</summary>
         public static double? GetPrice(BusinessCore core, Product product)
         {
+            return GetPrice(core, product.IDProduct);
+        }
+
+        /// <summary>Unit price of the product (by its ID) in the active currency; null when it has none.</summary>
+        public static double? GetPrice(BusinessCore core, int idProduct)
+        {
             Currency active = ActiveCurrency(core);
-            ProductPriceCollection prices = ProductPriceCollection.LoadForProduct(core, product.IDProduct);
+            ProductPriceCollection prices = ProductPriceCollection.LoadForProduct(core, idProduct);
             if (prices.Count == 0 || active == null)
                 return null;
             ProductPrice own = prices.Find(pr => pr.IDCurrency == active.IDCurrency);
