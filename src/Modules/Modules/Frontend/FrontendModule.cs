@@ -45,7 +45,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             registrar.RegisterTag(new FrontendTag("GetTemplateParameter", getTemplateParameter));
             registrar.RegisterTag(new FrontendTag("getstaticurl", getStaticUrl));
             registrar.RegisterTag(new FrontendTag("GetProductListProperty", getProductListProperty));
-            registrar.RegisterTag(new FrontendTag("GetFriendlyFilterTranslator", p => new FriendlyFilterTranslator()));
+            registrar.RegisterTag(new FrontendTag("GetFriendlyFilterTranslator", p => new FriendlyFilterTranslator(Shop)));
             registrar.RegisterTag(new FrontendTag("ErrorMessages", getErrorMessages));
             registrar.RegisterTag(new FrontendTag("IsEETActive", p => Shop.GetConfigValue("EET", "Enabled", false)));
             registrar.RegisterTag(new FrontendTag("GetCart", getCart));
@@ -845,6 +845,24 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
     /// </summary>
     public class FriendlyFilterTranslator : IFriendlyFilterTranslator
     {
+        private readonly SM _shop;
+
+        public FriendlyFilterTranslator(SM shop)
+        {
+            _shop = shop;
+        }
+
+        public string Translate(string action, Hashtable parameters)
+        {
+            int id;
+            string url = null;
+            if (string.Equals(action, "DoViewProductDetail", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(parameters["IDProduct"]), out id))
+                url = SM.CreateFriendlyUrl(_shop, _shop.BusinessCore.GetSelectedProduct(id), action, parameters);
+            else if (string.Equals(action, "DoChangeLevel", StringComparison.OrdinalIgnoreCase) && int.TryParse(Convert.ToString(parameters["Level"]), out id))
+                url = SM.CreateFriendlyUrl(_shop, _shop.BusinessCore.GetLevel(id, false), action, parameters);
+            // without a friendly name CreateFriendlyUrl gives the plain page address
+            return url != null && url.StartsWith("/") ? url : null;
+        }
     }
 
     /// <summary>A level in the navigation tree: the level, its depth and whether it is the actual one.</summary>
@@ -955,10 +973,16 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         /// </summary>
         public static double? GetPrice(BusinessCore core, Product product, System.Text.StringBuilder log = null)
         {
+            return GetPrice(core, product.IDProduct, log);
+        }
+
+        /// <summary>Unit price of the product (by its ID) in the active currency; null when it has none.</summary>
+        public static double? GetPrice(BusinessCore core, int idProduct, System.Text.StringBuilder log = null)
+        {
             Currency active = ActiveCurrency(core);
-            ProductPriceCollection prices = ProductPriceCollection.LoadForProduct(core, product.IDProduct);
+            ProductPriceCollection prices = ProductPriceCollection.LoadForProduct(core, idProduct);
             if (log != null)
-                log.AppendFormat(CultureInfo.InvariantCulture, "IDProduct={0}: currency {1}, {2} price(s); ", product.IDProduct, active != null ? active.Code : "none", prices.Count);
+                log.AppendFormat(CultureInfo.InvariantCulture, "IDProduct={0}: currency {1}, {2} price(s); ", idProduct, active != null ? active.Code : "none", prices.Count);
             double? result = null;
             ProductPrice own = active != null ? prices.Find(pr => pr.IDCurrency == active.IDCurrency) : null;
             if (own != null)
