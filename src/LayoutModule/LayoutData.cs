@@ -16,22 +16,17 @@ namespace Quaretix.InShop.LayoutModule
     {
         internal static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(60);
 
-        internal readonly List<TemplateSetRow> TemplateSets = new List<TemplateSetRow>();
-        internal readonly List<TemplateSetVersionRow> TemplateSetVersions = new List<TemplateSetVersionRow>();
-        internal readonly List<SchemaRow> Schemata = new List<SchemaRow>();
-        internal readonly List<SkinRow> Skins = new List<SkinRow>();
-        internal readonly List<ProfileRow> Profiles = new List<ProfileRow>();
-        internal readonly List<ProfileItemRow> ProfileLanguages = new List<ProfileItemRow>();
-        internal readonly List<ProfileItemRow> ProfileCurrencies = new List<ProfileItemRow>();
-        internal readonly List<ProfileFilterRow> ProfileFilters = new List<ProfileFilterRow>();
-        internal readonly List<SkinUsageRow> SkinUsages = new List<SkinUsageRow>();
+        internal readonly List<TemplateSet> TemplateSets = new List<TemplateSet>();
+        internal readonly List<Schema> Schemata = new List<Schema>();
+        internal readonly List<Skin> Skins = new List<Skin>();
+        internal readonly List<Profile> Profiles = new List<Profile>();
         internal readonly Dictionary<string, int> Domains = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<string, List<KeyValuePair<string, string>>> StartupConditions =
             new Dictionary<string, List<KeyValuePair<string, string>>>(StringComparer.OrdinalIgnoreCase);
         internal readonly List<LayoutRow> Layouts = new List<LayoutRow>();
         internal readonly List<TemplateRow> Templates = new List<TemplateRow>();
         internal readonly List<TextRow> Texts = new List<TextRow>();
-        internal readonly List<ImageRow> Images = new List<ImageRow>();
+        internal readonly List<Image> Images = new List<Image>();
         internal readonly Dictionary<string, Tag> Tags = new Dictionary<string, Tag>(StringComparer.OrdinalIgnoreCase);
 
         private LayoutData(DBEngine db)
@@ -47,42 +42,42 @@ namespace Quaretix.InShop.LayoutModule
             return core.GetCachedData("LayoutData", MaxAge, db => new LayoutData(db));
         }
 
-        internal TemplateSetRow FindTemplateSet(int id)
+        internal TemplateSet FindTemplateSet(int id)
         {
-            return TemplateSets.Find(t => t.ID == id);
+            return TemplateSets.Find(t => t.IDTemplateSet == id);
         }
 
-        internal SchemaRow FindSchema(int id)
+        internal Schema FindSchema(int id)
         {
-            return Schemata.Find(s => s.ID == id);
+            return Schemata.Find(s => s.IDSchema == id);
         }
 
-        internal SkinRow FindSkin(int id)
+        internal Skin FindSkin(int id)
         {
-            return Skins.Find(s => s.ID == id);
+            return Skins.Find(s => s.IDSkin == id);
         }
 
-        internal SkinRow FindSkin(string uniqueID)
+        internal Skin FindSkin(string uniqueID)
         {
             if (string.IsNullOrEmpty(uniqueID))
                 return null;
             return Skins.Find(s => string.Equals(s.UniqueID, uniqueID.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
-        internal ProfileRow FindProfile(int id)
+        internal Profile FindProfile(int id)
         {
-            return Profiles.Find(p => p.ID == id);
+            return Profiles.Find(p => p.IDProfile == id);
         }
 
         /// <summary>
         /// The profile flagged as default, else the first one.
         /// </summary>
-        internal ProfileRow DefaultProfile
+        internal Profile DefaultProfile
         {
             get
             {
-                ProfileRow row = Profiles.Find(p => p.IsDefault);
-                return row ?? (Profiles.Count > 0 ? Profiles[0] : null);
+                Profile profile = Profiles.Find(p => p.IsDefault);
+                return profile ?? (Profiles.Count > 0 ? Profiles[0] : null);
             }
         }
 
@@ -103,9 +98,9 @@ namespace Quaretix.InShop.LayoutModule
                 "FROM dbo.LAY_TemplateSet ORDER BY intIDTemplateSet"))
             {
                 while (r.Read())
-                    TemplateSets.Add(new TemplateSetRow
+                    TemplateSets.Add(new TemplateSet
                     {
-                        ID = readInt(r, 0),
+                        IDTemplateSet = readInt(r, 0),
                         UniqueID = readString(r, 1),
                         Name = readString(r, 2),
                         Directory = readString(r, 3),
@@ -115,49 +110,75 @@ namespace Quaretix.InShop.LayoutModule
                     });
             }
 
+            // the versions by order, so the last one read is the last version
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
-                "SELECT intIDTemplateSet, strVersion, intOrder FROM dbo.LAY_TemplateSetVersion ORDER BY intIDTemplateSet, intOrder"))
+                "SELECT intIDTemplateSet, strVersion FROM dbo.LAY_TemplateSetVersion ORDER BY intIDTemplateSet, intOrder"))
             {
                 while (r.Read())
-                    TemplateSetVersions.Add(new TemplateSetVersionRow { IDTemplateSet = readInt(r, 0), Version = readString(r, 1), Order = readInt(r, 2) });
+                {
+                    TemplateSet set = FindTemplateSet(readInt(r, 0));
+                    if (set != null)
+                        set.LastVersion = readString(r, 1);
+                }
             }
 
+            Dictionary<Schema, int> originals = new Dictionary<Schema, int>();
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
                 "SELECT intIDSchema, strUniqueID, strName, strDirectory, strCssFile, intIDOriginalSchema FROM dbo.LAY_Schema ORDER BY intIDSchema"))
             {
                 while (r.Read())
-                    Schemata.Add(new SchemaRow
+                {
+                    string cssFile = readString(r, 4);
+                    Schema schema = new Schema
                     {
-                        ID = readInt(r, 0),
+                        IDSchema = readInt(r, 0),
                         UniqueID = readString(r, 1),
                         Name = readString(r, 2),
                         Directory = readString(r, 3),
-                        CssFile = readString(r, 4),
-                        IDOriginalSchema = readNullableInt(r, 5)
-                    });
+                        CssFile = cssFile.Length == 0 ? "style.css" : cssFile
+                    };
+                    Schemata.Add(schema);
+                    if (!r.IsDBNull(5))
+                        originals[schema] = readInt(r, 5);
+                }
+            }
+            // a link to an original that would close a cycle is left out
+            foreach (KeyValuePair<Schema, int> link in originals)
+            {
+                Schema original = FindSchema(link.Value);
+                Schema s = original;
+                while (s != null && s != link.Key)
+                    s = s.OriginalSchema;
+                if (s == null)
+                    link.Key.OriginalSchema = original;
             }
 
+            // a skin whose template set or schema is missing is left out
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
                 "SELECT intIDSkin, strUniqueID, strName, intIDTemplateSet, intIDSchema FROM dbo.LAY_Skin ORDER BY intIDSkin"))
             {
                 while (r.Read())
-                    Skins.Add(new SkinRow
+                {
+                    Skin skin = new Skin
                     {
-                        ID = readInt(r, 0),
+                        IDSkin = readInt(r, 0),
                         UniqueID = readString(r, 1),
                         Name = readString(r, 2),
-                        IDTemplateSet = readInt(r, 3),
-                        IDSchema = readInt(r, 4)
-                    });
+                        TemplateSet = FindTemplateSet(readInt(r, 3)),
+                        Schema = FindSchema(readInt(r, 4))
+                    };
+                    if (skin.TemplateSet != null && skin.Schema != null)
+                        Skins.Add(skin);
+                }
             }
 
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
                 "SELECT intIDProfile, strUniqueID, strName, intIDDefaultLanguage, intIDDefaultLevel, bitDefault FROM dbo.LAY_Profile ORDER BY intIDProfile"))
             {
                 while (r.Read())
-                    Profiles.Add(new ProfileRow
+                    Profiles.Add(new Profile
                     {
-                        ID = readInt(r, 0),
+                        IDProfile = readInt(r, 0),
                         UniqueID = readString(r, 1),
                         Name = readString(r, 2),
                         IDDefaultLanguage = readNullableInt(r, 3),
@@ -170,27 +191,33 @@ namespace Quaretix.InShop.LayoutModule
                 "SELECT intIDProfile, intIDLanguage, intOrder FROM dbo.LAY_ProfileLanguage ORDER BY intIDProfile, intOrder, intIDLanguage"))
             {
                 while (r.Read())
-                    ProfileLanguages.Add(new ProfileItemRow { IDProfile = readInt(r, 0), IDItem = readInt(r, 1), Order = readInt(r, 2) });
+                {
+                    Profile profile = FindProfile(readInt(r, 0));
+                    if (profile != null)
+                        profile.LanguageOrders.Add(new KeyValuePair<int, int>(readInt(r, 1), readInt(r, 2)));
+                }
             }
 
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
                 "SELECT intIDProfile, intIDCurrency FROM dbo.LAY_ProfileCurrency ORDER BY intIDProfile, intIDCurrency"))
             {
                 while (r.Read())
-                    ProfileCurrencies.Add(new ProfileItemRow { IDProfile = readInt(r, 0), IDItem = readInt(r, 1) });
+                {
+                    Profile profile = FindProfile(readInt(r, 0));
+                    if (profile != null)
+                        profile.CurrencyIDs.Add(readInt(r, 1));
+                }
             }
 
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
-                "SELECT intIDProfile, intIDFilter, intIDSelectConditionNode, intOrder FROM dbo.LAY_ProfileFilter ORDER BY intIDProfile, intOrder, intIDFilter"))
+                "SELECT intIDProfile, intIDFilter, intIDSelectConditionNode FROM dbo.LAY_ProfileFilter ORDER BY intIDProfile, intOrder, intIDFilter"))
             {
                 while (r.Read())
-                    ProfileFilters.Add(new ProfileFilterRow
-                    {
-                        IDProfile = readInt(r, 0),
-                        IDFilter = readInt(r, 1),
-                        IDSelectConditionNode = readNullableInt(r, 2),
-                        Order = readInt(r, 3)
-                    });
+                {
+                    Profile profile = FindProfile(readInt(r, 0));
+                    if (profile != null)
+                        profile.FilterNodes.Add(new KeyValuePair<int, int?>(readInt(r, 1), readNullableInt(r, 2)));
+                }
             }
 
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
@@ -198,14 +225,12 @@ namespace Quaretix.InShop.LayoutModule
                 "ORDER BY intIDProfile, intOrder, intIDSkinUsageCondition"))
             {
                 while (r.Read())
-                    SkinUsages.Add(new SkinUsageRow
-                    {
-                        ID = readInt(r, 0),
-                        IDProfile = readInt(r, 1),
-                        IDSkin = readInt(r, 2),
-                        IsDefault = readBool(r, 3),
-                        Order = readInt(r, 4)
-                    });
+                {
+                    Profile profile = FindProfile(readInt(r, 1));
+                    Skin skin = FindSkin(readInt(r, 2));
+                    if (profile != null && skin != null)
+                        profile.AllSkinUsageConditions.Add(new SkinUsageCondition(readInt(r, 0), skin, readBool(r, 3), readInt(r, 4)));
+                }
             }
 
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text, "SELECT strDomain, intIDProfile FROM dbo.LAY_Domain"))
@@ -269,20 +294,25 @@ namespace Quaretix.InShop.LayoutModule
                     });
             }
 
+            // the image files lie in the folder of their schema (images of a missing schema are left out)
             using (SqlDataReader r = db.ExecuteReader(CommandType.Text,
                 "SELECT strExternalID, intIDSchema, intIDLanguage, strPath, intWidth, intHeight, strAlt FROM dbo.LAY_Image"))
             {
                 while (r.Read())
-                    Images.Add(new ImageRow
-                    {
-                        ExternalID = readString(r, 0),
-                        IDSchema = readInt(r, 1),
-                        IDLanguage = readNullableInt(r, 2),
-                        Path = readString(r, 3),
-                        Width = readNullableInt(r, 4),
-                        Height = readNullableInt(r, 5),
-                        Alt = readString(r, 6)
-                    });
+                {
+                    Schema schema = FindSchema(readInt(r, 1));
+                    if (schema != null)
+                        Images.Add(new Image
+                        {
+                            ExternalID = readString(r, 0),
+                            IDSchema = schema.IDSchema,
+                            IDLanguage = readNullableInt(r, 2),
+                            Path = "~/layout/schemata/" + schema.Directory + "/" + readString(r, 3).Replace('\\', '/').TrimStart('/'),
+                            Width = readNullableInt(r, 4),
+                            Height = readNullableInt(r, 5),
+                            Alt = readString(r, 6)
+                        });
+                }
             }
 
             Dictionary<int, Tag> tagsByID = new Dictionary<int, Tag>();
@@ -360,77 +390,6 @@ namespace Quaretix.InShop.LayoutModule
 
         #region Rows
 
-        internal sealed class TemplateSetRow
-        {
-            internal int ID;
-            internal string UniqueID;
-            internal string Name;
-            internal string Directory;
-            internal string SelectedVariant;
-            internal string SelectedVersion;
-            internal bool IsDefault;
-        }
-
-        internal sealed class TemplateSetVersionRow
-        {
-            internal int IDTemplateSet;
-            internal string Version;
-            internal int Order;
-        }
-
-        internal sealed class SchemaRow
-        {
-            internal int ID;
-            internal string UniqueID;
-            internal string Name;
-            internal string Directory;
-            internal string CssFile;
-            internal int? IDOriginalSchema;
-        }
-
-        internal sealed class SkinRow
-        {
-            internal int ID;
-            internal string UniqueID;
-            internal string Name;
-            internal int IDTemplateSet;
-            internal int IDSchema;
-        }
-
-        internal sealed class ProfileRow
-        {
-            internal int ID;
-            internal string UniqueID;
-            internal string Name;
-            internal int? IDDefaultLanguage;
-            internal int? IDDefaultLevel;
-            internal bool IsDefault;
-        }
-
-        internal sealed class ProfileItemRow
-        {
-            internal int IDProfile;
-            internal int IDItem;
-            internal int Order;
-        }
-
-        internal sealed class ProfileFilterRow
-        {
-            internal int IDProfile;
-            internal int IDFilter;
-            internal int? IDSelectConditionNode;
-            internal int Order;
-        }
-
-        internal sealed class SkinUsageRow
-        {
-            internal int ID;
-            internal int IDProfile;
-            internal int IDSkin;
-            internal bool IsDefault;
-            internal int Order;
-        }
-
         internal sealed class LayoutRow
         {
             internal int IDTemplateSet;
@@ -453,17 +412,6 @@ namespace Quaretix.InShop.LayoutModule
             internal int? IDLanguage;
             internal int? IDProfile;
             internal string Value;
-        }
-
-        internal sealed class ImageRow
-        {
-            internal string ExternalID;
-            internal int IDSchema;
-            internal int? IDLanguage;
-            internal string Path;
-            internal int? Width;
-            internal int? Height;
-            internal string Alt;
         }
 
         #endregion

@@ -32,7 +32,6 @@ namespace Quaretix.InShop.LayoutModule
 
         private const string TemplatesRoot = "~/layout/templates";
         private const string PagesRoot = "~/layout/pages";
-        private const string SchemataRoot = "~/layout/schemata";
 
         private readonly ShopManagerClass _shopManager;
         private readonly BusinessCore _businessCore;
@@ -89,22 +88,22 @@ namespace Quaretix.InShop.LayoutModule
         {
             LayoutData data = Data;
             string host = getHost(request);
-            LayoutData.ProfileRow row = null;
+            Profile profile = null;
 
             int idProfile;
             if (host != null && data.Domains.TryGetValue(host, out idProfile))
-                row = data.FindProfile(idProfile);
-            if (row == null && _shopManager != null && _shopManager.ActualProfileID > 0)
-                row = data.FindProfile(_shopManager.ActualProfileID);
-            if (row == null)
-                row = data.DefaultProfile;
-            if (row == null)
+                profile = data.FindProfile(idProfile);
+            if (profile == null && _shopManager != null && _shopManager.ActualProfileID > 0)
+                profile = data.FindProfile(_shopManager.ActualProfileID);
+            if (profile == null)
+                profile = data.DefaultProfile;
+            if (profile == null)
                 throw new EdbItmNotExists("The shop has no profile.");
 
             if (host != null)
                 handOverStartConditions(host);
 
-            return new Profile(_businessCore, data, row);
+            return new Profile(_businessCore, profile);
         }
 
         /// <summary>
@@ -113,12 +112,12 @@ namespace Quaretix.InShop.LayoutModule
         public Profile GetProfile(int IDProfile)
         {
             LayoutData data = Data;
-            LayoutData.ProfileRow row = IDProfile > 0 ? data.FindProfile(IDProfile) : null;
-            if (row == null)
-                row = data.DefaultProfile;
-            if (row == null)
+            Profile profile = IDProfile > 0 ? data.FindProfile(IDProfile) : null;
+            if (profile == null)
+                profile = data.DefaultProfile;
+            if (profile == null)
                 throw new EdbItmNotExists("The shop has no profile.");
-            return new Profile(_businessCore, data, row);
+            return new Profile(_businessCore, profile);
         }
 
         /// <summary>
@@ -189,11 +188,9 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public Skin GetSkin(int IDSkin)
         {
-            LayoutData data = Data;
             if (IDSkin <= 0)
                 return GetSkin(_businessCore.ActiveProfile);
-            LayoutData.SkinRow row = data.FindSkin(IDSkin);
-            return row != null ? new Skin(data, row) : null;
+            return Data.FindSkin(IDSkin);
         }
 
         /// <summary>
@@ -201,9 +198,7 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public Skin GetSkin(string skinUID)
         {
-            LayoutData data = Data;
-            LayoutData.SkinRow row = data.FindSkin(skinUID);
-            return row != null ? new Skin(data, row) : null;
+            return Data.FindSkin(skinUID);
         }
 
         /// <summary>
@@ -224,12 +219,12 @@ namespace Quaretix.InShop.LayoutModule
 
             LayoutData data = Data;
             int defaultSet = DefaultTemplateSetID;
-            LayoutData.SkinRow row = data.Skins.Find(s => s.IDTemplateSet == defaultSet);
-            if (row == null && data.Skins.Count > 0)
-                row = data.Skins[0];
-            if (row == null)
+            Skin skin = data.Skins.Find(s => s.IDTemplateSet == defaultSet);
+            if (skin == null && data.Skins.Count > 0)
+                skin = data.Skins[0];
+            if (skin == null)
                 throw new EdbItmNotExists("The shop has no skin.");
-            return new Skin(data, row);
+            return skin;
         }
 
         /// <summary>
@@ -239,8 +234,8 @@ namespace Quaretix.InShop.LayoutModule
         {
             get
             {
-                LayoutData.TemplateSetRow row = Data.TemplateSets.Find(t => t.IsDefault);
-                return row != null ? row.ID : 0;
+                TemplateSet set = Data.TemplateSets.Find(t => t.IsDefault);
+                return set != null ? set.IDTemplateSet : 0;
             }
         }
 
@@ -249,19 +244,7 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public string GetLastTemplateSetVersion(TemplateSet templateSet)
         {
-            if (templateSet == null)
-                return string.Empty;
-            string result = string.Empty;
-            int best = int.MinValue;
-            foreach (LayoutData.TemplateSetVersionRow row in Data.TemplateSetVersions)
-            {
-                if (row.IDTemplateSet == templateSet.IDTemplateSet && row.Order >= best)
-                {
-                    best = row.Order;
-                    result = row.Version;
-                }
-            }
-            return result;
+            return templateSet != null ? templateSet.LastVersion : string.Empty;
         }
 
         /// <summary>
@@ -464,8 +447,8 @@ namespace Quaretix.InShop.LayoutModule
             get
             {
                 int id = DefaultTemplateSetID;
-                LayoutData.TemplateSetRow row = Data.FindTemplateSet(id);
-                return row != null ? row.Directory : "default";
+                TemplateSet set = Data.FindTemplateSet(id);
+                return set != null ? set.Directory : "default";
             }
         }
 
@@ -720,14 +703,13 @@ namespace Quaretix.InShop.LayoutModule
             {
                 foreach (bool languageRows in new bool[] { false, true })
                 {
-                    foreach (LayoutData.ImageRow row in Data.Images)
+                    foreach (Image image in Data.Images)
                     {
-                        if (row.IDSchema != s.IDSchema || row.IDLanguage.HasValue != languageRows)
+                        if (image.IDSchema != s.IDSchema || image.IDLanguage.HasValue != languageRows)
                             continue;
-                        if (languageRows && row.IDLanguage.Value != idLanguage)
+                        if (languageRows && image.IDLanguage.Value != idLanguage)
                             continue;
-                        string path = SchemataRoot + "/" + s.Directory + "/" + row.Path.Replace('\\', '/').TrimStart('/');
-                        images[row.ExternalID] = new Image(row.ExternalID, path, row.Width, row.Height, row.Alt);
+                        images[image.ExternalID] = image;
                     }
                 }
             }

@@ -16,27 +16,41 @@ namespace Quaretix.InShop.LayoutModule
     public class Profile : InShopItem
     {
         private readonly BusinessCore _businessCore;
-        private readonly HashSet<int> _currencyIDs = new HashSet<int>();
         private Language _defaultLanguage;
         private bool _defaultLanguageRead;
 
-        internal Profile(BusinessCore businessCore, LayoutData data, LayoutData.ProfileRow row)
+        // the layout data keeps the keys of the profile's languages (with their order), currencies
+        // and filters (with their condition group); the languages and filters are read per request
+        internal readonly List<KeyValuePair<int, int>> LanguageOrders = new List<KeyValuePair<int, int>>();
+        internal readonly HashSet<int> CurrencyIDs = new HashSet<int>();
+        internal readonly List<KeyValuePair<int, int?>> FilterNodes = new List<KeyValuePair<int, int?>>();
+        internal bool IsDefault;
+
+        internal Profile()
+        {
+            AllSkinUsageConditions = new List<SkinUsageCondition>();
+        }
+
+        /// <summary>
+        /// The profile of the layout data for the core of a request.
+        /// </summary>
+        internal Profile(BusinessCore businessCore, Profile stored)
         {
             _businessCore = businessCore;
-            IDProfile = row.ID;
-            UniqueID = row.UniqueID;
-            Name = row.Name;
-            IDDefaultLanguage = row.IDDefaultLanguage;
-            IDDefaultLevel = row.IDDefaultLevel;
+            IDProfile = stored.IDProfile;
+            UniqueID = stored.UniqueID;
+            Name = stored.Name;
+            IDDefaultLanguage = stored.IDDefaultLanguage;
+            IDDefaultLevel = stored.IDDefaultLevel;
+            CurrencyIDs = stored.CurrencyIDs;
+            AllSkinUsageConditions = stored.AllSkinUsageConditions;
 
             ProfileLanguages = new ProfileLanguageCollection();
-            foreach (LayoutData.ProfileItemRow item in data.ProfileLanguages)
+            foreach (KeyValuePair<int, int> item in stored.LanguageOrders)
             {
-                if (item.IDProfile != row.ID)
-                    continue;
                 try
                 {
-                    ProfileLanguages.Add(new ProfileLanguage(businessCore.GetLanguage(item.IDItem), item.Order));
+                    ProfileLanguages.Add(new ProfileLanguage(businessCore.GetLanguage(item.Key), item.Value));
                 }
                 catch (EdbItmNotExists)
                 {
@@ -44,34 +58,15 @@ namespace Quaretix.InShop.LayoutModule
                 }
             }
 
-            foreach (LayoutData.ProfileItemRow item in data.ProfileCurrencies)
-            {
-                if (item.IDProfile == row.ID)
-                    _currencyIDs.Add(item.IDItem);
-            }
-
             Filters = new List<ProfileFilter>();
-            foreach (LayoutData.ProfileFilterRow item in data.ProfileFilters)
-            {
-                if (item.IDProfile == row.ID)
-                    Filters.Add(new ProfileFilter(new ProfileFilterDefinition(businessCore, item.IDFilter, item.IDSelectConditionNode)));
-            }
-
-            AllSkinUsageConditions = new List<SkinUsageCondition>();
-            foreach (LayoutData.SkinUsageRow item in data.SkinUsages)
-            {
-                if (item.IDProfile != row.ID)
-                    continue;
-                LayoutData.SkinRow skinRow = data.FindSkin(item.IDSkin);
-                if (skinRow != null)
-                    AllSkinUsageConditions.Add(new SkinUsageCondition(item.ID, new Skin(data, skinRow), item.IsDefault, item.Order));
-            }
+            foreach (KeyValuePair<int, int?> item in stored.FilterNodes)
+                Filters.Add(new ProfileFilter(new ProfileFilterDefinition(businessCore, item.Key, item.Value)));
         }
 
         /// <summary>
         /// Key of the profile.
         /// </summary>
-        public int IDProfile { get; private set; }
+        public int IDProfile { get; internal set; }
 
         /// <summary>
         /// Key of the profile (as for the other stored objects).
@@ -84,22 +79,22 @@ namespace Quaretix.InShop.LayoutModule
         /// <summary>
         /// Text key of the profile.
         /// </summary>
-        public string UniqueID { get; private set; }
+        public string UniqueID { get; internal set; }
 
         /// <summary>
         /// Name of the profile.
         /// </summary>
-        public string Name { get; private set; }
+        public string Name { get; internal set; }
 
         /// <summary>
         /// Configured default language (null = not set).
         /// </summary>
-        public int? IDDefaultLanguage { get; private set; }
+        public int? IDDefaultLanguage { get; internal set; }
 
         /// <summary>
         /// Configured default category (null = the root of the catalogue).
         /// </summary>
-        public int? IDDefaultLevel { get; private set; }
+        public int? IDDefaultLevel { get; internal set; }
 
         /// <summary>
         /// The default language of the profile: the configured one, else the first language of
@@ -176,9 +171,9 @@ namespace Quaretix.InShop.LayoutModule
         {
             if (currency == null)
                 return false;
-            if (_currencyIDs.Count == 0)
+            if (CurrencyIDs.Count == 0)
                 return true;
-            return _currencyIDs.Contains(currency.IDCurrency);
+            return CurrencyIDs.Contains(currency.IDCurrency);
         }
 
         public override string ToString()

@@ -14,51 +14,35 @@ namespace Quaretix.InShop.LayoutModule
         /// Reads the skin with the given ID (throws EdbItmNotExists when there is none).
         /// </summary>
         public Skin(BusinessCore businessCore, int idSkin)
-            : this(LayoutData.Get(requireCore(businessCore)), idSkin)
         {
-        }
-
-        internal Skin(LayoutData data, int idSkin)
-        {
-            LayoutData.SkinRow row = data.FindSkin(idSkin);
-            if (row == null)
+            Skin skin = LayoutData.Get(businessCore).FindSkin(idSkin);
+            if (skin == null)
                 throw new EdbItmNotExists("Skin " + idSkin + " does not exist.");
-            init(data, row);
+            IDSkin = skin.IDSkin;
+            UniqueID = skin.UniqueID;
+            Name = skin.Name;
+            TemplateSet = skin.TemplateSet;
+            Schema = skin.Schema;
         }
 
-        internal Skin(LayoutData data, LayoutData.SkinRow row)
+        internal Skin()
         {
-            init(data, row);
-        }
-
-        private void init(LayoutData data, LayoutData.SkinRow row)
-        {
-            IDSkin = row.ID;
-            UniqueID = row.UniqueID;
-            Name = row.Name;
-            TemplateSet = TemplateSet.Create(data, row.IDTemplateSet);
-            Schema = Schema.Create(data, row.IDSchema);
-        }
-
-        private static BusinessCore requireCore(BusinessCore businessCore)
-        {
-            return businessCore;
         }
 
         /// <summary>
         /// Key of the skin.
         /// </summary>
-        public int IDSkin { get; private set; }
+        public int IDSkin { get; internal set; }
 
         /// <summary>
         /// Text key of the skin.
         /// </summary>
-        public string UniqueID { get; private set; }
+        public string UniqueID { get; internal set; }
 
         /// <summary>
         /// Name of the skin.
         /// </summary>
-        public string Name { get; private set; }
+        public string Name { get; internal set; }
 
         /// <summary>
         /// Key of the template set.
@@ -71,12 +55,12 @@ namespace Quaretix.InShop.LayoutModule
         /// <summary>
         /// The template set of the skin.
         /// </summary>
-        public TemplateSet TemplateSet { get; private set; }
+        public TemplateSet TemplateSet { get; internal set; }
 
         /// <summary>
         /// The schema of the skin.
         /// </summary>
-        public Schema Schema { get; private set; }
+        public Schema Schema { get; internal set; }
 
         public override string ToString()
         {
@@ -90,57 +74,45 @@ namespace Quaretix.InShop.LayoutModule
     /// </summary>
     public class TemplateSet
     {
-        internal static TemplateSet Create(LayoutData data, int idTemplateSet)
-        {
-            LayoutData.TemplateSetRow row = data.FindTemplateSet(idTemplateSet);
-            if (row == null)
-                throw new EdbItmNotExists("Template set " + idTemplateSet + " does not exist.");
-            return new TemplateSet
-            {
-                IDTemplateSet = row.ID,
-                UniqueID = row.UniqueID,
-                Name = row.Name,
-                Directory = row.Directory,
-                SelectedVariant = row.SelectedVariant ?? string.Empty,
-                SelectedVersion = row.SelectedVersion ?? string.Empty,
-                IsDefault = row.IsDefault
-            };
-        }
+        /// <summary>
+        /// The version of the highest order (empty when it has no versions).
+        /// </summary>
+        internal string LastVersion = string.Empty;
 
         /// <summary>
         /// Key of the template set.
         /// </summary>
-        public int IDTemplateSet { get; private set; }
+        public int IDTemplateSet { get; internal set; }
 
         /// <summary>
         /// Text key of the template set.
         /// </summary>
-        public string UniqueID { get; private set; }
+        public string UniqueID { get; internal set; }
 
         /// <summary>
         /// Name of the template set.
         /// </summary>
-        public string Name { get; private set; }
+        public string Name { get; internal set; }
 
         /// <summary>
         /// Folder of the template set under ~/layout/templates.
         /// </summary>
-        public string Directory { get; private set; }
+        public string Directory { get; internal set; }
 
         /// <summary>
         /// Chosen variant (empty = none).
         /// </summary>
-        public string SelectedVariant { get; private set; }
+        public string SelectedVariant { get; internal set; }
 
         /// <summary>
         /// Chosen version (empty = not chosen, "0" = no version).
         /// </summary>
-        public string SelectedVersion { get; private set; }
+        public string SelectedVersion { get; internal set; }
 
         /// <summary>
         /// True for the shop's default template set.
         /// </summary>
-        public bool IsDefault { get; private set; }
+        public bool IsDefault { get; internal set; }
     }
 
     /// <summary>
@@ -149,59 +121,35 @@ namespace Quaretix.InShop.LayoutModule
     /// </summary>
     public class Schema
     {
-        internal static Schema Create(LayoutData data, int idSchema)
-        {
-            return create(data, idSchema, 0);
-        }
-
-        private static Schema create(LayoutData data, int idSchema, int depth)
-        {
-            LayoutData.SchemaRow row = data.FindSchema(idSchema);
-            if (row == null)
-                throw new EdbItmNotExists("Schema " + idSchema + " does not exist.");
-            Schema schema = new Schema
-            {
-                IDSchema = row.ID,
-                UniqueID = row.UniqueID,
-                Name = row.Name,
-                Directory = row.Directory,
-                CssFile = string.IsNullOrEmpty(row.CssFile) ? "style.css" : row.CssFile
-            };
-            // the chain of originals is followed a few levels only (a cycle stops there)
-            if (row.IDOriginalSchema.HasValue && row.IDOriginalSchema.Value != row.ID && depth < 5)
-                schema.OriginalSchema = create(data, row.IDOriginalSchema.Value, depth + 1);
-            return schema;
-        }
-
         /// <summary>
         /// Key of the schema.
         /// </summary>
-        public int IDSchema { get; private set; }
+        public int IDSchema { get; internal set; }
 
         /// <summary>
         /// Text key of the schema.
         /// </summary>
-        public string UniqueID { get; private set; }
+        public string UniqueID { get; internal set; }
 
         /// <summary>
         /// Name of the schema.
         /// </summary>
-        public string Name { get; private set; }
+        public string Name { get; internal set; }
 
         /// <summary>
         /// Folder of the schema under ~/layout/schemata.
         /// </summary>
-        public string Directory { get; private set; }
+        public string Directory { get; internal set; }
 
         /// <summary>
         /// The style sheet of the schema, relative to its folder.
         /// </summary>
-        public string CssFile { get; private set; }
+        public string CssFile { get; internal set; }
 
         /// <summary>
         /// The schema this one is derived from, or null.
         /// </summary>
-        public Schema OriginalSchema { get; private set; }
+        public Schema OriginalSchema { get; internal set; }
 
         /// <summary>
         /// Virtual path of the schema's style sheet.
@@ -217,39 +165,37 @@ namespace Quaretix.InShop.LayoutModule
     /// </summary>
     public class Image
     {
-        internal Image(string externalID, string virtualPath, int? width, int? height, string alt)
+        internal Image()
         {
-            ExternalID = externalID;
-            Path = virtualPath;
-            Width = width;
-            Height = height;
-            Alt = alt ?? string.Empty;
         }
+
+        internal int IDSchema;
+        internal int? IDLanguage;
 
         /// <summary>
         /// External ID of the image.
         /// </summary>
-        public string ExternalID { get; private set; }
+        public string ExternalID { get; internal set; }
 
         /// <summary>
         /// Virtual path of the image file (~/layout/schemata/...).
         /// </summary>
-        public string Path { get; private set; }
+        public string Path { get; internal set; }
 
         /// <summary>
         /// Width in pixels, when known.
         /// </summary>
-        public int? Width { get; private set; }
+        public int? Width { get; internal set; }
 
         /// <summary>
         /// Height in pixels, when known.
         /// </summary>
-        public int? Height { get; private set; }
+        public int? Height { get; internal set; }
 
         /// <summary>
         /// Alternative text.
         /// </summary>
-        public string Alt { get; private set; }
+        public string Alt { get; internal set; }
 
         public override string ToString()
         {
