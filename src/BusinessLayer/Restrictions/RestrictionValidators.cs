@@ -47,13 +47,16 @@ namespace Quaretix.InShop.BusinessLayer
     {
         private readonly string _connectionString;
         private readonly string _restrictionName;
+        private int? _currentCount;
 
-        protected MaxCountRestrictionValidator(BusinessCore businessCore, string restrictionName, bool count)
+        /// <summary>
+        /// The objects are counted on the first use of <see cref="CurrentCount"/>, or by
+        /// <see cref="CountAsync"/>.
+        /// </summary>
+        protected MaxCountRestrictionValidator(BusinessCore businessCore, string restrictionName)
         {
             _connectionString = businessCore.DBEngineMod.ConnectionString;
             _restrictionName = restrictionName;
-            if (count)
-                Refresh();
         }
 
         /// <summary>
@@ -69,18 +72,30 @@ namespace Quaretix.InShop.BusinessLayer
             get { return RestrictionManager.Instance.GetCountLimit(_restrictionName); }
         }
 
-        public int CurrentCount { get; private set; }
+        public int CurrentCount
+        {
+            get
+            {
+                if (_currentCount == null)
+                    Refresh();
+                return _currentCount.Value;
+            }
+        }
 
         public void Refresh()
         {
             using (DBEngine db = new DBEngine(_connectionString))
-                CurrentCount = RestrictionCounter.Count(db, _restrictionName);
+                _currentCount = RestrictionCounter.Count(db, _restrictionName);
         }
 
-        protected async Task RefreshAsync()
+        /// <summary>
+        /// Counts asynchronously; the validator itself.
+        /// </summary>
+        protected async Task<MaxCountRestrictionValidator> CountAsync()
         {
             using (DBEngine db = new DBEngine(_connectionString))
-                CurrentCount = await RestrictionCounter.CountAsync(db, _restrictionName);
+                _currentCount = await RestrictionCounter.CountAsync(db, _restrictionName);
+            return this;
         }
 
         public string Message
@@ -103,23 +118,13 @@ namespace Quaretix.InShop.BusinessLayer
     public class MaxEnabledProductCountRestrictionValidator : MaxCountRestrictionValidator
     {
         public MaxEnabledProductCountRestrictionValidator(BusinessCore businessCore)
-            : this(businessCore, true)
+            : base(businessCore, RestrictionManager.MaxProducts)
         {
         }
 
-        private MaxEnabledProductCountRestrictionValidator(BusinessCore businessCore, bool count)
-            : base(businessCore, RestrictionManager.MaxProducts, count)
+        public static Task<MaxCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
         {
-        }
-
-        /// <summary>
-        /// Creates the validator and counts asynchronously.
-        /// </summary>
-        public static async Task<MaxEnabledProductCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
-        {
-            MaxEnabledProductCountRestrictionValidator validator = new MaxEnabledProductCountRestrictionValidator(businessCore, false);
-            await validator.RefreshAsync();
-            return validator;
+            return new MaxEnabledProductCountRestrictionValidator(businessCore).CountAsync();
         }
     }
 
@@ -129,23 +134,13 @@ namespace Quaretix.InShop.BusinessLayer
     public class MaxPriceListCountRestrictionValidator : MaxCountRestrictionValidator
     {
         public MaxPriceListCountRestrictionValidator(BusinessCore businessCore)
-            : this(businessCore, true)
+            : base(businessCore, RestrictionManager.MaxPriceLists)
         {
         }
 
-        private MaxPriceListCountRestrictionValidator(BusinessCore businessCore, bool count)
-            : base(businessCore, RestrictionManager.MaxPriceLists, count)
+        public static Task<MaxCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
         {
-        }
-
-        /// <summary>
-        /// Creates the validator and counts asynchronously.
-        /// </summary>
-        public static async Task<MaxPriceListCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
-        {
-            MaxPriceListCountRestrictionValidator validator = new MaxPriceListCountRestrictionValidator(businessCore, false);
-            await validator.RefreshAsync();
-            return validator;
+            return new MaxPriceListCountRestrictionValidator(businessCore).CountAsync();
         }
     }
 
@@ -155,23 +150,13 @@ namespace Quaretix.InShop.BusinessLayer
     public class MaxAccountGroupCountRestrictionValidator : MaxCountRestrictionValidator
     {
         public MaxAccountGroupCountRestrictionValidator(BusinessCore businessCore)
-            : this(businessCore, true)
+            : base(businessCore, RestrictionManager.MaxAccountGroups)
         {
         }
 
-        private MaxAccountGroupCountRestrictionValidator(BusinessCore businessCore, bool count)
-            : base(businessCore, RestrictionManager.MaxAccountGroups, count)
+        public static Task<MaxCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
         {
-        }
-
-        /// <summary>
-        /// Creates the validator and counts asynchronously.
-        /// </summary>
-        public static async Task<MaxAccountGroupCountRestrictionValidator> CreateAsync(BusinessCore businessCore)
-        {
-            MaxAccountGroupCountRestrictionValidator validator = new MaxAccountGroupCountRestrictionValidator(businessCore, false);
-            await validator.RefreshAsync();
-            return validator;
+            return new MaxAccountGroupCountRestrictionValidator(businessCore).CountAsync();
         }
     }
 
