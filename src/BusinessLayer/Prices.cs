@@ -10,39 +10,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public class PriceList : InShopItem
     {
-        public int IDPriceList { get; private set; }
-
-        public string Name { get; private set; }
-
-        /// <summary>
-        /// Code of the list's currency.
-        /// </summary>
-        public string CurrencyCode { get; private set; }
-
-        public bool Enabled { get; private set; }
-
-        /// <summary>
-        /// All price lists of the shop.
-        /// </summary>
-        public static List<PriceList> LoadAll(BusinessCore businessCore)
-        {
-            List<PriceList> result = new List<PriceList>();
-            using (SqlDataReader r = businessCore.DBEngineMod.ExecuteReader(CommandType.Text,
-                "SELECT intIDPriceList, strName, strCurrencyCode, bitEnabled FROM dbo.PriceList ORDER BY intIDPriceList"))
-            {
-                while (r.Read())
-                {
-                    result.Add(new PriceList
-                    {
-                        IDPriceList = BaseBusinessObject.ReadInt(r, "intIDPriceList"),
-                        Name = BaseBusinessObject.ReadString(r, "strName"),
-                        CurrencyCode = BaseBusinessObject.ReadString(r, "strCurrencyCode"),
-                        Enabled = BaseBusinessObject.ReadBool(r, "bitEnabled")
-                    });
-                }
-            }
-            return result;
-        }
     }
 
     /// <summary>

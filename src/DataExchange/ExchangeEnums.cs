@@ -8,7 +8,6 @@ namespace Quaretix.InShop.DataExchange
     public enum EnumExchangeDirect
     {
         InputData = 1,
-        OutputData = 2
     }
 
     /// <summary>
@@ -28,7 +27,5 @@ namespace Quaretix.InShop.DataExchange
     /// </summary>
     public enum EnumImportMode
     {
-        Full = 0,
-        Changes = 1
     }
 }

@@ -345,13 +345,5 @@ namespace Quaretix.InShop.LayoutModule
             : base("No layout was found for the page identifier.")
         {
         }
-
-        /// <summary>
-        /// Creates the exception for the page identifier.
-        /// </summary>
-        public ELayoutForPageIdentifierNotFound(string pageIdentifier)
-            : base("No layout was found for the page identifier '" + pageIdentifier + "'.")
-        {
-        }
     }
 }

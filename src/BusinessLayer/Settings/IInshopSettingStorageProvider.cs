@@ -12,8 +12,6 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>Prepares the provider for the shop and the client; false when it cannot work.</summary>
         bool Init(IBaseShopManager shopManager, IClientSetting clientSetting);
 
-        IClientSetting ClientSetting { get; }
-
         /// <summary>The storage of the property; null when this provider does not store it.</summary>
         ISettingStorage GetStorage(string section, string subSection, string property, ObjectScheme scheme);
 

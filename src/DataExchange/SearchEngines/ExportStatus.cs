@@ -29,13 +29,6 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         private readonly List<SearchEngineExportStatus> _items = new List<SearchEngineExportStatus>();
 
         /// <summary>
-        /// An empty status of a new run.
-        /// </summary>
-        public SearchEnginesExportStatus()
-        {
-        }
-
-        /// <summary>
         /// The status stored in the file; with load false or a missing file an empty status
         /// bound to the file.
         /// </summary>

@@ -66,14 +66,6 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
         }
 
         /// <summary>
-        /// The config directory.
-        /// </summary>
-        public string ConfigDir
-        {
-            get { return _configDir; }
-        }
-
-        /// <summary>
         /// The output directory of the feeds and status files.
         /// </summary>
         public string OutputDir

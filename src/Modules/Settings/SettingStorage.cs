@@ -11,29 +11,10 @@ namespace Quaretix.InShop.Modules.Settings
     /// </summary>
     public interface ISettingStorage
     {
-        string SectionName { get; }
-
-        string SubSectionName { get; }
-
-        string PropertyName { get; }
-
-        /// <summary>True when the property holds a list (see <see cref="GetUpdatableList"/>).</summary>
-        bool IsListProperty { get; }
-
         /// <summary>Computes properties of list items that are not stored (null when none).</summary>
         IPropertyCalculator PropertyCalculator { get; set; }
 
-        object GetDefaultValue(object defaultValue);
-
         object GetValue();
-
-        string GetValueType(string defaultType);
-
-        /// <summary>Stores the value; false when the storage cannot store it.</summary>
-        bool SetValue(object value);
-
-        /// <summary>A new item for the list at the path (null when not a list property).</summary>
-        object CreateNewListItem(string settingPath, object parentObject);
 
         /// <summary>The list value with add/delete/update operations (null when not a list property).</summary>
         IUpdatableList GetUpdatableList();
@@ -114,8 +95,6 @@ namespace Quaretix.InShop.Modules.Settings
         /// <summary>The items (as stored; may be ListItemHolder wrappers).</summary>
         IList Items { get; }
 
-        UpdatableList.ListSetting Setting { get; }
-
         /// <summary>Adds a new item created by the OnItemAdding handlers; null when none was created.</summary>
         object AddItem(string objectPath, object parentObject);
 
@@ -157,11 +136,6 @@ namespace Quaretix.InShop.Modules.Settings
         public IList Items
         {
             get { return _items.AsReadOnly(); }
-        }
-
-        public ListSetting Setting
-        {
-            get { return _setting; }
         }
 
         public object AddItem(string objectPath, object parentObject)
