@@ -21,6 +21,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
     /// resources), TestCSPHeader (allowed and not yet evaluated ones), and the hashes of the
     /// style attributes for each (ActiveStyleAttrHashes / TestStyleAttrHashes, ';'-separated).
     /// The headers hold the placeholders {nonce} and {style-attr-hashes} filled per request.
+    /// The running shop gets the new headers and hashes through its setters at once.
     /// </summary>
     public class CreateAutoCSPHeaderAction : AdminActionProcessor
     {
@@ -65,6 +66,19 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             content.AppendLine("ActiveStyleAttrHashes=" + string.Join(";", activeHashes));
             content.AppendLine("TestStyleAttrHashes=" + string.Join(";", testHashes));
             File.WriteAllText(fileName, content.ToString(), new UTF8Encoding(false));
+
+            // the running shop uses the new headers from now on; its pages are analysed again
+            ShopManagerClass shopManager = Infrastructure.BaseShopManager as ShopManagerClass;
+            if (shopManager != null)
+            {
+                shopManager.CSPHeader = active;
+                shopManager.TestCSPHeader = test;
+                shopManager.RegisteredActiveStyleAttrs = null;
+                shopManager.RegisteredActiveStyleAttrs = activeHashes;
+                shopManager.RegisteredTestStyleAttrs = null;
+                shopManager.RegisteredTestStyleAttrs = testHashes;
+                shopManager.CSPSettingUpdated();
+            }
 
             string message = string.Format("CSP headers written to {0} from {1} external resources.", fileName, resources.Count);
             Write(logger, message);
