@@ -60,12 +60,13 @@ namespace Quaretix.InShop.ShopManager.WebServices {
         }
 
         /// <summary>
-        /// Runs the named module action asynchronously on the target object.
+        /// Runs the named module action asynchronously on the target object with the action's
+        /// parameters ("Name=value&amp;...", URL-encoded).
         /// </summary>
         [WebMethod(EnableSession = true)]
-        public void InvokeAsyncAction(string actionName, string targetID) {
+        public void InvokeAsyncAction(string actionName, string targetID, string parameters) {
             using (ShopManager shopMan = createShopManager("InvokeAsyncAction"))
-                shopMan.InvokeAsyncAction(actionName, targetID, new Quaretix.InShop.Modules.InShopModuleParametersTable(), 0, "MiscWebService", null);
+                shopMan.InvokeAsyncAction(actionName, targetID, new Quaretix.InShop.Modules.InShopModuleParametersTable(parameters), 0, "MiscWebService", null);
         }
 
         [WebMethod(EnableSession = true)]

@@ -16,7 +16,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       {
          int lastRow = Convert.ToInt32(Site.Scalar("SELECT IsNull(MAX(intIDRow), 0) FROM dbo.Log_Errors"));
 
-         Site.Call("InvokeAsyncAction", "actionName", "", "targetID", "2");
+         Site.Call("InvokeAsyncAction", "actionName", "", "targetID", "2", "parameters", "");
 
          Assert.True(Site.WaitFor(() => Convert.ToInt32(Site.Scalar(
             "SELECT COUNT(*) FROM dbo.Log_Errors WHERE intIDRow > @row AND intSeverity = 1 AND intIDModule = 999 "
