@@ -314,3 +314,6 @@ INSERT INTO dbo.GlobalSett (strSection, strKey, strValue, datChangedOn) VALUES (
 GO
 INSERT INTO dbo.GlobalSett (strSection, strKey, strValue, datChangedOn) VALUES ('DELIVERYTIME', 'OutOfStockDays', '7', GetDate())
 GO
+-- custom pages' inline scripts and styles get the request's CSP nonce (their processed copies)
+INSERT INTO dbo.GlobalSett (strSection, strKey, strValue, datChangedOn) VALUES ('CSPSETTING', 'CustomPages', 'NonceWithExternalScripts', GetDate())
+GO

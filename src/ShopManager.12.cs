@@ -193,10 +193,10 @@ namespace Quaretix.InShop.ShopManager
                 // Without them the original file is always served.
                 if (fileHolder.ProcessedVersionExists && IsNonceAttributeRequired)
                 {
-                    // A cached processed copy is served only when its time is not after the
+                    // A cached processed copy is served only when its time is not before the
                     // validity mark. Otherwise the entry is queued for analysis and the original
                     // path is returned.
-                    if (fileHolder.ProcessedVersionTime <= _templatePhysPaths.ProcessedVersionsValidSince)
+                    if (fileHolder.ProcessedVersionTime >= _templatePhysPaths.ProcessedVersionsValidSince)
                         return GetProcessedFullFileName(fileHolder.PhysPath);
 
                     if (_pagesToAnalyze == null)
@@ -341,9 +341,7 @@ namespace Quaretix.InShop.ShopManager
                     {
                         fileHolder.ProcessedVersionRequired = true;
                         fileHolder.ProcessedVersionExists = true;
-                        // The recorded time comes from the file's last access time, not its write
-                        // time.
-                        fileHolder.ProcessedVersionTime = fi.LastAccessTimeUtc;
+                        fileHolder.ProcessedVersionTime = fi.LastWriteTimeUtc;
                     }
                     else fileHolder.ProcessedVersionRequired = false;
                 }
@@ -797,7 +795,7 @@ namespace Quaretix.InShop.ShopManager
                                 if (asTxt.HasValue)
                                     xPage.IsTextTemplate = asTxt.Value;
 
-                                System.Web.UI.ITemplate tmpl = xPage.LoadTemplate(TemplatePath);
+                                System.Web.UI.ITemplate tmpl = xPage.LoadTemplate(layoutModule.GetLoadTemplatePath(TemplatePath));
                                 Container cnt = new Container((System.Web.UI.Page)xPage);
                                 tmpl.InstantiateIn(cnt);
                                 xPage.Controls.Add(cnt);
@@ -833,7 +831,7 @@ namespace Quaretix.InShop.ShopManager
                                     System.Web.HttpContext.Current.Items.Add("ShopManager", this);
                             }
 
-                            System.Web.UI.ITemplate tmpl = xPage.LoadTemplate(TemplatePath);
+                            System.Web.UI.ITemplate tmpl = xPage.LoadTemplate(layoutModule.GetLoadTemplatePath(TemplatePath));
                             Container cnt = new Container((System.Web.UI.Page)xPage);
                             xPage.Controls.Add(cnt);
                             tmpl.InstantiateIn(cnt);

@@ -496,6 +496,32 @@ namespace Quaretix.InShop.LayoutModule
         }
 
         /// <summary>
+        /// The virtual path under which the template is loaded (ShopManager.GetPhysTemplatePath):
+        /// its nonce-rewritten copy beside it while the shop serves that copy, else the template
+        /// itself. A template changed on disk since it was looked up drops the shop's template path
+        /// cache; a copy that has gone is reported and the template itself is loaded.
+        /// </summary>
+        public string GetLoadTemplatePath(string templatePath)
+        {
+            bool exists;
+            DateTime lastModified;
+            string physPath = _shopManager.GetPhysTemplatePath(templatePath, out exists, out lastModified);
+            if (exists && File.GetLastWriteTimeUtc(mapPath(templatePath)) != lastModified)
+            {
+                _shopManager.ClearTemplatePathCache();
+                physPath = _shopManager.GetPhysTemplatePath(templatePath, out exists, out lastModified);
+            }
+            if (!exists || physPath != _shopManager.GetProcessedPhysicalPath(physPath))
+                return templatePath;
+            if (!File.Exists(physPath))
+            {
+                _shopManager.ReportProcessedPhysTemplatePathMissing(templatePath);
+                return templatePath;
+            }
+            return ShopManagerClass.GetProcessedFullFileName(templatePath);
+        }
+
+        /// <summary>
         /// A stored template of the template set (dbo.LAY_Template) by page identifier and usage
         /// type (throws EdbItmNotExists when there is none).
         /// </summary>

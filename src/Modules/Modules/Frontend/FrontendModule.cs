@@ -27,6 +27,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
         public const string PageProductDetail = "productdetail";
         public const string PageCart = "cart";
         public const string PageWelcome = "welcome";
+        public const string PageStatic = "staticpage";
 
         private InShopModuleInfrastructure _infrastructure;
         private FrontendCart _cart;
@@ -71,6 +72,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             registrar.RegisterActionProcessor(new FrontendAction("DoLoginAsAdmin", doLoginAsAdmin));
             registrar.RegisterActionProcessor(new FrontendAction("RefreshCartContentTag", refreshCartContent));
             registrar.RegisterActionProcessor(new FrontendAction("ShowCart", p => new InShopModuleActionProcessorResult(true, PageCart)));
+            registrar.RegisterActionProcessor(new FrontendAction("ShowPage", showPage));
             registrar.RegisterActionProcessor(new FrontendAction("DoAddToCart", doAddToCart));
             registrar.RegisterActionProcessor(new FrontendAction("DoRemoveFromCart", doRemoveFromCart));
         }
@@ -460,6 +462,17 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(false, pageIdentifier);
             result.Error = message;
             result.SystemMessage = message;
+            return result;
+        }
+
+        /// <summary>
+        /// A static page: the template formtemplate (e.g. info.ascx of ~/layout/pages) in the main
+        /// bar of the page identifier "staticpage" (ShopManager.AssignActionResult).
+        /// </summary>
+        private static InShopModuleActionProcessorResult showPage(InShopModuleParametersTable p)
+        {
+            InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(true, PageStatic);
+            SM.AssignActionResult(result, p);
             return result;
         }
 
