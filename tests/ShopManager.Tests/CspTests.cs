@@ -98,17 +98,27 @@ namespace Quaretix.InShop.ShopManager.Tests
          }
       }
 
-      /// <summary>Writes the configuration and waits for the site's new start (Global.asax).</summary>
+      /// <summary>
+      /// Writes the configuration and waits for the site's new start (Global.asax); a request that
+      /// reaches the unloading site gets no answer and is given up.
+      /// </summary>
       private static void restart(string config)
       {
          const string started = "RunStartupAppChecksAsync started";
          int before = Site.Count(Site.ReadLog("AsyncActions.log"), started);
          File.WriteAllText(_config, config);
-         Assert.True(Site.WaitFor(() =>
-         {
-            Site.Get("MiscWebService.asmx").Dispose();
-            return Site.Count(Site.ReadLog("AsyncActions.log"), started) > before;
-         }), "the site did not restart");
+         using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+            Assert.True(Site.WaitFor(() =>
+            {
+               try
+               {
+                  http.GetAsync(Site.Url + "MiscWebService.asmx").GetAwaiter().GetResult().Dispose();
+               }
+               catch (System.Threading.Tasks.TaskCanceledException)
+               {
+               }
+               return Site.Count(Site.ReadLog("AsyncActions.log"), started) > before;
+            }, 120), "the site did not restart");
       }
 
       public void Dispose()
