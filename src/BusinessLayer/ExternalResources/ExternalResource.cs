@@ -280,24 +280,6 @@ namespace Quaretix.InShop.BusinessLayer
                 _byID[item.IDExternalResource] = item;
         }
 
-        public int Count
-        {
-            get
-            {
-                ensureLoaded();
-                return _items.Count;
-            }
-        }
-
-        public ExternalResource this[int index]
-        {
-            get
-            {
-                ensureLoaded();
-                return _items[index];
-            }
-        }
-
         public void Add(ExternalResource item)
         {
             ensureLoaded();
