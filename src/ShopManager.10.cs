@@ -1014,7 +1014,17 @@ namespace Quaretix.InShop.ShopManager
 
                 SaveUrlReferrer();
 
-                ro = ProcessAction(actionName, moduleParameters, preActionProcessorResult);
+                // The admin module's actions run from a page only for an admin address; any other
+                // address gets the answer of an unknown action.
+                if (GetActionProcessor(actionName) is Quaretix.InShop.Modules.Modules.Admin.AdminActionProcessor && !IsAdminIP())
+                {
+                    Exception refused = new Quaretix.InShop.LayoutModule.EInShopModuleActionIsNotExists(actionName);
+                    SetLastError(refused);
+                    ro = new InShopModuleActionProcessorResult(false, DEFAULT_ERROR_PAGEIDENTIFIER);
+                    ro.ActionError = new Error(refused, "Neznama akce", null);
+                }
+                else
+                    ro = ProcessAction(actionName, moduleParameters, preActionProcessorResult);
                 statsParams = ro.GetGoogleData();
 
                 if (ro != null)

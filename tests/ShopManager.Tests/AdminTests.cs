@@ -43,6 +43,18 @@ namespace Quaretix.InShop.ShopManager.Tests
          }
       }
 
+      /// <summary>
+      /// From a visitor's address (ip=0) the page answers the admin module's action as an unknown
+      /// one; RunAsyncAction still runs it.
+      /// </summary>
+      [Fact]
+      public void AdminActionIsRefusedOnAVisitorsPageAndRunsAsAsyncAction()
+      {
+         using (var visitor = new Visitor())
+            Assert.Contains("Action 'ReloadPickupPoints' does not exist or is disabled.", visitor.Page("?action=ReloadPickupPoints&jsonresult=1&ip=0"));
+         Assert.Contains("Result: True", Site.RunAsyncAction("RELOADPICKUPPOINTS"));
+      }
+
       /// <summary>?pricelog=1 shows the steps of the listed products' price calculation for the session.</summary>
       [Fact]
       public void PriceLogShowsThePriceCalculation()
