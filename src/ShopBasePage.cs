@@ -864,6 +864,8 @@ namespace Quaretix.InShop.ShopManager
 				{
 					HtmlGenericControl draftScript = new HtmlGenericControl("script");
 					draftScript.Attributes.Add("type", "text/javascript");
+					if (shopManager.IsNonceAttributeRequired)
+						draftScript.Attributes.Add("nonce", shopManager.CSPNonce);
 					draftScript.InnerHtml = "_previewShowingUnpublishedData=true;";
 					Header.Controls.Add(draftScript);
 				}

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -97,6 +98,29 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.Contains(name, names(preview.Page(list + "&Preview=1")));
             Assert.Contains("Košík je prázdný.", System.Net.WebUtility.HtmlDecode(visitor.Page("?action=DoAddToCart&Amount=1&IDProduct=" + id)));
          }
+      }
+
+      /// <summary>
+      /// A page in preview mode links preview.js, which is served; the list with the draft NB-300
+      /// also sets _previewShowingUnpublishedData, the detail of a published product does not.
+      /// </summary>
+      [Fact]
+      public void PreviewPageWithADraftIsMarkedAsShowingUnpublishedData()
+      {
+         object id = Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'NB-300'");
+         string list = "?action=DoChangeLevel&Preview=1&Level=" + Site.Scalar("SELECT intIDLevel FROM dbo.Inlevels WHERE intIDProduct = @id", "@id", id);
+         string published = "?action=DoViewProductDetail&Preview=1&IDProduct=" + Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'NB-100'");
+         using (var preview = new Visitor())
+         {
+            string listed = preview.Page(list);
+            Assert.Contains("src=\"/inshop/layout/Libs/JsScripts/preview.js\"", listed);
+            Assert.Contains("_previewShowingUnpublishedData=true;", listed);
+            string detail = preview.Page(published);
+            Assert.Contains("preview.js", detail);
+            Assert.DoesNotContain("_previewShowingUnpublishedData", detail);
+         }
+         using (HttpResponseMessage script = Site.Get("inshop/layout/Libs/JsScripts/preview.js"))
+            Assert.Equal(HttpStatusCode.OK, script.StatusCode);
       }
 
       /// <summary>A product's friendly URL (dbo.FriendlyUrl, Shop.FriendlyUrl enabled) shows its detail.</summary>

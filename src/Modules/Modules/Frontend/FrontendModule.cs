@@ -156,6 +156,9 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
 
         private object readItemValue(IInShopItem item, string name)
         {
+            // a draft on the page (listed in preview mode only) marks it as showing unpublished data
+            if (item is Product && ((Product)item).IsDraft)
+                Shop.SaveDataToPageCache("IsDraftProductUsed", true);
             object value = item.GetValue(name);
             if (value != null)
                 return value;
