@@ -242,7 +242,11 @@ INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, st
 GO
 INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'adminlogin', 'mainbar', 'adminlogin.ascx')
 GO
--- texts of the templates and the actions' messages (message codes Msg...): cs (1) and en (2)
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'error', 'layout', 'layout.ascx')
+GO
+INSERT INTO dbo.LAY_Layout (intIDTemplateSet, strPageIdentifier, strPosition, strTemplate) VALUES (1, 'error', 'mainbar', 'error.ascx')
+GO
+-- texts of the templates and the actions' messages (message codes Msg...; {0} the action's msgConst): cs (1) and en (2)
 INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALUES
     (N'Cart', 1, NULL, N'Košík'),
     (N'Cart', 2, NULL, N'Cart'),
@@ -344,12 +348,22 @@ INSERT INTO dbo.LAY_Text (strTextID, intIDLanguage, intIDProfile, strValue) VALU
     (N'MsgAccountExists', 2, NULL, N'An account with this e-mail already exists.'),
     (N'MsgAccountCreated', 1, NULL, N'Váš účet byl vytvořen.'),
     (N'MsgAccountCreated', 2, NULL, N'Your account was created.'),
+    (N'MsgEMissingEntry', 1, NULL, N'Chybí povinný údaj: {0}'),
+    (N'MsgEMissingEntry', 2, NULL, N'A required entry is missing: {0}'),
+    (N'MsgENotValidEntry', 1, NULL, N'Údaj není platný: {0}'),
+    (N'MsgENotValidEntry', 2, NULL, N'An entry is not valid: {0}'),
+    (N'MsgENotValidZipForCountry', 1, NULL, N'PSČ neplatí pro zemi: {0}'),
+    (N'MsgENotValidZipForCountry', 2, NULL, N'The postal code is not valid for the country: {0}'),
     (N'Search', 1, NULL, N'Hledat'),
     (N'Search', 2, NULL, N'Search'),
     (N'MsgEnterSearchPhrase', 1, NULL, N'Zadejte, co hledáte.'),
     (N'MsgEnterSearchPhrase', 2, NULL, N'Enter what to search for.'),
     (N'MsgNoSearchResults', 1, NULL, N'Hledání nenašlo žádné produkty.'),
-    (N'MsgNoSearchResults', 2, NULL, N'No products match the search.')
+    (N'MsgNoSearchResults', 2, NULL, N'No products match the search.'),
+    (N'Error', 1, NULL, N'Chyba'),
+    (N'Error', 2, NULL, N'Error'),
+    (N'MsgHttpRequestValidationException', 1, NULL, N'Požadavek obsahuje nepovolenou hodnotu.'),
+    (N'MsgHttpRequestValidationException', 2, NULL, N'The request contains a value that is not allowed.')
 GO
 INSERT INTO dbo.LAY_Image (strExternalID, intIDSchema, intIDLanguage, strPath, intWidth, intHeight, strAlt) VALUES ('logo', 1, NULL, 'img/logo.svg', 160, 40, 'Sample shop')
 GO

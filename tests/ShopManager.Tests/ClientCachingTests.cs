@@ -8,7 +8,8 @@ namespace Quaretix.InShop.ShopManager.Tests
    /// <summary>
    /// Client caching (jobs 1 and 14): a catalogue page the visitor got within the caching
    /// interval (ClientCaching.Catalogue.Interval, 3 minutes) is answered 304 Not Modified; an
-   /// older copy gets the page again.
+   /// older copy, or one from before a change of the visitor's cart or language, gets the page
+   /// again.
    /// </summary>
    [Collection("Site")]
    public class ClientCachingTests
@@ -50,6 +51,25 @@ namespace Quaretix.InShop.ShopManager.Tests
                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             string idCartItem = System.Text.RegularExpressions.Regex.Match(cart, @"IDCartItem=(\d+)").Groups[1].Value;
             client.GetStringAsync(Site.Url + "?action=DoRemoveFromCart&IDCartItem=" + idCartItem).GetAwaiter().GetResult();
+         }
+      }
+
+      /// <summary>A copy from before a change of the visitor's language gets the page again.</summary>
+      [Fact]
+      public void CopyFromBeforeALanguageChangeGetsThePage()
+      {
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-100'"));
+         using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+         {
+            client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
+            System.Threading.Thread.Sleep(1100);
+            DateTimeOffset copy = DateTimeOffset.UtcNow;
+            System.Threading.Thread.Sleep(1100);
+            client.GetStringAsync(Site.Url + "?action=DoChangeLanguage&LangID=" + Site.Scalar("SELECT intIDLanguage FROM dbo.Language WHERE strCode = 'en'")).GetAwaiter().GetResult();
+            var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
+            request.Headers.IfModifiedSince = copy;
+            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
+               Assert.Equal(HttpStatusCode.OK, response.StatusCode);
          }
       }
    }

@@ -80,10 +80,13 @@ namespace Quaretix.InShop.ShopManager.Tests
             "Subject.InvoiceAddress.City", "Praha 1", "Subject.InvoiceAddress.ZipCode", "110 00", "Subject.InvoiceAddress.CountryTextCode", "CZ" }.Concat(more).ToArray()));
       }
 
-      /// <summary>The checks run in turn (obliged entries, e-mail, input quality); the first failing one refuses the form.</summary>
+      /// <summary>
+      /// The checks run in turn (obliged entries, e-mail, input quality); the first failing one
+      /// refuses the form with its message in the visitor's language, naming the entries.
+      /// </summary>
       [Theory]
-      [InlineData("", "", "A required entry is missing. account.email")]
-      [InlineData("jan@example", "", "An entry is not valid. Account.Email")]
+      [InlineData("", "", "Chybí povinný údaj: account.email")]
+      [InlineData("jan@example", "", "Údaj není platný: Account.Email")]
       [InlineData("jan@example.cz", "1'; DROP TABLE dbo.Account --", "Formulář obsahuje nepovolenou hodnotu.")]
       public void RefusedFormShowsTheCheckMessage(string email, string phone, string message)
       {

@@ -26,6 +26,23 @@ namespace Quaretix.InShop.ShopManager.Tests
          }
       }
 
+      /// <summary>
+      /// A request-validation error redirects to ?action=showerror, which shows the error page
+      /// with the error's message in the visitor's session.
+      /// </summary>
+      [Fact]
+      public void RequestValidationErrorLeadsToTheErrorPage()
+      {
+         using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new System.Uri(Site.Url) })
+         using (HttpResponseMessage response = client.GetAsync("?q=%3Cscript%3E").GetAwaiter().GetResult())
+         {
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            string page = WebUtility.HtmlDecode(client.GetStringAsync(response.Headers.Location.PathAndQuery.TrimStart('/')).GetAwaiter().GetResult());
+            Assert.Contains("<div class=\"message\">Požadavek obsahuje nepovolenou hodnotu.</div>", page);
+            Assert.Contains("<h1>Chyba</h1>", page);
+         }
+      }
+
       /// <summary>jsonresult=1 answers the action's result as JSON instead of the page.</summary>
       [Theory]
       [InlineData("?jsonresult=1", "{\"result\": true}")]

@@ -16,7 +16,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
     /// The shop's front-end module: the tags the shop manager, the parser and the layout
     /// templates call by name (values, variables, configuration, cart data, the catalogue
     /// collections) and the visitor actions (level, language, currency, product detail, cart,
-    /// admin login, registration). Named in the configuration (Shop.Modules / Modules) as
+    /// admin login, registration, error page). Named in the configuration (Shop.Modules / Modules) as
     /// "Quaretix.InShop.Modules.Modules.Frontend.FrontendModule".
     /// </summary>
     public partial class FrontendModule : IInShopModule
@@ -73,6 +73,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             registrar.RegisterActionProcessor(new FrontendAction("RefreshCartContentTag", refreshCartContent));
             registrar.RegisterActionProcessor(new FrontendAction("ShowCart", p => new InShopModuleActionProcessorResult(true, PageCart)));
             registrar.RegisterActionProcessor(new FrontendAction("ShowPage", showPage));
+            registrar.RegisterActionProcessor(new FrontendAction("ShowError", showError));
             registrar.RegisterActionProcessor(new FrontendAction("DoAddToCart", doAddToCart));
             registrar.RegisterActionProcessor(new FrontendAction("DoRemoveFromCart", doRemoveFromCart));
             registrar.RegisterActionProcessor(new FrontendAction("DoCreateAccount", doCreateAccount));
@@ -211,10 +212,10 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             }
             if (messages.Count == 0 && Shop.SystemMessage != null)
             {
-                // a message code shows its text in the visitor's language
+                // a message code shows its text in the visitor's language, {0} the action's msgConst
                 string message = Convert.ToString(Shop.SystemMessage);
                 string text = Shop.GetTextValue(message);
-                messages.Add(string.IsNullOrEmpty(text) ? message : text);
+                messages.Add(string.IsNullOrEmpty(text) ? message : text.Replace("{0}", Convert.ToString(Shop.SystemMessageConsts["msgconst"])));
             }
             return string.Join("\n", messages);
         }
@@ -481,6 +482,20 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             return result;
         }
 
+        /// <summary>A failed action with its message code and the value of the message's {0}.</summary>
+        private static InShopModuleActionProcessorResult failed(string pageIdentifier, string messageCode, string messageConst)
+        {
+            InShopModuleActionProcessorResult result = failed(pageIdentifier, messageCode);
+            result.ResultData["msgConst"] = messageConst;
+            return result;
+        }
+
+        /// <summary>The message code of an exception: "Msg" and the exception's type name.</summary>
+        private static string messageCode(Exception exception)
+        {
+            return "Msg" + exception.GetType().Name;
+        }
+
         /// <summary>
         /// A static page: the template formtemplate (e.g. info.ascx of ~/layout/pages) in the main
         /// bar of the page identifier "staticpage" (ShopManager.AssignActionResult).
@@ -490,6 +505,16 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             InShopModuleActionProcessorResult result = new InShopModuleActionProcessorResult(true, PageStatic);
             SM.AssignActionResult(result, p);
             return result;
+        }
+
+        /// <summary>
+        /// The shop's error page (page identifier "error") with the message of the error the page
+        /// saved in the session ("error", ShopBasePage.OnError) before it redirected here.
+        /// </summary>
+        private InShopModuleActionProcessorResult showError(InShopModuleParametersTable p)
+        {
+            Exception error = Shop.LoadDataFromSession("error") as Exception;
+            return failed(SM.DEFAULT_ERROR_PAGEIDENTIFIER, error != null ? messageCode(error) : null);
         }
 
         /// <summary>
@@ -604,6 +629,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             Shop.SetCartData("IDLanguage", Shop.ActualLanguageID.ToString(CultureInfo.InvariantCulture), 1);
             if (currency != null)
                 Shop.SetCartData("IDCurrency", Shop.ActualCurrencyID.ToString(CultureInfo.InvariantCulture), 1);
+            // the visitor's copies of pages in the former language are no longer answered 304
+            Shop.InvalidateClientCache(false);
             return new InShopModuleActionProcessorResult(true, actualPageIdentifier());
         }
 
@@ -617,6 +644,8 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
                 return failed(actualPageIdentifier(), "MsgCurrencyNotAvailable");
             Shop.SetLanguageAndCurrencyToBusinessCore(null, currency);
             Shop.SetCartData("IDCurrency", Shop.ActualCurrencyID.ToString(CultureInfo.InvariantCulture), 1);
+            // the visitor's copies of pages with prices in the former currency are no longer answered 304
+            Shop.InvalidateClientCache(false);
             return new InShopModuleActionProcessorResult(true, actualPageIdentifier());
         }
 

@@ -35,7 +35,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             if (error == null)
                 error = Shop.CheckEntriesEmailValidity(RegisterFormConfig, regType, p, false, null);
             if (error != null)
-                return failed(PageRegister, error.LastException.Message + " " + string.Join(", ", (string[])error.UserArray.ToArray(typeof(string))));
+                return failed(PageRegister, messageCode(error.LastException), string.Join(", ", (string[])error.UserArray.ToArray(typeof(string))));
             if (Shop.CheckInputQuality(p) == InputQuality.HighlySuspect)
                 return failed(PageRegister, "MsgFormValueNotAllowed");
 
@@ -46,7 +46,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             invoice.ZipCode = entry(p, "Subject.InvoiceAddress.ZipCode");
             invoice.CountryTextCode = entry(p, "Subject.InvoiceAddress.CountryTextCode");
             if (invoice.Country == null)
-                return failed(PageRegister, new ENotValidEntry().Message + " Subject.InvoiceAddress.CountryTextCode");
+                return failed(PageRegister, "MsgENotValidEntry", "Subject.InvoiceAddress.CountryTextCode");
 
             // as the obliged entries: only a person registration leaves out the firm's entries
             Firm firm = regType.StartsWith("person", StringComparison.Ordinal) ? null : new Firm();
