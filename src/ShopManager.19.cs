@@ -69,7 +69,8 @@ namespace Quaretix.InShop.ShopManager {
 					ProductReservation reservation = new ProductReservation(
 						idReservation, idProduct, idCartItem, createdOn, validTo, 
 						amount, removeFromCart);
-					productReservations.Add(reservation);
+					if (productReservations.Add(reservation))
+						Task.Delay(validTo > DateTime.Now ? validTo - DateTime.Now : TimeSpan.Zero).ContinueWith(act => removeExpiredReservationAsync(reservation, dbEngine.ConnectionString));
 				}
 
 				// mark as loaded

@@ -27,11 +27,14 @@ namespace Quaretix.InShop.ShopManager.Tests
 
       /// <summary>
       /// The validators registered at the shop's start guard the saves: with enabled products up
-      /// to the demo limit, the save rules (over ten, so each product is saved) may not enable
-      /// one more; the save is refused with the validator's message.
+      /// to the demo limit, the save rules may not enable one more, neither over ten rules (each
+      /// product is saved) nor up to ten (one SQL update a rule); the save is refused with the
+      /// validator's message.
       /// </summary>
-      [Fact]
-      public void InDemoModeEnablingAProductPastTheLimitIsRefused()
+      [Theory]
+      [InlineData(10)]
+      [InlineData(0)]
+      public void InDemoModeEnablingAProductPastTheLimitIsRefused(int otherRules)
       {
          string code = "LIM" + Guid.NewGuid().ToString("N").Substring(0, 8);
          const string product = "INSERT INTO dbo.ISObject (intIDISObjectType, strUniqueID) VALUES (4, @code); "
@@ -47,12 +50,11 @@ namespace Quaretix.InShop.ShopManager.Tests
             for (int i = enabled; i < 100; i++)
                Site.Exec(product, "@code", code + "-" + i, "@forbidden", false);
             Site.Exec(product, "@code", code, "@forbidden", true);
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < otherRules; i++)
                Site.Exec(rule, "@code", code, "@value", code + "-none", "@target", "NewBie", "@targetValue", "1");
             Site.Exec(rule, "@code", code, "@value", code, "@target", "Forbidden", "@targetValue", "0");
 
-            Site.RunAsyncAction("PRODUCTSAVERULES");
-            Assert.Contains("max_products: 100 used, 100 allowed in demo mode.", Site.ReadLog("AsyncActions.log"));
+            Assert.Contains("max_products: 100 used, 100 allowed in demo mode.", Site.RunAsyncAction("PRODUCTSAVERULES"));
             Assert.True(Convert.ToBoolean(Site.Scalar("SELECT bitForbidden FROM dbo.Product WHERE strCode = @code", "@code", code)));
          }
          finally

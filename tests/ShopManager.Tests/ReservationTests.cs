@@ -1,5 +1,8 @@
 using System;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Quaretix.InShop.ShopManager.TempProductReservations;
 using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
@@ -55,6 +58,35 @@ namespace Quaretix.InShop.ShopManager.Tests
             Assert.Equal(6.0, Convert.ToDouble(Site.Scalar("SELECT numAmount FROM dbo.TempProductReservation WHERE intIDProduct = @id AND intIDCartItem = @item",
                "@id", id, "@item", idCartItem)));
             visitor.Page("?action=DoRemoveFromCart&IDCartItem=" + idCartItem);
+         }
+      }
+   }
+
+   /// <summary>Temporary product reservations loaded from the database, in-process (job 5).</summary>
+   [Collection("InProcess")]
+   public class LoadedReservationTests
+   {
+      /// <summary>A reservation loaded as at the start is released at its validTo, as a new one is.</summary>
+      [Fact]
+      public void LoadedReservationIsReleasedAtItsValidTo()
+      {
+         InProcess.Start();
+         int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'PH-100'"));
+         using (var shop = new ShopManager("ReservationTests"))
+         {
+            // the process's own load first
+            Assert.True(Site.WaitFor(() =>
+            {
+               try { shop.GetTempProductReservationsAmount(int.MaxValue); return true; }
+               catch (EProductsTempReservationsTableLoading) { return false; }
+            }));
+            Site.Exec("INSERT INTO dbo.TempProductReservation (intIDProduct, intIDCartItem, datValidTo, numAmount) VALUES (@id, @item, @validTo, 11)",
+               "@id", id, "@item", int.MaxValue, "@validTo", DateTime.Now.AddSeconds(3));
+            ((Task)typeof(ShopManager).GetMethod("loadProductsTempReservationsTableAsync", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { shop.DBEngine })).Wait();
+
+            double loaded = shop.GetTempProductReservationsAmount(id);
+            Assert.True(loaded >= 11, "reserved " + loaded);
+            Assert.True(Site.WaitFor(() => shop.GetTempProductReservationsAmount(id) == loaded - 11, 10));
          }
       }
    }

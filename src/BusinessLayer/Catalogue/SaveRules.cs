@@ -120,6 +120,7 @@ namespace Quaretix.InShop.BusinessLayer
         public static bool DebugEnabled { get; set; }
 
         private readonly ProductSaveRule _rule;
+        private IMaxCountValidator _enabledCountValidator;
 
         internal SaveRule(ProductSaveRule rule)
         {
@@ -370,6 +371,15 @@ namespace Quaretix.InShop.BusinessLayer
             if (!string.IsNullOrEmpty(condition))
                 where = condition + " AND " + where;
 
+            // an update enabling products is refused past the licence's count of enabled products,
+            // with the message of the validator registered for Product, as a product's own save is
+            if (_enabledCountValidator != null && column == "bitForbidden" && false.Equals(typed))
+            {
+                _enabledCountValidator.Refresh();
+                if (!_enabledCountValidator.CanAdd(Convert.ToInt32(await db.ExecuteScalarAsync(CommandType.Text, "SELECT COUNT(*) FROM dbo.Product WHERE " + where, cloneAll(pars)))))
+                    throw new ERestrictionExceeded(_enabledCountValidator.Message);
+            }
+
             string touch = "UPDATE dbo.ISObject SET datChangedOn = GetDate() WHERE intIDISObject IN (SELECT intIDISObject FROM dbo.Product WHERE " + where + ")";
             string update = "UPDATE dbo.Product SET " + column + " = @target WHERE " + where;
             if (DebugEnabled && logger != null)
@@ -401,6 +411,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             ApplySaveRulesResult result = new ApplySaveRulesResult();
             DBEngine db = businessCore.DBEngineMod;
+            _enabledCountValidator = businessCore.GetMaxCountValidator(typeof(Product));
             result.TotalCount = await CountProductsAsync(db);
             if (abortable != null && abortable.IsAbortRequested())
             {
