@@ -50,11 +50,6 @@ namespace Quaretix.InShop.BusinessLayer
             get { return _countries; }
         }
 
-        internal IList<Language> Languages
-        {
-            get { return _languages.AsReadOnly(); }
-        }
-
         /// <summary>
         /// The language flagged as default, else the first one.
         /// </summary>

@@ -35,8 +35,6 @@ namespace Quaretix.InShop.LayoutModule
         // configured value -> resolved module types
         private static string _configuredValue;
         private static List<Type> _configuredTypes;
-        // registered module file (full path) -> module types in it
-        private static readonly Dictionary<string, List<Type>> _fileModuleTypes = new Dictionary<string, List<Type>>(StringComparer.OrdinalIgnoreCase);
         // module name -> dbo.SMA_InShopModule.intIDModule
         private static Dictionary<string, int> _moduleIDs;
 
@@ -101,7 +99,7 @@ namespace Quaretix.InShop.LayoutModule
                 string path = Path.GetFullPath(moduleFileName);
                 if (!File.Exists(path))
                     return false;
-                List<Type> types = loadModuleFile(path);
+                List<Type> types = InShopModuleRegistryStore.GetFileClasses(path, typeof(IInShopModule));
                 if (types.Count == 0)
                     return false;
                 InShopModuleRegistryStore.SetItem(_dbEngine, InShopModuleRegistryStore.ItemModuleFile, path, true);
@@ -125,10 +123,6 @@ namespace Quaretix.InShop.LayoutModule
             {
                 string path = Path.GetFullPath(moduleFileName);
                 bool removed = InShopModuleRegistryStore.RemoveItem(_dbEngine, InShopModuleRegistryStore.ItemModuleFile, path);
-                lock (_staticLock)
-                {
-                    _fileModuleTypes.Remove(path);
-                }
                 if (removed)
                     loadModules();
                 return removed;
@@ -526,7 +520,7 @@ namespace Quaretix.InShop.LayoutModule
             {
                 try
                 {
-                    foreach (Type type in loadModuleFile(file))
+                    foreach (Type type in InShopModuleRegistryStore.GetFileClasses(file, typeof(IInShopModule)))
                     {
                         if (!moduleTypes.Contains(type))
                             moduleTypes.Add(type);
@@ -641,34 +635,6 @@ namespace Quaretix.InShop.LayoutModule
                     return Assembly.LoadFrom(file).GetType(name, false, true);
             }
             return null;
-        }
-
-        /// <summary>
-        /// Module types (public, non-abstract IInShopModule classes) of an assembly file; loaded
-        /// once per process.
-        /// </summary>
-        private static List<Type> loadModuleFile(string path)
-        {
-            lock (_staticLock)
-            {
-                List<Type> types;
-                if (_fileModuleTypes.TryGetValue(path, out types))
-                    return types;
-            }
-
-            List<Type> found = new List<Type>();
-            Assembly assembly = Assembly.LoadFrom(path);
-            foreach (Type type in InShopModuleRegistryStore.GetLoadableTypes(assembly))
-            {
-                if (type.IsPublic && !type.IsAbstract && typeof(IInShopModule).IsAssignableFrom(type))
-                    found.Add(type);
-            }
-
-            lock (_staticLock)
-            {
-                _fileModuleTypes[path] = found;
-            }
-            return found;
         }
 
         private Dictionary<string, int> getModuleIDs()

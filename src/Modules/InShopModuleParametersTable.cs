@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
-using System.Web;
 using System.Xml.Linq;
 
 namespace Quaretix.InShop.Modules
@@ -52,7 +52,10 @@ namespace Quaretix.InShop.Modules
             if (text.StartsWith("<", StringComparison.Ordinal))
                 readXml(text);
             else
-                readPairs(text);
+            {
+                foreach (KeyValuePair<string, string> pair in UrlPath.ParseQueryString(text))
+                    this[pair.Key] = pair.Value;
+            }
         }
 
         /// <summary>
@@ -255,18 +258,6 @@ namespace Quaretix.InShop.Modules
                     this[key] = new Guid(value);
                 else
                     this[key] = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-            }
-        }
-
-        private void readPairs(string text)
-        {
-            foreach (string pair in text.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                string key = HttpUtility.UrlDecode(eq >= 0 ? pair.Substring(0, eq) : pair);
-                string value = eq >= 0 ? HttpUtility.UrlDecode(pair.Substring(eq + 1)) : string.Empty;
-                if (!string.IsNullOrEmpty(key))
-                    this[key] = value;
             }
         }
 

@@ -23,6 +23,8 @@ namespace Quaretix.InShop.Modules
         private static bool _loaded;
         // item type -> (name -> enabled)
         private static readonly Dictionary<string, Dictionary<string, bool>> _items = new Dictionary<string, Dictionary<string, bool>>(StringComparer.OrdinalIgnoreCase);
+        // module or tag assembly file (full path) -> its loadable types
+        private static readonly Dictionary<string, Type[]> _fileTypes = new Dictionary<string, Type[]>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Reads the registry from the database unless it was read already. Returns false when
@@ -131,10 +133,40 @@ namespace Quaretix.InShop.Modules
         }
 
         /// <summary>
+        /// The classes (public, non-abstract) of an assembly file that are of the kind, e.g.
+        /// IInShopModule or IInShopTag; each file is read once per process.
+        /// </summary>
+        public static List<Type> GetFileClasses(string path, Type kind)
+        {
+            Type[] types;
+            bool read;
+            lock (_lock)
+            {
+                read = _fileTypes.TryGetValue(path, out types);
+            }
+            if (!read)
+            {
+                types = GetLoadableTypes(Assembly.LoadFrom(path));
+                lock (_lock)
+                {
+                    _fileTypes[path] = types;
+                }
+            }
+
+            List<Type> found = new List<Type>();
+            foreach (Type type in types)
+            {
+                if (type.IsPublic && !type.IsAbstract && kind.IsAssignableFrom(type))
+                    found.Add(type);
+            }
+            return found;
+        }
+
+        /// <summary>
         /// The types of an assembly that could be loaded (a type whose dependency is missing is
         /// left out).
         /// </summary>
-        public static Type[] GetLoadableTypes(Assembly assembly)
+        private static Type[] GetLoadableTypes(Assembly assembly)
         {
             try
             {

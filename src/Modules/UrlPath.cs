@@ -83,12 +83,22 @@ namespace Quaretix.InShop.Modules
             int hash = query.IndexOf('#');
             if (hash >= 0)
                 query = query.Substring(0, hash);
-            foreach (string pair in query.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            return ParseQueryString(query);
+        }
+
+        /// <summary>
+        /// Decoded pairs of a query string "name=value&amp;..." (no leading "?"; a later duplicate
+        /// name wins); empty for null.
+        /// </summary>
+        public static Dictionary<string, string> ParseQueryString(string query)
+        {
+            Dictionary<string, string> result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string pair in (query ?? string.Empty).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int eq = pair.IndexOf('=');
-                string key = HttpUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
+                string key = HttpUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq)).Trim();
                 string value = eq < 0 ? string.Empty : HttpUtility.UrlDecode(pair.Substring(eq + 1));
-                if (!string.IsNullOrEmpty(key))
+                if (key.Length > 0)
                     result[key] = value;
             }
             return result;

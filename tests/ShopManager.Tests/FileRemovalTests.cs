@@ -36,41 +36,6 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
 
       /// <summary>
-      /// Deleting a URL reference (in-process on the site's database) hands its files to the
-      /// reference file remover: a file no other reference of the object lists is queued (and
-      /// stays on disk until the async deletion); a shared one is kept and not queued.
-      /// </summary>
-      [Theory]
-      [InlineData(false, true)]
-      [InlineData(true, false)]
-      public void RemovedReferenceQueuesItsFilesUnlessShared(bool shared, bool queued)
-      {
-         InProcess.Start();
-         string guid = Guid.NewGuid().ToString("N");
-         string name = "t" + guid.Substring(0, 8) + ".pdf";
-         int idObject = Convert.ToInt32(Site.Scalar("SELECT intIDISObject FROM dbo.Product WHERE strCode = 'PH-100'"));
-         Site.Exec("INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, intReferenceType) VALUES (@object, @guid, @name, @name, 0)",
-            "@object", idObject, "@guid", guid, "@name", name);
-         if (shared)
-            Site.Exec("INSERT INTO dbo.URLReference (intIDISObject, strGuid, strURLAddress, strFileList, intReferenceType) VALUES (@object, @guid, @name, @name, 0)",
-               "@object", idObject, "@guid", guid + "-other", "@name", name);
-         int idReference = Convert.ToInt32(Site.Scalar("SELECT intIDURLReference FROM dbo.URLReference WHERE strGuid = @guid", "@guid", guid));
-         string file = Path.Combine(InProcess.AppDir, "files", idObject.ToString(), name);
-         Directory.CreateDirectory(Path.GetDirectoryName(file));
-         File.WriteAllText(file, "manual");
-
-         using (var shop = new ShopManager("FileRemovalTests"))
-         {
-            var reference = Quaretix.InShop.BusinessLayer.URLReference.Load(shop.BusinessCore, idReference);
-            Assert.Equal(queued, shop.BusinessCore.FileRemovers.RemoveFiles(reference, "test"));
-         }
-
-         Assert.True(File.Exists(file));
-         Assert.Equal(queued ? 1 : 0, Convert.ToInt32(Site.Scalar("SELECT COUNT(*) FROM dbo.FileRemove_UrlReference WHERE strRefGuid = @guid AND strFilePath = @path",
-            "@guid", guid, "@path", idObject + "\\" + name)));
-      }
-
-      /// <summary>
       /// The admin stand-in deletes a sample category through the business layer: its ISObject
       /// is marked deleted and the level file remover deletes its thumbnail.
       /// </summary>

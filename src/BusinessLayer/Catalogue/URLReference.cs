@@ -30,18 +30,6 @@ namespace Quaretix.InShop.BusinessLayer
         private ISObjectBase _owner;
         private List<URLReferenceLangAttrs> _langAttrs;
 
-        public URLReference(BusinessCore businessCore, ISObjectBase owner) : base(businessCore)
-        {
-            _owner = owner;
-            Guid = System.Guid.NewGuid().ToString();
-            URLAddress = string.Empty;
-            FileList = string.Empty;
-            LangInDependent = true;
-            ISObjectBusinessObject isObj = owner as ISObjectBusinessObject;
-            if (isObj != null)
-                IDISobject = isObj.IDISObject;
-        }
-
         internal URLReference(BusinessCore businessCore, ISObjectBase owner, IDataRecord r) : base(businessCore)
         {
             _owner = owner;
@@ -54,22 +42,6 @@ namespace Quaretix.InShop.BusinessLayer
             Protected = ReadBool(r, "bitProtected");
             ReferenceType = ReadInt(r, "intReferenceType");
             MarkAsLoaded();
-        }
-
-        /// <summary>
-        /// Loads one reference by its ID (with its owner); null when there is none.
-        /// </summary>
-        public static URLReference Load(BusinessCore businessCore, int idURLReference)
-        {
-            URLReference result = null;
-            using (SqlDataReader r = businessCore.DBEngineMod.ExecuteReader(CommandType.Text,
-                "SELECT " + Columns + " FROM dbo.URLReference WHERE intIDURLReference = @id",
-                new SqlParameter("@id", idURLReference)))
-            {
-                if (r.Read())
-                    result = new URLReference(businessCore, null, r);
-            }
-            return result;
         }
 
         public override int PrimaryKey
@@ -109,7 +81,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             get
             {
-                if (_owner == null && IDISobject > 0 && Core != null)
+                if (_owner == null && IDISobject > 0)
                     _owner = ISObjectBusinessObject.LoadOwner(Core, IDISobject);
                 return _owner;
             }
@@ -131,7 +103,7 @@ namespace Quaretix.InShop.BusinessLayer
         private List<URLReferenceLangAttrs> loadLangAttrs()
         {
             List<URLReferenceLangAttrs> list = new List<URLReferenceLangAttrs>();
-            if (IsInserted || Core == null)
+            if (IsInserted)
                 return list;
 
             using (SqlDataReader r = DB.ExecuteReader(CommandType.Text,
@@ -169,8 +141,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         protected override void DeleteFromDB(DBEngine db)
         {
-            if (Core != null && Core.FileRemovers != null)
-                Core.FileRemovers.RemoveFiles(this, "URLReference deleted");
+            Core.FileRemovers.RemoveFiles(this, "URLReference deleted");
 
             db.ExecuteNonQuery(CommandType.Text, "DELETE FROM dbo.URLReferenceLangAttrs WHERE intIDURLReference = @id", new SqlParameter("@id", IDURLReference));
             db.ExecuteNonQuery(CommandType.Text, "DELETE FROM dbo.URLReference WHERE intIDURLReference = @id", new SqlParameter("@id", IDURLReference));
@@ -232,7 +203,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             get
             {
-                if (_language == null && _businessCore != null)
+                if (_language == null)
                     _language = _businessCore.GetLanguage(IDLanguage);
                 return _language;
             }

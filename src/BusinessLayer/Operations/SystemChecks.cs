@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Web;
 using Quaretix.InShop.DatabaseLayer;
 using Quaretix.InShop.Modules;
 
@@ -128,16 +128,10 @@ namespace Quaretix.InShop.BusinessLayer
             if (parameters != null)
                 result.PrivateCall = parameters.PrivateCall;
 
-            if (!string.IsNullOrEmpty(Params))
+            foreach (KeyValuePair<string, string> pair in UrlPath.ParseQueryString(Params))
             {
-                foreach (string pair in Params.Split(new char[] { '&', ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    int eq = pair.IndexOf('=');
-                    string key = HttpUtility.UrlDecode(eq >= 0 ? pair.Substring(0, eq) : pair).Trim();
-                    string value = eq >= 0 ? HttpUtility.UrlDecode(pair.Substring(eq + 1)) : string.Empty;
-                    if (key.Length > 0 && !result.ContainsKey(key))
-                        result.Add(key, value);
-                }
+                if (!result.ContainsKey(pair.Key))
+                    result.Add(pair.Key, pair.Value);
             }
             return result;
         }

@@ -59,14 +59,6 @@ namespace Quaretix.InShop.BusinessLayer
             _restrictionName = restrictionName;
         }
 
-        /// <summary>
-        /// Name of the restriction.
-        /// </summary>
-        public string RestrictionName
-        {
-            get { return _restrictionName; }
-        }
-
         public int MaxCount
         {
             get { return RestrictionManager.Instance.GetCountLimit(_restrictionName); }

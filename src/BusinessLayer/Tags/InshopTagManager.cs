@@ -18,10 +18,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public class InshopTagManager
     {
-        private static readonly object _lock = new object();
-        // registered tag file (full path) -> tag types in it
-        private static readonly Dictionary<string, List<Type>> _fileTagTypes = new Dictionary<string, List<Type>>(StringComparer.OrdinalIgnoreCase);
-
         private readonly DBEngine _dbEngine;
         private readonly IBaseShopManager _shopManager;
 
@@ -50,7 +46,7 @@ namespace Quaretix.InShop.BusinessLayer
                 string path = Path.GetFullPath(tagAssemblyFileName);
                 if (!File.Exists(path))
                     return false;
-                if (loadTagFile(path).Count == 0)
+                if (InShopModuleRegistryStore.GetFileClasses(path, typeof(IInShopTag)).Count == 0)
                     return false;
                 InShopModuleRegistryStore.SetItem(_dbEngine, InShopModuleRegistryStore.ItemTagFile, path, true);
                 return true;
@@ -72,7 +68,7 @@ namespace Quaretix.InShop.BusinessLayer
             {
                 try
                 {
-                    foreach (Type type in loadTagFile(file))
+                    foreach (Type type in InShopModuleRegistryStore.GetFileClasses(file, typeof(IInShopTag)))
                     {
                         if (!result.Contains(type))
                             result.Add(type);
@@ -96,29 +92,6 @@ namespace Quaretix.InShop.BusinessLayer
             if (withInfrastructure != null)
                 return (IInShopTag)withInfrastructure.Invoke(new object[] { infrastructure });
             return (IInShopTag)Activator.CreateInstance(tagType);
-        }
-
-        private static List<Type> loadTagFile(string path)
-        {
-            lock (_lock)
-            {
-                List<Type> types;
-                if (_fileTagTypes.TryGetValue(path, out types))
-                    return types;
-            }
-
-            List<Type> found = new List<Type>();
-            foreach (Type type in InShopModuleRegistryStore.GetLoadableTypes(Assembly.LoadFrom(path)))
-            {
-                if (type.IsPublic && !type.IsAbstract && typeof(IInShopTag).IsAssignableFrom(type))
-                    found.Add(type);
-            }
-
-            lock (_lock)
-            {
-                _fileTagTypes[path] = found;
-            }
-            return found;
         }
 
         private void logError(Exception ex, string action)

@@ -138,12 +138,7 @@ namespace Quaretix.InShop.Modules.Tags
         /// </summary>
         private static string friendlyUrl(SM shopManager, string action, string parameters)
         {
-            System.Collections.Hashtable table = new System.Collections.Hashtable(StringComparer.OrdinalIgnoreCase);
-            foreach (string pair in (parameters ?? string.Empty).Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                table[(eq < 0 ? pair : pair.Substring(0, eq)).Trim()] = eq < 0 ? string.Empty : pair.Substring(eq + 1).Trim();
-            }
+            System.Collections.Hashtable table = new System.Collections.Hashtable(UrlPath.ParseQueryString(parameters), StringComparer.OrdinalIgnoreCase);
             string url = new Quaretix.InShop.Modules.Modules.Frontend.FriendlyFilterTranslator(shopManager).Translate(action, table);
             return url != null ? UrlPath.MakeVirtualPathAppAbsolute("~" + url) : null;
         }

@@ -106,6 +106,23 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             return result;
         }
 
+        /// <summary>
+        /// The result of a run over several items, written to the log: failed, with the message
+        /// as its error, when an item failed (the failures follow the summary).
+        /// </summary>
+        protected static InShopModuleActionProcessorResult Done(ILogger logger, string summary, List<string> errors)
+        {
+            string message = summary + (errors.Count > 0 ? "; failed: " + string.Join("; ", errors) : string.Empty) + ".";
+            Write(logger, message);
+            InShopModuleActionProcessorResult result = Done(message);
+            if (errors.Count > 0)
+            {
+                result.Result = false;
+                result.Error = message;
+            }
+            return result;
+        }
+
         protected static bool IsAborted(IAbortableAction abortable)
         {
             return abortable != null && abortable.IsAbortRequested();
@@ -136,9 +153,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
         /// </summary>
         protected async Task SetCatalogUpdatedAsync(ICollection<int> idProducts, DateTime updateTime)
         {
-            ShopManagerClass shop = Infrastructure.BaseShopManager as ShopManagerClass;
-            if (shop == null)
-                return;
+            ShopManagerClass shop = (ShopManagerClass)Infrastructure.BaseShopManager;
             HashSet<int> levels = new HashSet<int>();
             foreach (int idProduct in idProducts ?? new int[] { 0 })
             {

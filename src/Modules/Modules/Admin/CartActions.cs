@@ -85,16 +85,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 }
             }
 
-            string message = string.Format("Abandoned carts: {0} found, {1} reminders sent{2}.", carts.Count, sent,
-                errors.Count > 0 ? "; failed: " + string.Join("; ", errors) : string.Empty);
-            Write(logger, message);
-            InShopModuleActionProcessorResult result = Done(message);
-            if (errors.Count > 0)
-            {
-                result.Result = false;
-                result.Error = message;
-            }
-            return result;
+            return Done(logger, string.Format("Abandoned carts: {0} found, {1} reminders sent", carts.Count, sent), errors);
         }
 
         private async Task<MailMessage> buildMail(int idCart, string email)

@@ -99,16 +99,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 }
             }
 
-            string message = string.Format("Pickup points reloaded: {0} carriers, {1} points{2}.", carriers.Count - errors.Count, points,
-                errors.Count > 0 ? "; failed: " + string.Join("; ", errors) : string.Empty);
-            Write(logger, message);
-            InShopModuleActionProcessorResult result = Done(message);
-            if (errors.Count > 0)
-            {
-                result.Result = false;
-                result.Error = message;
-            }
-            return result;
+            return Done(logger, string.Format("Pickup points reloaded: {0} carriers, {1} points", carriers.Count - errors.Count, points), errors);
         }
 
         private static string text(IDictionary<string, object> point, string key)
