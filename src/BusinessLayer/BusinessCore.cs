@@ -683,14 +683,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         private static string readAppSetting(string name)
         {
-            try
-            {
-                return WebConfigurationManager.AppSettings[name];
-            }
-            catch (System.Configuration.ConfigurationErrorsException)
-            {
-                return null;
-            }
+            return WebConfigurationManager.AppSettings[name];
         }
 
         #endregion

@@ -165,7 +165,7 @@ namespace Quaretix.InShop.LayoutModule
                 return 0;
             Dictionary<string, int> ids = getModuleIDs();
             int id;
-            if (ids != null && ids.TryGetValue(moduleName, out id))
+            if (ids.TryGetValue(moduleName, out id))
                 return id;
             return 0;
         }
@@ -546,15 +546,16 @@ namespace Quaretix.InShop.LayoutModule
                 }
             }
 
-            foreach (Type tagType in InshopTagManager.GetRegisteredTagTypes())
+            foreach (string file in InShopModuleRegistryStore.GetEnabledNames(InShopModuleRegistryStore.ItemTagFile))
             {
                 try
                 {
-                    RegisterTag(InshopTagManager.CreateTag(tagType, _infrastructure));
+                    foreach (Type tagType in InShopModuleRegistryStore.GetFileClasses(file, typeof(IInShopTag)))
+                        RegisterTag(InshopTagManager.CreateTag(tagType, _infrastructure));
                 }
                 catch (Exception ex)
                 {
-                    logError(unwrap(ex), "CreateTag " + tagType.FullName);
+                    logError(unwrap(ex), "LoadTagFile " + file);
                 }
             }
         }
@@ -564,7 +565,7 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         private List<Type> getConfiguredModuleTypes()
         {
-            string value = _configManager != null ? _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesKey) : null;
+            string value = _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesKey);
             value = value ?? string.Empty;
             lock (_staticLock)
             {
@@ -627,7 +628,7 @@ namespace Quaretix.InShop.LayoutModule
                 return null;
             }
 
-            string folder = _configManager != null ? _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesFolderKey) : null;
+            string folder = _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesFolderKey);
             if (!string.IsNullOrEmpty(folder))
             {
                 string file = Path.Combine(Path.Combine(ConfigManager.ApplicationPath, folder), assemblyName + ".dll");
@@ -644,8 +645,6 @@ namespace Quaretix.InShop.LayoutModule
                 if (_moduleIDs != null)
                     return _moduleIDs;
             }
-            if (_dbEngine == null)
-                return null;
 
             Dictionary<string, int> ids = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             using (SqlDataReader reader = _dbEngine.ExecuteReader(CommandType.Text, "SELECT intIDModule, strModuleName FROM dbo.SMA_InShopModule"))
@@ -682,15 +681,7 @@ namespace Quaretix.InShop.LayoutModule
 
         private void logError(Exception ex, string action)
         {
-            try
-            {
-                if (_shopManager != null)
-                    _shopManager.LogError(ex, LogLevel.Error, LogModuleName, action);
-            }
-            catch
-            {
-                // a failing log must not stop loading the other modules
-            }
+            _shopManager.LogError(ex, LogLevel.Error, LogModuleName, action);
         }
     }
 }

@@ -35,7 +35,6 @@ namespace Quaretix.InShop.LayoutModule
 
         private readonly ShopManagerClass _shopManager;
         private readonly BusinessCore _businessCore;
-        private readonly LogObject _logObject;
         private readonly HttpRequest _request;
 
         private Dictionary<string, string> _texts;
@@ -51,12 +50,8 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public LayoutModule(InShopModuleInfrastructure infrastructure, HttpRequest request)
         {
-            _shopManager = infrastructure.BaseShopManager as ShopManagerClass;
+            _shopManager = (ShopManagerClass)infrastructure.BaseShopManager;
             _businessCore = infrastructure.BusinessCore;
-            if (_businessCore == null && _shopManager != null)
-                _businessCore = _shopManager.BusinessCore;
-            if (_shopManager != null)
-                _logObject = _shopManager.LogObject;
             _request = request;
         }
 
@@ -67,7 +62,6 @@ namespace Quaretix.InShop.LayoutModule
         {
             _shopManager = shopManager;
             _businessCore = shopManager.BusinessCore;
-            _logObject = logObject;
             _request = null;
         }
 
@@ -93,7 +87,7 @@ namespace Quaretix.InShop.LayoutModule
             int idProfile;
             if (host != null && data.Domains.TryGetValue(host, out idProfile))
                 profile = data.FindProfile(idProfile);
-            if (profile == null && _shopManager != null && _shopManager.ActualProfileID > 0)
+            if (profile == null && _shopManager.ActualProfileID > 0)
                 profile = data.FindProfile(_shopManager.ActualProfileID);
             if (profile == null)
                 profile = data.DefaultProfile;
@@ -137,24 +131,14 @@ namespace Quaretix.InShop.LayoutModule
 
         private void handOverStartConditions(string host)
         {
-            if (_shopManager == null)
-                return;
             InShopModuleParametersTable conditions = GetStartupConditionByDomain(host);
             if (conditions == null)
                 return;
-            try
+            string key = StartConditionsSessionKey + host;
+            if (_shopManager.LoadDataFromSession(key) == null)
             {
-                string key = StartConditionsSessionKey + host;
-                if (_shopManager.LoadDataFromSession(key) == null)
-                {
-                    _shopManager.SaveDataToPageCache("STARTCONDITIONS", conditions);
-                    _shopManager.SaveDataToSession(key, true);
-                }
-            }
-            catch (Exception e)
-            {
-                // without a session the conditions cannot be applied once per visit
-                log("LayoutModule: start conditions of " + host + " not handed over: " + e.Message);
+                _shopManager.SaveDataToPageCache("STARTCONDITIONS", conditions);
+                _shopManager.SaveDataToSession(key, true);
             }
         }
 
@@ -282,12 +266,9 @@ namespace Quaretix.InShop.LayoutModule
                     sb.Append('|').Append(string.Join("|", entries.ToArray()));
                 }
             }
-            if (_shopManager != null)
-            {
-                sb.Append('|').Append(_shopManager.ActualTemplateSetVariant).Append('|').Append(_shopManager.ActualTemplateSetVersion);
-                if (_shopManager.IsDevelopMode)
-                    sb.Append("#devmode");
-            }
+            sb.Append('|').Append(_shopManager.ActualTemplateSetVariant).Append('|').Append(_shopManager.ActualTemplateSetVersion);
+            if (_shopManager.IsDevelopMode)
+                sb.Append("#devmode");
             return sb.ToString();
         }
 
@@ -299,7 +280,7 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         public LayoutInfo GetLayoutInfo(InShopModuleActionProcessorResult actionResult, HttpRequest request)
         {
-            int idSkin = _shopManager != null ? _shopManager.ActualSkinID : 0;
+            int idSkin = _shopManager.ActualSkinID;
             Skin skin = GetSkin(idSkin) ?? GetSkin(_businessCore.ActiveProfile);
             _businessCore.ActiveSkin = skin;
 
@@ -349,7 +330,7 @@ namespace Quaretix.InShop.LayoutModule
             Skin skin = _businessCore.ActiveSkin;
             if (skin == null)
             {
-                skin = GetSkin(_shopManager != null ? _shopManager.ActualSkinID : 0);
+                skin = GetSkin(_shopManager.ActualSkinID);
                 _businessCore.ActiveSkin = skin;
             }
             if (skin != null)
@@ -376,27 +357,15 @@ namespace Quaretix.InShop.LayoutModule
             if (!Enum.TryParse(position, true, out templatePosition))
                 templatePosition = TemplatePosition.MAINBAR;
 
-            if (_shopManager != null)
-                return _shopManager.GetTemplatePath(template, templatePosition, templateSet.Directory,
-                    _shopManager.ActualTemplateSetVariant, _shopManager.ActualTemplateSetVersion);
-
-            string version = templateSet.SelectedVersion == "0" ? string.Empty : templateSet.SelectedVersion;
-            return GetTemplatePath(template, templatePosition, templateSet.Directory, templateSet.SelectedVariant, version, true, true, false);
+            return _shopManager.GetTemplatePath(template, templatePosition, templateSet.Directory,
+                _shopManager.ActualTemplateSetVariant, _shopManager.ActualTemplateSetVersion);
         }
 
         private void saveLayoutInfoToCache(LayoutInfo layoutInfo, string code)
         {
-            if (_shopManager == null || _businessCore.UserSession == null || _businessCore.ActiveLanguage == null)
+            if (_businessCore.UserSession == null || _businessCore.ActiveLanguage == null)
                 return;
-            try
-            {
-                _shopManager.SaveDataToCache(code.GetHashCode(), layoutInfo, _businessCore.UserSession.IDSession, _businessCore.ActiveLanguage.IDLanguage);
-            }
-            catch (Exception e)
-            {
-                // the layout is built again on the next request
-                log("LayoutModule: layout not cached: " + e.Message);
-            }
+            _shopManager.SaveDataToCache(code.GetHashCode(), layoutInfo, _businessCore.UserSession.IDSession, _businessCore.ActiveLanguage.IDLanguage);
         }
 
         /// <summary>
@@ -614,7 +583,7 @@ namespace Quaretix.InShop.LayoutModule
             _texts = texts;
             _textsProfileID = idProfile;
             _textsLanguageID = idLanguage;
-            saveToCache(textsKey(idProfile, idLanguage), texts, IDUser, idLanguage);
+            _shopManager.SaveDataToCache(textsKey(idProfile, idLanguage), texts, IDUser, idLanguage);
         }
 
         /// <summary>
@@ -629,11 +598,11 @@ namespace Quaretix.InShop.LayoutModule
             int idLanguage = _businessCore.ActiveLanguage != null ? _businessCore.ActiveLanguage.IDLanguage : 0;
             if (_texts == null || _textsProfileID != idProfile || _textsLanguageID != idLanguage)
             {
-                Dictionary<string, string> texts = loadFromCache(typeof(Dictionary<string, string>), textsKey(idProfile, idLanguage), idLanguage) as Dictionary<string, string>;
+                Dictionary<string, string> texts = _shopManager.LoadDataFromCache(typeof(Dictionary<string, string>), textsKey(idProfile, idLanguage), 0, idLanguage) as Dictionary<string, string>;
                 if (texts == null)
                 {
                     texts = buildTexts(idProfile, idLanguage);
-                    saveToCache(textsKey(idProfile, idLanguage), texts, 0, idLanguage);
+                    _shopManager.SaveDataToCache(textsKey(idProfile, idLanguage), texts, 0, idLanguage);
                 }
                 _texts = texts;
                 _textsProfileID = idProfile;
@@ -687,7 +656,7 @@ namespace Quaretix.InShop.LayoutModule
             _images = images;
             _imagesSchemaID = schema.IDSchema;
             _imagesLanguageID = idLanguage;
-            saveToCache(imagesKey(schema.IDSchema, idLanguage), images, 0, idLanguage);
+            _shopManager.SaveDataToCache(imagesKey(schema.IDSchema, idLanguage), images, 0, idLanguage);
         }
 
         /// <summary>
@@ -704,7 +673,7 @@ namespace Quaretix.InShop.LayoutModule
             int idLanguage = _businessCore.ActiveLanguage != null ? _businessCore.ActiveLanguage.IDLanguage : 0;
             if (_images == null || _imagesSchemaID != skin.Schema.IDSchema || _imagesLanguageID != idLanguage)
             {
-                Dictionary<string, Image> images = loadFromCache(typeof(Dictionary<string, Image>), imagesKey(skin.Schema.IDSchema, idLanguage), idLanguage) as Dictionary<string, Image>;
+                Dictionary<string, Image> images = _shopManager.LoadDataFromCache(typeof(Dictionary<string, Image>), imagesKey(skin.Schema.IDSchema, idLanguage), 0, idLanguage) as Dictionary<string, Image>;
                 if (images == null)
                     SaveImagesToCache(skin.Schema, _businessCore.ActiveLanguage);
                 else
@@ -751,59 +720,12 @@ namespace Quaretix.InShop.LayoutModule
 
         #region Helpers
 
-        private void saveToCache(int hashCode, object data, int idUser, int idLanguage)
-        {
-            if (_shopManager == null || _shopManager.CacheManager == null)
-                return;
-            try
-            {
-                _shopManager.SaveDataToCache(hashCode, data, idUser, idLanguage);
-            }
-            catch (Exception e)
-            {
-                log("LayoutModule: cache write failed: " + e.Message);
-            }
-        }
-
-        private object loadFromCache(Type type, int hashCode, int idLanguage)
-        {
-            if (_shopManager == null || _shopManager.CacheManager == null)
-                return null;
-            try
-            {
-                return _shopManager.LoadDataFromCache(type, hashCode, 0, idLanguage);
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
         private string getHost(HttpRequest request)
         {
             HttpRequest r = request ?? _request;
             if (r == null)
                 return null;
-            try
-            {
-                return r.Url.Host.ToLowerInvariant();
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
-        private void log(string message)
-        {
-            try
-            {
-                if (_shopManager != null)
-                    _shopManager.LogToDB(message);
-            }
-            catch (Exception)
-            {
-            }
+            return r.Url.Host.ToLowerInvariant();
         }
 
         #endregion

@@ -27,15 +27,15 @@ namespace Quaretix.InShop.Modules
         private static readonly Dictionary<string, Type[]> _fileTypes = new Dictionary<string, Type[]>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Reads the registry from the database unless it was read already. Returns false when
-        /// the database could not be read (the registry then stays empty and is tried again).
+        /// Reads the registry from the database unless it was read already (when the database
+        /// cannot be read, the registry stays empty and is read again next time).
         /// </summary>
-        public static bool EnsureLoaded(DBEngine dbEngine)
+        public static void EnsureLoaded(DBEngine dbEngine)
         {
             lock (_lock)
             {
-                if (_loaded || dbEngine == null)
-                    return _loaded;
+                if (_loaded)
+                    return;
 
                 Dictionary<string, Dictionary<string, bool>> items = new Dictionary<string, Dictionary<string, bool>>(StringComparer.OrdinalIgnoreCase);
                 using (SqlDataReader reader = dbEngine.ExecuteReader(CommandType.Text,
@@ -54,7 +54,6 @@ namespace Quaretix.InShop.Modules
                 foreach (KeyValuePair<string, Dictionary<string, bool>> pair in items)
                     _items[pair.Key] = pair.Value;
                 _loaded = true;
-                return true;
             }
         }
 

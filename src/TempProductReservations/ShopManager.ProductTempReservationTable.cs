@@ -50,14 +50,7 @@ namespace Quaretix.InShop.ShopManager
 
             private static void writeLog(string message)
             {
-                try
-                {
-                    getAsyncActionsLogger().Write(message);
-                }
-                catch (Exception)
-                {
-                    // logging must not stop the load
-                }
+                getAsyncActionsLogger().Write(message);
             }
         }
     }

@@ -31,23 +31,16 @@ namespace Quaretix.InShop.BusinessLayer
 
         /// <summary>
         /// Value of the object's public property with the given name (any case); null when there
-        /// is none or it cannot be read (ambiguous name, failing getter).
+        /// is none.
         /// </summary>
         public static object ReadProperty(object obj, string name)
         {
             if (obj == null || string.IsNullOrEmpty(name))
                 return null;
-            try
-            {
-                PropertyInfo pi = obj.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
-                if (pi == null || !pi.CanRead || pi.GetIndexParameters().Length > 0)
-                    return null;
-                return pi.GetValue(obj, null);
-            }
-            catch (Exception)
-            {
+            PropertyInfo pi = obj.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
+            if (pi == null || !pi.CanRead || pi.GetIndexParameters().Length > 0)
                 return null;
-            }
+            return pi.GetValue(obj, null);
         }
     }
 
@@ -57,7 +50,7 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public abstract class BaseBusinessObject : InShopItem
     {
-        private BusinessCore _businessCore;
+        private readonly BusinessCore _businessCore;
         private bool _isInserted = true;
         private bool _isDeleted;
 
@@ -72,7 +65,6 @@ namespace Quaretix.InShop.BusinessLayer
         protected BusinessCore Core
         {
             get { return _businessCore; }
-            set { _businessCore = value; }
         }
 
         /// <summary>
@@ -119,12 +111,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         protected DBEngine DB
         {
-            get
-            {
-                if (_businessCore == null)
-                    throw new InvalidOperationException(GetType().Name + " has no business core to reach the database.");
-                return _businessCore.DBEngineMod;
-            }
+            get { return _businessCore.DBEngineMod; }
         }
 
         /// <summary>

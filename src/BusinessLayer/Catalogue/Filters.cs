@@ -97,7 +97,7 @@ namespace Quaretix.InShop.BusinessLayer
                     _levels = new List<Level>();
                     foreach (int id in _levelIDs)
                     {
-                        Level l = _businessCore != null ? _businessCore.GetLevel(id, false) : null;
+                        Level l = _businessCore.GetLevel(id, false);
                         if (l != null)
                             _levels.Add(l);
                     }
@@ -118,7 +118,7 @@ namespace Quaretix.InShop.BusinessLayer
                     _manufacturers = new List<Manufacturer>();
                     foreach (int id in _manufacturerIDs)
                     {
-                        Manufacturer m = _businessCore != null ? Manufacturer.Load(_businessCore, id) : null;
+                        Manufacturer m = Manufacturer.Load(_businessCore, id);
                         if (m != null)
                             _manufacturers.Add(m);
                     }
@@ -134,7 +134,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             get
             {
-                if (_conditions == null && _idConditionNode > 0 && _businessCore != null)
+                if (_conditions == null && _idConditionNode > 0)
                     _conditions = new SelectConditionNode(_businessCore, _idConditionNode, EnumBindOperator.AND);
                 return _conditions;
             }

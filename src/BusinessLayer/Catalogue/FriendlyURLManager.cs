@@ -121,19 +121,12 @@ namespace Quaretix.InShop.BusinessLayer
         /// <summary>
         /// The manager over the database of the shop's config.xml (section Shop.DatabaseLayer,
         /// SqlConnectionString), with the settings of section Shop.FriendlyUrl: Enabled (default
-        /// 1) and HttpsDomains. Null when the configuration cannot be read.
+        /// 1) and HttpsDomains. Null when it names no database.
         /// </summary>
         internal static IFriendlyURLManager CreateDefault()
         {
             ConfigManager config = new ConfigManager();
-            try
-            {
-                config.LoadConfig(ConfigManager.GetDefaultConfigPath(null));
-            }
-            catch (Exception)
-            {
-                return null;
-            }
+            config.LoadConfig(ConfigManager.GetDefaultConfigPath(null));
 
             string cs = config.ReadValue("Shop.DatabaseLayer", "SqlConnectionString");
             if (string.IsNullOrEmpty(cs))
@@ -235,7 +228,7 @@ namespace Quaretix.InShop.BusinessLayer
             if (!int.TryParse(obj.ReferID, out idISObject))
                 return false;
 
-            if (language == null && infrastructure != null && infrastructure.BusinessCore != null)
+            if (language == null)
                 language = infrastructure.BusinessCore.ActiveLanguage;
             int idLanguage = language != null ? language.IDLanguage : 0;
 

@@ -233,13 +233,10 @@ namespace Quaretix.InShop.BusinessLayer
                 new SqlParameter("@id", IDLevel));
             TouchISObject(db);
 
-            if (Core != null && Core.FileRemovers != null)
-            {
-                if (!string.IsNullOrEmpty(oldThumb) && !string.Equals(oldThumb, Thumbnail, StringComparison.OrdinalIgnoreCase))
-                    Core.FileRemovers.RemovePicture(this, oldThumb, BusinessCore.EnumProductPicture.Thumbnail, "Level thumbnail replaced");
-                if (!string.IsNullOrEmpty(oldPicture) && !string.Equals(oldPicture, Picture, StringComparison.OrdinalIgnoreCase))
-                    Core.FileRemovers.RemovePicture(this, oldPicture, BusinessCore.EnumProductPicture.Picture, "Level picture replaced");
-            }
+            if (!string.IsNullOrEmpty(oldThumb) && !string.Equals(oldThumb, Thumbnail, StringComparison.OrdinalIgnoreCase))
+                Core.FileRemovers.RemovePicture(this, oldThumb, BusinessCore.EnumProductPicture.Thumbnail, "Level thumbnail replaced");
+            if (!string.IsNullOrEmpty(oldPicture) && !string.Equals(oldPicture, Picture, StringComparison.OrdinalIgnoreCase))
+                Core.FileRemovers.RemovePicture(this, oldPicture, BusinessCore.EnumProductPicture.Picture, "Level picture replaced");
         }
 
         /// <summary>
@@ -247,8 +244,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         protected override void DeleteFromDB(DBEngine db)
         {
-            if (Core != null && Core.FileRemovers != null)
-                Core.FileRemovers.RemoveFiles(this, "Level deleted");
+            Core.FileRemovers.RemoveFiles(this, "Level deleted");
             db.ExecuteNonQuery(CommandType.Text, "DELETE FROM dbo.Inlevels WHERE intIDLevel = @id", new SqlParameter("@id", IDLevel));
             DeleteISObject(db);
         }

@@ -333,7 +333,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         internal void ReloadStoreState()
         {
-            if (IsInserted || Core == null)
+            if (IsInserted)
                 return;
             using (SqlDataReader r = DB.ExecuteReader(CommandType.Text,
                 "SELECT numAmountInStore, numReservedAmount FROM dbo.Product WHERE intIDProduct = @id", new SqlParameter("@id", IDProduct)))
@@ -355,7 +355,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         private void applySaveRules()
         {
-            if (SaveRulesDisabled || Core == null)
+            if (SaveRulesDisabled)
                 return;
             SaveRulesList rules = Core.GetSaveRules(ISObjectTypeEnum.Product, true, DateTime.MaxValue, false);
             rules.ApplyOn(this);
@@ -368,7 +368,7 @@ namespace Quaretix.InShop.BusinessLayer
         /// </summary>
         private void checkEnabledCount()
         {
-            IMaxCountValidator validator = Core != null ? Core.GetMaxCountValidator(typeof(Product)) : null;
+            IMaxCountValidator validator = Core.GetMaxCountValidator(typeof(Product));
             if (validator == null || Forbidden || (!IsInserted && _loadedValues != null && !(bool)_loadedValues["Forbidden"]))
                 return;
             validator.Refresh();
@@ -414,8 +414,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         protected override void DeleteFromDB(DBEngine db)
         {
-            if (Core != null && Core.FileRemovers != null)
-                Core.FileRemovers.RemoveFiles(this, "Product deleted");
+            Core.FileRemovers.RemoveFiles(this, "Product deleted");
             db.ExecuteNonQuery(CommandType.Text, "DELETE FROM dbo.Inlevels WHERE intIDProduct = @id", new SqlParameter("@id", IDProduct));
             DeleteISObject(db);
         }

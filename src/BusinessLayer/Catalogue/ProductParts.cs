@@ -34,7 +34,7 @@ namespace Quaretix.InShop.BusinessLayer
         {
             get
             {
-                if (_level == null && _businessCore != null)
+                if (_level == null)
                     _level = _businessCore.GetLevel(IDLevel, false);
                 return _level;
             }

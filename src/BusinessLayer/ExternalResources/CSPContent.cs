@@ -62,7 +62,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         public CSPContentCredibility(BusinessCore businessCore)
         {
-            GlobalSettSection section = businessCore != null ? businessCore.GetGlobalSettSection(SectionName) : null;
+            GlobalSettSection section = businessCore.GetGlobalSettSection(SectionName);
             ProductDescriptions = read(section, "ProductDescriptions", EnumContentCredibility.Basic);
             LevelDescriptions = read(section, "LevelDescriptions", EnumContentCredibility.Basic);
             CustomPages = read(section, "CustomPages", EnumContentCredibility.Basic);

@@ -172,8 +172,6 @@ namespace Quaretix.InShop.BusinessLayer
 
         internal static ExternalResource Load(BusinessCore businessCore, int id)
         {
-            if (businessCore == null)
-                return null;
             using (SqlDataReader r = businessCore.DBEngineMod.ExecuteReader(CommandType.Text, SelectSql + " WHERE intIDExternalResource = @id", new SqlParameter("@id", id)))
             {
                 return r.Read() ? new ExternalResource(businessCore, r, null) : null;

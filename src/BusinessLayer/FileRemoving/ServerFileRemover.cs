@@ -32,9 +32,7 @@ namespace Quaretix.InShop.BusinessLayer.FileRemoving
         {
             string appPath = ConfigManager.ApplicationPath;
 
-            string connectionString = businessCore.DBEngineMod != null ? businessCore.DBEngineMod.ConnectionString : null;
-
-            ServerFileRemover remover = new ServerFileRemover(appPath, connectionString);
+            ServerFileRemover remover = new ServerFileRemover(appPath, businessCore.DBEngineMod.ConnectionString);
             remover.createRemovers();
             return remover;
         }

@@ -23,11 +23,8 @@ namespace Quaretix.InShop.BusinessLayer
         public void Initialize(Quaretix.InShop.ShopManager.ShopManager shopManager, string physicalAppPath)
         {
             _shopManager = shopManager;
-            if (shopManager != null && shopManager.ConfigManager != null)
-            {
-                _maxFailures = readInt(shopManager.ConfigManager.ReadValue("Shop.LoginProtector", "MaxFailures"), _maxFailures);
-                _blockMinutes = readInt(shopManager.ConfigManager.ReadValue("Shop.LoginProtector", "BlockMinutes"), _blockMinutes);
-            }
+            _maxFailures = readInt(shopManager.ConfigManager.ReadValue("Shop.LoginProtector", "MaxFailures"), _maxFailures);
+            _blockMinutes = readInt(shopManager.ConfigManager.ReadValue("Shop.LoginProtector", "BlockMinutes"), _blockMinutes);
         }
 
         public bool CanLogin(string ipAddress)
@@ -48,10 +45,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         public void WriteFailedLogin(string kind, string login, string ipAddress)
         {
-            DBEngine db = database;
-            if (db == null)
-                return;
-            db.ExecuteNonQuery(CommandType.Text,
+            _shopManager.DBEngine.ExecuteNonQuery(CommandType.Text,
                 "INSERT INTO dbo.LoginFailure (strKind, strLogin, strIPAddress, datFailedOn) VALUES (@strKind, @strLogin, @strIPAddress, @datFailedOn)",
                 new SqlParameter("@strKind", kind ?? string.Empty),
                 new SqlParameter("@strLogin", login ?? string.Empty),
@@ -59,18 +53,11 @@ namespace Quaretix.InShop.BusinessLayer
                 new SqlParameter("@datFailedOn", DateTime.Now));
         }
 
-        private DBEngine database
-        {
-            get { return _shopManager != null ? _shopManager.DBEngine : null; }
-        }
 
         private int countFailures(string column, string value)
         {
-            DBEngine db = database;
-            if (db == null)
-                return 0;
             // column is one of two fixed names chosen above
-            object count = db.ExecuteScalar(CommandType.Text,
+            object count = _shopManager.DBEngine.ExecuteScalar(CommandType.Text,
                 "SELECT COUNT(*) FROM dbo.LoginFailure WHERE " + column + " = @value AND datFailedOn >= @since",
                 new SqlParameter("@value", value),
                 new SqlParameter("@since", DateTime.Now.AddMinutes(-_blockMinutes)));

@@ -59,30 +59,6 @@ namespace Quaretix.InShop.BusinessLayer
         }
 
         /// <summary>
-        /// Tag types of all registered tag files (files that fail to load are skipped).
-        /// </summary>
-        public static List<Type> GetRegisteredTagTypes()
-        {
-            List<Type> result = new List<Type>();
-            foreach (string file in InShopModuleRegistryStore.GetEnabledNames(InShopModuleRegistryStore.ItemTagFile))
-            {
-                try
-                {
-                    foreach (Type type in InShopModuleRegistryStore.GetFileClasses(file, typeof(IInShopTag)))
-                    {
-                        if (!result.Contains(type))
-                            result.Add(type);
-                    }
-                }
-                catch (Exception)
-                {
-                    // a missing or broken file only drops its tags
-                }
-            }
-            return result;
-        }
-
-        /// <summary>
         /// Creates a tag: through a constructor taking the infrastructure, else the one without
         /// parameters.
         /// </summary>
@@ -96,15 +72,7 @@ namespace Quaretix.InShop.BusinessLayer
 
         private void logError(Exception ex, string action)
         {
-            try
-            {
-                if (_shopManager != null)
-                    _shopManager.LogError(ex, LogLevel.Error, "TagManager", action);
-            }
-            catch
-            {
-                // logging must not break the shop manager's construction
-            }
+            _shopManager.LogError(ex, LogLevel.Error, "TagManager", action);
         }
     }
 }

@@ -104,8 +104,7 @@ namespace Quaretix.InShop.BusinessLayer.TempProductReservations
         }
 
         /// <summary>
-        /// The shop's rules, reloaded from the database at most every five minutes. When the
-        /// database cannot be read the last loaded rules stay (none at first).
+        /// The shop's rules, reloaded from the database at most every five minutes.
         /// </summary>
         public static TempProductReservationsSettings Load(DBEngine dbEngine)
         {
@@ -113,15 +112,7 @@ namespace Quaretix.InShop.BusinessLayer.TempProductReservations
             {
                 if (_cached == null || DateTime.Now - _cachedAt > ReloadInterval)
                 {
-                    try
-                    {
-                        _cached = loadFromDB(dbEngine);
-                    }
-                    catch (Exception)
-                    {
-                        if (_cached == null)
-                            _cached = new List<TempProductReservationsSetting>();
-                    }
+                    _cached = loadFromDB(dbEngine);
                     _cachedAt = DateTime.Now;
                 }
                 return new TempProductReservationsSettings(_cached);

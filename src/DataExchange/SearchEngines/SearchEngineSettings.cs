@@ -223,14 +223,11 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                     logCategory = "user config";
                 }
             }
-            if (businessCore != null)
+            DateTime changed = businessCore.XmlFeedSettings.LastChange;
+            if (changed > result)
             {
-                DateTime time = businessCore.XmlFeedSettings.LastChange;
-                if (time > result)
-                {
-                    result = time;
-                    logCategory = "feed settings";
-                }
+                result = changed;
+                logCategory = "feed settings";
             }
             return result;
         }

@@ -368,7 +368,7 @@ namespace Quaretix.InShop.Misc.Cache
             }
             catch (Exception ex)
             {
-                tryDelete(file);
+                deleteFile(file);
                 logProblem("Item cannot be written to the disk cache: " + item.MainKey, ex);
                 return;
             }
@@ -376,23 +376,16 @@ namespace Quaretix.InShop.Misc.Cache
             CacheItem old = null;
             _disk.AddOrUpdate(fullKey, diskItem, (k, existing) => { old = existing; return diskItem; });
             if (old != null && old.DiskFile != null)
-                tryDelete(old.DiskFile);
+                deleteFile(old.DiskFile);
             if (_disk.Count > MaxCacheDiskCapacity)
                 shrinkDisk();
         }
 
         private object readFromDisk(CacheItem item)
         {
-            try
+            using (FileStream fs = new FileStream(item.DiskFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                using (FileStream fs = new FileStream(item.DiskFile, FileMode.Open, FileAccess.Read, FileShare.Read))
-                {
-                    return new BinaryFormatter().Deserialize(fs);
-                }
-            }
-            catch (Exception)
-            {
-                return null;
+                return new BinaryFormatter().Deserialize(fs);
             }
         }
 
@@ -400,19 +393,13 @@ namespace Quaretix.InShop.Misc.Cache
         {
             CacheItem removed;
             if (_disk.TryRemove(fullKey, out removed) && removed.DiskFile != null)
-                tryDelete(removed.DiskFile);
+                deleteFile(removed.DiskFile);
         }
 
-        private static void tryDelete(string file)
+        private static void deleteFile(string file)
         {
-            try
-            {
-                if (File.Exists(file))
-                    File.Delete(file);
-            }
-            catch (Exception)
-            {
-            }
+            if (File.Exists(file))
+                File.Delete(file);
         }
 
         /// <summary>
@@ -504,14 +491,8 @@ namespace Quaretix.InShop.Misc.Cache
             LogObject log = LogObject;
             if (log == null)
                 return;
-            try
-            {
-                log.WriteMessage(new MessageLogRequest(LogFileIdentifier.EventsLogFile, 2, 0, 0, "CacheManager: " + message,
-                    ex == null ? null : ex.ToString()));
-            }
-            catch (Exception)
-            {
-            }
+            log.WriteMessage(new MessageLogRequest(LogFileIdentifier.EventsLogFile, 2, 0, 0, "CacheManager: " + message,
+                ex == null ? null : ex.ToString()));
         }
 
         public void Dispose()

@@ -39,15 +39,7 @@ namespace Quaretix.InShop.Misc.Configuration
             {
                 if (!string.IsNullOrEmpty(_applicationPath))
                     return _applicationPath;
-                string path = null;
-                try
-                {
-                    path = HttpRuntime.AppDomainAppPath;
-                }
-                catch (Exception)
-                {
-                    path = null;
-                }
+                string path = HttpRuntime.AppDomainAppPath;
                 if (string.IsNullOrEmpty(path))
                     path = AppDomain.CurrentDomain.BaseDirectory;
                 return path;

@@ -44,9 +44,6 @@ namespace Quaretix.InShop.Modules.StatLog
         /// </summary>
         public void LogAction(string actionName, LogActionInfo info)
         {
-            if (_infrastructure.DBEngine == null)
-                return;
-
             string sessionID = null;
             string ipAddress = null;
             string url = null;
@@ -70,8 +67,7 @@ namespace Quaretix.InShop.Modules.StatLog
             }
 
             int idAccount = 0;
-            if (_infrastructure.BusinessCore != null
-                && _infrastructure.BusinessCore.UserSession != null
+            if (_infrastructure.BusinessCore.UserSession != null
                 && _infrastructure.BusinessCore.UserSession.UserAccount != null)
                 idAccount = _infrastructure.BusinessCore.UserSession.UserAccount.IDAccount;
 
@@ -94,7 +90,7 @@ namespace Quaretix.InShop.Modules.StatLog
         public string GetCountryCodeByIP(string ipAddress)
         {
             long number;
-            if (_infrastructure.DBEngine == null || !TryGetIPv4Number(ipAddress, out number))
+            if (!TryGetIPv4Number(ipAddress, out number))
                 return null;
 
             object code = _infrastructure.DBEngine.ExecuteScalar(CommandType.Text,

@@ -82,14 +82,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             {
                 if (logger != null)
                     logger.Write(ActionName, ex);
-                try
-                {
-                    Core.LogError(ex.ToString(), (int)LogLevel.Error, 0, 0, ActionName);
-                }
-                catch
-                {
-                    // the failure is still reported in the result
-                }
+                Core.LogError(ex.ToString(), (int)LogLevel.Error, 0, 0, ActionName);
                 InShopModuleActionProcessorResult failed = new InShopModuleActionProcessorResult(false, null);
                 failed.Error = ex.Message;
                 return failed;

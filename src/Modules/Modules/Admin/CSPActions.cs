@@ -68,17 +68,14 @@ namespace Quaretix.InShop.Modules.Modules.Admin
             File.WriteAllText(fileName, content.ToString(), new UTF8Encoding(false));
 
             // the running shop uses the new headers from now on; its pages are analysed again
-            ShopManagerClass shopManager = Infrastructure.BaseShopManager as ShopManagerClass;
-            if (shopManager != null)
-            {
-                shopManager.CSPHeader = active;
-                shopManager.TestCSPHeader = test;
-                shopManager.RegisteredActiveStyleAttrs = null;
-                shopManager.RegisteredActiveStyleAttrs = activeHashes;
-                shopManager.RegisteredTestStyleAttrs = null;
-                shopManager.RegisteredTestStyleAttrs = testHashes;
-                shopManager.CSPSettingUpdated();
-            }
+            ShopManagerClass shopManager = (ShopManagerClass)Infrastructure.BaseShopManager;
+            shopManager.CSPHeader = active;
+            shopManager.TestCSPHeader = test;
+            shopManager.RegisteredActiveStyleAttrs = null;
+            shopManager.RegisteredActiveStyleAttrs = activeHashes;
+            shopManager.RegisteredTestStyleAttrs = null;
+            shopManager.RegisteredTestStyleAttrs = testHashes;
+            shopManager.CSPSettingUpdated();
 
             string message = string.Format("CSP headers written to {0} from {1} external resources.", fileName, resources.Count);
             Write(logger, message);
@@ -187,9 +184,7 @@ namespace Quaretix.InShop.Modules.Modules.Admin
                 missing.Error = "The page " + physicalPath + " does not exist.";
                 return missing;
             }
-            ShopManagerClass shopManager = Infrastructure.BaseShopManager as ShopManagerClass;
-            if (shopManager == null)
-                throw new InvalidOperationException("CheckCSPInCustomPage needs the shop manager.");
+            ShopManagerClass shopManager = (ShopManagerClass)Infrastructure.BaseShopManager;
 
             string content = File.ReadAllText(physicalPath);
             List<LinkedResource> links = findResources(content);
