@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Admin work in the site (job 7): time debug and price log for the session, admin login.</summary>
+   /// <summary>Admin work in the site: time debug and price log for the session, admin login.</summary>
    [Collection("Site")]
    public class AdminTests
    {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>App health checks through MiscWebService (job 8).</summary>
+   /// <summary>App health checks through MiscWebService.</summary>
    [Collection("Site")]
    public class AppChecksTests
    {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Async actions queued through MiscWebService (job 10).</summary>
+   /// <summary>Async actions queued through MiscWebService.</summary>
    [Collection("Site")]
    public class AsyncActionTests
    {
@@ -103,7 +103,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>The async-action names the scheduler and callers send (job 10).</summary>
+   /// <summary>The async-action names the scheduler and callers send.</summary>
    [Collection("InProcess")]
    public class AsyncActionNameTests
    {

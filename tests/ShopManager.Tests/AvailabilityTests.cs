@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Availability counters (job 9) on the running site.</summary>
+   /// <summary>Availability counters on the running site.</summary>
    [Collection("Site")]
    public class AvailabilitySiteTests
    {
@@ -35,7 +35,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>A new start of the site keeps its counters (job 9); runs alone, after the other tests.</summary>
+   /// <summary>A new start of the site keeps its counters; runs alone, after the other tests.</summary>
    [CollectionDefinition("Restart", DisableParallelization = true), Collection("Restart")]
    public class AvailabilityRestartTests
    {
@@ -57,7 +57,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>Availability counters and their check, in-process (job 9).</summary>
+   /// <summary>Availability counters and their check, in-process.</summary>
    [Collection("InProcess")]
    public class AvailabilityCountersTests
    {

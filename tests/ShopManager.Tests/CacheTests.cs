@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>The object cache of the shop manager (job 13), in-process on the site's configuration.</summary>
+   /// <summary>The object cache of the shop manager, in-process on the site's configuration.</summary>
    [Collection("InProcess")]
    public class CacheTests
    {
@@ -62,7 +62,7 @@ namespace Quaretix.InShop.ShopManager.Tests
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Clear-cache on the running site (job 13).</summary>
+   /// <summary>Clear-cache on the running site.</summary>
    [Collection("Site")]
    public class ClearCacheTests
    {

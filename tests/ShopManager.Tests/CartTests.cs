@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Cart data and sharing (job 4).</summary>
+   /// <summary>Cart data and sharing.</summary>
    [Collection("Site")]
    public class CartTests
    {

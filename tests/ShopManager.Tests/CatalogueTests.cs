@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>The catalogue through the page (job 2): product list ordering and paging, product detail.</summary>
+   /// <summary>The catalogue through the page: product list ordering and paging, product detail.</summary>
    [Collection("Site")]
    public class CatalogueTests
    {

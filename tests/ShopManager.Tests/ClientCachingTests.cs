@@ -6,7 +6,7 @@ using Xunit;
 namespace Quaretix.InShop.ShopManager.Tests
 {
    /// <summary>
-   /// Client caching (jobs 1 and 14): a catalogue page the visitor got within the caching
+   /// Client caching: a catalogue page the visitor got within the caching
    /// interval (ClientCaching.Catalogue.Interval, 3 minutes) is answered 304 Not Modified; an
    /// older copy gets the page again.
    /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>CSP and external resources (job 15).</summary>
+   /// <summary>CSP and external resources.</summary>
    [Collection("Site")]
    public class CspTests
    {
@@ -127,7 +127,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>The automatic Content-Security-Policy (headers.csp.auto, job 15).</summary>
+   /// <summary>The automatic Content-Security-Policy (headers.csp.auto).</summary>
    [Collection("Site")]
    public class AutoCspTests : IClassFixture<AutoCspSite>
    {
@@ -158,7 +158,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>Names of the nonce-rewritten copies of custom pages (job 15).</summary>
+   /// <summary>Names of the nonce-rewritten copies of custom pages.</summary>
    [Collection("InProcess")]
    public class ProcessedCopyTests
    {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Quaretix.InShop.ShopManager.Tests
 {
    /// <summary>
-   /// File removal (job 16): the file removers queue a removed reference's files in
+   /// File removal: the file removers queue a removed reference's files in
    /// dbo.FileRemove_UrlReference (sp_insert_FileRemove_UrlReference, path relative to the files
    /// folder); the DELETEREMOVEDPRODUCTFILES async action deletes them and empties the queue.
    /// </summary>

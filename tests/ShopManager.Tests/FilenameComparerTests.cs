@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Names of downloaded product files (job 18).</summary>
+   /// <summary>Names of downloaded product files.</summary>
    [Collection("InProcess")]
    public class FilenameComparerTests
    {

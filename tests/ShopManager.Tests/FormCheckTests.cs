@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Form checks (job 6) of a shop manager on the site's configuration and database.</summary>
+   /// <summary>Form checks of a shop manager on the site's configuration and database.</summary>
    [Collection("InProcess")]
    public class FormCheckTests
    {
@@ -69,7 +69,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>Registration through the site (job 6): the form of the layout posted to DoCreateAccount.</summary>
+   /// <summary>Registration through the site: the form of the layout posted to DoCreateAccount.</summary>
    [Collection("Site")]
    public class RegistrationTests
    {

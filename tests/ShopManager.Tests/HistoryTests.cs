@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>The last-viewed products history (job 2): newest first, no duplicates, capacity.</summary>
+   /// <summary>The last-viewed products history: newest first, no duplicates, capacity.</summary>
    public class HistoryTests
    {
       [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Licence and restrictions (job 19): no licence is shipped, so the shop is in demo mode.</summary>
+   /// <summary>Licence and restrictions: no licence is shipped, so the shop is in demo mode.</summary>
    [Collection("Site")]
    public class LicenceTests
    {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Error logging (job 12).</summary>
+   /// <summary>Error logging.</summary>
    [Collection("Site")]
    public class LoggingTests
    {

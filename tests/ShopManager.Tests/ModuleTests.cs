@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Modules and their actions (job 14), in-process on the site's configuration.</summary>
+   /// <summary>Modules and their actions, in-process on the site's configuration.</summary>
    [Collection("InProcess")]
    public class ModuleTests
    {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>The shop page Default.aspx (job 1).</summary>
+   /// <summary>The shop page Default.aspx.</summary>
    [Collection("Site")]
    public class PageTests
    {

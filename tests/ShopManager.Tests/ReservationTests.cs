@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Temporary product reservations (job 5).</summary>
+   /// <summary>Temporary product reservations.</summary>
    [Collection("Site")]
    public class ReservationTests
    {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>Shutdown (job 20): the host's stop call cancels the running XML export and logs it.</summary>
+   /// <summary>Shutdown: the host's stop call cancels the running XML export and logs it.</summary>
    [Collection("InProcess")]
    public class ShutdownTests
    {

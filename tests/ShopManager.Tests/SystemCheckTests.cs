@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>System checks from dbo.SystemCheck run through MiscWebService (job 11).</summary>
+   /// <summary>System checks from dbo.SystemCheck run through MiscWebService.</summary>
    [Collection("Site")]
    public class SystemCheckTests
    {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>The visitor's context (job 3): the chosen currency prices the catalogue.</summary>
+   /// <summary>The visitor's context: the chosen currency prices the catalogue.</summary>
    [Collection("Site")]
    public class VisitorContextTests
    {

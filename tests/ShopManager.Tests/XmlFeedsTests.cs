@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Quaretix.InShop.ShopManager.Tests
 {
-   /// <summary>XML feeds (job 17): the export writes the feeds and its status, the check reads it.</summary>
+   /// <summary>XML feeds: the export writes the feeds and its status, the check reads it.</summary>
    [Collection("Site")]
    public class XmlFeedsTests
    {
