@@ -35,8 +35,6 @@ namespace Quaretix.InShop.LayoutModule
         // configured value -> resolved module types
         private static string _configuredValue;
         private static List<Type> _configuredTypes;
-        // registered module file (full path) -> module types in it
-        private static readonly Dictionary<string, List<Type>> _fileModuleTypes = new Dictionary<string, List<Type>>(StringComparer.OrdinalIgnoreCase);
         // module name -> dbo.SMA_InShopModule.intIDModule
         private static Dictionary<string, int> _moduleIDs;
 
@@ -101,7 +99,7 @@ namespace Quaretix.InShop.LayoutModule
                 string path = Path.GetFullPath(moduleFileName);
                 if (!File.Exists(path))
                     return false;
-                List<Type> types = loadModuleFile(path);
+                List<Type> types = InShopModuleRegistryStore.GetFileClasses(path, typeof(IInShopModule));
                 if (types.Count == 0)
                     return false;
                 InShopModuleRegistryStore.SetItem(_dbEngine, InShopModuleRegistryStore.ItemModuleFile, path, true);
@@ -125,10 +123,6 @@ namespace Quaretix.InShop.LayoutModule
             {
                 string path = Path.GetFullPath(moduleFileName);
                 bool removed = InShopModuleRegistryStore.RemoveItem(_dbEngine, InShopModuleRegistryStore.ItemModuleFile, path);
-                lock (_staticLock)
-                {
-                    _fileModuleTypes.Remove(path);
-                }
                 if (removed)
                     loadModules();
                 return removed;
@@ -171,7 +165,7 @@ namespace Quaretix.InShop.LayoutModule
                 return 0;
             Dictionary<string, int> ids = getModuleIDs();
             int id;
-            if (ids != null && ids.TryGetValue(moduleName, out id))
+            if (ids.TryGetValue(moduleName, out id))
                 return id;
             return 0;
         }
@@ -526,7 +520,7 @@ namespace Quaretix.InShop.LayoutModule
             {
                 try
                 {
-                    foreach (Type type in loadModuleFile(file))
+                    foreach (Type type in InShopModuleRegistryStore.GetFileClasses(file, typeof(IInShopModule)))
                     {
                         if (!moduleTypes.Contains(type))
                             moduleTypes.Add(type);
@@ -552,15 +546,16 @@ namespace Quaretix.InShop.LayoutModule
                 }
             }
 
-            foreach (Type tagType in InshopTagManager.GetRegisteredTagTypes())
+            foreach (string file in InShopModuleRegistryStore.GetEnabledNames(InShopModuleRegistryStore.ItemTagFile))
             {
                 try
                 {
-                    RegisterTag(InshopTagManager.CreateTag(tagType, _infrastructure));
+                    foreach (Type tagType in InShopModuleRegistryStore.GetFileClasses(file, typeof(IInShopTag)))
+                        RegisterTag(InshopTagManager.CreateTag(tagType, _infrastructure));
                 }
                 catch (Exception ex)
                 {
-                    logError(unwrap(ex), "CreateTag " + tagType.FullName);
+                    logError(unwrap(ex), "LoadTagFile " + file);
                 }
             }
         }
@@ -570,7 +565,7 @@ namespace Quaretix.InShop.LayoutModule
         /// </summary>
         private List<Type> getConfiguredModuleTypes()
         {
-            string value = _configManager != null ? _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesKey) : null;
+            string value = _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesKey);
             value = value ?? string.Empty;
             lock (_staticLock)
             {
@@ -633,7 +628,7 @@ namespace Quaretix.InShop.LayoutModule
                 return null;
             }
 
-            string folder = _configManager != null ? _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesFolderKey) : null;
+            string folder = _configManager.ReadValue(InShopModulesConfiguration.SectionName, InShopModulesConfiguration.ModulesFolderKey);
             if (!string.IsNullOrEmpty(folder))
             {
                 string file = Path.Combine(Path.Combine(ConfigManager.ApplicationPath, folder), assemblyName + ".dll");
@@ -643,34 +638,6 @@ namespace Quaretix.InShop.LayoutModule
             return null;
         }
 
-        /// <summary>
-        /// Module types (public, non-abstract IInShopModule classes) of an assembly file; loaded
-        /// once per process.
-        /// </summary>
-        private static List<Type> loadModuleFile(string path)
-        {
-            lock (_staticLock)
-            {
-                List<Type> types;
-                if (_fileModuleTypes.TryGetValue(path, out types))
-                    return types;
-            }
-
-            List<Type> found = new List<Type>();
-            Assembly assembly = Assembly.LoadFrom(path);
-            foreach (Type type in InShopModuleRegistryStore.GetLoadableTypes(assembly))
-            {
-                if (type.IsPublic && !type.IsAbstract && typeof(IInShopModule).IsAssignableFrom(type))
-                    found.Add(type);
-            }
-
-            lock (_staticLock)
-            {
-                _fileModuleTypes[path] = found;
-            }
-            return found;
-        }
-
         private Dictionary<string, int> getModuleIDs()
         {
             lock (_staticLock)
@@ -678,8 +645,6 @@ namespace Quaretix.InShop.LayoutModule
                 if (_moduleIDs != null)
                     return _moduleIDs;
             }
-            if (_dbEngine == null)
-                return null;
 
             Dictionary<string, int> ids = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             using (SqlDataReader reader = _dbEngine.ExecuteReader(CommandType.Text, "SELECT intIDModule, strModuleName FROM dbo.SMA_InShopModule"))
@@ -716,15 +681,7 @@ namespace Quaretix.InShop.LayoutModule
 
         private void logError(Exception ex, string action)
         {
-            try
-            {
-                if (_shopManager != null)
-                    _shopManager.LogError(ex, LogLevel.Error, LogModuleName, action);
-            }
-            catch
-            {
-                // a failing log must not stop loading the other modules
-            }
+            _shopManager.LogError(ex, LogLevel.Error, LogModuleName, action);
         }
     }
 }

@@ -23,17 +23,19 @@ namespace Quaretix.InShop.Modules
         private static bool _loaded;
         // item type -> (name -> enabled)
         private static readonly Dictionary<string, Dictionary<string, bool>> _items = new Dictionary<string, Dictionary<string, bool>>(StringComparer.OrdinalIgnoreCase);
+        // module or tag assembly file (full path) -> its loadable types
+        private static readonly Dictionary<string, Type[]> _fileTypes = new Dictionary<string, Type[]>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Reads the registry from the database unless it was read already. Returns false when
-        /// the database could not be read (the registry then stays empty and is tried again).
+        /// Reads the registry from the database unless it was read already (when the database
+        /// cannot be read, the registry stays empty and is read again next time).
         /// </summary>
-        public static bool EnsureLoaded(DBEngine dbEngine)
+        public static void EnsureLoaded(DBEngine dbEngine)
         {
             lock (_lock)
             {
-                if (_loaded || dbEngine == null)
-                    return _loaded;
+                if (_loaded)
+                    return;
 
                 Dictionary<string, Dictionary<string, bool>> items = new Dictionary<string, Dictionary<string, bool>>(StringComparer.OrdinalIgnoreCase);
                 using (SqlDataReader reader = dbEngine.ExecuteReader(CommandType.Text,
@@ -52,7 +54,6 @@ namespace Quaretix.InShop.Modules
                 foreach (KeyValuePair<string, Dictionary<string, bool>> pair in items)
                     _items[pair.Key] = pair.Value;
                 _loaded = true;
-                return true;
             }
         }
 
@@ -131,10 +132,40 @@ namespace Quaretix.InShop.Modules
         }
 
         /// <summary>
+        /// The classes (public, non-abstract) of an assembly file that are of the kind, e.g.
+        /// IInShopModule or IInShopTag; each file is read once per process.
+        /// </summary>
+        public static List<Type> GetFileClasses(string path, Type kind)
+        {
+            Type[] types;
+            bool read;
+            lock (_lock)
+            {
+                read = _fileTypes.TryGetValue(path, out types);
+            }
+            if (!read)
+            {
+                types = GetLoadableTypes(Assembly.LoadFrom(path));
+                lock (_lock)
+                {
+                    _fileTypes[path] = types;
+                }
+            }
+
+            List<Type> found = new List<Type>();
+            foreach (Type type in types)
+            {
+                if (type.IsPublic && !type.IsAbstract && kind.IsAssignableFrom(type))
+                    found.Add(type);
+            }
+            return found;
+        }
+
+        /// <summary>
         /// The types of an assembly that could be loaded (a type whose dependency is missing is
         /// left out).
         /// </summary>
-        public static Type[] GetLoadableTypes(Assembly assembly)
+        private static Type[] GetLoadableTypes(Assembly assembly)
         {
             try
             {

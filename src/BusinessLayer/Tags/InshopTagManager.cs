@@ -18,10 +18,6 @@ namespace Quaretix.InShop.BusinessLayer
     /// </summary>
     public class InshopTagManager
     {
-        private static readonly object _lock = new object();
-        // registered tag file (full path) -> tag types in it
-        private static readonly Dictionary<string, List<Type>> _fileTagTypes = new Dictionary<string, List<Type>>(StringComparer.OrdinalIgnoreCase);
-
         private readonly DBEngine _dbEngine;
         private readonly IBaseShopManager _shopManager;
 
@@ -50,7 +46,7 @@ namespace Quaretix.InShop.BusinessLayer
                 string path = Path.GetFullPath(tagAssemblyFileName);
                 if (!File.Exists(path))
                     return false;
-                if (loadTagFile(path).Count == 0)
+                if (InShopModuleRegistryStore.GetFileClasses(path, typeof(IInShopTag)).Count == 0)
                     return false;
                 InShopModuleRegistryStore.SetItem(_dbEngine, InShopModuleRegistryStore.ItemTagFile, path, true);
                 return true;
@@ -60,30 +56,6 @@ namespace Quaretix.InShop.BusinessLayer
                 logError(ex, "RegisterTag");
                 return false;
             }
-        }
-
-        /// <summary>
-        /// Tag types of all registered tag files (files that fail to load are skipped).
-        /// </summary>
-        public static List<Type> GetRegisteredTagTypes()
-        {
-            List<Type> result = new List<Type>();
-            foreach (string file in InShopModuleRegistryStore.GetEnabledNames(InShopModuleRegistryStore.ItemTagFile))
-            {
-                try
-                {
-                    foreach (Type type in loadTagFile(file))
-                    {
-                        if (!result.Contains(type))
-                            result.Add(type);
-                    }
-                }
-                catch (Exception)
-                {
-                    // a missing or broken file only drops its tags
-                }
-            }
-            return result;
         }
 
         /// <summary>
@@ -98,40 +70,9 @@ namespace Quaretix.InShop.BusinessLayer
             return (IInShopTag)Activator.CreateInstance(tagType);
         }
 
-        private static List<Type> loadTagFile(string path)
-        {
-            lock (_lock)
-            {
-                List<Type> types;
-                if (_fileTagTypes.TryGetValue(path, out types))
-                    return types;
-            }
-
-            List<Type> found = new List<Type>();
-            foreach (Type type in InShopModuleRegistryStore.GetLoadableTypes(Assembly.LoadFrom(path)))
-            {
-                if (type.IsPublic && !type.IsAbstract && typeof(IInShopTag).IsAssignableFrom(type))
-                    found.Add(type);
-            }
-
-            lock (_lock)
-            {
-                _fileTagTypes[path] = found;
-            }
-            return found;
-        }
-
         private void logError(Exception ex, string action)
         {
-            try
-            {
-                if (_shopManager != null)
-                    _shopManager.LogError(ex, LogLevel.Error, "TagManager", action);
-            }
-            catch
-            {
-                // logging must not break the shop manager's construction
-            }
+            _shopManager.LogError(ex, LogLevel.Error, "TagManager", action);
         }
     }
 }
