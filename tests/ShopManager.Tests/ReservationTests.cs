@@ -62,7 +62,7 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
    }
 
-   /// <summary>Temporary product reservations loaded from the database, in-process (job 5).</summary>
+   /// <summary>Temporary product reservations loaded from the database, in-process.</summary>
    [Collection("InProcess")]
    public class LoadedReservationTests
    {

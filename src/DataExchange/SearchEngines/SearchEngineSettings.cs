@@ -532,16 +532,9 @@ namespace Quaretix.InShop.DataExchange.SearchEngines
                 write(logger, "XML feeds export failed: " + e.Message);
                 if (status != null)
                 {
-                    try
-                    {
-                        status.Finish(EnumFinishState.Error, e.Message);
-                        status.Save();
-                        File.Copy(currentStatusPath, Path.Combine(_outputDir, LastStatusFile), true);
-                    }
-                    catch (Exception)
-                    {
-                        // the status stays as last written
-                    }
+                    status.Finish(EnumFinishState.Error, e.Message);
+                    status.Save();
+                    File.Copy(currentStatusPath, Path.Combine(_outputDir, LastStatusFile), true);
                 }
                 return result;
             }

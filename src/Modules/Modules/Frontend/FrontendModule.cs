@@ -81,12 +81,12 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
 
         private SM Shop
         {
-            get { return _infrastructure.BaseShopManager as SM; }
+            get { return (SM)_infrastructure.BaseShopManager; }
         }
 
         private BusinessCore Core
         {
-            get { return Shop != null ? Shop.BusinessCore : _infrastructure.BusinessCore; }
+            get { return Shop.BusinessCore; }
         }
 
         private FrontendCart Cart
