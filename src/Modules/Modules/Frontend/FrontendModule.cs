@@ -704,7 +704,7 @@ namespace Quaretix.InShop.Modules.Modules.Frontend
             if (string.IsNullOrEmpty(username))
                 return failed(actualPageIdentifier(), "MsgMissingUserName");
             IInShopLoginProtector protector = Shop.LoginProtector;
-            string ip = System.Web.HttpContext.Current != null ? System.Web.HttpContext.Current.Request.UserHostAddress : null;
+            string ip = System.Web.HttpContext.Current.Request.UserHostAddress;
             if (protector != null && !protector.CanLogin(ip))
                 return failed(actualPageIdentifier(), "MsgLoginBlocked");
 
