@@ -40,15 +40,8 @@ namespace Quaretix.InShop.ShopManager.Tests
          int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-300'"));
          using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
          {
-            client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
-            System.Threading.Thread.Sleep(1100);
-            DateTimeOffset copy = DateTimeOffset.UtcNow;
-            System.Threading.Thread.Sleep(1100);
-            string cart = client.GetStringAsync(Site.Url + "?action=DoAddToCart&IDProduct=" + id).GetAwaiter().GetResult();
-            var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
-            request.Headers.IfModifiedSince = copy;
-            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
-               Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            string cart;
+            Assert.Equal(HttpStatusCode.OK, detailWithCopyFromBefore(client, "?action=DoAddToCart&IDProduct=" + id, id, out cart));
             string idCartItem = System.Text.RegularExpressions.Regex.Match(cart, @"IDCartItem=(\d+)").Groups[1].Value;
             client.GetStringAsync(Site.Url + "?action=DoRemoveFromCart&IDCartItem=" + idCartItem).GetAwaiter().GetResult();
          }
@@ -59,18 +52,27 @@ namespace Quaretix.InShop.ShopManager.Tests
       public void CopyFromBeforeALanguageChangeGetsThePage()
       {
          int id = Convert.ToInt32(Site.Scalar("SELECT intIDProduct FROM dbo.Product WHERE strCode = 'GA-100'"));
+         string change = "?action=DoChangeLanguage&LangID=" + Site.Scalar("SELECT intIDLanguage FROM dbo.Language WHERE strCode = 'en'");
+         string page;
          using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
-         {
-            client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
-            System.Threading.Thread.Sleep(1100);
-            DateTimeOffset copy = DateTimeOffset.UtcNow;
-            System.Threading.Thread.Sleep(1100);
-            client.GetStringAsync(Site.Url + "?action=DoChangeLanguage&LangID=" + Site.Scalar("SELECT intIDLanguage FROM dbo.Language WHERE strCode = 'en'")).GetAwaiter().GetResult();
-            var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
-            request.Headers.IfModifiedSince = copy;
-            using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
-               Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-         }
+            Assert.Equal(HttpStatusCode.OK, detailWithCopyFromBefore(client, change, id, out page));
+      }
+
+      /// <summary>
+      /// The status of the product detail asked with a copy from before the change (the page the
+      /// change answered is handed out).
+      /// </summary>
+      private static HttpStatusCode detailWithCopyFromBefore(HttpClient client, string change, int id, out string changed)
+      {
+         client.GetAsync(Site.Url).GetAwaiter().GetResult().Dispose();
+         System.Threading.Thread.Sleep(1100);
+         DateTimeOffset copy = DateTimeOffset.UtcNow;
+         System.Threading.Thread.Sleep(1100);
+         changed = client.GetStringAsync(Site.Url + change).GetAwaiter().GetResult();
+         var request = new HttpRequestMessage(HttpMethod.Get, Site.Url + "?action=DoViewProductDetail&IDProduct=" + id);
+         request.Headers.IfModifiedSince = copy;
+         using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
+            return response.StatusCode;
       }
    }
 }

@@ -53,7 +53,6 @@ namespace Quaretix.InShop.BusinessLayer
                 new SqlParameter("@datFailedOn", DateTime.Now));
         }
 
-
         private int countFailures(string column, string value)
         {
             // column is one of two fixed names chosen above
