@@ -186,15 +186,15 @@ namespace Quaretix.InShop.ShopManager.AppChecks
         }
 
         /// <summary>
-        /// Groups sets older than seven days with non-zero status by carrier, in DateCreated order,
-        /// and returns each carrier with its failed-set count; daysCount is not read.
+        /// Groups sets created in the last daysCount days with non-zero status by carrier, in
+        /// DateCreated order, and returns each carrier with its failed-set count.
         /// </summary>
         private static List<Tuple<ParcelServiceCarrier, int>> getUnsuccessCarriers(ShopManager shopMan, int daysCount)
         {
             DeliveringParcelSetCollection parcelSets = new Quaretix.InShop.BusinessLayer.ParcelServices.DeliveringParcelSetCollection(
                 shopMan.BusinessCore, "AllParcelSets");
 
-            parcelSets.setFilterCondition("DateCreated", DateTime.Now.AddDays(-7), DynSql.EnumCompareOperator.LT);
+            parcelSets.setFilterCondition("DateCreated", DateTime.Now.AddDays(-daysCount), DynSql.EnumCompareOperator.GE);
             parcelSets.setFilterCondition("Status", 0, DynSql.EnumCompareOperator.NE);
             parcelSets.setOrdering("DateCreated", true);
 
