@@ -198,7 +198,7 @@ order by intIDRow desc";
             int IDModule = shopMan.GetIDModule(ModuleName);
             using (SqlDataReader reader = shopMan.DBEngine.ExecuteReader(CommandType.Text, cmdText,
                 new SqlParameter("@IDModule", IDModule),
-                new SqlParameter("@action", action),
+                new SqlParameter("@action", (object)action ?? DBNull.Value),
                 new SqlParameter("@daysCount", daysCount)))
             {
                 if (reader.Read())
