@@ -96,7 +96,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
                             if (failedRuns.Count > 0)
                             {
                                 // some task were not executed at all, or they failed
-                                if (failedRuns.Count == runsWeek_all)
+                                if (failedRuns.Count == tasksCountAll)
                                     checkResult.Status = AppCheckStatus.FAILED;
                                 else
                                     checkResult.Status = AppCheckStatus.WITHPROBLEMS;
