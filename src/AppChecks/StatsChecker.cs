@@ -232,6 +232,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
 					lastSucceeded = reader.GetBoolean(ordFinished);
 					lastAttempts = reader.GetInt16(ordAttempts);
 				}
+				reader.Close();
 
 				if(lastSucceeded == false)
 				{
@@ -247,6 +248,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
 						reader.Read();
 						lastError = reader["Msg"].ToString();
 					}
+					reader.Close();
 
 					sql = "Select TOP 1 * from STAT_CountedDays WHERE Finished = 1 order by ForDay Desc";
 					reader = engine.ExecuteReader(System.Data.CommandType.Text, sql);
@@ -256,6 +258,7 @@ namespace Quaretix.InShop.ShopManager.AppChecks
 						lastSuccessDay = reader.GetDateTime(ordFor);
 						lastSuccessRun = reader.GetDateTime(ordLastStart);
 					}
+					reader.Close();
 				}
 				else
 				{
