@@ -24,7 +24,8 @@ namespace Quaretix.InShop.ShopManager
                 }
                 // The base list capacity cannot be set below Count, so the trimming above has to
                 // run first.
-                base.Capacity = value;
+                if (_capacity > 0)
+                    base.Capacity = value;
             }
         }
         /// <summary>
