@@ -1608,6 +1608,8 @@ namespace Quaretix.InShop.ShopManager
               result.Add(item);
               item = string.Empty;
             }
+            else
+              item += ".";
           }
         }
 
@@ -1748,7 +1750,7 @@ namespace Quaretix.InShop.ShopManager
                     quoteStarted++;
                     quotedPart = String.Join(" ", new string[] { quotedPart, arrTemp[quoteStarted].ToString() });
                   }
-                  while (!arrTemp[quoteStarted].ToString().Trim().EndsWith("\""));
+                  while (quoteStarted < arrTemp.Length - 1 && !arrTemp[quoteStarted].ToString().Trim().EndsWith("\""));
 
                   intTemp = quoteStarted;
                   arrTemp[intTemp] = quotedPart;
@@ -2271,7 +2273,8 @@ namespace Quaretix.InShop.ShopManager
           else if (value is DigitOperand)
           {
             DigitOperand dg = value as DigitOperand;
-            if (Math.Round(dg.DoubleValue) == dg.DoubleValue)
+            if (Math.Round(dg.DoubleValue) == dg.DoubleValue
+              && dg.DoubleValue >= int.MinValue && dg.DoubleValue <= int.MaxValue)
               returnValue = Convert.ToInt32(dg.DoubleValue);
             else
               returnValue = dg.DoubleValue;
@@ -3053,8 +3056,11 @@ namespace Quaretix.InShop.ShopManager
         return _operatorsRegex;
 
       Regex regEx;
-      if(_regExCache.TryGetValue(regExName, out regEx) == true)
-        return regEx;
+      lock (_locker)
+      {
+        if(_regExCache.TryGetValue(regExName, out regEx) == true)
+          return regEx;
+      }
 
       // The cache key hash is taken from the upper-cased name, and the pattern switch is also
       // case-insensitive. The static dictionary, however, is keyed by the name as given.
@@ -3122,8 +3128,11 @@ namespace Quaretix.InShop.ShopManager
           shopManager.SaveDataToCache(hash, regEx, 0, 0, TimeSpan.FromDays(1));
       }
 
-      if (!_regExCache.ContainsKey(regExName))
-        _regExCache.Add(regExName, regEx);
+      lock (_locker)
+      {
+        if (!_regExCache.ContainsKey(regExName))
+          _regExCache.Add(regExName, regEx);
+      }
 
       return regEx;
     }
@@ -3158,7 +3167,7 @@ namespace Quaretix.InShop.ShopManager
 
       int pos = getNextShopPos(lowerCaseExpr, 0, true);
 
-      if (pos > 1
+      if (pos >= 1
         && shopManager.Precompilling)
       {
         char prevChar = expression[pos - 1];
@@ -3549,7 +3558,8 @@ namespace Quaretix.InShop.ShopManager
     }
 
     /// <summary>
-    /// Only a string value of "1" or "true" returns true; any other value returns defValue.
+    /// A string value of "1" or "true" returns true, "0" or "false" returns false; any other value
+    /// returns defValue.
     /// </summary>
     private static bool getWebConfigAsBool(string name, bool defValue)
     {
@@ -3561,6 +3571,8 @@ namespace Quaretix.InShop.ShopManager
           string sVal = value.ToString();
           if (sVal == "1" || sVal.ToLower() == "true")
             return true;
+          if (sVal == "0" || sVal.ToLower() == "false")
+            return false;
         }
       }
 
