@@ -2430,7 +2430,7 @@ namespace Quaretix.InShop.ShopManager
 				if (lockLock)
 					System.Threading.Monitor.Exit(lockObject);
 				
-				return false;
+				throw;
 			}
 		}
 		
