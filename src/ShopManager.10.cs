@@ -688,6 +688,9 @@ namespace Quaretix.InShop.ShopManager
         {
             List<string> values = new List<string>();
 
+            if (!File.Exists(fileName))
+                return values;
+
             string attrHashesHead = namePrefix + "StyleAttrHashes=";
             string[] lines = File.ReadAllLines(fileName);
             for (int i = 1; i < lines.Length; i++)
