@@ -237,7 +237,7 @@ namespace Quaretix.InShop.ShopManager
 							default:
 								if (fromForm && fromQueryString)
 								{
-									string qActionValue = nameValueCollection.GetValues(0).GetValue(0).ToString();
+									string qActionValue = nameValueCollection.GetValues(0).GetValue(1).ToString();
 									if (!qActionValue.Contains(","))
 										Action = qActionValue;
 									else
@@ -278,6 +278,8 @@ namespace Quaretix.InShop.ShopManager
 			for (int i = 0; i <= collection.Count - 1; i++)
 			{
 				string key = collection.GetKey(i);
+				if (key == null)
+					continue;
 				object value = collection.GetValues(i).GetValue(0);
 
 				if (key.Equals("__EVENTTARGET"))
