@@ -459,11 +459,11 @@ namespace Quaretix.InShop.ShopManager
             if (string.IsNullOrEmpty(parentUrl))
                 return null;
 
-            ExternalResource result = allResources.FindItem(parentUrl, resourceType, urlType);
+            ExternalResource result = allResources.FindItem(parentUrl, resourceType, parentUrlType);
 
             if (result == null)
             {
-                result = new ExternalResource(this.BusinessCore, parentUrl, resourceType, urlType, true);
+                result = new ExternalResource(this.BusinessCore, parentUrl, resourceType, parentUrlType, true);
                 allResources.Add(result);
 
                 if (createParent)
@@ -530,11 +530,11 @@ namespace Quaretix.InShop.ShopManager
             if (string.IsNullOrEmpty(parentUrl))
                 return null;
 
-            ExternalResource result = await allResources.FindItemAsync(parentUrl, resourceType, urlType);
+            ExternalResource result = await allResources.FindItemAsync(parentUrl, resourceType, parentUrlType);
 
             if (result == null)
             {
-                result = new ExternalResource(this.infrastructure.BusinessCore, parentUrl, resourceType, urlType, true);
+                result = new ExternalResource(this.infrastructure.BusinessCore, parentUrl, resourceType, parentUrlType, true);
                 allResources.Add(result);
 
                 if (createParent)
