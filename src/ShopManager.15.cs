@@ -733,6 +733,7 @@ namespace Quaretix.InShop.ShopManager
 
 						if (checker != null) {
 							ISystemCheckRunResult result2 = checker.PerformCheck(paramsTable);
+							if (result2 is SystemCheckRunResult) result = (SystemCheckRunResult)result2;
 							return result2;
 						}
 						else {
