@@ -765,7 +765,7 @@ namespace Quaretix.InShop.ShopManager
             // zjistim si, zda se improvizovane neverifikoval uz dany DIC (bez Check num, jmena firmy a jeste tak, vzdy mirne prehledne per session way)
             // tedy pouzival ho v poslednich x minutach
             EnumTaxIDVerificationState state = EnumTaxIDVerificationState.NONE;
-            // This call fills state, which the declined branch and the state update below rely on.
+            // This call fills state when a level is stored, which the state update below relies on.
             if (IsTaxIDVerified(taxID, countryCode, out state))
             {
                 // userova verifikace je pro tohoto clena platna, nemusime ho verifikovat
@@ -801,6 +801,9 @@ namespace Quaretix.InShop.ShopManager
                 // tento test je proveden tak pozde i ze je potreba - dochazi k nemu tedy jeste pred verifikaci/docasnou verifikaci clena
                 if (IsTaxIDDeclined(taxID, countryCode))
                 {
+                    object storedState = LoadDataFromSession("TaxIDVerification_State");
+                    if (storedState is EnumTaxIDVerificationState)
+                        state = (EnumTaxIDVerificationState)storedState;
                     // Only a DECLINED state writes -1 (rejected). A declined record with any other
                     // state leaves the fields as they were.
                     if (state == EnumTaxIDVerificationState.DECLINED)
