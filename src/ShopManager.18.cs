@@ -811,9 +811,7 @@ namespace Quaretix.InShop.ShopManager
             if (string.IsNullOrEmpty(url))
             {
                 UrlBuilder builder = new UrlBuilder(action, parameters, true);
-                // This overload URL-encodes builder.Url. The Level overload uses
-                // builder.EncodedUrl instead.
-                url = HttpUtility.UrlEncode(builder.Url);
+                url = builder.EncodedUrl;
             }
             return url;
         }

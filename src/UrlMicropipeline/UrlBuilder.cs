@@ -10,7 +10,6 @@ namespace Quaretix.InShop.UrlMicropipeline
     /// </summary>
     public class UrlBuilder
     {
-        private readonly string _url;
         private readonly string _encodedUrl;
 
         /// <param name="action">Action name (first query parameter).</param>
@@ -18,12 +17,10 @@ namespace Quaretix.InShop.UrlMicropipeline
         /// <param name="skipEmpty">Leave out parameters with a null or empty value.</param>
         public UrlBuilder(string action, IDictionary parameters, bool skipEmpty)
         {
-            StringBuilder plain = new StringBuilder("Default.aspx");
             StringBuilder encoded = new StringBuilder("Default.aspx");
             char sep = '?';
             if (!string.IsNullOrEmpty(action))
             {
-                plain.Append(sep).Append("action=").Append(action);
                 encoded.Append(sep).Append("action=").Append(HttpUtility.UrlEncode(action));
                 sep = '&';
             }
@@ -38,22 +35,12 @@ namespace Quaretix.InShop.UrlMicropipeline
                         continue;
                     if (skipEmpty && value.Length == 0)
                         continue;
-                    plain.Append(sep).Append(name).Append('=').Append(value);
                     encoded.Append(sep).Append(HttpUtility.UrlEncode(name)).Append('=').Append(HttpUtility.UrlEncode(value));
                     sep = '&';
                 }
             }
 
-            _url = plain.ToString();
             _encodedUrl = encoded.ToString();
-        }
-
-        /// <summary>
-        /// The URL with the values as they are.
-        /// </summary>
-        public string Url
-        {
-            get { return _url; }
         }
 
         /// <summary>
