@@ -62,7 +62,7 @@ namespace Quaretix.InShop.ShopManager {
 
 					int idCartItem = await reader.GetFieldValueAsync<int>(2);
 					DateTime createdOn = await reader.GetFieldValueAsync<DateTime>(3);
-					DateTime validTo = await reader.GetFieldValueAsync<DateTime>(4);
+					DateTime validTo = await reader.IsDBNullAsync(4) ? createdOn.AddDays(7) : await reader.GetFieldValueAsync<DateTime>(4);
 					double amount = await reader.GetFieldValueAsync<double>(5);
 					bool removeFromCart = await reader.GetFieldValueAsync<bool>(6);
 
@@ -306,7 +306,7 @@ namespace Quaretix.InShop.ShopManager {
 			// The base is stock in store, reduced by ReservedAmount when the product subtracts
 			// reserved amounts.
 			double currentAmountInStore = product.AmountInStore;
-			if (cartItem.Product.SubtractReservedFromAmountInStore)
+			if (product.SubtractReservedFromAmountInStore)
 				currentAmountInStore -= product.ReservedAmount;
 
 			int idProduct = product.IDProduct;
@@ -688,7 +688,7 @@ namespace Quaretix.InShop.ShopManager {
 								string str = ((Hashtable)parameters)[strDependant].ToString();
 								int iIndex = str.IndexOf("&");
 								if (iIndex < 0) {
-									if (!parameters.IsDefined(str, string.Empty)) exists = false;
+									exists = parameters.IsDefined(str, string.Empty);
 								} else {
 									string[] strs = str.Split('&');
 									if (parameters.IsDefined(strs[0], string.Empty)) {

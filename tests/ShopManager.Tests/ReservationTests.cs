@@ -66,7 +66,10 @@ namespace Quaretix.InShop.ShopManager.Tests
    [Collection("InProcess")]
    public class LoadedReservationTests
    {
-      /// <summary>A reservation loaded as at the start is released at its validTo, as a new one is.</summary>
+      /// <summary>
+      /// A reservation loaded as at the start is released at its validTo, as a new one is; one
+      /// stored without a validTo is loaded too.
+      /// </summary>
       [Fact]
       public void LoadedReservationIsReleasedAtItsValidTo()
       {
@@ -82,11 +85,20 @@ namespace Quaretix.InShop.ShopManager.Tests
             }));
             Site.Exec("INSERT INTO dbo.TempProductReservation (intIDProduct, intIDCartItem, datValidTo, numAmount) VALUES (@id, @item, @validTo, 11)",
                "@id", id, "@item", int.MaxValue, "@validTo", DateTime.Now.AddSeconds(3));
-            ((Task)typeof(ShopManager).GetMethod("loadProductsTempReservationsTableAsync", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { shop.DBEngine })).Wait();
+            Site.Exec("INSERT INTO dbo.TempProductReservation (intIDProduct, intIDCartItem, datValidTo, numAmount) VALUES (@id, @item, NULL, 5)",
+               "@id", id, "@item", int.MaxValue - 1);
+            try
+            {
+               ((Task)typeof(ShopManager).GetMethod("loadProductsTempReservationsTableAsync", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { shop.DBEngine })).Wait();
 
-            double loaded = shop.GetTempProductReservationsAmount(id);
-            Assert.True(loaded >= 11, "reserved " + loaded);
-            Assert.True(Site.WaitFor(() => shop.GetTempProductReservationsAmount(id) == loaded - 11, 10));
+               double loaded = shop.GetTempProductReservationsAmount(id);
+               Assert.True(loaded >= 16, "reserved " + loaded);
+               Assert.True(Site.WaitFor(() => shop.GetTempProductReservationsAmount(id) == loaded - 11, 10));
+            }
+            finally
+            {
+               Site.Exec("DELETE FROM dbo.TempProductReservation WHERE intIDCartItem = @item", "@item", int.MaxValue - 1);
+            }
          }
       }
    }
