@@ -626,7 +626,7 @@ namespace Quaretix.InShop.ShopManager
                             checkValidity = StaticFunctions.ConvertToBool(chckVal, false);
                     }
 
-                    if (checkValidity)
+                    if (checkValidity && address != null)
                     {
                         InShopModuleParametersTable parameters = new InShopModuleParametersTable();
                         parameters.Add(string.Format("{0}.email", addressType), address.Email);
@@ -649,9 +649,9 @@ namespace Quaretix.InShop.ShopManager
                     {
                         string pattern = conf["ZipCode_Country_" + address.CountryTextCode].ToString();
                         // Regex.IsMatch succeeds on a match anywhere in the string, so a pattern
-                        // must be anchored with ^ and $ to constrain the whole postcode. It throws
-                        // on a null ZipCode.
-                        if (!Regex.IsMatch(address.ZipCode, pattern))
+                        // must be anchored with ^ and $ to constrain the whole postcode. A null
+                        // ZipCode is matched as an empty string.
+                        if (!Regex.IsMatch(address.ZipCode ?? string.Empty, pattern))
                         {
                             if (err == null)
                                 err = new Error();
