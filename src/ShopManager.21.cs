@@ -180,12 +180,12 @@ namespace Quaretix.InShop.ShopManager
             }
 
             /// <summary>
-            /// Counts as locked only above the run limit, so dependants waiting on this lock are
-            /// not held back by a single running instance.
+            /// Counts as locked only when the run limit is reached, so dependants waiting on this
+            /// lock are not held back by a single running instance.
             /// </summary>
             public override bool IsLocked()
             {
-                return IsHigherThen(_maxRunCount);
+                return IsHigherThen(_maxRunCount - 1);
             }
            
             public override bool TryLock(string targetID)
@@ -976,8 +976,8 @@ namespace Quaretix.InShop.ShopManager
             /// <summary>
             /// Picks the allow filters that may override the given disabling filter. With
             /// priority_higher the allow filter's priority must be at least as high,
-            /// priority_higher_strict needs an equal priority, and rh_strict needs the same rights
-            /// holder.
+            /// priority_higher_strict needs a strictly higher priority, and rh_strict needs the same
+            /// rights holder.
             /// </summary>
             internal FilterForRightsHolderList SelectAllowingFiltersForFilter(FilterForRightsHolder disablingFilter)
             {
@@ -996,7 +996,7 @@ namespace Quaretix.InShop.ShopManager
                                 add = f.Priority >= disablingFilter.Priority;
                                 break;
                             case FilterForRightsHolder.EnumFilterOverrideMode.priority_higher_strict:
-                                add = f.Priority == disablingFilter.Priority;
+                                add = f.Priority > disablingFilter.Priority;
                                 break;
                             case FilterForRightsHolder.EnumFilterOverrideMode.rh_strict:
                                 add = f.IDRightsHolder == disablingFilter.IDRightsHolder;
