@@ -622,7 +622,7 @@ namespace Quaretix.InShop.ShopManager
 
 			private Quaretix.InShop.Misc.Cache.LockBool _statusSaved = new Quaretix.InShop.Misc.Cache.LockBool(false);
 
-			private Quaretix.InShop.Misc.Cache.LockDateTime _firstOK = new Quaretix.InShop.Misc.Cache.LockDateTime(0L);
+			private Quaretix.InShop.Misc.Cache.LockDateTime _firstOK = null;
 
 			private Quaretix.InShop.Misc.Cache.LockDateTime _ProblemStart = new Quaretix.InShop.Misc.Cache.LockDateTime(0L);
 
