@@ -311,6 +311,10 @@ namespace Quaretix.InShop.ShopManager
             // session later.
             InShopModuleParametersTable pars = new InShopModuleParametersTable(parameters, false);
             pars.PrivateCall = true;
+            //remove any old values for repeatable invoking within async
+            foreach (string key in new string[] { "@_Async_ActionName", "@_Async_ActionTargetID", "@_Async_ActionTargetUID", "@_Async_ActionTargetType", "@_Async_Domain", "@_Async_UserSession.IDSession", "@_Async_UserSession.IDAccount", "@_Async_UserSession.IDNest" })
+                if (pars.ContainsKey(key))
+                    pars.Remove(key);
             pars.Add("@_Async_ActionName", asyncActionName);
             pars.Add("@_Async_ActionTargetID", targetID);
             pars.Add("@_Async_Domain", getCurrentDomain());
@@ -353,7 +357,8 @@ namespace Quaretix.InShop.ShopManager
                 pars.Remove("@_Async_UserSession.IDNest");
 
             pars.Add("@_Async_ActionName", asyncActionName);
-            pars.Add("@_Async_Domain", getCurrentDomain());
+            if (!pars.ContainsKey("@_Async_Domain"))
+                pars.Add("@_Async_Domain", getCurrentDomain());
 
             if (target != null)
             {
