@@ -697,7 +697,7 @@ namespace Quaretix.InShop.ShopManager
                     }
                     else
                     {
-                        actualLevel = businessCore.GetLevel(defaultLevel.IDLevel, true);
+                        actualLevel = businessCore.GetLevel(ActualLevelID, true);
                     }
 
                     SetActiveSkinToBusinessCore(false);
