@@ -685,7 +685,7 @@ namespace Quaretix.InShop.ShopManager
                             }
                         }
                     }
-                    else
+                    else if (LoginProtector != null)
                         LoginProtector.WriteFailedLogin("shareduserid", user_id, ip);
                 }
             }
