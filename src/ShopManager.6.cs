@@ -583,7 +583,7 @@ namespace Quaretix.InShop.ShopManager
             boundControl.DataValueField = "value";
             boundControl.DataBind();
 
-            System.Collections.Hashtable parameters = null;
+            System.Collections.Hashtable parameters = LoadPrefixedParamFromPageCache(name, name);
             if (parameters != null)
             {
                 AnyItemSelect = false;
