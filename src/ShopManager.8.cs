@@ -327,8 +327,9 @@ namespace Quaretix.InShop.ShopManager
 			layoutFilter.SearchTable = searchTable;
 			layoutFilter.Clear();
 
-			foreach (InshopSearchTableItem item in searchTable)
-				SetAdHocConstraints(item, rootNode);
+			if (searchTable != null)
+				foreach (InshopSearchTableItem item in searchTable)
+					SetAdHocConstraints(item, rootNode);
 
 			if (orderingList != null) layoutFilter.Ordering = orderingList; else layoutFilter.Ordering = ol;
 		}
@@ -406,7 +407,7 @@ namespace Quaretix.InShop.ShopManager
 			for (Int32 i = 0; i < constraints.Length; i++)
 			{
 				String orderAppliedConstraint = AppliedFilters.Ordering.Count > i ? (AppliedFilters.Ordering[i] as OrderCondition).Constraint : String.Empty;
-				if (notoverride && (orderAppliedConstraint == String.Empty
+				if (!notoverride || (orderAppliedConstraint == String.Empty
 					|| orderAppliedConstraint.Equals(constraints[i], StringComparison.OrdinalIgnoreCase)))
 					oc = new OrderCondition(constraints[i], i);
 				else
@@ -464,7 +465,7 @@ namespace Quaretix.InShop.ShopManager
 			for (Int32 i = 0; i < constraints.Length; i++)
 			{
 				String orderAppliedConstraint = AppliedFilters.Ordering.Count > i ? (AppliedFilters.Ordering[i] as OrderCondition).Constraint : String.Empty;
-				if (notoverride && (orderAppliedConstraint == String.Empty
+				if (!notoverride || (orderAppliedConstraint == String.Empty
 					|| orderAppliedConstraint.Equals(constraints[i], StringComparison.OrdinalIgnoreCase)))
 					oc = new OrderCondition(constraints[i], i);
 				else
@@ -543,7 +544,7 @@ namespace Quaretix.InShop.ShopManager
 				{
 					// Inserts into item.Phrases itself, so the list changes for later readers. A
 					// second pass finds "AND" already at index 0 and inserts nothing more.
-					if (!Enum.IsDefined(typeof(EnumBindOperator), arrSearchPhrase[0]))
+					if (arrSearchPhrase[0] is EnumSearchOperator || arrSearchPhrase[0] is Int32[] || !Enum.IsDefined(typeof(EnumBindOperator), arrSearchPhrase[0]))
 						arrSearchPhrase.Insert(0, "AND");
 				}
 
