@@ -293,113 +293,117 @@ namespace Quaretix.InShop.ShopManager
 		/// <summary>
 		/// This writes one tab-separated line of current counts to Logs\Availability.log and then
 		/// schedules itself again in 10 minutes, so it runs for the life of the process. It is
-		/// async void, so an exception thrown here is not observed by any caller and ends the chain
-		/// of reschedules.
+		/// async void, so an IO failure here is caught and ignored, and the chain of reschedules
+		/// goes on.
 		/// </summary>
 		private static async void SaveAvailabilityLog()
 		{
 			string fileName = Path.Combine(getPhysicalApplicationPath(), "Logs", "Availability.log");
 
-			bool fileFound = false;
-			// The log is rotated by creation time. Once the file is 7 days old it becomes
-			// Availability1.log, the former Availability1.log becomes Availability2.log, and the
-			// former Availability2.log is deleted. At most three weeks of logs are kept.
-			if (File.Exists(fileName))
+			try
 			{
-				DateTime CreationTime = File.GetCreationTime(fileName);
-				TimeSpan sinceCreated = DateTime.Now - CreationTime;
-				fileFound = true;
-				if (sinceCreated.TotalDays >= 7)
+				bool fileFound = false;
+				// The log is rotated by creation time. Once the file is 7 days old it becomes
+				// Availability1.log, the former Availability1.log becomes Availability2.log, and the
+				// former Availability2.log is deleted. At most three weeks of logs are kept.
+				if (File.Exists(fileName))
 				{
-					string backupFile = Path.Combine(getPhysicalApplicationPath(), "Logs", "Availability1.log");
-					if (File.Exists(backupFile))
+					DateTime CreationTime = File.GetCreationTime(fileName);
+					TimeSpan sinceCreated = DateTime.Now - CreationTime;
+					fileFound = true;
+					if (sinceCreated.TotalDays >= 7)
 					{
-						string backupFile2 = Path.Combine(getPhysicalApplicationPath(), "Logs", "Availability2.log");
-						if (File.Exists(backupFile2))
-							File.Delete(backupFile2);
-						File.Move(backupFile, backupFile2);
+						string backupFile = Path.Combine(getPhysicalApplicationPath(), "Logs", "Availability1.log");
+						if (File.Exists(backupFile))
+						{
+							string backupFile2 = Path.Combine(getPhysicalApplicationPath(), "Logs", "Availability2.log");
+							if (File.Exists(backupFile2))
+								File.Delete(backupFile2);
+							File.Move(backupFile, backupFile2);
+						}
+						File.Move(fileName, backupFile);
+						// The rotated file is gone, so the new file needs the header line and a fresh
+						// creation time.
+						fileFound = false;
 					}
-					File.Move(fileName, backupFile);
-					// The rotated file is gone, so the new file needs the header line and a fresh
-					// creation time.
-					fileFound = false;
 				}
-			}
 
-			using (StreamWriter w = File.AppendText(fileName))
-			{
+				using (StreamWriter w = File.AppendText(fileName))
+				{
+					if (!fileFound)
+						await w.WriteLineAsync(_AvailabilityHeader);
+
+					StringBuilder sb = new StringBuilder();
+
+					sb.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+					sb.Append(';');
+					sb.Append('\t');
+
+					sb.Append(Pages1HourCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(Pages10MinsCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(ErrorPages1HourCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(ErrorPages10MinsCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(UnfinishedPages1HourCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(UnfinishedPages10MinsCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(Long30sPages1HourCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(Long30sPages10MinsCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(Long10sPages1HourCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(Long10sPages10MinsCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(Restart1HourCounter.GetCount());
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					// This column records whether the process started less than 10 minutes ago,
+					// measured from AppStartTime. It is written as True or False rather than a count.
+					TimeSpan sinceLastStart = DateTime.Now - AppStartTime;
+					bool wasRestartIn10Mins = sinceLastStart.TotalMinutes < 10;
+					sb.Append(wasRestartIn10Mins);
+					sb.Append(';');
+					sb.Append("\t\t");
+
+					sb.Append(UserPages1HourCounter.GetCount());
+
+					string line = sb.ToString();
+
+					await w.WriteLineAsync(line);
+				}
+
+				// Creation time is set explicitly on a new file so the 7-day rotation check has a
+				// reliable start.
 				if (!fileFound)
-					await w.WriteLineAsync(_AvailabilityHeader);
-
-				StringBuilder sb = new StringBuilder();
-
-				sb.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-				sb.Append(';');
-				sb.Append('\t');
-
-				sb.Append(Pages1HourCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(Pages10MinsCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(ErrorPages1HourCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(ErrorPages10MinsCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(UnfinishedPages1HourCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(UnfinishedPages10MinsCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(Long30sPages1HourCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(Long30sPages10MinsCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(Long10sPages1HourCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(Long10sPages10MinsCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(Restart1HourCounter.GetCount());
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				// This column records whether the process started less than 10 minutes ago,
-				// measured from AppStartTime. It is written as True or False rather than a count.
-				TimeSpan sinceLastStart = DateTime.Now - AppStartTime;
-				bool wasRestartIn10Mins = sinceLastStart.TotalMinutes < 10;
-				sb.Append(wasRestartIn10Mins);
-				sb.Append(';');
-				sb.Append("\t\t");
-
-				sb.Append(UserPages1HourCounter.GetCount());
-
-				string line = sb.ToString();
-
-				await w.WriteLineAsync(line);
+					File.SetCreationTime(fileName, DateTime.Now);
 			}
-
-			// Creation time is set explicitly on a new file so the 7-day rotation check has a
-			// reliable start.
-			if (!fileFound)
-				File.SetCreationTime(fileName, DateTime.Now);
+			catch (IOException) { }
 
 			// The name says hour, but the delay is 10 minutes.
 			TimeSpan hour = new TimeSpan(0, 10, 0);
