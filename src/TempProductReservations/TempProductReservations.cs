@@ -345,6 +345,8 @@ namespace Quaretix.InShop.ShopManager.TempProductReservations
             // Releases the pending amount held for this reservation so it no longer reduces the
             // stock that is available.
             ProductReservations?.CancelPending(Reservation);
+            if (PendingReservation != null)
+                ProductReservations?.CancelPending(PendingReservation);
 
             _isClosed = true;
         }
