@@ -622,9 +622,11 @@ namespace Quaretix.InShop.ShopManager
                 // Only a top-level add, with an empty setting path, creates a feed. Adds into
                 // child lists such as StatusByDomain return null.
                 if (String.IsNullOrEmpty(settingPath)) {
+                    int customNo = _seSettings.Items.Count(item => !item.BuiltIn) + 1;
+                    while (_seSettings.Items.Exists(item => String.Equals(item.Name, "Custom-" + customNo, StringComparison.CurrentCultureIgnoreCase))) customNo++;
                     SettingItem feedSetting = new SettingItem() {
                         BuiltIn = false,
-                        Name = "Custom-" + (_seSettings.Items.Count(item => !item.BuiltIn) + 1)
+                        Name = "Custom-" + customNo
                     };
                     // The new item is added to the live item list and flagged, so SaveChanges
                     // writes it to the user config.
@@ -885,7 +887,7 @@ namespace Quaretix.InShop.ShopManager
                     return Setting.ShowForbidden;
                 }
                 set {
-                    if (value) Setting.DefShowForbidden = value;
+                    Setting.DefShowForbidden = value;
                 }
             }
             public bool ShowXmlForbidden {
@@ -893,7 +895,7 @@ namespace Quaretix.InShop.ShopManager
                     return Setting.ShowXmlForbidden;
                 }
                 set {
-                    if (value) Setting.DefShowXmlForbidden = value;
+                    Setting.DefShowXmlForbidden = value;
                 }
             }
             public bool? ShowHidden {

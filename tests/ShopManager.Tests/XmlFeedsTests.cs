@@ -106,8 +106,9 @@ namespace Quaretix.InShop.ShopManager.Tests
       }
 
       /// <summary>
-      /// The settings screen's values through the provider: a feed's Enabled and filters, the
-      /// Options (saved to the shop's feed settings) and the per-feed config and status values.
+      /// The settings screen's values through the provider: a feed's Enabled and filters (a filter
+      /// switched on and off again is off), the Options (saved to the shop's feed settings) and the
+      /// per-feed config and status values.
       /// </summary>
       [Fact]
       public void FeedSettingsOptionsAndValuesAreReachedThroughTheProvider()
@@ -117,12 +118,15 @@ namespace Quaretix.InShop.ShopManager.Tests
          {
             admin.Lines("AddXmlFeed", "name", name, "itemType", "", "domain", "", "description", "");
             admin.Lines("SetXmlFeed", "name", name, "property", "ShowHidden", "value", "true");
+            admin.Lines("SetXmlFeed", "name", name, "property", "ShowForbidden", "value", "true");
+            admin.Lines("SetXmlFeed", "name", name, "property", "ShowForbidden", "value", "false");
             Assert.Contains(admin.Lines("SetXmlFeed", "name", name, "property", "Enabled", "value", "false"), l => l.StartsWith("feed " + name + " (custom): type=heureka, enabled=False"));
             Assert.Contains(admin.Lines("SetXmlFeed", "name", "ZboziCZ", "property", "Options.PayClickValue", "value", "7"), l => l.StartsWith("feed ZboziCZ") && l.Contains("PayClickValue=7"));
             admin.Lines("SaveXmlFeeds");
             try
             {
                Assert.Equal("True", admin.Lines("GetXmlFeedValue", "name", name, "subSection", "config", "property", "DefShowHidden").Single());
+               Assert.Equal("False", admin.Lines("GetXmlFeedValue", "name", name, "subSection", "config", "property", "DefShowForbidden").Single());
                Assert.Equal("/inshop/robots/" + name.ToLowerInvariant() + ".xml", admin.Lines("GetXmlFeedValue", "name", name, "subSection", "status", "property", "FeedUrl").Single());
                Assert.Equal("7", Site.Scalar("SELECT strValue FROM dbo.SVRGarbage WHERE strKey = 'XmlFeedSettings.Zbozicz.PayClickValue'"));
             }
