@@ -35,7 +35,8 @@ GO
 
 CREATE TABLE dbo.SMA_InShopModule (
     intIDModule INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    -- the module id under the second name that ShopManager.17 reads; always equal to intIDModule
+    -- the module id under the second name that ShopManager.QueryStringsAndTaxID.cs reads; always
+    -- equal to intIDModule
     intModuleID INT NULL,
     strModuleName NVARCHAR(200) NOT NULL,
     bitEnabled BIT NOT NULL DEFAULT 1

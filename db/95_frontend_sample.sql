@@ -1,6 +1,7 @@
 -- Layout configuration of the sample shop's product list read by the shop manager's catalogue
--- code (ShopManager.7/8/9: Basic1 ImplicitOrdering / IsDescOrdering / InitialTemplate, the
--- display type's Ordering / IsDescOrdering); loaded after 10_layout.sql, which creates the tables.
+-- code (ShopManager.Filters/SearchFilters/ViewFiltersAndLevels: Basic1 ImplicitOrdering /
+-- IsDescOrdering / InitialTemplate, the display type's Ordering / IsDescOrdering); loaded after
+-- 10_layout.sql, which creates the tables.
 INSERT INTO dbo.LAY_ConfigTag (intIDTag, strName) VALUES (10, 'Basic1')
 GO
 INSERT INTO dbo.LAY_ConfigTagProperty (intIDTag, strName, strType, strValue, intOrder) VALUES (10, 'ImplicitOrdering', 'string', 'ProductName', 0)

@@ -4,7 +4,7 @@ namespace Quaretix.InShop.BusinessLayer.SVRAlternativePrices
 {
     /// <summary>
     /// Extension methods of the alternative-price fetchers. ShopManager imports the class
-    /// statically (ShopManager.16.cs); none of its members is called there.
+    /// statically (ShopManager.Constructors.cs); none of its members is called there.
     /// </summary>
     public static class SVRAlternativePriceFetcherExtensions
     {
