@@ -91,7 +91,7 @@ namespace Quaretix.InShop.ShopManager
         /// </summary>
         /// <remarks>
         /// This constructor is added with reason to recognize the reason for creating of the SM instance
-        /// (for debug purposes). Created at round 2012/11, for TASK #5545296.
+        /// (for debug purposes).
         /// </remarks>
         public ShopManager() : this("undefined") { }
 
@@ -176,7 +176,7 @@ namespace Quaretix.InShop.ShopManager
         /// <remarks>
         /// Previously defined in the main part of inshop (address .Handlers.cs of .ShopManager), 
         /// which was declared to be obsolete and it was discarded during self-hosting logic 
-        /// introducing (ref.#411688, step 16 / 22, 2015-10-15).
+        /// introducing.
         /// The property contains the query parameters already converted into their human-readable form, if possible.
         /// </remarks>
         private Dictionary<string, string> basicSearchQueryForListing = null;
@@ -221,13 +221,13 @@ namespace Quaretix.InShop.ShopManager
         /// If labeled exception will be set to parameter true (and keep the same class location as is now), 
         /// it is necessary to include 'whole' Web "Shop-Managers" (inherited from the Shop Manager component) 
         /// in the section labeled by the exception in the whole Webadmin component, 
-        /// but it is not the target status (as reported by RA native assessment during #349440, DOD step).
+        /// but it is not the target status.
         /// </remarks>
         public ShopManager(bool forWebAdmin, string creationReason)
         {
             _creationReason = creationReason;
 
-            // moved up, ve stack hay #632042 - pro logovani
+            // moved up, pro logovani
             this._InstanceID = Guid.NewGuid();
 
             string configDir = HttpRuntime.AppDomainAppPath;
@@ -240,7 +240,7 @@ namespace Quaretix.InShop.ShopManager
             // mode, or for a webadmin session. All other requests share the live cache.
             if (HttpContext.Current != null)
             {
-                // #476575: separation of the cache manager for preview section
+                // separation of the cache manager for preview section
                 if (!(!forWebAdmin && !IsPreviewMode) || IsWebAdminSession) //IsPreviewMode => webadmin session / cannot be requested + webadmin constructor
                     this.cacheManager = (CacheManager)HttpContext.Current.Application["objectCacheManagerForPreview"];
                 else
@@ -364,10 +364,10 @@ namespace Quaretix.InShop.ShopManager
                     if (logObject != null)
                         cacheManager.LogObject = logObject;
 
-                    // #476575: separation of the cache manager for preview section
+                    // separation of the cache manager for preview section
                     if (HttpContext.Current != null)
                     {
-                        // #476575: separation of the cache manager for preview section
+                        // separation of the cache manager for preview section
                         if (!(!forWebAdmin && !IsPreviewMode) || IsWebAdminSession) //IsPreviewMode => webadmin session / cannot be requested + webadmin constructor
                             System.Web.HttpContext.Current.Application.Add("objectCacheManagerForPreview", this.cacheManager);
                         else
