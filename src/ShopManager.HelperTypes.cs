@@ -84,18 +84,18 @@ namespace Quaretix.InShop.ShopManager
 
 			public void Register(string domain)
 			{
-				UsedDomain value = new UsedDomain(domain);
-				int count = base.Count;
+				UsedDomain usedDomain = new UsedDomain(domain);
+				int countBefore = base.Count;
 				// Keys are lower-cased, but Domain keeps the caller's casing, and that is what
 				// Save writes out. Load re-adds entries under the saved text without lowering it,
 				// so a reloaded mixed-case domain and a later Register of the same domain become
 				// two separate keys.
-				AddOrUpdate(domain.ToLower(), value, (string key, UsedDomain oldValue) => value);
+				AddOrUpdate(domain.ToLower(), usedDomain, (string key, UsedDomain oldValue) => usedDomain);
 				// Skip saving only when the last save is under 10 minutes old, a save has already
 				// happened, and no new key was added. So the first registration and any new domain
 				// always trigger a save, while updating an existing domain's time is written at
 				// most every 10 minutes.
-				if (_lastSave.AddMinutes(10.0) >= DateTime.Now && _wasSaved && base.Count <= count)
+				if (_lastSave.AddMinutes(10.0) >= DateTime.Now && _wasSaved && base.Count <= countBefore)
 				{
 					return;
 				}
@@ -129,18 +129,18 @@ namespace Quaretix.InShop.ShopManager
 					XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/domains/domain");
 					foreach (XmlNode item in xmlNodeList)
 					{
-						string text = item.InnerText;
-						DateTime dateTime = DateTime.Now;
+						string domain = item.InnerText;
+						DateTime lastUsed = DateTime.Now;
 						string attributeValue = StaticFunctions.GetAttributeValue(item, "lastused");
 						if (attributeValue != string.Empty)
 						{
-							dateTime = Convert.ToDateTime(attributeValue);
+							lastUsed = Convert.ToDateTime(attributeValue);
 						}
 						// Entries whose last use is 30 days old or more are dropped on load. An
 						// entry with no lastused attribute counts as used now and is kept.
-						if (dateTime.AddDays(30.0) > DateTime.Now)
+						if (lastUsed.AddDays(30.0) > DateTime.Now)
 						{
-							TryAdd(text, new UsedDomain(text, dateTime));
+							TryAdd(domain, new UsedDomain(domain, lastUsed));
 						}
 					}
 				}
@@ -149,29 +149,29 @@ namespace Quaretix.InShop.ShopManager
 			public void Save(string path)
 			{
 				XmlDocument xmlDocument = new XmlDocument();
-				XmlNode xmlNode = xmlDocument.CreateElement("domains");
-				xmlDocument.AppendChild(xmlNode);
+				XmlNode domainsNode = xmlDocument.CreateElement("domains");
+				xmlDocument.AppendChild(domainsNode);
 				foreach (string key in Keys)
 				{
 					UsedDomain usedDomain = this[key];
-					XmlNode xmlNode2 = xmlDocument.CreateElement("domain");
-					xmlNode2.InnerText = usedDomain.Domain;
-					StaticFunctions.SetAttributeValue(xmlNode2, "lastused", usedDomain.LastUsed.ToString("O"));
-					xmlNode.AppendChild(xmlNode2);
+					XmlNode domainNode = xmlDocument.CreateElement("domain");
+					domainNode.InnerText = usedDomain.Domain;
+					StaticFunctions.SetAttributeValue(domainNode, "lastused", usedDomain.LastUsed.ToString("O"));
+					domainsNode.AppendChild(domainNode);
 				}
-				bool flag = false;
+				bool backupMade = false;
 				// The previous file is moved to "path~" before writing. If the write fails, the
 				// catch moves it back, so a failed save leaves the old file in place and the
 				// exception still reaches the caller.
-				string text = path + "~";
+				string backupPath = path + "~";
 				if (File.Exists(path))
 				{
-					if (File.Exists(text))
+					if (File.Exists(backupPath))
 					{
-						File.Delete(text);
+						File.Delete(backupPath);
 					}
-					File.Move(path, text);
-					flag = true;
+					File.Move(path, backupPath);
+					backupMade = true;
 				}
 				try
 				{
@@ -181,9 +181,9 @@ namespace Quaretix.InShop.ShopManager
 				}
 				catch (Exception)
 				{
-					if (flag)
+					if (backupMade)
 					{
-						File.Move(text, path);
+						File.Move(backupPath, path);
 					}
 					throw;
 				}
@@ -200,16 +200,16 @@ namespace Quaretix.InShop.ShopManager
 			{
 				// "a.b.c.d" is a single address, and "a-b" is an inclusive range. Text after a
 				// second '-' is ignored, and a range given in reverse order matches nothing.
-				string[] array = value.Split('-');
-				if (array.Length == 1)
+				string[] bounds = value.Split('-');
+				if (bounds.Length == 1)
 				{
-					MinIP = IpToInt(array[0]);
+					MinIP = IpToInt(bounds[0]);
 					MaxIP = MinIP;
 				}
 				else
 				{
-					MinIP = IpToInt(array[0]);
-					MaxIP = IpToInt(array[1]);
+					MinIP = IpToInt(bounds[0]);
+					MaxIP = IpToInt(bounds[1]);
 				}
 			}
 
@@ -218,16 +218,15 @@ namespace Quaretix.InShop.ShopManager
 				IPAddress iPAddress = IPAddress.Parse(IP);
 				byte[] addressBytes = iPAddress.GetAddressBytes();
 				Array.Reverse(addressBytes);
-				uint result = BitConverter.ToUInt32(addressBytes, 0);
-				return result;
+				return BitConverter.ToUInt32(addressBytes, 0);
 			}
 
 			public bool IsInRange(string address)
 			{
-				uint num = IpToInt(address);
-				if (num >= MinIP)
+				uint ip = IpToInt(address);
+				if (ip >= MinIP)
 				{
-					return num <= MaxIP;
+					return ip <= MaxIP;
 				}
 				return false;
 			}
@@ -398,7 +397,7 @@ namespace Quaretix.InShop.ShopManager
 				_IntervalsCount = intervalsCount;
 				_SecondsPerInterval = secondsPerInterval;
 				_TotalSeconds = _IntervalsCount * _SecondsPerInterval;
-				_MaxWritesLimit = 5 * intervalsCount * secondsPerInterval;
+				_MaxWritesLimit = LIMIT_PER_SECOND * intervalsCount * secondsPerInterval;
 				InitCounters();
 			}
 
@@ -411,7 +410,7 @@ namespace Quaretix.InShop.ShopManager
 						return true;
 					}
 					EraseAbandonedBands();
-					bool flag = true;
+					bool canWrite = true;
 					int sum = GetSum();
 					// Over the limit, a message is still allowed if it differs from the previous
 					// one, fewer than _limitMessages distinct messages have passed in this period,
@@ -419,15 +418,15 @@ namespace Quaretix.InShop.ShopManager
 					// every 5 s, so the log never goes fully silent.
 					if (sum > _MaxWritesLimit)
 					{
-						flag = false;
+						canWrite = false;
 						_isLimited.Bool = true;
 						if (message != LastMessage && CountOfMessages < _limitMessages && !IsUsedMessage(message))
 						{
-							flag = true;
+							canWrite = true;
 						}
-						if (!flag && (DateTime.Now - _lastAllowedWriteTime.DateTime).TotalSeconds > 5.0)
+						if (!canWrite && (DateTime.Now - _lastAllowedWriteTime.DateTime).TotalSeconds > LIMITED_WRITE_PER_SECONDS)
 						{
-							flag = true;
+							canWrite = true;
 						}
 					}
 					else
@@ -441,12 +440,12 @@ namespace Quaretix.InShop.ShopManager
 						}
 					}
 					LastMessage = message;
-					if (flag)
+					if (canWrite)
 					{
 						IncrementWrite();
 					}
 					_lastWriteTryTime.DateTime = DateTime.Now;
-					return flag;
+					return canWrite;
 				}
 				catch (Exception)
 				{
@@ -489,30 +488,30 @@ namespace Quaretix.InShop.ShopManager
 				DateTime dateTime = _lastWriteTryTime.DateTime;
 				// After a pause longer than the whole window, every bucket is stale, so all
 				// counters are recreated.
-				if ((now - dateTime).TotalSeconds > (double)_TotalSeconds)
+				if ((now - dateTime).TotalSeconds > _TotalSeconds)
 				{
 					InitCounters();
 					return;
 				}
 				int currentIndex = CurrentIndex;
-				int num = LastIndex;
+				int lastIndex = LastIndex;
 				// The index wrapped around since the last attempt. Clear the buckets from after
 				// the last one to the end of the ring and from the start up to the current one.
 				// The current bucket is cleared separately because the loop stops before it.
-				if (currentIndex < num)
+				if (currentIndex < lastIndex)
 				{
-					if (GetNextIndex(num) != currentIndex)
+					if (GetNextIndex(lastIndex) != currentIndex)
 					{
-						for (int i = GetNextIndex(num); i != currentIndex; i = GetNextIndex(i))
+						for (int i = GetNextIndex(lastIndex); i != currentIndex; i = GetNextIndex(i))
 						{
 							_writes[i].Int = 0;
 						}
 					}
 					_writes[currentIndex].Int = 0;
 				}
-				else if (currentIndex > num)
+				else if (currentIndex > lastIndex)
 				{
-					for (int j = num + 1; j <= currentIndex; j++)
+					for (int j = lastIndex + 1; j <= currentIndex; j++)
 					{
 						_writes[j].Int = 0;
 					}
@@ -527,9 +526,9 @@ namespace Quaretix.InShop.ShopManager
 					// ring size. With 60 s intervals and 10 buckets, 725 s elapsed gives 725 / 60
 					// = 12, and 12 % 10 = 2.
 					TimeSpan timeSpan = DateTime.Now - _StartTime;
-					int num = (int)timeSpan.TotalSeconds;
-					int num2 = num / _SecondsPerInterval;
-					return num2 % _IntervalsCount;
+					int elapsedSeconds = (int)timeSpan.TotalSeconds;
+					int intervalNumber = elapsedSeconds / _SecondsPerInterval;
+					return intervalNumber % _IntervalsCount;
 				}
 			}
 
@@ -539,30 +538,30 @@ namespace Quaretix.InShop.ShopManager
 				{
 					DateTime dateTime = _lastWriteTryTime.DateTime;
 					TimeSpan timeSpan = dateTime - _StartTime;
-					int num = (int)timeSpan.TotalSeconds;
-					int num2 = num / _SecondsPerInterval;
-					return num2 % _IntervalsCount;
+					int elapsedSeconds = (int)timeSpan.TotalSeconds;
+					int intervalNumber = elapsedSeconds / _SecondsPerInterval;
+					return intervalNumber % _IntervalsCount;
 				}
 			}
 
 			private int GetNextIndex(int index)
 			{
-				int num = index + 1;
-				if (num >= _IntervalsCount)
+				int next = index + 1;
+				if (next >= _IntervalsCount)
 				{
-					num = 0;
+					next = 0;
 				}
-				return num;
+				return next;
 			}
 
 			private int GetPrevIndex(int index)
 			{
-				int num = index - 1;
-				if (num < 0)
+				int prev = index - 1;
+				if (prev < 0)
 				{
-					num = _IntervalsCount - 1;
+					prev = _IntervalsCount - 1;
 				}
-				return num;
+				return prev;
 			}
 
 			private int GetSum()
@@ -576,15 +575,15 @@ namespace Quaretix.InShop.ShopManager
 			/// </summary>
 			private int GetSum(int pocetIntervalu)
 			{
-				int num = CurrentIndex;
-				int num2 = 0;
+				int index = CurrentIndex;
+				int sum = 0;
 				for (int i = 0; i < pocetIntervalu; i++)
 				{
-					Quaretix.InShop.Misc.Cache.LockLong lockLong = _writes[num];
-					num2 += lockLong.Int;
-					num = GetPrevIndex(num);
+					Quaretix.InShop.Misc.Cache.LockLong lockLong = _writes[index];
+					sum += lockLong.Int;
+					index = GetPrevIndex(index);
 				}
-				return num2;
+				return sum;
 			}
 		}
 
@@ -725,18 +724,18 @@ namespace Quaretix.InShop.ShopManager
 						XmlNodeList xmlNodeList = xmlNode.SelectNodes("History/Problem");
 						foreach (XmlNode item in xmlNodeList)
 						{
-							DateTime value = StaticFunctions.ConvertToDateTime(StaticFunctions.GetAttributeValue(item, "start"), DateTime.MinValue);
-							DateTime value2 = StaticFunctions.ConvertToDateTime(StaticFunctions.GetAttributeValue(item, "end"), DateTime.MinValue);
+							DateTime start = StaticFunctions.ConvertToDateTime(StaticFunctions.GetAttributeValue(item, "start"), DateTime.MinValue);
+							DateTime end = StaticFunctions.ConvertToDateTime(StaticFunctions.GetAttributeValue(item, "end"), DateTime.MinValue);
 							// History entries missing either time, or with a time that cannot be
 							// read, are skipped.
-							if (value > DateTime.MinValue && value2 > DateTime.MinValue)
+							if (start > DateTime.MinValue && end > DateTime.MinValue)
 							{
-								DBConnectionLogItem item2 = new DBConnectionLogItem
+								DBConnectionLogItem logItem = new DBConnectionLogItem
 								{
-									StartTime = value,
-									EndTime = value2
+									StartTime = start,
+									EndTime = end
 								};
-								_prevProblems.Add(item2);
+								_prevProblems.Add(logItem);
 							}
 						}
 						_statusSaved.Change(value: true);
@@ -750,38 +749,38 @@ namespace Quaretix.InShop.ShopManager
 			private void Save()
 			{
 				XmlDocument xmlDocument = new XmlDocument();
-				XmlNode node = xmlDocument.CreateElement("DBStatus");
-				xmlDocument.AppendChild(node);
-				XmlNode xmlNode = xmlDocument.CreateElement("CurrentState");
-				node.AppendChild(xmlNode);
-				XmlNode node2;
+				XmlNode statusNode = xmlDocument.CreateElement("DBStatus");
+				xmlDocument.AppendChild(statusNode);
+				XmlNode currentStateNode = xmlDocument.CreateElement("CurrentState");
+				statusNode.AppendChild(currentStateNode);
+				XmlNode childNode;
 				if (_IsProblem.Bool)
 				{
-					xmlNode.InnerText = "ERROR";
-					node2 = xmlDocument.CreateElement("ProblemStart");
-					node.AppendChild(node2);
-					node2.InnerText = _ProblemStart.DateTime.ToString("o");
+					currentStateNode.InnerText = "ERROR";
+					childNode = xmlDocument.CreateElement("ProblemStart");
+					statusNode.AppendChild(childNode);
+					childNode.InnerText = _ProblemStart.DateTime.ToString("o");
 				}
 				else
 				{
-					xmlNode.InnerText = "OK";
+					currentStateNode.InnerText = "OK";
 					// ProblemEnd is written only for an outage that ended after the application
 					// started.
 					if (_ProblemEnd.DateTime > _appStartTime)
 					{
-						node2 = xmlDocument.CreateElement("ProblemEnd");
-						node.AppendChild(node2);
-						node2.InnerText = _ProblemEnd.DateTime.ToString("o");
+						childNode = xmlDocument.CreateElement("ProblemEnd");
+						statusNode.AppendChild(childNode);
+						childNode.InnerText = _ProblemEnd.DateTime.ToString("o");
 					}
 				}
-				node2 = xmlDocument.CreateElement("History");
-				node.AppendChild(node2);
+				childNode = xmlDocument.CreateElement("History");
+				statusNode.AppendChild(childNode);
 				foreach (DBConnectionLogItem prevProblem in _prevProblems)
 				{
-					XmlNode xmlNode2 = xmlDocument.CreateElement("Problem");
-					node2.AppendChild(xmlNode2);
-					StaticFunctions.SetAttributeValue(xmlNode2, "start", prevProblem.StartTime.ToString("o"));
-					StaticFunctions.SetAttributeValue(xmlNode2, "end", prevProblem.EndTime.ToString("o"));
+					XmlNode problemNode = xmlDocument.CreateElement("Problem");
+					childNode.AppendChild(problemNode);
+					StaticFunctions.SetAttributeValue(problemNode, "start", prevProblem.StartTime.ToString("o"));
+					StaticFunctions.SetAttributeValue(problemNode, "end", prevProblem.EndTime.ToString("o"));
 				}
 				string path = Path.Combine(getPhysicalApplicationPath(), "Logs\\DBConnectionStatus.xml");
 				if (File.Exists(path))
