@@ -132,9 +132,7 @@ namespace Quaretix.InShop.ShopManager
 
         public AnalyzeExternalResourcesOptions GetAnalyzeExternalResourcesOptions()
         {
-            AnalyzeExternalResourcesOptions result = new AnalyzeExternalResourcesOptions();
-
-            return result;
+            return new AnalyzeExternalResourcesOptions();
         }
 
         public ExternalResourceUsagesUpdateResult UpdateExternalResourcesForTemplate(string templateVirtualPath, List<LinkedResource> externalResources, ExternalResourceCollection allExternalResources, IDirContentSecurityPolicy policy)

@@ -969,7 +969,7 @@ namespace Quaretix.InShop.ShopManager
                 if (String.IsNullOrEmpty(strOrdering))
                 {
                     string implicitOrdering = (string)GetConfigValue("Basic1", "ImplicitOrdering", typeof(System.String), string.Empty);
-                    string actualLayoutType = (string)ActualProductListDisplayType;
+                    string actualLayoutType = ActualProductListDisplayType;
                     string _strOrdering = (string)GetConfigValue(actualLayoutType, "Ordering", typeof(System.String), string.Empty);
                     // The layout type's own Ordering is used unless it is "inherited", in any
                     // case. "inherited" falls back to Basic1's ImplicitOrdering.

@@ -268,8 +268,7 @@ namespace Quaretix.InShop.ShopManager
         {
             if (HttpContext.Current != null && HttpContext.Current.Request != null)
             {
-                string host = HttpContext.Current.Request.Url.Host;
-                return host;
+                return HttpContext.Current.Request.Url.Host;
             }
             return null;
         }
@@ -280,8 +279,7 @@ namespace Quaretix.InShop.ShopManager
             // then the last used domain.
             if (HttpContext.Current != null && HttpContext.Current.Request != null)
             {
-                string host = HttpContext.Current.Request.Url.Host;
-                return host;
+                return HttpContext.Current.Request.Url.Host;
             }
             else if (!string.IsNullOrEmpty(businessCore.DomainForSEO))
                 return businessCore.DomainForSEO;

@@ -209,8 +209,7 @@ namespace Quaretix.InShop.ShopManager
 
 		private string getCombinedPropertyKey(InshopTreeNode inshopTreeNode)
 		{
-			string strTreeAsXml = string.Empty;
-			return strTreeAsXml;
+			return string.Empty;
 		}
 
 		public void ApplySearchFilters(BasicCollection collection)

@@ -35,7 +35,7 @@ namespace Quaretix.InShop.ShopManager.TempProductReservations
             //databaze
             foreach (IProductReservationAction action in _Actions)
             {
-                action.ProcessDB((ShopManager)shopMan);
+                action.ProcessDB(shopMan);
             }
 
             //memory
@@ -44,7 +44,7 @@ namespace Quaretix.InShop.ShopManager.TempProductReservations
             {
                 foreach (IProductReservationAction action in _Actions)
                 {
-                    action.ProcessMem((ShopManager)shopMan);
+                    action.ProcessMem(shopMan);
                     clearActions.Add(action);
                 }
                 // The list is cleared only after full success; on failure the actions stay so
