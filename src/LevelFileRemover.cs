@@ -120,15 +120,14 @@ namespace Quaretix.InShop.ShopManager
         }
 
         /// <summary>
-        /// Same as getThumbPath but for the "pictures" folder; the parameter holds a picture file
-        /// name despite its name.
+        /// Same as getThumbPath but for the "pictures" folder.
         /// </summary>
-        private string getPicturePath(string thumb)
+        private string getPicturePath(string picture)
         {
 
             try
             {
-                string fullpath = UrlPath.Combine("~/catalogue", "levels", "pictures", thumb);
+                string fullpath = UrlPath.Combine("~/catalogue", "levels", "pictures", picture);
 
                 if (PicturesRootIsOutsideInshop)
                 {

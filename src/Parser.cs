@@ -1784,14 +1784,14 @@ namespace Quaretix.InShop.ShopManager
     /// Určuje, zda se má operátor ignorovat (znak '|' následující po '=').
     /// </summary>
     /// <returns></returns>
-    private static bool IgnoreOperator(string token, string previosToken)
+    private static bool IgnoreOperator(string token, string previousToken)
     {
       bool result = false;
 
       switch (token)
       {
         case "|":
-          result = previosToken == "=";
+          result = previousToken == "=";
           break;
       }
 

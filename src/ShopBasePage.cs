@@ -168,10 +168,9 @@ namespace Quaretix.InShop.ShopManager
 				}
 				else
 				{
-					LosFormatter losformId = CreateViewStateFormatter();
+					LosFormatter formatter = CreateViewStateFormatter();
 					string viewState = Request["__VIEWSTATE"];
-					object tmp = losformId.Deserialize(viewState);
-					return tmp;
+					return formatter.Deserialize(viewState);
 				}
 			}	
 			else
@@ -1219,7 +1218,7 @@ namespace Quaretix.InShop.ShopManager
                     catch (Exception e)
                     {
                         if (shopManager != null)
-                            shopManager.LogToDB((object)e);
+                            shopManager.LogToDB(e);
                     }
                 }
             }
@@ -1443,8 +1442,8 @@ namespace Quaretix.InShop.ShopManager
 					}
 					else if (ctrl.GetType() == typeof(HtmlMeta) && controlToRemove is HtmlMeta)
 					{
-						HtmlMeta origMeta = (HtmlMeta)(object)ctrl;
-						HtmlMeta replacement = (HtmlMeta)(object)controlToRemove;
+						HtmlMeta origMeta = (HtmlMeta)ctrl;
+						HtmlMeta replacement = (HtmlMeta)controlToRemove;
 						if (!String.IsNullOrEmpty(origMeta.Name) &&
 								origMeta.Name.Equals(replacement.Name,
 								StringComparison.OrdinalIgnoreCase))
@@ -1504,7 +1503,7 @@ namespace Quaretix.InShop.ShopManager
 
 		private void GetLayoutInfo()
 		{
-			bool redirended = false;
+			bool redirected = false;
 			bool notchanged = false;
 
 			shopManager.TimeLogStart("GetLayoutInfo");
@@ -1627,7 +1626,7 @@ namespace Quaretix.InShop.ShopManager
 						Response.Write("<html><head><title>Object moved</title></head><body>\r\n");
 						Response.Write("<h2>Object moved to <a href=\"" + LayInfo.RedirectUrl + "\">here</a>.</h2>\r\n");
 						Response.Write("</body></html>\r\n");
-						redirended = true;
+						redirected = true;
 					}
 				}
 				
@@ -1638,7 +1637,7 @@ namespace Quaretix.InShop.ShopManager
 			if (shopManager != null)
 				shopManager.TimeLogStop("GetLayoutInfo");
 			
-			if (redirended || notchanged)
+			if (redirected || notchanged)
 			{
 				this.ShopBasePageUnload(this, System.EventArgs.Empty);
 

@@ -1539,9 +1539,7 @@ namespace Quaretix.InShop.ShopManager
 
                 // Toto je tabulka, v níž budou jednotlivé záznamy sestupnì tøízeny dle vahy vlastníkù práv
                 // a vidìt v ní budou ty, které mají zákaz na daném nejvìtším úètu, pokud jej mají vùbec.
-                FiltersForAccountList ffa = this.createFiltersForAccount(disabling, enabling);
-
-                return ffa;
+                return this.createFiltersForAccount(disabling, enabling);
             }
 
             return new FiltersForAccountList();
@@ -1563,11 +1561,9 @@ namespace Quaretix.InShop.ShopManager
 
                 // Toto je tabulka, v níž budou jednotlivé záznamy sestupnì tøízeny dle vahy vlastníkù práv
                 // a vidìt v ní budou ty, které mají zákaz na daném nejvìtším úètu, pokud jej mají vùbec.
-                FiltersForAccountList ffa = this.createFiltersForAccount(disabling, enabling);
+                FiltersForAccountList accountFilters = this.createFiltersForAccount(disabling, enabling);
 
-                LayoutFilters lff = this.createLayoutFilters(ffa);
-
-                return lff;
+                return this.createLayoutFilters(accountFilters);
             }
             return null;
         }

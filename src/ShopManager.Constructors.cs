@@ -1034,7 +1034,7 @@ namespace Quaretix.InShop.ShopManager
         /// Create InShop crypto provider.
         /// </summary>
         /// <param name="physicalAppPath">Physical application path</param>
-        /// <returns>Instantiated IInShopCryproProvider or null if it isn't defined.</returns>
+        /// <returns>Instantiated IInShopCryptoProvider or null if it isn't defined.</returns>
         private IInShopCryptoProvider createCryptoProvider(string physicalAppPath)
         {
             try
@@ -1068,7 +1068,7 @@ namespace Quaretix.InShop.ShopManager
                         Quaretix.InShop.BusinessLayer.IInShopCryptoProvider cryptoProvider = h.Unwrap() as Quaretix.InShop.BusinessLayer.IInShopCryptoProvider;
                         // A type that does not implement IInShopCryptoProvider yields null and is
                         // never initialized.
-                        if (cryptoProvider != null) cryptoProvider.Initialize(this.BusinessCore, (object)this);
+                        if (cryptoProvider != null) cryptoProvider.Initialize(this.BusinessCore, this);
                         return cryptoProvider;
                     }
                 }

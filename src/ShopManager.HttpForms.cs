@@ -41,9 +41,9 @@ namespace Quaretix.InShop.ShopManager
 				if(paramName == null)
 					continue;
 
-				string paramName2 = paramName;
+				string valueParamName = paramName;
 
-				object value2;
+				object value;
 				int valueCount = 1;
 				// multichekbox
 				if (c.GetValues(i).Length > 1 && paramName.ToLower() != URL_ACTION_PARAM_NAME)
@@ -51,12 +51,12 @@ namespace Quaretix.InShop.ShopManager
 
 				for (int cc = 0; cc < valueCount; cc++)
 				{
-					value2 = c.GetValues(i).GetValue(cc);
-					paramName2 = paramName;
+					value = c.GetValues(i).GetValue(cc);
+					valueParamName = paramName;
 					if (cc > 0)
-						paramName2 += string.Format("_{0}", Convert.ToString(cc));
+						valueParamName += string.Format("_{0}", Convert.ToString(cc));
 
-					AddValueToParameters(parameters, regParamPrefix, paramName2, value2);
+					AddValueToParameters(parameters, regParamPrefix, valueParamName, value);
 				}
 			}
 

@@ -453,7 +453,7 @@ namespace Quaretix.InShop.ShopManager
                         BaseBusinessObject childObject = pi.GetValue(obj, null) as BaseBusinessObject;
                         if (childObject != null)
                         {
-                            this.AssignPropsToParams((object)childObject, propName, parameters, withChildObjects);
+                            this.AssignPropsToParams(childObject, propName, parameters, withChildObjects);
                         }
                     }
                 }
@@ -1234,8 +1234,7 @@ namespace Quaretix.InShop.ShopManager
 
         private static IProductReservationTransaction createNewProductReservationTransaction()
         {
-            ProductReservationTransaction transaction = new ProductReservationTransaction();
-            return transaction;
+            return new ProductReservationTransaction();
         }
         /// <summary>
         /// Creates a new instance of a temporary reservation transaction object, or null when temporary reservations are disabled.
@@ -1264,8 +1263,8 @@ namespace Quaretix.InShop.ShopManager
         /// <returns></returns>
         public double GetTempProductReservationsAmount(int IDProduct)
         {
-            int trash;
-            return this.GetTempProductReservationsAmount(IDProduct, out trash);
+            int reservationsCount;
+            return this.GetTempProductReservationsAmount(IDProduct, out reservationsCount);
         }
         /// <summary>
         /// Gets the amount of temporary product reservations and the count of reservations for the specified product.

@@ -416,8 +416,7 @@ namespace Quaretix.InShop.ShopManager
         {
             if (HttpContext.Current != null && HttpContext.Current.Request != null)
             {
-                string helper = HttpContext.Current.Request[name];
-                return helper;
+                return HttpContext.Current.Request[name];
             }
             else
                 return null;
@@ -1044,11 +1043,10 @@ namespace Quaretix.InShop.ShopManager
             {
                 if (_NewItemDefinition == null)
                 {
-                    object helper = GetConfigValue("Basic", "NewItemDefinition");
+                    object configValue = GetConfigValue("Basic", "NewItemDefinition");
                     // When "Basic/NewItemDefinition" is unset, 7 is used. The value is cached for
                     // the life of this manager.
-                    int whelper = (helper != null) ? (int)helper : 7;
-                    _NewItemDefinition = whelper;
+                    _NewItemDefinition = (configValue != null) ? (int)configValue : 7;
                 }
                 return _NewItemDefinition.Value;
             }

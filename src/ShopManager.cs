@@ -405,9 +405,8 @@ namespace Quaretix.InShop.ShopManager
 			}
 			catch (IOException) { }
 
-			// The name says hour, but the delay is 10 minutes.
-			TimeSpan hour = new TimeSpan(0, 10, 0);
-			Task.Delay(hour).ContinueWith((task) => SaveAvailabilityLog());
+			TimeSpan delay = new TimeSpan(0, 10, 0);
+			Task.Delay(delay).ContinueWith((task) => SaveAvailabilityLog());
 		}
 
 
