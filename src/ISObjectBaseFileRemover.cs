@@ -159,15 +159,15 @@ namespace Quaretix.InShop.ShopManager
 
                 if (dirlist.Count > 0)
                 {
-                    // Emptied folders are deleted only when files live outside the application. A
-                    // folder that still has subfolders but no files would fail to delete.
+                    // Emptied folders are deleted only when files live outside the application, and
+                    // only when they hold neither files nor subfolders.
                     if (PicturesRootIsOutsideInshop)
                     {
                         foreach (var key in dirlist.Keys)
                         {
                             DirectoryInfo directoryInfo = new DirectoryInfo(key);
-                            FileInfo[] files = directoryInfo.GetFiles();
-                            if (files.Length == 0)
+                            FileSystemInfo[] entries = directoryInfo.GetFileSystemInfos();
+                            if (entries.Length == 0)
                             {
                                 Directory.Delete(key);
                                 log("ISObjectBaseFileRemover: deleted dir: " + key);
@@ -264,8 +264,8 @@ namespace Quaretix.InShop.ShopManager
                         foreach (var key in dirlist.Keys)
                         {
                             DirectoryInfo directoryInfo = new DirectoryInfo(key);
-                            FileInfo[] files = directoryInfo.GetFiles();
-                            if (files.Length == 0)
+                            FileSystemInfo[] entries = directoryInfo.GetFileSystemInfos();
+                            if (entries.Length == 0)
                             {
                                 Directory.Delete(key);
                                 log("ISObjectBaseFileRemover: deleted dir: " + key);
@@ -389,11 +389,11 @@ namespace Quaretix.InShop.ShopManager
 
             try
             {
-                // Shared file icons under layout\img\fileicons resolve from the application root
-                // rather than the owner's folder.
+                // Shared file icons under layout\img\fileicons are used by every item and are never
+                // removed.
                 if ((!string.IsNullOrEmpty(path)) && (path.ToLower().StartsWith(@"layout\img\fileicons\")))
                 {
-                    sDirurl = "~/" + path.Replace('\\', '/');
+                    return string.Empty;
                 }
                 else
                     sDirurl = UrlPath.Combine("~/", "files", Owner.ReferID, path);
@@ -423,7 +423,7 @@ namespace Quaretix.InShop.ShopManager
             {
                 if ((!string.IsNullOrEmpty(path)) && (path.ToLower().StartsWith(@"layout\img\fileicons\")))
                 {
-                    sDirurl = "~/" + path.Replace('\\', '/');
+                    return string.Empty;
                 }
                 else
                     sDirurl = UrlPath.Combine("~/", "files", Owner.ReferID + "_" + langCode, path);

@@ -508,15 +508,14 @@ namespace Quaretix.InShop.ShopManager
                                         , file));
                 }
 
-                // A folder is removed only when it holds no files. Directory.Delete without
-                // recursion also throws if subfolders remain.
+                // A folder is removed only when it holds neither files nor subfolders.
                 if (deletedFolders.Count > 0)
                 {
                     foreach (string folder in deletedFolders.Keys)
                     {
                         DirectoryInfo dir = new DirectoryInfo(folder);
-                        FileInfo[] subFiles = dir.GetFiles();
-                        if (subFiles.Length == 0)
+                        FileSystemInfo[] entries = dir.GetFileSystemInfos();
+                        if (entries.Length == 0)
                         {
                             Directory.Delete(folder);
                             log(string.Format("UrlReferenceFileRemover: deleted dir: {0}", folder));
@@ -552,10 +551,9 @@ namespace Quaretix.InShop.ShopManager
 
         private string GetPublicReferencePath(ISObjectBase Owner, string path)
         {
-            // With no owner, the raw stored path is returned unchanged and without the containment
-            // check.
+            // With no owner there is no folder to keep the path inside, so nothing is resolved.
             if (Owner == null)
-                return path;
+                return string.Empty;
 
             string p = string.Empty;
 
@@ -567,12 +565,11 @@ namespace Quaretix.InShop.ShopManager
             if (path.ToLower().StartsWith("c:\\")) return string.Empty;
 
             string baseUrl;
-            // Built-in file icons live under layout\img\fileicons and are mapped there instead of
-            // into the owner's files folder.
+            // Built-in file icons under layout\img\fileicons are shared by every item, so they are
+            // never removed.
             if (!String.IsNullOrEmpty(path) && path.ToLower().StartsWith("layout\\img\\fileicons\\"))
             {
-                p = "~/" + path.Replace('\\', '/');
-                baseUrl = "~/layout/img/fileicons";
+                return string.Empty;
             }
             else
             {
@@ -609,7 +606,7 @@ namespace Quaretix.InShop.ShopManager
         private string GetPublicLangReferencePath(ISObjectBase Owner, string langCode, string path)
         {
             if (Owner == null)
-                return path;
+                return string.Empty;
 
             string p = string.Empty;
 
@@ -622,8 +619,7 @@ namespace Quaretix.InShop.ShopManager
             string baseUrl;
             if (!String.IsNullOrEmpty(path) && path.ToLower().StartsWith("layout\\img\\fileicons\\"))
             {
-                p = "~/" + path.Replace('\\', '/');
-                baseUrl = "~/layout/img/fileicons";
+                return string.Empty;
             }
             else
             {
