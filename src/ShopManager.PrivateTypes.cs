@@ -1138,7 +1138,7 @@ namespace Quaretix.InShop.ShopManager
                 GlobalSettSection gs = shopMan.BusinessCore.GetGlobalSettSection("CSPSETTING");
 
                 if (gs != null)
-                    _ProcessedVersionsValidSince.DateTime = ((ISObjectBase)gs).LastModification;
+                    _ProcessedVersionsValidSince.DateTime = ((ISObjectBase)gs).LastModification.ToUniversalTime();
             }
 
         }

@@ -131,7 +131,7 @@ namespace Quaretix.InShop.ShopManager
         {
             // Moving the mark to now makes every processed copy written before the CSP change
             // stale on its next lookup.
-            if (_templatePhysPaths != null) _templatePhysPaths.ProcessedVersionsValidSince = DateTime.Now;
+            if (_templatePhysPaths != null) _templatePhysPaths.ProcessedVersionsValidSince = DateTime.UtcNow;
         }
         public void ReportProcessedPhysTemplatePathMissing(string templatePath)
         {
