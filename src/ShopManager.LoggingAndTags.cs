@@ -562,7 +562,6 @@ namespace Quaretix.InShop.ShopManager
                             Debug.WriteLine("Chyba načtení typu v assembly '" + ass.FullName + "': " + ex.Message);
                         }
                     }
-                    types = null;
                 }
                 if (types != null)
                 {
